@@ -1,0 +1,5 @@
+public class ChatMessageSystem : ChatMessageBase
+{
+  public ChatMessageSystem() {}
+  public ChatMessageSystem( JSONObject json ) : base( json ) {}
+}

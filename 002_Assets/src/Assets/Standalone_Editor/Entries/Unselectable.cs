@@ -1,0 +1,35 @@
+using UnityEngine;
+
+namespace StandaloneEditor
+{
+    public class Unselectable : MonoBehaviour
+    {
+        void Start()
+        {
+            if (GetComponent<Collider>() == null && GetComponent<Collider2D>() == null) {
+                AddCollider();
+            }
+        }
+
+        void OnSelect(bool selected)
+        {
+            if (selected) {
+                EditorTools.TriggerMenuOpened(null);
+                Selectable.SetSelected(null);
+            }
+        }
+
+
+        void AddCollider()
+        {
+            BoxCollider col = gameObject.AddComponent<BoxCollider>();
+            Bounds bounds = col.bounds;
+            foreach (Renderer rend in gameObject.GetComponentsInChildren<Renderer>()) {
+                bounds.Encapsulate(rend.bounds);
+                bounds.center = Vector3.zero;
+            }
+            col.size = bounds.size;
+            col.center = bounds.center;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class ClickSound : MonoBehaviour
+{
+    private void OnClick()
+    {
+        SoundManager.PlaySound(SoundManager.Sound.ButtonClick);
+    }
+}

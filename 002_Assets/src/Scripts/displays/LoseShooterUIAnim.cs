@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class LoseShooterUIAnim : MonoBehaviour
+{
+	public UI2DSprite ShooterSprite;
+
+	public void Initialize(Sprite sprite)
+	{
+		ShooterSprite.sprite2D = sprite;
+	}
+}

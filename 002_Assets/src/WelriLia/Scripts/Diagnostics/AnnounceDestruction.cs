@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class AnnounceDestruction : MonoBehaviour {
+
+    void OnDestroy() {
+        Debug.LogError("Object destroyed: " + gameObject.name);
+    }
+}
