@@ -647,7 +647,7 @@ public class User
                                                                             errorCallback(exception);
                                                                     }
 
-                                                                }, expectedExceptions: expectedExceptions); //except::400,404,500
+                                                                }, recoverableStatusCodes: expectedExceptions); //except::400,404,500
 
     }
 
@@ -703,7 +703,7 @@ public class User
                                                                         errorCallback(exception);
                                                                 }
 
-                                                            }, expectedExceptions: expectedExceptions); //except::400,404,500
+                                                            }, recoverableStatusCodes: expectedExceptions); //except::400,404,500
     }
 
     public static void GPLogin(string googleplayId, Callback<User> callback, Callback<NetworkException> errorCallback, Callback statsCallback = null)
@@ -749,7 +749,7 @@ public class User
                     errorCallback(exception);
             }
 
-        }, expectedExceptions: expectedExceptions); //except::400,404,500
+        }, recoverableStatusCodes: expectedExceptions); //except::400,404,500
     }
 
     private static void ProcessLoginResponse(JSONObject response, Callback<User> callback, Callback statsCallback = null)
@@ -858,7 +858,7 @@ public class User
                                                                        errorCallback(exception);
                                                                }
 
-                                                           }, expectedExceptions: expectedExceptions); //except::400,404,500
+                                                           }, recoverableStatusCodes: expectedExceptions); //except::400,404,500
     }
 
     public static void LoginFacebook(string facebookId, string facebookToken, Callback<User> callback, Callback<NetworkException> errorCallback, Callback statsCallback = null)
@@ -896,7 +896,7 @@ public class User
                                                                                errorCallback(exception);
                                                                        }
 
-                                                                   }, expectedExceptions: expectedExceptions); //except::400,404,500
+                                                                   }, recoverableStatusCodes: expectedExceptions); //except::400,404,500
     }
 
     public static void Logout()
@@ -1109,7 +1109,7 @@ public class User
                                              Debug.LogWarning("Unable to Save Language to User");
                                          }
                                      },
-                                 expectedExceptions: expectedExceptions);
+                                 recoverableStatusCodes: expectedExceptions);
     }
 
     public static void AddCubes(int amount)

@@ -35,7 +35,7 @@ public class MiscPopupManager : Singleton<MiscPopupManager>
 			}
 			else
 			{
-				Invoke("WasinkFinishedEnd", 0.4f);
+				Invoke("DestroyPopup", 0.4f);
 			}
 		}
 		else

@@ -112,20 +112,20 @@ namespace StandaloneEditor
 				{
 					PopupManager.SpawnDialog(
 						title: "Errors on Board",
-						contents: "The board was saved successfully, but had the following error:\n\n" + errorList,
-						kvLabelCallback: new KeyValuePair<string, Callback>("OKAY", onComplete)
+						body: "The board was saved successfully, but had the following error:\n\n" + errorList,
+						button1: new KeyValuePair<string, Callback>("OKAY", onComplete)
 					);
 				}
 				else
 				{
 					PopupManager.SpawnConfirm(
 						title: "Update Multifields Index?",
-						affirmCallback: new KeyValuePair<string, Callback>("YES", delegate() {
+						approve: new KeyValuePair<string, Callback>("YES", delegate() {
 							EditorTools.SaveToIndex("/data/multifields.json", data);
 							
 							PopupManager.SpawnToast("Index Updated Successfully", null, onComplete, 1.25f);
 						}),
-						cancelCallback: new KeyValuePair<string, Callback>("NO", onComplete)
+						deny: new KeyValuePair<string, Callback>("NO", onComplete)
 					);
 				}
 			}

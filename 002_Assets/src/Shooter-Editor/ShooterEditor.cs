@@ -354,7 +354,7 @@ namespace StandaloneEditor
 			}
 
 			// Finally, notify the user of a completed save
-			PopupManager.SpawnDialog("Save Complete", "Successfully saved shooter assets to " + EditorTools.CyvavelDataPath + "/shooters/");
+			PopupManager.SpawnDialog("Save Complete", "Successfully saved shooter assets to " + EditorTools.CyvavelDataPath + "/shooters/", new KeyValuePair<string, Callback>("OKAY", null));
 		}
 
 		public void OnIconTexPressed ()
@@ -529,7 +529,7 @@ namespace StandaloneEditor
 						}
 						if(prefab == null)
 						{
-							PopupManager.SpawnDialog("Invalid Model", "The model \"" + Shooter.ModelName + "\" was not found.");
+							PopupManager.SpawnDialog("Invalid Model", "The model \"" + Shooter.ModelName + "\" was not found.", new KeyValuePair<string, Callback>("OKAY", null));
 							return;
 						}
 						Vector3 offset = prefab.GetComponent<ShooterStagingInfo>().InventoryOffset;

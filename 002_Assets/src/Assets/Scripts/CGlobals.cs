@@ -1,11 +1,9 @@
-using CyvavelNetworking;
 using System;
 using System.Text;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
-using Extensions;
 
 [Prefab("Prefabs/-Globals")]
 /// <summary>

@@ -158,7 +158,7 @@ public class FriendQuestPopup : PopupBase
 
     foreach (CShareTypeInfo share in sharesFromData)
     {
-      if(share.Action.Equals(CShareTypeInfo.ActionType.Client_FaceBook) && !UserPreferences.FBCapable){
+      if(share.Action.Equals(CShareTypeInfo.ActionType.Client_FB) && !UserPreferences.FBCapable){
         continue;
       }
       FriendQuestShareEntry newEntry = NGUITools.AddChild<FriendQuestShareEntry>(Page4ShareGrid.gameObject, Page4ShareEntryPrefab._gameobject);

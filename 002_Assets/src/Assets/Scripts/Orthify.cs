@@ -2,7 +2,6 @@ using UnityEngine;
 
 public class Orthify : MonoBehaviour
 {
-	public delegate void Callback();
 	public static event Callback OnOrthify;
 
 	private bool m_Flash;

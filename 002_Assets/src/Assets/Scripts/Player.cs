@@ -1,6 +1,5 @@
 using System.Collections;
 using UnityEngine;
-using Zenmetor;
 using Ionic.Zip;
 
 public class Player : CBaseComponent 

@@ -15,6 +15,17 @@ public abstract class CBaseComponent : MonoBehaviour {
         }
     }
 
+    private Transform m_Transform;
+    public Transform _transform {
+        get {
+            if(m_Transform != null) {
+                return m_Transform;
+            }
+
+            return m_Transform = this.transform;
+        }
+    }
+
     /// In editor use for GetComponent calls to explicitly check
     /// for component, and null if it does not exist
     private readonly Dictionary<Type, Component> m_CompReferences = new Dictionary<Type, Component>();

@@ -74,7 +74,7 @@ public class SettingsDropdown : CBaseComponent
 
 	public void OnSettingsPressed()
 	{
-		LevelTransitionManager.Instance.LoadScene("Settings",true,ignoreTransition:true);
+		LevelTransitionManager.Instance.LoadSceneNoFade("Settings",true);
 	}
 
 	#endregion

@@ -422,9 +422,9 @@ public static class NetworkManager
 
 			//Retry the original login call.
 			if (!string.IsNullOrEmpty(UserPreferences.Password))
-				User.Login(UserPreferences.Email, UserPreferences.Password, loginSuccessCallback);
+				User.Login(UserPreferences.Email, UserPreferences.Password, loginSuccessCallback, null);
 			else
-				User.LoginFacebook(UserPreferences.FacebookId, UserPreferences.FacebookAuth, loginSuccessCallback);
+				User.LoginFacebook(UserPreferences.FacebookId, UserPreferences.FacebookAuth, loginSuccessCallback, null);
 
 			return;
 		}

@@ -101,7 +101,7 @@ public class NetworkPopupFilter
 		{
 			//Spawn the bonus popup (default amount of 1 if reward amount is not provided)
 			PopupManager.SpawnBonusPopup(title, body, rewardSplit.Length > 1 ? uint.Parse(rewardSplit[1]) : 1, new KeyValuePair<string, Callback>(rewardSplit[0], null), null, 
-																							isNetwork: true, isFacebookReward: isFacebookReward);
+																							cubeReward: true, isFacebookBonus: isFacebookReward);
 		}
 	}
 

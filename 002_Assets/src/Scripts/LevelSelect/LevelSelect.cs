@@ -415,7 +415,7 @@ delegate (NetworkException error)
 							DataStore.Add("gachaInitData", new GachaScreen.InitData(gacha, newInstance.ShooterID, true));
 
 
-							LevelTransitionManager.Instance.LoadScene("Gacha", true,ignoreTransition:true);
+							LevelTransitionManager.Instance.LoadSceneNoFade("Gacha", true);
 						}), null);
 						break;
 					case StarReward.RewardType.Shooter:
@@ -530,17 +530,17 @@ delegate (NetworkException error)
 
 	public void GoToShop()
 	{
-		LevelTransitionManager.Instance.LoadScene("Buy", true,ignoreTransition:true);
+		LevelTransitionManager.Instance.LoadSceneNoFade("Buy", true);
 	}
 
 	public void GoToProfile()
 	{
-		LevelTransitionManager.Instance.LoadScene("Profile", true,ignoreTransition:true);
+		LevelTransitionManager.Instance.LoadSceneNoFade("Profile", true);
 	}
 
 	public void GoToInventory()
 	{
-		LevelTransitionManager.Instance.LoadScene("InventoryNew", true, false, null, false, true,ignoreTransition:true);
+		LevelTransitionManager.Instance.LoadSceneNoFade("InventoryNew", true, false, null, null, false);
 	}
 	#endregion
 

@@ -457,7 +457,7 @@ public class GroupNet
                 {
                     onSend(new ChatMessageData()
                     {
-                        Portrait = User.Me.Picture,
+                        Portrait = (Texture2D)User.Me.Picture,
                         Sender = User.Me.Name,
                         UserId = User.Me.Uid,
                         Message = chatMsg.RemoveEscapeSequences(false),

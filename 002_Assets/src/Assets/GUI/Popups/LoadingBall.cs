@@ -1,5 +1,4 @@
 using UnityEngine;
-using DSAnalytics;
 
 public class LoadingBall : CBaseComponent {
 		

@@ -169,7 +169,7 @@ public class NetworkTestScene : CBaseComponent
     StatusLabel.text = "Finished!";
     StartButton.isEnabled = true;
     PacketCountWidget.enabled = true;
-    GetCachedComponent<SocketManager>().CloseSocket(disableReconnect: true);
+    GetCachedComponent<SocketManager>().CloseSocket(immediate: true, keepInstance: true);
   }
 
   private void HandleSocketErrorEvent(SocketManager.SocketErrorType errType) {
@@ -179,7 +179,7 @@ public class NetworkTestScene : CBaseComponent
     }
 
     if (m_ReconnectPopup == null)
-      m_ReconnectPopup = PopupManager.SpawnToast("socketDisconnectedHeader", "socketReconnectingMessage", duration: -1f);
+      m_ReconnectPopup = PopupManager.SpawnToast("socketDisconnectedHeader", "socketReconnectingMessage", autoDismiss: -1f);
 
     if (SocketManager.Instance != null && m_SocketReconnectCount < 3) {
       Debug.LogWarning("< - - - - - Network Tester: Socket Error \"" + errType + "\". Reconnecting...");

@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Data;
-using DebugFilter;
 using Ionic.Zip;
 using System.Xml.Serialization;
 using StandaloneEditor;
@@ -694,7 +693,7 @@ public sealed class CPlayField : CBaseComponent
 
     Debug.Log("Message:" + mesg);
 
-    if (GameManager.Instance.Mode == GameManager.GameMode.ONLINE)
+    if (GameManager.Instance.Mode == GameManager.GameMode.MULTI_TURN)
     {
       DarturnNet.DarturnTaunt( GameManager.Instance.GameID, mesg );
     }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using Ionic.Zip;
-using Ionic.Zlib.Unity;
 using UnityEngine;
 
 public class CollectionData : ItemData
@@ -46,7 +45,7 @@ public class CollectionData : ItemData
             JSONObject collectionsJson = new JSONObject(File.ReadAllText(dataPath), false);
             ReadListJSON(collectionsJson);
             Debug.Log(dataPath + " loaded.");
-            AssetCacheManager.SetState(typeof(TierData), AssetCacheManager.State.Loaded);
+            AssetCacheManager.SetState(typeof(TierData), State.Loaded);
         }
         else
         {

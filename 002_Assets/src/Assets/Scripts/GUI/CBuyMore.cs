@@ -1,7 +1,5 @@
 #region
 
-using ProjectM.AppFramework;
-using StringTable;
 using System;
 using System.Collections;
 using System.Collections.Generic;

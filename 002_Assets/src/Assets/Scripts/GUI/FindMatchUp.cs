@@ -340,7 +340,7 @@ public class MatchupPanel : CBaseComponent
         if (data == null)
         {
             Debug.LogError("MatchupPanel::ShowFirstPlayer -> Cannot load shooter data of: " + player.shooterId);
-            PopupManager.SpawnError("unrecoverableError", callback: null, delay: 2, subdomain: "data == NULL");
+            PopupManager.SpawnError("unrecoverableError", onFinish: null, autoDismiss: 2, errorCode: "data == NULL");
             return;
         }
 
@@ -437,7 +437,7 @@ public class MatchupPanel : CBaseComponent
                 else
                 {
                     Debug.LogError("MatchupPanel::ShowFirstPlayer -> Cannot load player model!");
-                    PopupManager.SpawnError("unrecoverableError", callback: null, delay: 2, subdomain: "model = NULL");
+                    PopupManager.SpawnError("unrecoverableError", onFinish: null, autoDismiss: 2, errorCode: "model = NULL");
                 }
             }, null, 0.5f);
 
@@ -456,7 +456,7 @@ public class MatchupPanel : CBaseComponent
         if (data == null)
         {
             Debug.LogError("MatchupPanel::ShowSecondPlayer -> Cannot load shooter data of: " + player.shooterId);
-            PopupManager.SpawnError("unrecoverableError", callback: null, delay: 2, subdomain: "data == NULL");
+            PopupManager.SpawnError("unrecoverableError", onFinish: null, autoDismiss: 2, errorCode: "data == NULL");
             return;
         }
 
@@ -539,7 +539,7 @@ public class MatchupPanel : CBaseComponent
                 else
                 {
                     Debug.LogError("MatchupPanel::ShowSecondPlayer -> Cannot load player model!");
-                    PopupManager.SpawnError("unrecoverableError", callback: null, delay: 2, subdomain: "model == NULL");
+                    PopupManager.SpawnError("unrecoverableError", onFinish: null, autoDismiss: 2, errorCode: "model == NULL");
                 }
             }, null, 0.5f);
 
@@ -742,7 +742,7 @@ public class MatchupPanel : CBaseComponent
                 if(m_OpponentWaitFailsafe < 0)
                 {
                     Singleton<LevelTransitionManager>.Instance.PopScene("Lobby");
-                    PopupManager.SpawnError("matchupError", callback: null, delay: 2, subdomain: "model == NULL");
+                    PopupManager.SpawnError("matchupError", onFinish: null, autoDismiss: 2, errorCode: "model == NULL");
                     
                     Debug.LogError("Matchup error: Shooter model was null");
                     this.enabled = false;

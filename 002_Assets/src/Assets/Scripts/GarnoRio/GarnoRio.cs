@@ -7,6 +7,9 @@ using UnityEngine;
 [TutorialStep(3)]
 public class GarnoRio : TutorialStepComponent
 {
+	private const uint TUTORIAL_STEP_1 = 1;
+	private const uint TUTORIAL_STEP_3 = 3;
+
 	public struct UserStatus
 	{
 		public string UserID;
@@ -287,14 +290,14 @@ public class GarnoRio : TutorialStepComponent
 		{
 			if (string.IsNullOrEmpty(inviteLink) || string.IsNullOrEmpty(challengeLink))
 			{
-				PopupManager.SpawnError(Localization.Get("errorChallengeLink"), aDisableTime: 2f, aErrorString: "inviteLink == NULL");
+				PopupManager.SpawnError(Localization.Get("errorChallengeLink"), autoDismiss: 2f, errorCode: "inviteLink == NULL");
 				return;
 			}
 
 			GUIUtility.systemCopyBuffer = challengeLink;
 			UniPasteBoard.SetClipBoardString(challengeLink);
 
-			PopupManager.SpawnToast(Localization.Get("linkCopyTitle"), Localization.Get("linkCopyBody"), aDisableTime: 1.25f);
+			PopupManager.SpawnToast(Localization.Get("linkCopyTitle"), Localization.Get("linkCopyBody"), autoDismiss: 1.25f);
 		});
 	}
 

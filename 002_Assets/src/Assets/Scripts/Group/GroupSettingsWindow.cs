@@ -31,7 +31,7 @@ public class GroupSettingsWindow : CBaseComponent
     if( GroupChat.Instance.Group.ChatNotifs != chatNotifs )
     {
       GroupChat.Instance.Group.ChatNotifs = chatNotifs;
-      GroupNet.UpdateSettingForGroup( GroupChat.Instance.Group.GroupId, CHAT_NOTIF_KEY, chatNotifs );
+      GroupNet.UpdateSettingForGroup( GroupChat.Instance.Group.GroupId, CHAT_NOTIF_KEY, chatNotifs, null );
     }
   }
 
@@ -41,7 +41,7 @@ public class GroupSettingsWindow : CBaseComponent
     if( GroupChat.Instance.Group.BattleNotifs != battleNotifs )
     {
       GroupChat.Instance.Group.BattleNotifs = battleNotifs;
-      GroupNet.UpdateSettingForGroup( GroupChat.Instance.Group.GroupId, BATTLE_NOTIF_KEY, battleNotifs );
+      GroupNet.UpdateSettingForGroup( GroupChat.Instance.Group.GroupId, BATTLE_NOTIF_KEY, battleNotifs, null );
     }
   }
 

@@ -1,13 +1,10 @@
 using Data;
-using DebugFilter;
 using StandaloneEditor;
 using Ionic.Zip;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using Crittercism;
-using Darbotz.UI;
 
 public class GameManager : MonoBehaviour {
     public enum GameMode {

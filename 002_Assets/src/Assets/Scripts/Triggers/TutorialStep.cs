@@ -79,7 +79,7 @@ public abstract class TutorialStep
             else
                 Debug.Log("Force complete tutorial.");
 
-            Singleton<LevelTransitionManager>.Instance.PopScene("Lobby", immediate:true);
+            Singleton<LevelTransitionManager>.Instance.PopScene("Lobby", showload:false, showfade:false);
         }));
     }
 

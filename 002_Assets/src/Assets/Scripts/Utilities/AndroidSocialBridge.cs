@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using DSAnalytics;
 
 public abstract class AndroidSocialBridge
 {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DFLoaders;
-using DebugFilter;
 
 namespace StandaloneEditor
 {
@@ -76,7 +74,7 @@ namespace StandaloneEditor
 				// Filter types:
 				(filterType == PlayfieldSelect.FilterType.Nil // “Display All”
 				// “Not Local”
-				|| (filterType == PlayfieldSelect.FilterType.Global && !Local)
+				|| (filterType == PlayfieldSelect.FilterType.Live && !Local)
 				|| (filterType == PlayfieldSelect.FilterType.Local && Local))
 			);
 		}

@@ -1,5 +1,4 @@
 using System;
-using DFLoaders;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

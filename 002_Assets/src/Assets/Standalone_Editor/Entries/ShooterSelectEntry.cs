@@ -71,7 +71,7 @@ namespace StandaloneEditor
                 && ((filter == ShooterSelect.FilterType.Nil)
                     || (filter == ShooterSelect.FilterType.Live && Local == false)
                     || (filter == ShooterSelect.FilterType.Local && Local == true)
-                    || (filter == ShooterSelect.FilterType.Free && !Data.Premium)
+                    || (filter == ShooterSelect.FilterType.Standard && !Data.Premium)
                     || (filter == ShooterSelect.FilterType.Premium && Data.Premium)
                     || (filter == ShooterSelect.FilterType.Flag && Data.IsFlag)
                     || (filter == ShooterSelect.FilterType.Face && Data.IsFace)

@@ -6,7 +6,7 @@ public class PlayerGameIcon : CBaseComponent
     public UILabel label;
     public Game game;
 
-    public void SetPlayer(Player player)
+    public void SetPlayer(Data.Player player)
     {
         if (player == null) { return; }
 

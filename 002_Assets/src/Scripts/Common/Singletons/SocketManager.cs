@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using UnityEngine;
-using GarnoRio;
+using static GarnoRio;
 
 public sealed class SocketManager : CBaseComponent
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SocialPlatforms;
 using GooglePlayGames;
-using GooglePlayGames.BasicApi;
 
 /// <summary>
 /// Handles leaderboards and achievements

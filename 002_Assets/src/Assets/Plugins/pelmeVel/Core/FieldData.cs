@@ -2,7 +2,6 @@ using System;
 using System.IO;
 
 using BestHTTP;
-using Ionic.Zlib.Unity;
 using UnityEngine;
 
 public abstract class FieldData : ItemData

@@ -1,5 +1,4 @@
 using Ionic.Zip;
-using Ionic.Zlib.Unity;
 using UnityEngine;
 using BestHTTP;
 

@@ -3,6 +3,8 @@ using UnityEngine;
 namespace PerformanceTest
 {
   public class PerformanceTestScene : CBaseComponent {
+
+    private enum State { Inactive, Downloading, Loading, Testing, Uploading }
     
     public OpenShooterRender OpenShooterRender;
     

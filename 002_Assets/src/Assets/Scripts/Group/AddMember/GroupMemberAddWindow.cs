@@ -90,7 +90,7 @@ public class GroupMemberAddWindow : CBaseComponent
       if( newUsers.Count == 0 )
       {
         Debug.Log( "Failed to add new members." );
-        PopupManager.SpawnError( "Failed to add new group members. Please try again.", reason: "newUsers == 0" );
+        PopupManager.SpawnError( "Failed to add new group members. Please try again.", errorCode: "newUsers == 0" );
       }
       else
       {

@@ -234,13 +234,13 @@ public sealed class CProfile : MonoBehaviour
 				UserNameInput.enabled = false;
 				
 				var errorTitle = ex.Code;
-				PopupManager.SpawnError(ex.Message, errorSubtitle:errorTitle);
+				PopupManager.SpawnError(ex.Message, errorCode:errorTitle);
 				return;
 			}
 			
 			if (response == null)
 			{
-				PopupManager.SpawnError("unrecoverableError", errorSubtitle:"response == NULL");
+				PopupManager.SpawnError("unrecoverableError", errorCode:"response == NULL");
 				return;
 			}
 			

@@ -104,12 +104,12 @@ public class BotEntry : CBaseComponent
         DataStore.Add("botId", Data.UserID);
 
         Singleton<LevelTransitionManager>.Instance.LoadScene("Playfield",
-                                                              addToLoading: true,
-                                                              cacheScene: false,
-                                                              loadingCallback: null,
-                                                              waitTransitionComplete: true,
-                                                              waitForLastLevelWaits: true,
-                                                              showLoadingScreen: true,
-                                                              allowInput: true);
+                                                              addToHistory: true,
+                                                              replayOverride: false,
+                                                              callback: null,
+                                                              closeLoad: true,
+                                                              showFade: true,
+                                                              showLoad: true,
+                                                              closeFade: true);
     }
 }

@@ -60,13 +60,13 @@ public class GroupEntry : CBaseComponent
         DataStore.Add("groupName", Data.Name);
 
         Singleton<LevelTransitionManager>.Instance.LoadScene("GroupChat",
-                                                              addToLoading: true,
-                                                              cacheScene: false,
-                                                              loadingCallback: null,
-                                                              waitTransitionComplete: true,
-                                                              waitForLastLevelWaits: true,
-                                                              showLoadingScreen: true,
-                                                              allowInput: true);
+                                                              addToHistory: true,
+                                                              replayOverride: false,
+                                                              callback: null,
+                                                              closeLoad: true,
+                                                              showFade: true,
+                                                              showLoad: true,
+                                                              closeFade: true);
     }
 
     public void OnDeletePressed()

@@ -327,7 +327,7 @@ public class GroupManager : TutorialStepComponent
             {
                 Destroy(group._gameobject);
                 EntryGrid.repositionNow = true;
-                GroupNet.LeaveGroup(group.Data.GroupId);
+                GroupNet.LeaveGroup(group.Data.GroupId, null);
             }),
             new KeyValuePair<string, Callback>(Localization.Get("noCaps"), null));
     }
@@ -466,13 +466,13 @@ public class GroupManager : TutorialStepComponent
                 DataStore.Add("groupName", group.Name);
 
                 Singleton<LevelTransitionManager>.Instance.LoadScene("GroupChat",
-                                                                      addToLoading: true,
-                                                                      cacheScene: false,
-                                                                      loadingCallback: null,
-                                                                      waitTransitionComplete: true,
-                                                                      waitForLastLevelWaits: true,
-                                                                      showLoadingScreen: true,
-                                                                      allowInput: true);
+                                                                      addToHistory: true,
+                                                                      replayOverride: false,
+                                                                      callback: null,
+                                                                      closeLoad: true,
+                                                                      showFade: true,
+                                                                      showLoad: true,
+                                                                      closeFade: true);
             }
             else
             {

@@ -99,7 +99,7 @@ public class NewInventoryCollectionEntry : CBaseComponent
 
         CompletionProgress.FindPips();
 
-		CompletionProgress.Value = (int)NumberCollected;
+		CompletionProgress.Value = NumberCollected;
 
         CompletionProgressLabel.text = Data.IsComplete ? Localization.Get("complete") : String.Format("{0}/{1}", NumberCollected, ShooterCount);
 

@@ -263,7 +263,7 @@ public sealed class BotTurnStateTutorial : IFSMState<GameManager>
 
 		if (ms_ActiveTipHand != null)
 		{
-			ms_ActiveTipHand.Exit();
+			ms_ActiveTipHand.Exit(null);
 		}
 	}
 
@@ -271,7 +271,7 @@ public sealed class BotTurnStateTutorial : IFSMState<GameManager>
 	{
 		if (ms_ActiveTipHand != null)
 		{
-			ms_ActiveTipHand.Exit();
+			ms_ActiveTipHand.Exit(null);
 		}
 	
 		AnalyticsManager.LogEvent("TUTORIAL.USER_SUPER");

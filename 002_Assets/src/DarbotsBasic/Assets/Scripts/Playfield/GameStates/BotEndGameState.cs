@@ -1,4 +1,3 @@
-using BestHTTP.SignalR.Messages;
 using Data;
 using StandaloneEditor;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using BestHTTP.SignalR.Messages;
 using Data;
 using System.Collections.Generic;
 using System.Collections;
@@ -41,7 +40,7 @@ public sealed class BotStartGameState : TutorialStep, IFSMState<GameManager>
                 if (CurrentStep.HasValue)
                     playfield = "play-npvp20_06";//Special playfield for tutorial
 
-                CPlayField.Instance.Matchup.ShowSecondPlayer(GameManager.Instance.Game.GetPlayer(botId));
+                CPlayField.Instance.Matchup.ShowSecondPlayer(GameManager.Instance.Game.GetPlayer(botId), true);
 
                 GameManager.Instance.LoadLevel(playfield, () => { GameManager.Instance.StartCoroutine(coWaitForMatchup()); });
             }));
@@ -67,7 +66,7 @@ public sealed class BotStartGameState : TutorialStep, IFSMState<GameManager>
                 GameManager.Instance.GameID = game.GetField("oid").str;
                 string playfield = game.GetField("playfieldId").str;
 
-                CPlayField.Instance.Matchup.ShowSecondPlayer(GameManager.Instance.Game.players[1]);
+                CPlayField.Instance.Matchup.ShowSecondPlayer(GameManager.Instance.Game.players[1], true);
                 GameManager.Instance.LoadLevel(playfield, () => { GameManager.Instance.StartCoroutine(coWaitForMatchup()); });
             }));
         }
@@ -126,7 +125,7 @@ public sealed class BotStartGameState : TutorialStep, IFSMState<GameManager>
                     {
                         Debug.LogError("Matchup error: Shooter data was not fully initialized");
                         LevelTransitionManager.Instance.PopScene();
-                    }, message: "fullyInitialized == FALSE");
+                    }, errorCode: "fullyInitialized == FALSE");
                     yield break;
                 }
             }
@@ -204,7 +203,7 @@ public sealed class BotStartGameState : TutorialStep, IFSMState<GameManager>
             if (waittimes >= 60)//1 minutes
             {
                 LevelTransitionManager.Instance.PopScene();
-                PopupManager.SpawnError("matchupError", message: "waittimes > maxwait");
+                PopupManager.SpawnError("matchupError", errorCode: "waittimes > maxwait");
                 Debug.LogError("Matchup error: Matchup didn't finish in time.");
                 yield break;
             }
@@ -214,7 +213,7 @@ public sealed class BotStartGameState : TutorialStep, IFSMState<GameManager>
         {
             Debug.LogError("CPlayField Instance is null while waiting for matchup!");
             LevelTransitionManager.Instance.PopScene();
-            PopupManager.SpawnError("matchupError", message: "playfield == NULL");
+            PopupManager.SpawnError("matchupError", errorCode: "playfield == NULL");
             yield break;
         }
         

@@ -1,4 +1,3 @@
-using BestHTTP.SignalR.Messages;
 using Data;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,0 +1,73 @@
+// Stand-in for UnityEngine.Application: a desktop player; dataPath is 002_Assets, persistentDataPath comes from
+// DARBLES_DATA (else a folder under the user's home); LoadLevel and Quit go through the player loop.
+using System;
+using System.IO;
+
+namespace UnityEngine
+{
+	public static class Application
+	{
+		public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+		public static event LogCallback logMessageReceived;
+
+		public static string dataPath
+		{
+			get
+			{
+				for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+					if (Directory.Exists(Path.Combine(dir.FullName, "002_Assets")))
+						return Path.Combine(dir.FullName, "002_Assets");
+				return Path.Combine(AppContext.BaseDirectory, "002_Assets");
+			}
+		}
+
+		public static string persistentDataPath
+		{
+			get
+			{
+				string path = Environment.GetEnvironmentVariable("DARBLES_DATA");
+				if (string.IsNullOrEmpty(path))
+					path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".darbles");
+				Directory.CreateDirectory(path);
+				return path;
+			}
+		}
+
+		public static string temporaryCachePath { get { return Directory.CreateDirectory(Path.Combine(persistentDataPath, "cache")).FullName; } }
+		public static string streamingAssetsPath { get { return Path.Combine(dataPath, "StreamingAssets"); } }
+		public static string loadedLevelName { get; internal set; } = "";
+		public static bool isEditor { get { return false; } }
+		public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
+		public static string bundleIdentifier { get { return "com.darbles.client"; } }
+		public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
+		public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }
+		public static int targetFrameRate { get; set; } = -1;
+
+		public static void LoadLevel(string name) { PlayerLoop.RequestLevel(name); }
+		public static AsyncOperation LoadLevelAsync(string levelName) { return PlayerLoop.RequestLevel(levelName); }
+
+		public static void OpenURL(string url) { Debug.Log("Application.OpenURL(" + url + ")"); }
+
+		public static void Quit()
+		{
+			if (PlayerLoop.QuitRequested)
+				return;
+			PlayerLoop.SendToAll("OnApplicationQuit", null);
+			PlayerPrefs.Save();
+			PlayerLoop.QuitRequested = true;
+		}
+
+		internal static void Log(string condition, string stackTrace, LogType type)
+		{
+			logMessageReceived?.Invoke(condition, stackTrace, type);
+		}
+
+		internal static void Reset()
+		{
+			loadedLevelName = "";
+			logMessageReceived = null;
+			targetFrameRate = -1;
+		}
+	}
+}

@@ -1,0 +1,76 @@
+// Stand-in for UnityEngine.Input, Touch and the location service: values that the host or a test sets for the frame.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public struct Touch
+	{
+		public Vector2 position { get; set; }
+		public TouchPhase phase { get; set; }
+	}
+
+	public struct LocationInfo
+	{
+		public float latitude { get; set; }
+		public float longitude { get; set; }
+	}
+
+	public class LocationService
+	{
+		public bool isEnabledByUser { get { return false; } }
+		public LocationServiceStatus status { get; private set; } = LocationServiceStatus.Stopped;
+		public LocationInfo lastData { get { return new LocationInfo(); } }
+		public void Start(float desiredAccuracyInMeters) { status = LocationServiceStatus.Failed; }
+		public void Stop() { status = LocationServiceStatus.Stopped; }
+	}
+
+	public static class Input
+	{
+		static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>();
+		static readonly HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
+		static readonly List<Touch> s_Touches = new List<Touch>();
+		static LocationService s_Location = new LocationService();
+
+		public static Vector3 mousePosition { get; set; }
+		public static bool multiTouchEnabled { get; set; }
+		public static bool touchSupported { get { return false; } }
+		public static LocationService location { get { return s_Location; } }
+		public static int touchCount { get { return s_Touches.Count; } }
+		public static Touch GetTouch(int index) { return s_Touches[index]; }
+
+		public static bool GetKey(KeyCode key) { return s_Held.Contains(key); }
+		public static bool GetKeyDown(KeyCode key) { return s_Down.Contains(key); }
+		public static bool GetMouseButtonDown(int button) { return s_Down.Contains(KeyCode.Mouse0 + button); }
+
+		/// <summary>The host or a test presses (and holds) or releases a key for the coming frame.</summary>
+		public static void SetKey(KeyCode key, bool down)
+		{
+			if (down && s_Held.Add(key))
+				s_Down.Add(key);
+			else if (!down)
+				s_Held.Remove(key);
+		}
+
+		internal static void EndFrame() { s_Down.Clear(); }
+
+		internal static void Reset()
+		{
+			s_Held.Clear();
+			s_Down.Clear();
+			s_Touches.Clear();
+			s_Location = new LocationService();
+			mousePosition = Vector3.zero;
+		}
+	}
+
+	public static class Screen
+	{
+		public static int width { get { return 720; } }
+		public static int height { get { return 1280; } }
+		public static ScreenOrientation orientation { get; set; } = ScreenOrientation.Portrait;
+		public static bool autorotateToPortrait { get; set; }
+		public static bool autorotateToPortraitUpsideDown { get; set; }
+		public static bool autorotateToLandscapeLeft { get; set; }
+		public static bool autorotateToLandscapeRight { get; set; }
+	}
+}
