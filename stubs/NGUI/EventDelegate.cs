@@ -10,8 +10,35 @@ public class EventDelegate
 {
 	public delegate void Callback();
 
+	// A method's argument: the value of a property or field of an object (or of the first of its GameObject's components that has one of that name).
+	[Serializable]
+	public class Parameter
+	{
+		public UnityEngine.Object obj;
+		public string field;
+
+		public object value
+		{
+			get
+			{
+				var go = obj as GameObject;
+				foreach (object o in go != null ? go.GetComponents<Component>() : new object[] { obj })
+				{
+					PropertyInfo property = o.GetType().GetProperty(this.field, BindingFlags.Instance | BindingFlags.Public);
+					if (property != null)
+						return property.GetValue(o);
+					FieldInfo f = o.GetType().GetField(this.field, BindingFlags.Instance | BindingFlags.Public);
+					if (f != null)
+						return f.GetValue(o);
+				}
+				return null;
+			}
+		}
+	}
+
 	[SerializeField] MonoBehaviour mTarget;
 	[SerializeField] string mMethodName;
+	[SerializeField] Parameter[] mParameters = new Parameter[0];
 	Callback mCallback;
 
 	public EventDelegate() { }
@@ -33,12 +60,14 @@ public class EventDelegate
 			mCallback();
 			return true;
 		}
-		MethodInfo method = mTarget != null && !string.IsNullOrEmpty(mMethodName) ? PlayerLoop.FindMethod(mTarget.GetType(), mMethodName) : null;
+		MethodInfo method = mTarget != null && !string.IsNullOrEmpty(mMethodName) ? (mParameters.Length > 0
+			? Array.Find(mTarget.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic), m => m.Name == mMethodName && m.GetParameters().Length == mParameters.Length)
+			: PlayerLoop.FindMethod(mTarget.GetType(), mMethodName)) : null;
 		if (method == null)
 			return false;
 		try
 		{
-			method.Invoke(mTarget, method.GetParameters().Length == 0 ? null : new object[] { null });
+			method.Invoke(mTarget, method.GetParameters().Length == 0 ? null : mParameters.Length > 0 ? Array.ConvertAll(mParameters, p => p.value) : new object[] { null });
 		}
 		catch (TargetInvocationException e)
 		{

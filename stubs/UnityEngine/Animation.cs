@@ -1,4 +1,4 @@
-// Stand-in for Unity's Animator, Animation and ParticleSystem: they hold values and play nothing; with no clips here, an Animator's state is named by the last trigger set, lasts one second of animator time and sends no animation events.
+// Stand-in for Unity's Animator, Animation and ParticleSystem: they hold values and play nothing; with no clips here, an Animator's state is named by the last trigger or bool set, lasts one second of animator time and, where its definition names one for that state (m_Events "State=Message"), sends the clip's closing animation event.
 using System;
 using System.Collections.Generic;
 
@@ -33,14 +33,41 @@ namespace UnityEngine
 			}
 		}
 
+		[SerializeField] string[] m_Events = new string[0];
+		[NonSerialized] string m_PendingEvent;
+		static readonly List<Animator> s_Playing = new List<Animator>();
+
 		public void SetTrigger(string name)
 		{
 			m_State = name;
 			m_StateTime = 0f;
 			m_Since = Time.time;
+			m_PendingEvent = Array.Find(m_Events, e => e.StartsWith(name + "="))?.Substring(name.Length + 1);
+			if (m_PendingEvent != null && !s_Playing.Contains(this))
+				s_Playing.Add(this);
 		}
 
-		public void SetBool(string name, bool value) { m_Bools[name] = value; }
+		public void SetBool(string name, bool value)
+		{
+			m_Bools[name] = value;
+			if (value)
+				SetTrigger(name);
+		}
+
+		// Sends each closing animation event whose state has played out; the player loop calls it after Update.
+		internal static void SendEvents()
+		{
+			foreach (Animator a in s_Playing.ToArray())
+			{
+				if (!a)
+					s_Playing.Remove(a);
+				else if (a.Elapsed >= StateLength)
+				{
+					s_Playing.Remove(a);
+					a.gameObject.SendMessage(a.m_PendingEvent, SendMessageOptions.DontRequireReceiver);
+				}
+			}
+		}
 
 		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
 		{

@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 
 namespace UnityEngine
 {
@@ -24,6 +25,7 @@ namespace UnityEngine
 		static readonly Dictionary<string, MethodInfo> s_Methods = new Dictionary<string, MethodInfo>();
 		static readonly Dictionary<string, int> s_LevelIndices = new Dictionary<string, int>();
 		static readonly Queue<Action> s_MainThreadQueue = new Queue<Action>();
+		static readonly List<Task> s_Tracked = new List<Task>();
 		static string s_PendingLevel;
 		static AsyncOperation s_PendingLevelOperation;
 		static float s_FixedAccumulator;
@@ -80,6 +82,31 @@ namespace UnityEngine
 				s_MainThreadQueue.Enqueue(action);
 		}
 
+		/// <summary>Outside work in flight (a request on the network): each frame waits for it before it runs, so that
+		/// what it hands to the loop's thread arrives within the frame, whatever the machine's speed.</summary>
+		public static void Track(Task work)
+		{
+			lock (s_Tracked)
+				s_Tracked.Add(work);
+		}
+
+		static void AwaitTracked()
+		{
+			Task[] tasks;
+			lock (s_Tracked)
+			{
+				s_Tracked.RemoveAll(t => t.IsCompleted);
+				tasks = s_Tracked.ToArray();
+			}
+			try
+			{
+				Task.WaitAll(tasks, TimeSpan.FromSeconds(30));
+			}
+			catch (AggregateException)
+			{
+			}
+		}
+
 		public static void RunFrame()
 		{
 			Time.Advance(FrameStep);
@@ -96,6 +123,7 @@ namespace UnityEngine
 			}
 
 			CallStarts();
+			AwaitTracked();
 			for (;;)
 			{
 				Action action;
@@ -111,6 +139,7 @@ namespace UnityEngine
 				Call(b, "Update");
 			StepCoroutines(w => w == null || w is WaitForSeconds || w is Coroutine || w is AsyncOperation || w is IEnumerator);
 			RunInvokes();
+			Animator.SendEvents();
 			foreach (MonoBehaviour b in Active())
 				Call(b, "LateUpdate");
 

@@ -29,7 +29,7 @@ namespace UnityEngine
 					SetFields(kv.Key, kv.Value, go);
 				foreach (var kv in pending)
 					if (kv.Key is Component c)
-						FillPlaceholders(c, 0);
+						FillPlaceholders(c, c, 0, "", kv.Value.ValueKind == JsonValueKind.Object ? kv.Value.EnumerateObject().Select(p => p.Name).ToList() : null);
 				return go;
 			}
 		}
@@ -63,6 +63,8 @@ namespace UnityEngine
 		{
 			if (s_Types.TryGetValue(name, out Type found))
 				return found;
+			foreach (string scripts in new[] { "Assembly-CSharp", "Assembly-CSharp-firstpass" })
+				try { Assembly.Load(scripts); } catch (System.IO.FileNotFoundException) { }
 			foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
 			{
 				found = a.GetType(name) ?? a.GetTypes().FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
@@ -191,14 +193,27 @@ namespace UnityEngine
 		}
 
 		/// <summary>Gives a component's serialized fields what a saved scene gives: "" for strings, empty arrays and lists,
-		/// [Serializable] values created and, one level deep, a blank placeholder for each Object reference.</summary>
-		internal static void FillPlaceholders(object target, int depth)
+		/// [Serializable] values created and, one level deep, for each Object reference the child of the field's name that
+		/// the definition holds, else a blank placeholder (also inside its [Serializable] values, named after the field).
+		/// A field that the definition sets, even to null, keeps what it sets.</summary>
+		static void FillPlaceholders(object target, Component owner, int depth, string prefix, List<string> defined = null)
 		{
+			if (prefix.Split('.').Length > 7)
+				return;
 			foreach (FieldInfo f in SerializedFields(target.GetType()))
 			{
-				if (f.GetValue(target) is object existing && !(existing is Object o && !o))
+				if (defined != null && defined.Contains(f.Name))
 					continue;
+				object existing = f.GetValue(target);
 				Type t = f.FieldType;
+				if (t.IsValueType && !t.IsPrimitive && !t.IsEnum && t.Namespace != "UnityEngine")
+				{
+					FillPlaceholders(existing, owner, depth, prefix + f.Name + ".");
+					f.SetValue(target, existing);
+					continue;
+				}
+				if (existing != null && !(existing is Object o && !o))
+					continue;
 				object value = null;
 				if (t == typeof(string))
 					value = "";
@@ -208,13 +223,13 @@ namespace UnityEngine
 					value = Activator.CreateInstance(t);
 				else if (typeof(Object).IsAssignableFrom(t))
 				{
-					if (depth == 0 && target is Component owner && f.GetCustomAttribute<HideInInspector>() == null)
-						value = Placeholder(t, f.Name, owner);
+					if (depth == 0 && f.GetCustomAttribute<HideInInspector>() == null)
+						value = Placeholder(t, prefix + f.Name, owner);
 				}
 				else if (!t.IsValueType)
 				{
 					value = Create(t);
-					FillPlaceholders(value, depth + 1);
+					FillPlaceholders(value, owner, depth, prefix + f.Name + ".");
 				}
 				if (value != null)
 					f.SetValue(target, value);
@@ -227,6 +242,9 @@ namespace UnityEngine
 				return null;
 			if (t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))
 			{
+				Transform defined = owner.transform.Find(name);
+				if (defined != null && (t == typeof(GameObject) || defined.GetComponent(t) != null))
+					return t == typeof(GameObject) ? defined.gameObject : (Object)defined.GetComponent(t);
 				var child = new GameObject(name, true);
 				child.transform.SetParent(owner.transform, false);
 				if (t == typeof(GameObject))
@@ -234,7 +252,7 @@ namespace UnityEngine
 				if (t == typeof(Transform))
 					return child.transform;
 				Component c = child.AddComponent(t);
-				FillPlaceholders(c, 1);
+				FillPlaceholders(c, c, 1, "");
 				return c;
 			}
 			var asset = (Object)Activator.CreateInstance(t, true);

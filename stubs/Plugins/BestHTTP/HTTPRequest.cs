@@ -83,7 +83,7 @@ namespace BestHTTP
 			var handler = new SocketsHttpHandler { ConnectTimeout = ConnectTimeout, UseCookies = false, AutomaticDecompression = DecompressionMethods.All, UseProxy = proxy != null };
 			if (proxy != null)
 				handler.Proxy = new WebProxy(proxy.Address);
-			Task.Run(() => Process(handler, message));
+			PlayerLoop.Track(Task.Run(() => Process(handler, message)));
 			return this;
 		}
 

@@ -1,0 +1,124 @@
+// The start: plays the Unity player's part. It loads the Splash scene, runs the player loop, prints the log, and takes
+// the user's input from standard input, one command a line: frames N, click <path>, type <path> <text>, screen, quit.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using UnityEngine;
+
+namespace Host
+{
+	public static class Player
+	{
+		/// <summary>Each scene the game loads by name: its root component and the few inspector values the code needs from the scene.</summary>
+		static readonly Dictionary<string, string> Scenes = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(
+			File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Scenes.json"))).ToDictionary(kv => kv.Key, kv => kv.Value.GetRawText());
+
+		/// <summary>Starts the player on its first scene, Splash. DARBLES_SERVER ("127.0.0.1:5000") points CSplash's own
+		/// custom-server setting at a server on this machine, as a user would enter it on the Splash. The geo-IP service
+		/// that the game asks is not here: unless DARBLES_HOSTS says otherwise, it points at a closed port of this machine.</summary>
+		public static void Start()
+		{
+			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DARBLES_HOSTS")))
+				Environment.SetEnvironmentVariable("DARBLES_HOSTS", "geoip.nekudo.com=127.0.0.1:9");
+			string server = Environment.GetEnvironmentVariable("DARBLES_SERVER");
+			if (!string.IsNullOrEmpty(server))
+			{
+				UserPreferences.BuildMode = "CUSTOM";
+				PlayerPrefs.SetString("customServerIP", server);
+				PlayerPrefs.Save();
+			}
+			PlayerLoop.SceneLoader = name =>
+			{
+				if (Scenes.TryGetValue(name, out string definition))
+					PlayerLoop.CreateSceneObject(name, definition);
+				else
+					UnityEngine.Debug.LogError("Host: the scene '" + name + "' is not in the scene table");
+			};
+			Application.LoadLevel("Splash");
+		}
+
+		/// <summary>The active GameObject at a hierarchy path such as "Registration/EmailInput".</summary>
+		public static GameObject Find(string path)
+		{
+			string[] parts = path.Split(new[] { '/' }, 2);
+			foreach (GameObject go in PlayerLoop.LiveObjects())
+				if (go.transform.parent == null && go.name == parts[0])
+				{
+					Transform t = parts.Length == 1 ? go.transform : go.transform.Find(parts[1]);
+					if (t != null && t.gameObject.activeInHierarchy)
+						return t.gameObject;
+				}
+			return null;
+		}
+
+		static string PathOf(Transform t) { return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name; }
+
+		/// <summary>What the screen shows: the path and text of every active UILabel and UIInput.</summary>
+		public static IEnumerable<string> Screen()
+		{
+			foreach (GameObject go in PlayerLoop.LiveObjects().Where(o => o.activeInHierarchy))
+			{
+				UIInput input = go.GetComponent<UIInput>();
+				if (input != null)
+					yield return PathOf(go.transform) + " [" + input.value + "]";
+				UILabel label = go.GetComponent<UILabel>();
+				if (label != null && label.enabled && !string.IsNullOrEmpty(label.text))
+					yield return PathOf(go.transform) + ": " + label.text;
+			}
+		}
+
+		/// <summary>Runs one command of the user's; false when the user quits.</summary>
+		public static bool Command(string line)
+		{
+			string[] words = line.Trim().Split(new[] { ' ' }, 3);
+			switch (words[0])
+			{
+				case "":
+					break;
+				case "frames":
+					PlayerLoop.Run(int.Parse(words[1]));
+					break;
+				case "click":
+					UICamera.Click(Required(words[1]));
+					PlayerLoop.RunFrame();
+					break;
+				case "type":
+					UICamera.Type(Required(words[1]), words.Length > 2 ? words[2] : "");
+					PlayerLoop.RunFrame();
+					break;
+				case "screen":
+					foreach (string shown in Screen())
+						Console.WriteLine(shown);
+					break;
+				case "quit":
+					Application.Quit();
+					return false;
+				default:
+					Console.WriteLine("Commands: frames N, click <path>, type <path> <text>, screen, quit");
+					break;
+			}
+			return !PlayerLoop.QuitRequested;
+		}
+
+		static GameObject Required(string path)
+		{
+			GameObject go = Find(path);
+			if (go == null)
+				Console.WriteLine("Nothing active at " + path);
+			return go;
+		}
+
+		static int Main(string[] args)
+		{
+			Start();
+			PlayerLoop.Run(args.Length > 0 ? int.Parse(args[0]) : 500);
+			string line;
+			while (!PlayerLoop.QuitRequested && (line = Console.ReadLine()) != null)
+				Command(line);
+			Application.Quit();
+			return 0;
+		}
+	}
+}

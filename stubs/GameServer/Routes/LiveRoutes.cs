@@ -1,0 +1,120 @@
+// Stand-in for the game's live server: the socket session SocketManager opens (cyvavel.connect with the token of user.liveTokenLocation, system.ping, cyvavel.disconnect).
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace GameServer
+{
+	public static class LiveRoutes
+	{
+		public static void Add(Server server)
+		{
+			server.AddLive("cyvavel.connect", Connect);
+			server.AddLive("system.ping", Ping);
+			server.AddLive("cyvavel.disconnect", Disconnect);
+		}
+
+		/// <summary>An "error" event: NetworkException reads "error" (a reply to a _pt), SocketManager.ErrorSorter reads code/data/action.</summary>
+		public static JsonObject Error(string code, string message)
+		{
+			return new JsonObject
+			{
+				["event"] = "error",
+				["code"] = code,
+				["data"] = message,
+				["action"] = "log",
+				["error"] = new JsonObject { ["code"] = code, ["message"] = message }
+			};
+		}
+
+		static JsonObject Connect(LiveConnection connection, JsonObject message)
+		{
+			LiveTicket ticket;
+			string token = Call.Str(message, "authToken") ?? string.Empty;
+			if (!connection.Server.State.LiveTickets.TryGetValue(token, out ticket))
+				return Error("badAuthToken", "Unknown live auth token.");
+
+			connection.Account = connection.Server.State.Accounts[ticket.Oid];
+			connection.Ticket = ticket;
+			connection.Salt = Convert.ToHexString(RandomNumberGenerator.GetBytes(2)).ToLowerInvariant() + (RandomNumberGenerator.GetInt32(2) + 1);
+			return new JsonObject
+			{
+				["event"] = "cyvavel.connect",
+				["lgc"] = connection.Salt,
+				["data"] = new JsonObject { ["userId"] = ticket.Oid, ["locType"] = ticket.LocType, ["location"] = ticket.Location }
+			};
+		}
+
+		static JsonObject Ping(LiveConnection connection, JsonObject message)
+		{
+			return new JsonObject { ["event"] = "system.ping", ["data"] = new JsonObject { ["time"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() } };
+		}
+
+		static JsonObject Disconnect(LiveConnection connection, JsonObject message)
+		{
+			connection.Close();
+			return null;
+		}
+	}
+
+	/// <summary>One client socket: lines in, JSON lines out. Account is set by cyvavel.connect.</summary>
+	public sealed class LiveConnection
+	{
+		public readonly Server Server;
+		public Account Account;
+		public LiveTicket Ticket;
+		public string Salt = string.Empty;
+
+		readonly TcpClient m_Client;
+		readonly object m_WriteLock = new object();
+
+		public LiveConnection(Server server, TcpClient client)
+		{
+			Server = server;
+			m_Client = client;
+		}
+
+		internal void Run()
+		{
+			try
+			{
+				using (StreamReader reader = new StreamReader(m_Client.GetStream(), new UTF8Encoding(false)))
+				{
+					string line;
+					while ((line = reader.ReadLine()) != null)
+					{
+						if (line.Trim().Length > 0)
+							Server.AnswerLive(this, line.Trim());
+					}
+				}
+			}
+			catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is InvalidOperationException)
+			{
+			}
+			Close();
+		}
+
+		public void Send(JsonObject message)
+		{
+			byte[] data = Encoding.UTF8.GetBytes(message.ToJsonString(Server.Printing) + "\n");
+			try
+			{
+				lock (m_WriteLock)
+					m_Client.GetStream().Write(data, 0, data.Length);
+			}
+			catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is InvalidOperationException)
+			{
+				Close();
+			}
+		}
+
+		public void Close()
+		{
+			m_Client.Close();
+			Server.Closed(this);
+		}
+	}
+}

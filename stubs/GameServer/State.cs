@@ -1,0 +1,173 @@
+// Stand-in for the game's server database: accounts, sessions and live tickets, kept in memory.
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+
+namespace GameServer
+{
+	/// <summary>Everything the server stand-in keeps. Routes change it under lock(State).</summary>
+	public sealed class GameState
+	{
+		public readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>();
+		public readonly Dictionary<string, string> Sessions = new Dictionary<string, string>();
+		public readonly Dictionary<string, LiveTicket> LiveTickets = new Dictionary<string, LiveTicket>();
+		/// <summary>Mails the server sent (reg.emailPassword): address and text.</summary>
+		public readonly List<KeyValuePair<string, string>> Outbox = new List<KeyValuePair<string, string>>();
+		/// <summary>The salt handed out in every reg.* answer; the client signs authenticated bodies with it (header lgs).</summary>
+		public readonly string Lgc = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant() + "1";
+
+		int m_LastId;
+
+		public Account FindByEmail(string email)
+		{
+			foreach (Account account in Accounts.Values)
+			{
+				if (!string.IsNullOrEmpty(email) && string.Equals(account.Email, email.Trim(), StringComparison.OrdinalIgnoreCase))
+					return account;
+			}
+			return null;
+		}
+
+		public Account FindByName(string name)
+		{
+			foreach (Account account in Accounts.Values)
+			{
+				if (string.Equals(account.Name, name, StringComparison.OrdinalIgnoreCase))
+					return account;
+			}
+			return null;
+		}
+
+		public Account FromSession(string token)
+		{
+			string oid;
+			return !string.IsNullOrEmpty(token) && Sessions.TryGetValue(token, out oid) ? Accounts[oid] : null;
+		}
+
+		/// <summary>A new account: a password of its own, the starting cyvavel and cubes, and the catalog's starting shooter (equipped) and free taunts.</summary>
+		public Account CreateAccount(string name, string email, string password, Catalog catalog)
+		{
+			Account account = new Account
+			{
+				Oid = (++m_LastId).ToString("x24"),
+				Name = name,
+				Email = email ?? string.Empty,
+				Password = password ?? NewSecret(8),
+				Cyvavel = Account.START_CYVAVEL,
+				Cubes = Account.START_CUBES,
+				InstallDate = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+			};
+			if (!string.IsNullOrEmpty(catalog.DefaultShooter))
+				account.LeadInstanceId = account.AddShooter(catalog.DefaultShooter).Id;
+			account.Taunts.AddRange(catalog.StarterTaunts);
+			Accounts.Add(account.Oid, account);
+			Server.Log("CreateAccount() --> " + account.Oid + " \"" + account.Name + "\" " + account.Email);
+			return account;
+		}
+
+		public string NewSession(Account account)
+		{
+			string token = NewSecret(32);
+			Sessions.Add(token, account.Oid);
+			return token;
+		}
+
+		/// <summary>Lower-case letters and digits: the client lower-cases a typed password.</summary>
+		public static string NewSecret(int length)
+		{
+			const string CHARS = "abcdefghijkmnpqrstuvwxyz23456789";
+			char[] chars = new char[length];
+			for (int i = 0; i < length; i++)
+				chars[i] = CHARS[RandomNumberGenerator.GetInt32(CHARS.Length)];
+			return new string(chars);
+		}
+	}
+
+	public sealed class Account
+	{
+		public const uint START_CYVAVEL = 500;
+		public const uint START_CUBES = 10;
+
+		public string Oid;
+		public string Name;
+		public string Email = string.Empty;
+		public string Password;
+		public string Pict = string.Empty;
+		public long InstallDate;
+		public uint Cyvavel;
+		public uint Cubes;
+		public uint Exp;
+		public uint PlayCount;
+		public uint TutorialStep;
+		public string CurrentNodeId = "tutorial";
+		public string LeadInstanceId;
+		public readonly List<ShooterInstance> Shooters = new List<ShooterInstance>();
+		public readonly List<string> Taunts = new List<string>();
+		public readonly List<string> Playfields = new List<string>();
+		public readonly List<string> Groups = new List<string>();
+		/// <summary>The counters user.stats answers (battleCount, battleWins, "tierWins:&lt;tier&gt;", ...); a missing one is 0.</summary>
+		public readonly Dictionary<string, long> Stats = new Dictionary<string, long>();
+
+		int m_LastShooter;
+
+		public bool IsGuest { get { return string.IsNullOrEmpty(Email); } }
+
+		public ShooterInstance Lead { get { return Shooters.Find(s => s.Id == LeadInstanceId); } }
+
+		public ShooterInstance AddShooter(string shooterId)
+		{
+			ShooterInstance instance = new ShooterInstance { Id = Oid + "-" + (++m_LastShooter), ShooterId = shooterId };
+			Shooters.Add(instance);
+			return instance;
+		}
+
+		/// <summary>Exp needed to pass a level: 100 per level number.</summary>
+		public static uint ExpToPass(uint level)
+		{
+			return 100 * level;
+		}
+
+		public uint Level
+		{
+			get
+			{
+				uint level = 1;
+				for (uint left = Exp; left >= ExpToPass(level); level++)
+					left -= ExpToPass(level);
+				return level;
+			}
+		}
+
+		public uint LevelExpEarned
+		{
+			get
+			{
+				uint left = Exp;
+				for (uint level = 1; level < Level; level++)
+					left -= ExpToPass(level);
+				return left;
+			}
+		}
+
+		public long Stat(string key)
+		{
+			long value;
+			return Stats.TryGetValue(key, out value) ? value : 0;
+		}
+	}
+
+	public sealed class ShooterInstance
+	{
+		public string Id;
+		public string ShooterId;
+		public long ReadyAt;
+	}
+
+	/// <summary>What user.liveTokenLocation hands out and cyvavel.connect presents.</summary>
+	public sealed class LiveTicket
+	{
+		public string Oid;
+		public string LocType;
+		public string Location;
+	}
+}
