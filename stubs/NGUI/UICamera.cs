@@ -39,9 +39,13 @@ public class UICamera : CBaseComponent
 		currentTouchID = -100;
 	}
 
-	/// <summary>The host's and tests' way in: the UIInput on the GameObject is selected, gets the text (onChange) and is submitted (onSubmit), as the keyboard's Done does.</summary>
+	/// <summary>The host's and tests' way in: the UIInput on the GameObject is selected, gets the text (onChange) and is submitted (onSubmit), as the keyboard's Done does;
+	/// on a UIPopupList the item of that text is picked (onChange), as a tap on it in the open list does.</summary>
 	public static void Type(GameObject go, string text)
 	{
+		UIPopupList list = go != null && go.activeInHierarchy ? go.GetComponent<UIPopupList>() : null;
+		if (list != null && list.enabled && list.items.Contains(text))
+			list.value = text;
 		UIInput input = go != null && go.activeInHierarchy ? go.GetComponent<UIInput>() : null;
 		if (input == null)
 			return;

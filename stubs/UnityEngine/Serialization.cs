@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.Loader;
 using System.Text.Json;
 
 namespace UnityEngine
@@ -63,9 +64,10 @@ namespace UnityEngine
 		{
 			if (s_Types.TryGetValue(name, out Type found))
 				return found;
+			AssemblyLoadContext context = AssemblyLoadContext.GetLoadContext(typeof(Object).Assembly);
 			foreach (string scripts in new[] { "Assembly-CSharp", "Assembly-CSharp-firstpass" })
-				try { Assembly.Load(scripts); } catch (System.IO.FileNotFoundException) { }
-			foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+				try { context.LoadFromAssemblyName(new AssemblyName(scripts)); } catch (System.IO.FileNotFoundException) { }
+			foreach (Assembly a in context.Assemblies)
 			{
 				found = a.GetType(name) ?? a.GetTypes().FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
 				if (found != null)
@@ -195,6 +197,7 @@ namespace UnityEngine
 		/// <summary>Gives a component's serialized fields what a saved scene gives: "" for strings, empty arrays and lists,
 		/// [Serializable] values created and, one level deep, for each Object reference the child of the field's name that
 		/// the definition holds, else a blank placeholder (also inside its [Serializable] values, named after the field).
+		/// The same goes for the empty slots of an array or list of Object references that the component starts with.
 		/// A field that the definition sets, even to null, keeps what it sets.</summary>
 		static void FillPlaceholders(object target, Component owner, int depth, string prefix, List<string> defined = null)
 		{
@@ -210,6 +213,14 @@ namespace UnityEngine
 				{
 					FillPlaceholders(existing, owner, depth, prefix + f.Name + ".");
 					f.SetValue(target, existing);
+					continue;
+				}
+				if (existing is IList items && typeof(Object).IsAssignableFrom(t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0]))
+				{
+					Type element = t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0];
+					for (int i = 0; i < items.Count && depth == 0; i++)
+						if (!(items[i] is Object item && item))
+							items[i] = Placeholder(element, prefix + f.Name + i, owner);
 					continue;
 				}
 				if (existing != null && !(existing is Object o && !o))

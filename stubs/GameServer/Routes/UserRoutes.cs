@@ -1,4 +1,4 @@
-// Stand-in for the game's user routes: user.get, user.getWithStats, user.stats, inventory.get, and user.liveTokenLocation (the live server's address and a token for it).
+// Stand-in for the game's user routes: user.get, user.getWithStats, user.stats, inventory.get, the tutorial's steps, and user.liveTokenLocation (the live server's address and a token for it).
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
@@ -21,6 +21,25 @@ namespace GameServer
 			server.Add("user.stats", call => Reply.Ok(new JsonObject { ["userStats"] = StatsJson(call.Account) }));
 			server.Add("inventory.get", call => Reply.Ok(new JsonObject { ["inventory"] = InventoryJson(call.Account) }));
 			server.Add("user.liveTokenLocation", LiveTokenLocation);
+			server.Add("user.completeTutorial", CompleteTutorial);
+			server.Add("user.forceCompleteTutorial", call =>
+			{
+				call.Account.TutorialStep = COMPLETED;
+				return Reply.Ok(UserReply(call.Account));
+			});
+		}
+
+		/// <summary>The tutorial's steps are 0 to LAST_STEP (the client's TutorialStep attributes); then it is COMPLETED.</summary>
+		const uint LAST_STEP = 3, COMPLETED = 9999;
+
+		// {tutorialStep}: the step the user has just completed; the user goes on to the next one.
+		static Reply CompleteTutorial(Call call)
+		{
+			double step;
+			if (!(call.Body["tutorialStep"] is JsonValue value && value.TryGetValue(out step)) || step != call.Account.TutorialStep)
+				return Reply.Error(400, "wrongTutorialStep", "The user is on tutorial step " + call.Account.TutorialStep + ".");
+			call.Account.TutorialStep = step >= LAST_STEP ? COMPLETED : (uint)step + 1;
+			return Reply.Ok(UserReply(call.Account));
 		}
 
 		/// <summary>{user, inventory}: what logins and user.get answer.</summary>

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Runtime.Loader;
+using UnityEngine;
+
+namespace Darbles.Tests
+{
+	/// <summary>
+	/// One start of the game, as a user starts it: Host's player on the Splash scene, pointed at the server stand-in
+	/// through CSplash's own custom-server setting. The game keeps its state in statics, as a process does, so each start
+	/// runs in a fresh load of the game's assemblies (Game.Run); the server and the data folder outlive it, as they
+	/// outlive a restart of the game.
+	/// </summary>
+	public sealed class Game
+	{
+		public readonly List<string> Log = new List<string>();
+
+		/// <summary>Runs the static method of a test class in a fresh load of the game, with these arguments.</summary>
+		public static void Run(Type test, string method, params object[] args)
+		{
+			var context = new FreshContext();
+			Type type = context.LoadFromAssemblyPath(test.Assembly.Location).GetType(test.FullName);
+			try
+			{
+				type.GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, args);
+			}
+			catch (TargetInvocationException e)
+			{
+				ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+			}
+		}
+
+		sealed class FreshContext : AssemblyLoadContext
+		{
+			static readonly string[] Fresh = { "UnityEngine", "Assembly-CSharp", "Assembly-CSharp-firstpass", "Host", "Darbles.Tests" };
+
+			protected override Assembly Load(AssemblyName name)
+			{
+				return Array.IndexOf(Fresh, name.Name) >= 0 ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+			}
+		}
+
+		/// <summary>Starts the game on the Splash scene, with its data under dataPath and the server stand-in at that port.</summary>
+		public Game(string dataPath, int port)
+		{
+			Environment.SetEnvironmentVariable("DARBLES_DATA", dataPath);
+			Environment.SetEnvironmentVariable("DARBLES_SERVER", "127.0.0.1:" + port);
+			Environment.SetEnvironmentVariable("DARBLES_HOSTS", null);
+			UnityEngine.Debug.WriteToConsole = false;
+			PlayerLoop.Reset();
+			Application.logMessageReceived += (text, stack, type) => Log.Add(type == LogType.Exception ? text + "\n" + stack : text);
+			Host.Player.Start();
+		}
+
+		/// <summary>Runs frames until the condition holds; false if it still does not after that many frames.</summary>
+		public bool RunUntil(Func<bool> condition, int frames = 3000)
+		{
+			for (int i = 0; i < frames && !condition(); i++)
+				PlayerLoop.RunFrame();
+			return condition();
+		}
+
+		/// <summary>Runs frames until the scene is loaded and its loading ball has closed.</summary>
+		public bool Reach(string scene)
+		{
+			return RunUntil(() => Application.loadedLevelName == scene && Host.Player.Find("LevelTransitionManager/Load(Clone)") == null);
+		}
+
+		public bool Shows(string path) { return RunUntil(() => Host.Player.Find(path) != null); }
+
+		public void Click(string path)
+		{
+			Xunit.Assert.True(Shows(path), "nothing to click at " + path);
+			Host.Player.Command("click " + path);
+		}
+
+		public void Type(string path, string text)
+		{
+			Xunit.Assert.True(Shows(path), "nothing to type into at " + path);
+			Host.Player.Command("type " + path + " " + text);
+		}
+
+		public string Text(string path)
+		{
+			GameObject go = Host.Player.Find(path);
+			return go == null ? null : go.GetComponent<UIInput>() != null ? go.GetComponent<UIInput>().value : go.GetComponent<UILabel>()?.text;
+		}
+
+		/// <summary>Confirms the saved server on the Splash and waits for the configuration and data to load.</summary>
+		public void ConfirmServer()
+		{
+			Click("PopupManager/ConfirmPopup(Clone)/Button1");
+			Xunit.Assert.True(RunUntil(() => Host.Player.Find("Splash/SkipButton")?.GetComponent<UIButton>().isEnabled == true), string.Join("\n", Log));
+		}
+
+		public IEnumerable<string> Exceptions { get { return Log.Where(l => l.Contains("Exception")); } }
+	}
+}
