@@ -42,15 +42,6 @@ namespace UnityEngine
 		public static bool GetKeyDown(KeyCode key) { return s_Down.Contains(key); }
 		public static bool GetMouseButtonDown(int button) { return s_Down.Contains(KeyCode.Mouse0 + button); }
 
-		/// <summary>The host or a test presses (and holds) or releases a key for the coming frame.</summary>
-		public static void SetKey(KeyCode key, bool down)
-		{
-			if (down && s_Held.Add(key))
-				s_Down.Add(key);
-			else if (!down)
-				s_Held.Remove(key);
-		}
-
 		internal static void EndFrame() { s_Down.Clear(); }
 
 		internal static void Reset()

@@ -17,6 +17,5 @@ namespace UnityEngine
 	{
 		public bool isDone { get; internal set; }
 		public float progress { get; internal set; }
-		public bool allowSceneActivation { get; set; } = true;
 	}
 }

@@ -33,12 +33,6 @@ public class FileBrowser
 		SetDirectory(directory);
 	}
 
-	/// <summary>The real folders of CurrentDirectory, by name (the host and tests read them).</summary>
-	public DirectoryInfo[] Folders
-	{
-		get { return CurrentDirectory.Exists ? CurrentDirectory.GetDirectories().OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase).ToArray() : new DirectoryInfo[0]; }
-	}
-
 	/// <summary>The real files of CurrentDirectory that match searchPattern, by name (the host and tests read them).</summary>
 	public FileInfo[] Files
 	{

@@ -5,14 +5,7 @@ namespace UnityEngine
 {
 	public static class Random
 	{
-		static System.Random s_Random = new System.Random();
-		static int s_Seed;
-
-		public static int seed
-		{
-			get { return s_Seed; }
-			set { s_Seed = value; s_Random = new System.Random(value); }
-		}
+		static readonly System.Random s_Random = new System.Random();
 
 		public static float value { get { return (float)s_Random.NextDouble(); } }
 
