@@ -38,18 +38,7 @@ public class UIGrid : CBaseComponent
 
 	public List<Transform> GetChildList()
 	{
-		var list = new List<Transform>();
-		foreach (Transform t in transform)
-			if (!hideInactive || t.gameObject.activeInHierarchy)
-				list.Add(t);
-		if (sorting == Sorting.Custom)
-		{
-			if (onCustomSort != null)
-				list.Sort(onCustomSort);
-		}
-		else
-			UITable.Sort(list, (UITable.Sorting)sorting);
-		return list;
+		return UITable.ChildList(transform, hideInactive, (UITable.Sorting)sorting, onCustomSort);
 	}
 
 	public Transform GetChild(int index)
@@ -144,10 +133,13 @@ public class UITable : CBaseComponent
 			list.Sort((a, b) => b.localPosition.y.CompareTo(a.localPosition.y));
 	}
 
-	List<Transform> GetChildList()
+	List<Transform> GetChildList() { return ChildList(transform, hideInactive, sorting, onCustomSort); }
+
+	// The children that a grid or table lays out, in their order.
+	internal static List<Transform> ChildList(Transform parent, bool hideInactive, Sorting sorting, Comparison<Transform> onCustomSort)
 	{
 		var list = new List<Transform>();
-		foreach (Transform t in transform)
+		foreach (Transform t in parent)
 			if (!hideInactive || t.gameObject.activeInHierarchy)
 				list.Add(t);
 		if (sorting == Sorting.Custom)
