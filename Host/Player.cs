@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 using UnityEngine;
 
@@ -29,6 +31,7 @@ namespace Host
 				PlayerPrefs.SetString("customServerIP", server);
 				PlayerPrefs.Save();
 			}
+			PlayerLoop.Track(SocketBusy);
 			PlayerLoop.SceneLoader = name =>
 			{
 				if (Scenes.TryGetValue(name, out string definition))
@@ -37,6 +40,28 @@ namespace Host
 					UnityEngine.Debug.LogError("Host: the scene '" + name + "' is not in the scene table");
 			};
 			Application.LoadLevel("Splash");
+		}
+
+		static readonly FieldInfo s_Socket = typeof(SocketManager).GetField("m_Socket", BindingFlags.Instance | BindingFlags.NonPublic);
+		static readonly FieldInfo s_CurrentWrites = typeof(SocketManager).GetField("m_CurrentWrites", BindingFlags.Instance | BindingFlags.NonPublic);
+
+		/// <summary>The game's live socket is read by a thread of its own that sleeps 100 ms between reads
+		/// (SocketManager.Thread_ReadLoop), as a device's radio delivers at its own pace: a frame waits while a write is in
+		/// flight or what has arrived is not read yet, so that a reply is handled in the frame after it arrived.</summary>
+		static bool SocketBusy()
+		{
+			SocketManager manager = SocketManager.Instance;
+			if (manager == null || !manager.SocketReady)
+				return false;
+			try
+			{
+				TcpClient socket = (TcpClient)s_Socket.GetValue(manager);
+				return (uint)s_CurrentWrites.GetValue(manager) > 0 || (socket != null && socket.Connected && socket.Available > 0);
+			}
+			catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
+			{
+				return false;
+			}
 		}
 
 		/// <summary>The active GameObject at a hierarchy path such as "Registration/EmailInput".</summary>

@@ -108,6 +108,12 @@ namespace GameServer
 			get { lock (m_Connections) return new List<LiveConnection>(m_Connections); }
 		}
 
+		/// <summary>True while a live connection has lines unread or being answered.</summary>
+		public bool LiveBusy
+		{
+			get { return Connections.Exists(c => c.Busy); }
+		}
+
 		/// <summary>How answers are printed: characters as they are, as the game's own server printed them.</summary>
 		public static readonly JsonSerializerOptions Printing = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 

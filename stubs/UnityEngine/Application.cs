@@ -22,15 +22,21 @@ namespace UnityEngine
 			}
 		}
 
+		static string s_PersistentDataPath;
+
+		/// <summary>Read from DARBLES_DATA once a start, as a device's folder does not move while the game runs.</summary>
 		public static string persistentDataPath
 		{
 			get
 			{
-				string path = Environment.GetEnvironmentVariable("DARBLES_DATA");
-				if (string.IsNullOrEmpty(path))
-					path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".darbles");
-				Directory.CreateDirectory(path);
-				return path;
+				if (s_PersistentDataPath == null)
+				{
+					s_PersistentDataPath = Environment.GetEnvironmentVariable("DARBLES_DATA");
+					if (string.IsNullOrEmpty(s_PersistentDataPath))
+						s_PersistentDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".darbles");
+				}
+				Directory.CreateDirectory(s_PersistentDataPath);
+				return s_PersistentDataPath;
 			}
 		}
 
@@ -65,6 +71,7 @@ namespace UnityEngine
 
 		internal static void Reset()
 		{
+			s_PersistentDataPath = null;
 			loadedLevelName = "";
 			logMessageReceived = null;
 			targetFrameRate = -1;

@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace UnityEngine
@@ -26,6 +27,7 @@ namespace UnityEngine
 		static readonly Dictionary<string, int> s_LevelIndices = new Dictionary<string, int>();
 		static readonly Queue<Action> s_MainThreadQueue = new Queue<Action>();
 		static readonly List<Task> s_Tracked = new List<Task>();
+		static readonly List<Func<bool>> s_Busy = new List<Func<bool>>();
 		static string s_PendingLevel;
 		static AsyncOperation s_PendingLevelOperation;
 		static float s_FixedAccumulator;
@@ -38,6 +40,9 @@ namespace UnityEngine
 		}
 
 		public static bool QuitRequested { get; internal set; }
+
+		/// <summary>Set by a test that runs two starts side by side: called before each frame, it waits for this start's turn.</summary>
+		public static Action BeforeFrame;
 
 		/// <summary>Clears the world: destroys every object, resets time, input, and reloads PlayerPrefs from persistentDataPath.</summary>
 		public static void Reset()
@@ -58,6 +63,8 @@ namespace UnityEngine
 			s_DestroyQueue.Clear();
 			lock (s_MainThreadQueue)
 				s_MainThreadQueue.Clear();
+			lock (s_Tracked)
+				s_Busy.Clear();
 			s_PendingLevel = null;
 			s_FixedAccumulator = 0f;
 			QuitRequested = false;
@@ -90,13 +97,23 @@ namespace UnityEngine
 				s_Tracked.Add(work);
 		}
 
+		/// <summary>Outside work that has no task to wait for (a socket whose data the game has not read yet): while the
+		/// test says it is busy, each frame waits, at most a few seconds, before it runs.</summary>
+		public static void Track(Func<bool> busy)
+		{
+			lock (s_Tracked)
+				s_Busy.Add(busy);
+		}
+
 		static void AwaitTracked()
 		{
 			Task[] tasks;
+			Func<bool>[] busy;
 			lock (s_Tracked)
 			{
 				s_Tracked.RemoveAll(t => t.IsCompleted);
 				tasks = s_Tracked.ToArray();
+				busy = s_Busy.ToArray();
 			}
 			try
 			{
@@ -105,10 +122,12 @@ namespace UnityEngine
 			catch (AggregateException)
 			{
 			}
+			SpinWait.SpinUntil(() => !busy.Any(b => b()), TimeSpan.FromSeconds(5));
 		}
 
 		public static void RunFrame()
 		{
+			BeforeFrame?.Invoke();
 			Time.Advance(FrameStep);
 			CallStarts();
 

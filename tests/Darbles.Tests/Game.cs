@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Runtime.Loader;
+using System.Threading;
+using GameServer;
 using UnityEngine;
 
 namespace Darbles.Tests
@@ -22,8 +24,68 @@ namespace Darbles.Tests
 		/// <summary>Runs the static method of a test class in a fresh load of the game, with these arguments.</summary>
 		public static void Run(Type test, string method, params object[] args)
 		{
-			var context = new FreshContext();
-			Type type = context.LoadFromAssemblyPath(test.Assembly.Location).GetType(test.FullName);
+			Invoke(Fresh().GetType(test.FullName), method, args);
+		}
+
+		/// <summary>Runs two starts side by side: each method of the test class in a fresh load of the game, on a thread of
+		/// its own, with these arguments. They step their frames in turn (PlayerLoop.BeforeFrame), the first method first;
+		/// when one ends, the other runs on alone.</summary>
+		public static void RunTwo(Type test, string first, string second, params object[] args)
+		{
+			SemaphoreSlim[] turns = { new SemaphoreSlim(1), new SemaphoreSlim(0) };
+			bool[] done = new bool[2];
+			Exception[] errors = new Exception[2];
+			Thread[] players = new Thread[2];
+			for (int i = 0; i < 2; i++)
+			{
+				int me = i;
+				players[i] = new Thread(() =>
+				{
+					try
+					{
+						Assembly tests = Fresh();
+						Invoke(tests.GetType(typeof(Game).FullName), nameof(TakeTurns), new object[] { turns, done, me });
+						Invoke(tests.GetType(test.FullName), me == 0 ? first : second, args);
+					}
+					catch (Exception e)
+					{
+						errors[me] = e;
+					}
+					finally
+					{
+						Volatile.Write(ref done[me], true);
+						turns[1 - me].Release();
+					}
+				});
+				players[i].Start();
+			}
+			foreach (Thread player in players)
+				player.Join();
+			foreach (Exception error in errors)
+				if (error != null)
+					ExceptionDispatchInfo.Capture(error).Throw();
+		}
+
+		static void TakeTurns(SemaphoreSlim[] turns, bool[] done, int me)
+		{
+			bool first = true;
+			PlayerLoop.BeforeFrame = () =>
+			{
+				if (!first)
+					turns[1 - me].Release();
+				first = false;
+				if (!Volatile.Read(ref done[1 - me]))
+					turns[me].Wait();
+			};
+		}
+
+		static Assembly Fresh()
+		{
+			return new FreshContext().LoadFromAssemblyPath(typeof(Game).Assembly.Location);
+		}
+
+		static void Invoke(Type type, string method, object[] args)
+		{
 			try
 			{
 				type.GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, args);
@@ -44,16 +106,38 @@ namespace Darbles.Tests
 			}
 		}
 
-		/// <summary>Starts the game on the Splash scene, with its data under dataPath and the server stand-in at that port.</summary>
-		public Game(string dataPath, int port)
+		/// <summary>Starts the game on the Splash scene, with its data under dataPath, against the server stand-in; its frames
+		/// wait while the server has lines of the game's live socket to answer.</summary>
+		public Game(string dataPath, Server server)
 		{
+			PlayerLoop.BeforeFrame?.Invoke();
 			Environment.SetEnvironmentVariable("DARBLES_DATA", dataPath);
-			Environment.SetEnvironmentVariable("DARBLES_SERVER", "127.0.0.1:" + port);
+			Environment.SetEnvironmentVariable("DARBLES_SERVER", "127.0.0.1:" + server.Port);
 			Environment.SetEnvironmentVariable("DARBLES_HOSTS", null);
 			UnityEngine.Debug.WriteToConsole = false;
 			PlayerLoop.Reset();
 			Application.logMessageReceived += (text, stack, type) => Log.Add(type == LogType.Exception ? text + "\n" + stack : text);
 			Host.Player.Start();
+			PlayerLoop.Track(() => server.LiveBusy);
+		}
+
+		/// <summary>Splash up to the Registration scene: what every user does first.</summary>
+		public static Game ToRegistration(Server server, string data)
+		{
+			var game = new Game(data, server);
+			game.ConfirmServer();
+			game.Click("Splash/SkipButton");
+			Xunit.Assert.True(game.Reach("Registration"), string.Join("\n", game.Log));
+			return game;
+		}
+
+		/// <summary>A new guest of that name, registered from the start, on the Lobby.</summary>
+		public static Game ToLobby(Server server, string data, string name)
+		{
+			Game game = ToRegistration(server, data);
+			game.Type("Registration/UserNameInput", name);
+			Xunit.Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			return game;
 		}
 
 		/// <summary>Runs frames until the condition holds; false if it still does not after that many frames.</summary>

@@ -24,22 +24,12 @@ namespace Darbles.Tests
 
 		static Account Find(Server server, Func<GameState, Account> find) { lock (server.State) return find(server.State); }
 
-		// Splash up to the Registration scene: what every user does first.
-		static Game ToRegistration(Server server, string data)
-		{
-			var game = new Game(data, server.Port);
-			game.ConfirmServer();
-			game.Click("Splash/SkipButton");
-			Assert.True(game.Reach("Registration"), string.Join("\n", game.Log));
-			return game;
-		}
-
 		[Fact]
 		public void StartDownloadsTheDataAndOpensRegistration() { Run(nameof(StartFlow)); }
 
 		static void StartFlow(Server server, string data)
 		{
-			var game = new Game(data, server.Port);
+			var game = new Game(data, server);
 			Assert.True(game.RunUntil(() => game.Text("Splash/BuildLabel") != null), string.Join("\n", game.Log));
 			Assert.StartsWith("Version -> ", game.Text("Splash/BuildLabel"));
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/ConfirmPopup(Clone)/TitleLabel") == "Connect to saved server\n127.0.0.1:" + server.Port + "?"));
@@ -59,9 +49,7 @@ namespace Darbles.Tests
 
 		static void GuestFlow(Server server, string data)
 		{
-			Game game = ToRegistration(server, data);
-			game.Type("Registration/UserNameInput", "Bob");
-			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			Game game = Game.ToLobby(server, data, "Bob");
 
 			Account bob = Find(server, s => s.FindByName("Bob"));
 			Assert.True(bob.IsGuest);
@@ -78,7 +66,7 @@ namespace Darbles.Tests
 
 		static void NewEmailFlow(Server server, string data)
 		{
-			Game game = ToRegistration(server, data);
+			Game game = Game.ToRegistration(server, data);
 			game.Type("Registration/UserNameInput", "Ann@Example.com");
 			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
 
@@ -93,7 +81,7 @@ namespace Darbles.Tests
 
 		static void BadEmailFlow(Server server, string data)
 		{
-			Game game = ToRegistration(server, data);
+			Game game = Game.ToRegistration(server, data);
 			game.Type("Registration/UserNameInput", "ann@example.c");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/ErrorPopup(Clone)/BodyLabel") == "That email address is not valid."));
 			Assert.Equal("Registration", Application.loadedLevelName);
@@ -106,7 +94,7 @@ namespace Darbles.Tests
 
 		static void NextStartFlow(Server server, string data)
 		{
-			var game = new Game(data, server.Port);
+			var game = new Game(data, server);
 			game.ConfirmServer();
 			game.Click("Splash/SkipButton");
 			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
@@ -122,7 +110,7 @@ namespace Darbles.Tests
 
 		static void PasswordFlow(Server server, string data)
 		{
-			Game game = ToRegistration(server, data);
+			Game game = Game.ToRegistration(server, data);
 			game.Type("Registration/UserNameInput", "ann@example.com");
 			Assert.True(game.RunUntil(() => game.Text("Registration/WelcomeLabel") == "ann@example.com"));
 
@@ -143,7 +131,7 @@ namespace Darbles.Tests
 
 		static void EmailPasswordFlow(Server server, string data)
 		{
-			Game game = ToRegistration(server, data);
+			Game game = Game.ToRegistration(server, data);
 			game.Type("Registration/UserNameInput", "ann@example.com");
 			game.Click("Registration/SendPasswordButton");
 
@@ -158,7 +146,7 @@ namespace Darbles.Tests
 
 		static void SplashToolsFlow(Server server, string data)
 		{
-			var game = new Game(data, server.Port);
+			var game = new Game(data, server);
 			game.ConfirmServer();
 
 			game.Type("Splash/CustomServerInput", "127.0.0.1:" + server.Port);

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Threading;
 
 namespace GameServer
 {
@@ -70,6 +71,7 @@ namespace GameServer
 
 		readonly TcpClient m_Client;
 		readonly object m_WriteLock = new object();
+		int m_Handling;
 
 		public LiveConnection(Server server, TcpClient client)
 		{
@@ -81,13 +83,31 @@ namespace GameServer
 		{
 			try
 			{
-				using (StreamReader reader = new StreamReader(m_Client.GetStream(), new UTF8Encoding(false)))
+				NetworkStream stream = m_Client.GetStream();
+				MemoryStream line = new MemoryStream();
+				byte[] buffer = new byte[4096];
+				int count;
+				while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
 				{
-					string line;
-					while ((line = reader.ReadLine()) != null)
+					Interlocked.Increment(ref m_Handling);
+					try
 					{
-						if (line.Trim().Length > 0)
-							Server.AnswerLive(this, line.Trim());
+						for (int i = 0; i < count; i++)
+						{
+							if (buffer[i] != (byte)'\n')
+							{
+								line.WriteByte(buffer[i]);
+								continue;
+							}
+							string text = Encoding.UTF8.GetString(line.GetBuffer(), 0, (int)line.Length).Trim();
+							line.SetLength(0);
+							if (text.Length > 0)
+								Server.AnswerLive(this, text);
+						}
+					}
+					finally
+					{
+						Interlocked.Decrement(ref m_Handling);
 					}
 				}
 			}
@@ -95,6 +115,16 @@ namespace GameServer
 			{
 			}
 			Close();
+		}
+
+		/// <summary>True while lines that the client sent are unread or being answered: a test's frames wait for it.</summary>
+		public bool Busy
+		{
+			get
+			{
+				try { return m_Handling > 0 || (m_Client.Connected && m_Client.Available > 0); }
+				catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException) { return false; }
+			}
 		}
 
 		public void Send(JsonObject message)
