@@ -1,5 +1,6 @@
-// The start: plays the Unity player's part. It loads the Splash scene, runs the player loop, prints the log, and takes
-// the user's input from standard input, one command a line: frames N, click <path>, type <path> <text>, screen, quit.
+// The start: plays the Unity player's part. It loads the first scene (Splash, or the one named), runs the player loop,
+// prints the log, and takes the user's input from standard input, one command a line: frames N, click <path>,
+// type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], screen, quit.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,10 +18,10 @@ namespace Host
 		static readonly Dictionary<string, string> Scenes = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(
 			File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Scenes.json"))).ToDictionary(kv => kv.Key, kv => kv.Value.GetRawText());
 
-		/// <summary>Starts the player on its first scene, Splash. DARBLES_SERVER ("127.0.0.1:5000") points CSplash's own
+		/// <summary>Starts the player on its first scene, Splash unless another is named. DARBLES_SERVER ("127.0.0.1:5000") points CSplash's own
 		/// custom-server setting at a server on this machine, as a user would enter it on the Splash. The geo-IP service
 		/// that the game asks is not here: unless DARBLES_HOSTS says otherwise, it points at a closed port of this machine.</summary>
-		public static void Start()
+		public static void Start(string scene = "Splash")
 		{
 			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DARBLES_HOSTS")))
 				Environment.SetEnvironmentVariable("DARBLES_HOSTS", "geoip.nekudo.com=127.0.0.1:9");
@@ -39,7 +40,7 @@ namespace Host
 				else
 					UnityEngine.Debug.LogError("Host: the scene '" + name + "' is not in the scene table");
 			};
-			Application.LoadLevel("Splash");
+			Application.LoadLevel(scene);
 		}
 
 		static readonly FieldInfo s_Socket = typeof(SocketManager).GetField("m_Socket", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -113,6 +114,15 @@ namespace Host
 					UICamera.Type(Required(words[1]), words.Length > 2 ? words[2] : "");
 					PlayerLoop.RunFrame();
 					break;
+				case "key":
+					KeyCode key = (KeyCode)Enum.Parse(typeof(KeyCode), words[1]);
+					Input.SetKey(key, true);
+					PlayerLoop.RunFrame();
+					Input.SetKey(key, false);
+					break;
+				case "drag":
+					Drag(line.Trim().Split(' ').Skip(1).Select(float.Parse).ToArray());
+					break;
 				case "screen":
 					foreach (string shown in Screen())
 						Console.WriteLine(shown);
@@ -121,10 +131,27 @@ namespace Host
 					Application.Quit();
 					return false;
 				default:
-					Console.WriteLine("Commands: frames N, click <path>, type <path> <text>, screen, quit");
+					Console.WriteLine("Commands: frames N, click <path>, type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], screen, quit");
 					break;
 			}
 			return !PlayerLoop.QuitRequested;
+		}
+
+		/// <summary>One touch that begins at the first screen point, moves to the second over the frames (10 unless given) and ends there.</summary>
+		static void Drag(float[] values)
+		{
+			Vector2 from = new Vector2(values[0], values[1]), to = new Vector2(values[2], values[3]);
+			int frames = values.Length > 4 ? (int)values[4] : 10;
+			Input.SetTouches(new Touch { position = from, phase = TouchPhase.Began });
+			PlayerLoop.RunFrame();
+			for (int i = 1; i <= frames; i++)
+			{
+				Input.SetTouches(new Touch { position = from + (to - from) * ((float)i / frames), phase = TouchPhase.Moved });
+				PlayerLoop.RunFrame();
+			}
+			Input.SetTouches(new Touch { position = to, phase = TouchPhase.Ended });
+			PlayerLoop.RunFrame();
+			Input.SetTouches();
 		}
 
 		static GameObject Required(string path)
@@ -137,7 +164,7 @@ namespace Host
 
 		static int Main(string[] args)
 		{
-			Start();
+			Start(args.Length > 1 ? args[1] : "Splash");
 			PlayerLoop.Run(args.Length > 0 ? int.Parse(args[0]) : 500);
 			string line;
 			while (!PlayerLoop.QuitRequested && (line = Console.ReadLine()) != null)

@@ -42,6 +42,24 @@ namespace UnityEngine
 		public static bool GetKeyDown(KeyCode key) { return s_Down.Contains(key); }
 		public static bool GetMouseButtonDown(int button) { return s_Down.Contains(KeyCode.Mouse0 + button); }
 
+		/// <summary>The host's key: held (and down in the frame it is pressed) until released.</summary>
+		public static void SetKey(KeyCode key, bool held)
+		{
+			if (held && s_Held.Add(key))
+				s_Down.Add(key);
+			else if (!held)
+				s_Held.Remove(key);
+		}
+
+		/// <summary>The host's touches for the next frame; the mouse follows the first.</summary>
+		public static void SetTouches(params Touch[] touches)
+		{
+			s_Touches.Clear();
+			s_Touches.AddRange(touches);
+			if (touches.Length > 0)
+				mousePosition = touches[0].position;
+		}
+
 		internal static void EndFrame() { s_Down.Clear(); }
 
 		internal static void Reset()
