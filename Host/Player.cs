@@ -16,7 +16,7 @@ namespace Host
 	{
 		/// <summary>Each scene the game loads by name: its root component and the few inspector values the code needs from the scene.</summary>
 		static readonly Dictionary<string, string> Scenes = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(
-			File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Scenes.json"))).ToDictionary(kv => kv.Key, kv => kv.Value.GetRawText());
+			File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Scenes.json"))).ToDictionary(kv => kv.Key, kv => kv.Value.GetRawText(), StringComparer.OrdinalIgnoreCase);
 
 		/// <summary>Starts the player on its first scene, Splash unless another is named. DARBLES_SERVER ("127.0.0.1:5000") points CSplash's own
 		/// custom-server setting at a server on this machine, as a user would enter it on the Splash. The geo-IP service

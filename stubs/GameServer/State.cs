@@ -16,6 +16,9 @@ namespace GameServer
 		/// <summary>The salt handed out in every reg.* answer; the client signs authenticated bodies with it (header lgs).</summary>
 		public readonly string Lgc = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant() + "1";
 
+		// Battles against bots (issue 14): the games made by multibot.create or a bot's match.made, by their id.
+		public readonly Dictionary<string, BotGame> BotGames = new Dictionary<string, BotGame>();
+
 		int m_LastId;
 
 		public Account FindByEmail(string email)
@@ -108,6 +111,11 @@ namespace GameServer
 		/// <summary>The counters user.stats answers (battleCount, battleWins, "tierWins:&lt;tier&gt;", ...); a missing one is 0.</summary>
 		public readonly Dictionary<string, long> Stats = new Dictionary<string, long>();
 
+		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made, losses in a row.
+		public readonly Dictionary<string, long> BotTimes = new Dictionary<string, long>();
+		public readonly List<string> SkillShots = new List<string>();
+		public uint LossStreak;
+
 		int m_LastShooter;
 
 		public bool IsGuest { get { return string.IsNullOrEmpty(Email); } }
@@ -169,5 +177,16 @@ namespace GameServer
 		public string Oid;
 		public string LocType;
 		public string Location;
+	}
+
+	/// <summary>A battle against a bot: whose it is, the bot, the planet and the playfield; Ended once multibot.end has answered.</summary>
+	public sealed class BotGame
+	{
+		public string Id;
+		public string Oid;
+		public string BotId;
+		public string Tier;
+		public string Playfield;
+		public bool Ended;
 	}
 }

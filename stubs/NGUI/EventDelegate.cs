@@ -21,6 +21,8 @@ public class EventDelegate
 		{
 			get
 			{
+				if (string.IsNullOrEmpty(this.field))
+					return obj;
 				var go = obj as GameObject;
 				foreach (object o in go != null ? go.GetComponents<Component>() : new object[] { obj })
 				{
@@ -67,13 +69,19 @@ public class EventDelegate
 			return false;
 		try
 		{
-			method.Invoke(mTarget, method.GetParameters().Length == 0 ? null : mParameters.Length > 0 ? Array.ConvertAll(mParameters, p => p.value) : new object[] { null });
+			method.Invoke(mTarget, method.GetParameters().Length == 0 ? null : mParameters.Length > 0 ? Array.ConvertAll(mParameters, p => Argument(p.value, method.GetParameters()[Array.IndexOf(mParameters, p)].ParameterType)) : new object[] { null });
 		}
 		catch (TargetInvocationException e)
 		{
 			ExceptionDispatchInfo.Capture(e.InnerException ?? e).Throw();
 		}
 		return true;
+	}
+
+	// A GameObject handed to a method that takes one of its components gets that component, as NGUI's inspector picks it.
+	static object Argument(object value, Type type)
+	{
+		return value is GameObject go && typeof(Component).IsAssignableFrom(type) ? go.GetComponent(type) : value;
 	}
 
 	public static void Execute(List<EventDelegate> list)

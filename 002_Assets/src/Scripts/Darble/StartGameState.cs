@@ -15,6 +15,9 @@ public sealed class StartGameState : IFSMState<GameManager>
 	{ }
 	public void Enter()
 	{
+		if (SocketManager.Instance == null)
+			new GameObject("SocketManager", typeof(SocketManager));
+
 		// HACK - This happens when hopping back into playField too fast from a play or GotoPlanet
 		if (this == null || !(bool)SocketManager.Instance || !(bool)CPlayField.Instance)
 		{

@@ -1,0 +1,241 @@
+// Stand-in for the game's battle routes against bots: the bot list (user.getBotSetTimes, user.getBot), match.add on the live socket answered with a bot, multibot.create, multibot.end (the result's rewards) and skillshot.made.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace GameServer
+{
+	public static class BattleRoutes
+	{
+		public static void Add(Server server)
+		{
+			server.Add("user.getBotSetTimes", GetBotSetTimes);
+			server.Add("user.getBot", GetBot);
+			server.Add("multibot.create", Create);
+			server.Add("multibot.end", End);
+			server.Add("skillshot.made", SkillShotMade);
+			server.AddLive("match.add", MatchAdd);
+			server.AddLive("match.remove", (connection, message) => new JsonObject { ["event"] = "match.remove" });
+		}
+
+		static List<JsonObject> Bots(Catalog catalog)
+		{
+			return Items(catalog, "bots.json", "bots");
+		}
+
+		static JsonObject Bot(Catalog catalog, string oid)
+		{
+			return Bots(catalog).Find(b => Call.Str(b, "oid") == oid);
+		}
+
+		static JsonObject Tier(Catalog catalog, string tier)
+		{
+			return Items(catalog, "battle.json", null).Find(t => Call.Str(t, "tier") == tier);
+		}
+
+		static List<JsonObject> Items(Catalog catalog, string file, string field)
+		{
+			List<JsonObject> items = new List<JsonObject>();
+			byte[] data;
+			if (catalog.Files.TryGetValue(file, out data))
+			{
+				JsonNode json = JsonNode.Parse(Encoding.UTF8.GetString(data));
+				foreach (JsonNode item in (field == null ? json : json[field]).AsArray())
+					items.Add(item.AsObject());
+			}
+			return items;
+		}
+
+		static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); } }
+
+		static long TimeRemaining(Account account, string botId)
+		{
+			long readyAt;
+			return account.BotTimes.TryGetValue(botId, out readyAt) ? Math.Max(0, readyAt - Now) : 0;
+		}
+
+		// -> {bots: [{oid, name, level, pict, shooter}], botTimes: {oid: ms until the bot can be played}}
+		static Reply GetBotSetTimes(Call call)
+		{
+			JsonArray bots = new JsonArray();
+			JsonObject times = new JsonObject();
+			foreach (JsonObject bot in Bots(call.Catalog))
+			{
+				bots.Add(bot.DeepClone());
+				times[Call.Str(bot, "oid")] = TimeRemaining(call.Account, Call.Str(bot, "oid"));
+			}
+			return Reply.Ok(new JsonObject { ["bots"] = bots, ["botTimes"] = times });
+		}
+
+		// -> {bot}: the next bot the user can play, in turn by the user's battles.
+		static Reply GetBot(Call call)
+		{
+			JsonObject bot = NextBot(call.Catalog, call.Account);
+			return bot == null ? Reply.Error(404, "noBots", "There are no bots.") : Reply.Ok(new JsonObject { ["bot"] = bot.DeepClone() });
+		}
+
+		static JsonObject NextBot(Catalog catalog, Account account)
+		{
+			List<JsonObject> ready = Bots(catalog).FindAll(b => TimeRemaining(account, Call.Str(b, "oid")) == 0);
+			return ready.Count == 0 ? null : ready[(int)(account.Stat("battleCount") % ready.Count)];
+		}
+
+		/// <summary>A new battle against the bot on the planet: its cost is taken and one of its playfields is picked in turn.</summary>
+		static BotGame NewGame(GameState state, Catalog catalog, Account account, JsonObject tier, string botId)
+		{
+			JsonArray fields = tier["fieldIds"].AsArray();
+			BotGame game = new BotGame
+			{
+				Id = Guid.NewGuid().ToString("N").Substring(0, 24),
+				Oid = account.Oid,
+				BotId = botId,
+				Tier = Call.Str(tier, "tier"),
+				Playfield = (string)fields[(int)(account.Stat("battleCount") % fields.Count)]
+			};
+			JsonObject cost = tier["cost"] as JsonObject ?? new JsonObject();
+			account.Cyvavel -= Math.Min(account.Cyvavel, (uint)Catalog.Number(cost, "cyvavel", 0));
+			account.Cubes -= Math.Min(account.Cubes, (uint)Catalog.Number(cost, "premium", 0));
+			state.BotGames[game.Id] = game;
+			return game;
+		}
+
+		// {tier, botId?} -> {game: {oid, playfieldId, players: [the user, the bot]}}
+		static Reply Create(Call call)
+		{
+			JsonObject tier = Tier(call.Catalog, call.Str("tier"));
+			if (tier == null)
+				return Reply.Error(400, "badTier", "No such planet: " + call.Str("tier"));
+			JsonObject bot = call.Str("botId") != null ? Bot(call.Catalog, call.Str("botId")) : NextBot(call.Catalog, call.Account);
+			if (bot == null)
+				return Reply.Error(404, "noBots", "There is no such bot.");
+			if (TimeRemaining(call.Account, Call.Str(bot, "oid")) > 0)
+				return Reply.Error(400, "botNotReady", "The bot is resting.");
+			BotGame game = NewGame(call.State, call.Catalog, call.Account, tier, Call.Str(bot, "oid"));
+			ShooterInstance lead = call.Account.Lead;
+			JsonArray players = new JsonArray
+			{
+				new JsonObject { ["oid"] = call.Account.Oid, ["name"] = call.Account.Name, ["status"] = "OK", ["pict"] = call.Account.Pict, ["shooter"] = lead == null ? null : lead.ShooterId },
+				new JsonObject { ["oid"] = Call.Str(bot, "oid"), ["name"] = Call.Str(bot, "name"), ["status"] = "OK", ["pict"] = Call.Str(bot, "pict"), ["shooter"] = Call.Str(bot, "shooter") }
+			};
+			return Reply.Ok(new JsonObject { ["game"] = new JsonObject { ["oid"] = game.Id, ["playfieldId"] = game.Playfield, ["players"] = players } });
+		}
+
+		// live {tier, allowBot, forceBot?}: no other player waits here, so a planet with bots answers at once with one.
+		static JsonObject MatchAdd(LiveConnection connection, JsonObject message)
+		{
+			JsonObject tier = Tier(connection.Server.Catalog, Call.Str(message, "tier"));
+			JsonObject bot = NextBot(connection.Server.Catalog, connection.Account);
+			bool allowBot = message["allowBot"] is JsonValue allow && allow.TryGetValue(out bool a) && a;
+			bool forceBot = message["forceBot"] is JsonValue force && force.TryGetValue(out bool f) && f;
+			if (tier == null)
+				return new JsonObject { ["event"] = "match.error", ["message"] = "No such planet: " + Call.Str(message, "tier") };
+			if (bot == null || !(allowBot || forceBot))
+				return new JsonObject { ["event"] = "match.timeout" };
+			connection.Send(new JsonObject { ["event"] = "match.add" });
+			BotGame game = NewGame(connection.Server.State, connection.Server.Catalog, connection.Account, tier, Call.Str(bot, "oid"));
+			return new JsonObject
+			{
+				["event"] = "match.made",
+				["gameId"] = game.Id,
+				["fieldId"] = game.Playfield,
+				["type"] = "bot",
+				["player2Info"] = new JsonObject { ["oid"] = Call.Str(bot, "oid"), ["name"] = Call.Str(bot, "name"), ["leadShooter"] = Call.Str(bot, "shooter"), ["pict"] = Call.Str(bot, "pict") }
+			};
+		}
+
+		// {gameId, results: [{playerId, score, knockouts, isBot, surrendered}], whoTurn} -> {result: {winner, knockoutWin, reward, loserReward}, user, inventory}
+		static Reply End(Call call)
+		{
+			BotGame game;
+			if (!call.State.BotGames.TryGetValue(call.Str("gameId") ?? string.Empty, out game) || game.Oid != call.Account.Oid)
+				return Reply.Error(404, "noGame", "No such battle.");
+			if (game.Ended)
+				return Reply.Error(400, "gameEnded", "The battle has ended.");
+			JsonObject player = null, bot = null;
+			foreach (JsonNode result in call.Body["results"] as JsonArray ?? new JsonArray())
+			{
+				if (Call.Str(result.AsObject(), "playerId") == game.Oid)
+					player = result.AsObject();
+				else if (Call.Str(result.AsObject(), "playerId") == game.BotId)
+					bot = result.AsObject();
+			}
+			if (player == null || bot == null)
+				return Reply.Error(400, "badResults", "The results do not name the battle's players.");
+			game.Ended = true;
+
+			Account account = call.Account;
+			bool surrendered = player["surrendered"] is JsonValue s && s.TryGetValue(out bool sur) && sur;
+			double playerKnockouts = Catalog.Number(player, "knockouts", 0), botKnockouts = Catalog.Number(bot, "knockouts", 0);
+			bool knockoutWin = !surrendered && (playerKnockouts >= 3 || botKnockouts >= 3);
+			bool won = !surrendered && (knockoutWin ? botKnockouts >= 3 : Catalog.Number(player, "score", 0) > Catalog.Number(bot, "score", 0));
+
+			JsonObject tier = Tier(call.Catalog, game.Tier);
+			JsonObject reward = (tier["reward"] as JsonObject ?? new JsonObject()).DeepClone().AsObject();
+			JsonObject loserReward = new JsonObject { ["exp"] = (uint)Catalog.Number(reward, "exp", 0) / 2 };
+			JsonObject mine = won ? reward : loserReward;
+			account.Cyvavel += (uint)Catalog.Number(mine, "cyvavel", 0);
+			account.Cubes += (uint)Catalog.Number(mine, "premium", 0);
+			account.Exp += (uint)Catalog.Number(mine, "exp", 0);
+			account.PlayCount++;
+			Count(account, "battleCount", 1);
+			Count(account, "tierPlays:" + game.Tier, 1);
+			if (won)
+			{
+				Count(account, "battleWins", 1);
+				Count(account, "tierWins:" + game.Tier, 1);
+				Count(account, "battleWinStreak", 1);
+				if (knockoutWin)
+					Count(account, "knockoutWins", 1);
+				account.LossStreak = 0;
+			}
+			else
+			{
+				account.Stats["battleWinStreak"] = 0;
+				account.LossStreak++;
+				ShooterInstance lead = account.Lead;
+				JsonObject shooter = lead == null ? null : call.Catalog.Shooter(lead.ShooterId);
+				if (tier["stealing"] is JsonValue steal && steal.GetValue<bool>() && shooter != null && !(shooter["premium"] is JsonValue p && p.GetValue<bool>()))
+					lead.ReadyAt = Now + RepairHours(call.Catalog, (int)Catalog.Number(shooter, "stars", 0)) * 3600000L;
+			}
+			JsonObject botData = Bot(call.Catalog, game.BotId);
+			if (botData != null && Catalog.Number(botData, "cooldown", 0) > 0)
+				account.BotTimes[game.BotId] = Now + (long)Catalog.Number(botData, "cooldown", 0) * 1000;
+
+			JsonObject reply = UserRoutes.UserReply(account);
+			reply["result"] = new JsonObject
+			{
+				["winner"] = won ? game.Oid : game.BotId,
+				["knockoutWin"] = knockoutWin,
+				["reward"] = reward,
+				["loserReward"] = loserReward
+			};
+			return Reply.Ok(reply);
+		}
+
+		static void Count(Account account, string stat, long by)
+		{
+			account.Stats[stat] = account.Stat(stat) + by;
+		}
+
+		/// <summary>repairs.json's time (hours) for a shooter of that many stars.</summary>
+		static long RepairHours(Catalog catalog, int stars)
+		{
+			JsonObject repair = Items(catalog, "repairs.json", "repairs").Find(r => Catalog.Number(r, "stars", -1) == stars);
+			return repair == null ? 0 : (long)Catalog.Number(repair, "time", 0);
+		}
+
+		// {skillshot} -> {}: the skill shot's prize (skillshots.json) is the user's.
+		static Reply SkillShotMade(Call call)
+		{
+			byte[] data;
+			JsonObject prizes = call.Catalog.Files.TryGetValue("skillshots.json", out data) ? Server.ParseObject(Encoding.UTF8.GetString(data))["skillshots"] as JsonObject : null;
+			string id = call.Str("skillshot");
+			if (prizes == null || id == null || prizes[id] == null)
+				return Reply.Error(400, "badSkillShot", "No such skill shot: " + id);
+			call.Account.SkillShots.Add(id);
+			call.Account.Cyvavel += (uint)Catalog.Number(prizes, id, 0);
+			return Reply.Ok(new JsonObject());
+		}
+	}
+}
