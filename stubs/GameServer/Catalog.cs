@@ -136,7 +136,7 @@ namespace GameServer
 			return archive;
 		}
 
-		List<JsonObject> List(string file, string field)
+		public List<JsonObject> List(string file, string field)
 		{
 			List<JsonObject> items = new List<JsonObject>();
 			byte[] data;

@@ -107,6 +107,9 @@ namespace GameServer
 		public readonly List<string> Groups = new List<string>();
 		/// <summary>The counters user.stats answers (battleCount, battleWins, "tierWins:&lt;tier&gt;", ...); a missing one is 0.</summary>
 		public readonly Dictionary<string, long> Stats = new Dictionary<string, long>();
+		// The store (StoreRoutes): the stars won on each planet (tier), which pods ask for; the IAP orders redeemed.
+		public readonly Dictionary<string, uint> PlanetStars = new Dictionary<string, uint>();
+		public readonly HashSet<string> RedeemedOrders = new HashSet<string>();
 
 		int m_LastShooter;
 

@@ -90,7 +90,8 @@ namespace GameServer
 				["currentNodeId"] = account.CurrentNodeId,
 				["installDate"] = account.InstallDate,
 				["leadShooter"] = lead == null ? new JsonObject() : ShooterJson(lead),
-				["groups"] = groups
+				["groups"] = groups,
+				["stars"] = Stars(account.PlanetStars)
 			};
 		}
 
@@ -126,11 +127,19 @@ namespace GameServer
 			return stats;
 		}
 
-		static JsonObject ShooterJson(ShooterInstance shooter)
+		public static JsonObject ShooterJson(ShooterInstance shooter)
 		{
 			JsonObject json = new JsonObject { ["id"] = shooter.Id, ["shooterId"] = shooter.ShooterId };
 			if (shooter.ReadyAt > 0)
 				json["readyAt"] = shooter.ReadyAt;
+			return json;
+		}
+
+		static JsonObject Stars(Dictionary<string, uint> stars)
+		{
+			JsonObject json = new JsonObject();
+			foreach (KeyValuePair<string, uint> planet in stars)
+				json[planet.Key] = planet.Value;
 			return json;
 		}
 
