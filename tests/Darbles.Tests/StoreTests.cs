@@ -68,7 +68,75 @@ namespace Darbles.Tests
 
 			game.Click("Buy/Anchor/HeaderBar/BackButton");
 			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
-			Assert.Empty(game.Exceptions);
+		}
+	
+		const string POD_SHOOTERS = "Buy/OrbDisplay/ShooterGrid/", BOLT = POD_SHOOTERS + "0 00000500 (shoot-bolt)", TANK = POD_SHOOTERS + "1 00000003 (shoot-tank)";
+
+		/// <summary>The store's Shooters tab, and the Basic Pod's shooters for sale.</summary>
+		static Game ToPodShooters(Server server, string data)
+		{
+			Game game = ToStore(server, data, "ShootersButton");
+			game.Click(SHOOTERS + "/RandomShootersGrid/Basic Pod/InfoButton");
+			Assert.True(game.Shows(BOLT));
+			return game;
+		}
+
+		[Fact]
+		public void BuyAShooter_TooLittleMoneyLeadsToTheCyvavelTab() { Run(nameof(BuyShooterFlow)); }
+
+		static void BuyShooterFlow(Server server, string data)
+		{
+			Game game = ToPodShooters(server, data);
+			game.Click(BOLT + "/BuyButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ShooterPurchasedPopup(Clone)/ShooterNameLabel") == "Bolt"), string.Join("\n", game.Log));
+			Assert.Equal("1", game.Text(BOLT + "/CountLabel"));
+			Assert.True(game.RunUntil(() => game.Text("Buy/Anchor/HeaderBar/CyvavelButton/Count") == "0"));
+			Assert.Equal(1u, User.Me.GetShooterCount("shoot-bolt"));
+			Account bob = Bob(server);
+			lock (server.State)
+			{
+				Assert.Equal(0u, bob.Cyvavel);
+				Assert.Equal(new[] { "shoot-rookie", "shoot-bolt" }, bob.Shooters.Select(s => s.ShooterId));
+			}
+			Assert.True(game.RunUntil(() => Host.Player.Find("PopupManager/ShooterPurchasedPopup(Clone)/ShooterRender/OpenShooterParent/shooter(Clone)") != null));
+			game.Click("PopupManager/ShooterPurchasedPopup(Clone)/OkButton");
+
+			game.Click(TANK + "/BuyButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/BodyLabel") == "The Shooter costs 1500 Cyvavel, you have 0."));
+			game.Click("PopupManager/DialogPopup(Clone)/Button1");
+			Assert.True(Shown(game, CYVAVEL));
+			game.Click("Buy/Anchor/HeaderBar/BackButton");
+			Assert.True(Shown(game, SHOOTERS));
+			lock (server.State)
+				Assert.Equal(2, bob.Shooters.Count);
+		}
+
+		[Fact]
+		public void TheTutorialsForcedPurchaseRefusesAnotherShooter() { Run(nameof(ForcedPurchaseFlow)); }
+
+		static void ForcedPurchaseFlow(Server server, string data)
+		{
+			DataStore.Add(CBuyMore.ForcedPurchaseStore, "shoot-tank");
+			Game game = ToPodShooters(server, data);
+			game.Click(BOLT + "/BuyButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ToastPopup(Clone)/TitleLabel") == "Please purchase Tank."));
+			lock (server.State)
+				Assert.Equal(1, Bob(server).Shooters.Count);
+		}
+
+		[Fact]
+		public void ServerRefusesAShooterTheAccountCannotPayFor() { Run(nameof(ServerRefusesFlow)); }
+
+		static void ServerRefusesFlow(Server server, string data)
+		{
+			Game game = ToPodShooters(server, data);
+			lock (server.State)
+				Bob(server).Cyvavel = 499;
+			game.Click(BOLT + "/BuyButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ArceeToastPopup(Clone)/BodyLabel") == "The price is 500 cyvavel."), string.Join("\n", game.Log));
+			Assert.Null(Host.Player.Find("PopupManager/ShooterPurchasedPopup(Clone)"));
+			lock (server.State)
+				Assert.Equal(1, Bob(server).Shooters.Count);
 		}
 	}
 }

@@ -25,8 +25,9 @@ namespace GameServer
 			Reply refused = Pay(call.Account, shooter);
 			if (refused != null)
 				return refused;
+			JsonObject bought = UserRoutes.ShooterJson(call.Account.AddShooter(Call.Str(shooter, "itemId")));
 			JsonObject reply = UserRoutes.UserReply(call.Account);
-			reply["shooter"] = UserRoutes.ShooterJson(call.Account.AddShooter(Call.Str(shooter, "itemId")));
+			reply["shooter"] = bought;
 			return Reply.Ok(reply);
 		}
 
@@ -68,8 +69,9 @@ namespace GameServer
 			if (refused != null)
 				return refused;
 			string won = (string)shooters[RandomNumberGenerator.GetInt32(shooters.Count)];
+			JsonObject wonShooter = UserRoutes.ShooterJson(call.Account.AddShooter(won));
 			JsonObject reply = UserRoutes.UserReply(call.Account);
-			reply["wonShooter"] = UserRoutes.ShooterJson(call.Account.AddShooter(won));
+			reply["wonShooter"] = wonShooter;
 			return Reply.Ok(reply);
 		}
 

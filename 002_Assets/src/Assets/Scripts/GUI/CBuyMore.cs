@@ -110,6 +110,7 @@ public sealed class CBuyMore : CBaseComponent
     void Awake()
     {
         Instance = this;
+        ForceShooterBuy = DataStore.Get<string>(ForcedPurchaseStore, string.Empty);
 
         AdjustLocalizedLabels();
 
