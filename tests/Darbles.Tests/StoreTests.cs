@@ -138,5 +138,60 @@ namespace Darbles.Tests
 			lock (server.State)
 				Assert.Equal(1, Bob(server).Shooters.Count);
 		}
+	
+		[Fact]
+		public void BuyATauntPack_TooLittleMoneyShowsGetMore() { Run(nameof(BuyTauntFlow)); }
+
+		static void BuyTauntFlow(Server server, string data)
+		{
+			Game game = ToStore(server, data, "CyvavelButton");
+			game.Click("Buy/MainPanel/TauntsTab");
+			Assert.True(Shown(game, TAUNTS));
+			const string TRASH = TAUNTS + "/TauntGrid/0000300 (taunt-trash)";
+			game.Click(TRASH + "/BuyButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/BodyLabel") == "Trash Talk is yours! Use it in your matches."), string.Join("\n", game.Log));
+			Assert.True(Host.Player.Find(TRASH + "/OwnedMessage") != null && Host.Player.Find(TRASH + "/BuyButton") == null);
+			Assert.Contains("taunt-trash", User.Me.TauntInventory);
+			lock (server.State)
+				Assert.Equal(new[] { "taunt-basic", "taunt-trash" }, Bob(server).Taunts);
+			game.Click("PopupManager/DialogPopup(Clone)/Button1");
+
+			game.Click(TAUNTS + "/TauntGrid/0000600 (taunt-cheer)/BuyButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/TitleLabel") == "Get more"));
+			Assert.Equal("The Taunt Pack costs 600 Cyvavel, you have 200.", game.Text("PopupManager/DialogPopup(Clone)/BodyLabel"));
+			lock (server.State)
+				Assert.Equal(200u, Bob(server).Cyvavel);
+		}
+	
+		[Fact]
+		public void BuyACubePack_OnlyAPaidPurchaseIsCredited() { Run(nameof(BuyCubesFlow)); }
+
+		static void BuyCubesFlow(Server server, string data)
+		{
+			GoogleIAB.AllowPurchase("com.darbles.cubes.small", "$0.99", "USD");
+			Game game = ToStore(server, data, "CubezButton");
+			const string SMALL = CUBES + "/CubeGrid/0000010 (10 Cubes)";
+			Assert.True(game.RunUntil(() => game.Text(SMALL + "/PurchaseButton/CostLabel") == "$0.99"));
+			Assert.Equal("Not available in this store", game.Text(CUBES + "/CubeGrid/0000060 (60 Cubes)/IAPUnavailable"));
+			Assert.Equal("Not available in this store", game.Text(CYVAVEL + "/CyvavelGrid/0001000 (1000 Cyvavel)/IAPUnavailable"));
+
+			game.Click(SMALL + "/PurchaseButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/BodyLabel") == "10 cubes were added to your account."), string.Join("\n", game.Log));
+			Assert.True(game.RunUntil(() => game.Text("Buy/Anchor/HeaderBar/CubezButton/Count") == "20"));
+			lock (server.State)
+				Assert.Equal(20u, Bob(server).Cubes);
+			game.Click("PopupManager/DialogPopup(Clone)/Button1");
+
+			game.Click(SMALL + "/PurchaseButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ToastPopup(Clone)/TitleLabel") == "Purchase failed"));
+			Assert.Equal("User canceled.", game.Text("PopupManager/ToastPopup(Clone)/BodyLabel"));
+			lock (server.State)
+				Assert.Equal(20u, Bob(server).Cubes);
+
+			CubePurchaseWindow window = ((GameObject)UnityEngine.Object.Instantiate(Resources.Load("Prefabs/GUI/CubePurchaseWindow"))).GetComponent<CubePurchaseWindow>();
+			window.Initialize(null);
+			Assert.True(game.Shows("CubePurchaseWindow(Clone)/CubeGrid/0000010 (10 Cubes)/PurchaseButton"));
+			Assert.True(game.Shows("CubePurchaseWindow(Clone)/CubeGrid/0000060 (60 Cubes)/IAPUnavailable"));
+		}
 	}
 }
