@@ -273,4 +273,32 @@ public class UICenterOnChild : CBaseComponent
 public class UIWrapContent : CBaseComponent
 {
 	public int itemSize = 100;
+
+	int mCount = -1;
+
+	// Lays the active children in a row itemSize apart when they change and, as the scroll view moves, carries each child
+	// that leaves one end of the row to the other: the endless row that NGUI's UIWrapContent keeps.
+	void LateUpdate()
+	{
+		List<Transform> children = new List<Transform>();
+		for (int i = 0; i < transform.childCount; i++)
+			if (transform.GetChild(i).gameObject.activeSelf)
+				children.Add(transform.GetChild(i));
+		if (children.Count != mCount)
+		{
+			mCount = children.Count;
+			for (int i = 0; i < children.Count; i++)
+				children[i].localPosition = new Vector3(i * itemSize, 0f, 0f);
+		}
+		UIPanel panel = GetComponentInParent<UIPanel>();
+		float extents = itemSize * children.Count * 0.5f, center = panel != null ? panel.localCenter.x : 0f;
+		foreach (Transform t in children)
+		{
+			float distance = t.localPosition.x - center;
+			if (distance < -extents)
+				t.localPosition += new Vector3(extents * 2f, 0f, 0f);
+			else if (distance > extents)
+				t.localPosition -= new Vector3(extents * 2f, 0f, 0f);
+		}
+	}
 }

@@ -193,5 +193,42 @@ namespace Darbles.Tests
 			Assert.True(game.Shows("CubePurchaseWindow(Clone)/CubeGrid/0000010 (10 Cubes)/PurchaseButton"));
 			Assert.True(game.Shows("CubePurchaseWindow(Clone)/CubeGrid/0000060 (60 Cubes)/IAPUnavailable"));
 		}
+	
+		[Fact]
+		public void BuyAPodAndOpenIt_ALockedOrUnaffordablePodIsRefused() { Run(nameof(BuyPodFlow)); }
+
+		static void BuyPodFlow(Server server, string data)
+		{
+			Game game = ToStore(server, data, "ShootersButton");
+			Account bob = Bob(server);
+			game.Click(SHOOTERS + "/RandomShootersGrid/Cosmic Pod/BuyButton");
+			game.Click(SHOOTERS + "/RandomShootersGrid/Basic Pod/BuyButton");
+			Assert.True(game.Reach("Gacha"), string.Join("\n", game.Log));
+			string won;
+			lock (server.State)
+			{
+				Assert.Equal(0u, bob.Cyvavel);
+				Assert.Equal(2, bob.Shooters.Count);
+				won = bob.Shooters[1].ShooterId;
+			}
+			ShooterData shooter = ShooterData.GetShooterFromID(won);
+			Assert.Contains(won, new[] { "shoot-rookie", "shoot-bolt", "shoot-tank" });
+
+			Assert.True(game.RunUntil(() => Host.Player.Find("Gacha/TapToStop").GetComponent<UILabel>().alpha == 1f), string.Join("\n", game.Log));
+			game.Click("Gacha/TapArea");
+			Assert.True(game.RunUntil(() => game.Text("Gacha/PodName") == shooter.Name.ToUpper()), string.Join("\n", game.Log));
+			Assert.Equal(Special.SpecialList[shooter.SpecialIndex].Name, game.Text("Gacha/SuperInfo/SuperName"));
+			Assert.True(game.RunUntil(() => game.Text("SuperDemonstrationWindow(Clone)/NameBody") == Special.SpecialList[shooter.SpecialIndex].Name), string.Join("\n", game.Log));
+			Assert.Equal(1, PlayerPrefs.GetInt(Special.SpecialList[shooter.SpecialIndex].UnlocalizedName));
+			Assert.True(Host.Player.Find("OpenShooterRender(Clone)/OpenShooterParent/shooter(Clone)").GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).IsName("Victory"));
+			game.Click("SuperDemonstrationWindow(Clone)/CloseButton");
+			game.Click("Gacha/OkayButtonAlpha");
+			Assert.True(game.Reach("Buy"), string.Join("\n", game.Log));
+
+			game.Click(SHOOTERS + "/RandomShootersGrid/Basic Pod/BuyButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/NotEnoughCyvavelPopup(Clone)/BodyLabel") == "The Pod costs 500 Cyvavel, you have 0."));
+			lock (server.State)
+				Assert.Equal(2, bob.Shooters.Count);
+		}
 	}
 }
