@@ -3,6 +3,7 @@
 // type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], screen, quit.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -20,11 +21,15 @@ namespace Host
 
 		/// <summary>Starts the player on its first scene, Splash unless another is named. DARBLES_SERVER ("127.0.0.1:5000") points CSplash's own
 		/// custom-server setting at a server on this machine, as a user would enter it on the Splash. The geo-IP service
-		/// that the game asks is not here: unless DARBLES_HOSTS says otherwise, it points at a closed port of this machine.</summary>
+		/// that the game asks is not here: unless DARBLES_HOSTS says otherwise, it points at a closed port of this machine.
+		/// DARBLES_LOCATION ("lat,lon") is what the device's location service reports; without it the device has none.</summary>
 		public static void Start(string scene = "Splash")
 		{
 			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DARBLES_HOSTS")))
-				Environment.SetEnvironmentVariable("DARBLES_HOSTS", "geoip.nekudo.com=127.0.0.1:9");
+				Environment.SetEnvironmentVariable("DARBLES_HOSTS", "geoip.nekudo.com=127.0.0.1:9,www.telize.com=127.0.0.1:9");
+			string[] location = (Environment.GetEnvironmentVariable("DARBLES_LOCATION") ?? "").Split(',');
+			if (location.Length == 2)
+				Input.location.SetFix(float.Parse(location[0], CultureInfo.InvariantCulture), float.Parse(location[1], CultureInfo.InvariantCulture));
 			string server = Environment.GetEnvironmentVariable("DARBLES_SERVER");
 			if (!string.IsNullOrEmpty(server))
 			{

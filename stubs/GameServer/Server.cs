@@ -38,6 +38,7 @@ namespace GameServer
 			RegRoutes.Add(this);
 			UserRoutes.Add(this);
 			LiveRoutes.Add(this);
+			GroupRoutes.Add(this);
 		}
 
 		/// <summary>What config.list gives as assetsHost: the client takes the last segment as the data version.</summary>
@@ -276,10 +277,16 @@ namespace GameServer
 			}
 		}
 
+		/// <summary>Raised once for each live connection that closes, outside lock(State).</summary>
+		public event Action<LiveConnection> LiveClosed;
+
 		internal void Closed(LiveConnection connection)
 		{
+			bool removed;
 			lock (m_Connections)
-				m_Connections.Remove(connection);
+				removed = m_Connections.Remove(connection);
+			if (removed && LiveClosed != null)
+				LiveClosed(connection);
 		}
 
 		internal void AnswerLive(LiveConnection connection, string line)

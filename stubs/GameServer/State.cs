@@ -16,6 +16,11 @@ namespace GameServer
 		/// <summary>The salt handed out in every reg.* answer; the client signs authenticated bodies with it (header lgs).</summary>
 		public readonly string Lgc = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant() + "1";
 
+		// ---- groups, chat and nearby players (GroupRoutes) ----
+		public readonly Dictionary<string, Group> Groups = new Dictionary<string, Group>();
+		/// <summary>What each open live connection has asked for: the groups it listens to, its place in the local queue.</summary>
+		public readonly Dictionary<LiveConnection, Presence> Presence = new Dictionary<LiveConnection, Presence>();
+
 		int m_LastId;
 
 		public Account FindByEmail(string email)
@@ -107,6 +112,13 @@ namespace GameServer
 		public readonly List<string> Groups = new List<string>();
 		/// <summary>The counters user.stats answers (battleCount, battleWins, "tierWins:&lt;tier&gt;", ...); a missing one is 0.</summary>
 		public readonly Dictionary<string, long> Stats = new Dictionary<string, long>();
+
+		// ---- groups and bots (GroupRoutes) ----
+		/// <summary>The users this one has challenged or played: user.rivals.</summary>
+		public readonly List<string> Rivals = new List<string>();
+		public bool IsBot;
+		/// <summary>When each bot of this user's set can be played again (ms since the epoch): user.getBotSetTimes.</summary>
+		public readonly Dictionary<string, long> BotReadyAt = new Dictionary<string, long>();
 
 		int m_LastShooter;
 

@@ -50,5 +50,5 @@ namespace UnityEngine
 
 	public enum WrapMode { Default = 0 }
 
-	public enum LocationServiceStatus { Stopped = 0, Initializing = 1, Failed = 3 }
+	public enum LocationServiceStatus { Stopped = 0, Initializing = 1, Running = 2, Failed = 3 }
 }

@@ -15,13 +15,19 @@ namespace UnityEngine
 		public float longitude { get; set; }
 	}
 
+	/// <summary>The device's location service: it has a fix only where the host sets one (SetFix), as a phone's GPS reports it.</summary>
 	public class LocationService
 	{
-		public bool isEnabledByUser { get { return false; } }
+		LocationInfo? m_Fix;
+
+		public bool isEnabledByUser { get { return m_Fix.HasValue; } }
 		public LocationServiceStatus status { get; private set; } = LocationServiceStatus.Stopped;
-		public LocationInfo lastData { get { return new LocationInfo(); } }
-		public void Start(float desiredAccuracyInMeters) { status = LocationServiceStatus.Failed; }
+		public LocationInfo lastData { get { return m_Fix ?? new LocationInfo(); } }
+		public void Start(float desiredAccuracyInMeters) { status = m_Fix.HasValue ? LocationServiceStatus.Running : LocationServiceStatus.Failed; }
 		public void Stop() { status = LocationServiceStatus.Stopped; }
+
+		/// <summary>The host's setting: the device reports this place from now on.</summary>
+		public void SetFix(float latitude, float longitude) { m_Fix = new LocationInfo { latitude = latitude, longitude = longitude }; }
 	}
 
 	public static class Input

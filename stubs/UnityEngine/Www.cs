@@ -31,7 +31,8 @@ namespace UnityEngine
 				PlayerLoop.Track(Task.Run(() => Fetch(Redirect(url))));
 		}
 
-		static string Redirect(string url)
+		/// <summary>The url with its host replaced where DARBLES_HOSTS points it (BestHTTP's requests go the same way).</summary>
+		public static string Redirect(string url)
 		{
 			var uri = new UriBuilder(url);
 			foreach (string entry in (Environment.GetEnvironmentVariable("DARBLES_HOSTS") ?? "").Split(','))

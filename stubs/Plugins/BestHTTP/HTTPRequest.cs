@@ -1,4 +1,4 @@
-// Replacement for BestHTTP's HTTPRequest and HTTPManager: sends real requests with System.Net.Http and calls back on the player loop's thread.
+// Replacement for BestHTTP's HTTPRequest and HTTPManager: sends real requests with System.Net.Http (to where DARBLES_HOSTS points a host the code names) and calls back on the player loop's thread.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -89,7 +89,7 @@ namespace BestHTTP
 
 		HttpRequestMessage BuildMessage()
 		{
-			var message = new HttpRequestMessage(new HttpMethod(MethodType.ToString().ToUpperInvariant()), Uri);
+			var message = new HttpRequestMessage(new HttpMethod(MethodType.ToString().ToUpperInvariant()), new Uri(WWW.Redirect(Uri.AbsoluteUri)));
 			bool form = false;
 			if (RawData != null)
 				message.Content = new ByteArrayContent(RawData);

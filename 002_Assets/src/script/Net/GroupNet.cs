@@ -370,7 +370,13 @@ public class GroupNet
                             newUsers.Add(new GroupData.GroupUser(member, user));
                         }
                     }
+
+                    if (onComplete != null)
+                    {
+                        onComplete(newUsers);
+                    }
                 });
+                return;
             }
 
             if (onComplete != null)

@@ -110,7 +110,7 @@ public class GroupData
 
 		JSONObject userSettings = membersJson.list.Find(match => match.Get("userId", string.Empty) == User.Me.Uid);
 		userSettings = userSettings == null ? JSONObject.obj : userSettings.Get("prefs", JSONObject.obj);
-		bool.TryParse(userSettings.Get("chats", "True"), out ChatNotifs);
+		bool.TryParse(userSettings.Get("chat", "True"), out ChatNotifs);
 		bool.TryParse(userSettings.Get("battle", "True"), out BattleNotifs);
 
 		if (json.HasField("lastUpdate"))
