@@ -20,6 +20,8 @@ namespace GameServer
 		public readonly Dictionary<string, Group> Groups = new Dictionary<string, Group>();
 		/// <summary>What each open live connection has asked for: the groups it listens to, its place in the local queue.</summary>
 		public readonly Dictionary<LiveConnection, Presence> Presence = new Dictionary<LiveConnection, Presence>();
+		/// <summary>While the live server is down, user.liveTokenLocation hands out no token (GroupRoutes.TakeLiveDown).</summary>
+		public bool LiveDown;
 
 		int m_LastId;
 

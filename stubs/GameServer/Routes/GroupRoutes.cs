@@ -395,6 +395,20 @@ namespace GameServer
 					listener.Key.Send((JsonObject)ev.DeepClone());
 		}
 
+		/// <summary>The live server goes down: it tells each connection to restart its socket ("restartSocket"), and hands
+		/// out no live token until it is back (GameState.LiveDown).</summary>
+		public static void TakeLiveDown(Server server)
+		{
+			lock (server.State)
+				server.State.LiveDown = true;
+			foreach (LiveConnection connection in server.Connections)
+			{
+				JsonObject restart = LiveRoutes.Error("liveDown", "The live server is going down.");
+				restart["action"] = "restartSocket";
+				connection.Send(restart);
+			}
+		}
+
 		// ---- presence and the local queue ----
 
 		static Presence Of(GameState state, LiveConnection connection)

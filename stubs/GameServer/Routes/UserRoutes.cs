@@ -58,6 +58,8 @@ namespace GameServer
 		// {locType: public|group|local, location} -> {liveAuthToken, liveHost, liveDown}
 		static Reply LiveTokenLocation(Call call)
 		{
+			if (call.State.LiveDown)
+				return Reply.Error(503, "liveDown", "The live server is down.");
 			LiveTicket ticket = new LiveTicket { Oid = call.Account.Oid, LocType = call.Str("locType") ?? "public", Location = call.Str("location") ?? string.Empty };
 			string token = GameState.NewSecret(24);
 			call.State.LiveTickets.Add(token, ticket);
