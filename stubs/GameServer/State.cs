@@ -19,6 +19,13 @@ namespace GameServer
 		// Battles against bots (issue 14): the games made by multibot.create or a bot's match.made, by their id.
 		public readonly Dictionary<string, BotGame> BotGames = new Dictionary<string, BotGame>();
 
+		// ---- groups, chat and nearby players (GroupRoutes) ----
+		public readonly Dictionary<string, Group> Groups = new Dictionary<string, Group>();
+		/// <summary>What each open live connection has asked for: the groups it listens to, its place in the local queue.</summary>
+		public readonly Dictionary<LiveConnection, Presence> Presence = new Dictionary<LiveConnection, Presence>();
+		/// <summary>While the live server is down, user.liveTokenLocation hands out no token (GroupRoutes.TakeLiveDown).</summary>
+		public bool LiveDown;
+
 		int m_LastId;
 
 		public Account FindByEmail(string email)
@@ -118,6 +125,10 @@ namespace GameServer
 		public readonly Dictionary<string, long> BotTimes = new Dictionary<string, long>();
 		public readonly List<string> SkillShots = new List<string>();
 		public uint LossStreak;
+
+		// ---- groups (GroupRoutes) ----
+		/// <summary>The users this one has challenged or played: user.rivals.</summary>
+		public readonly List<string> Rivals = new List<string>();
 
 		int m_LastShooter;
 
