@@ -41,6 +41,7 @@ namespace GameServer
 			BattleRoutes.Add(this);
 			StoreRoutes.Add(this);
 			GroupRoutes.Add(this);
+			MatchRoutes.Add(this);
 		}
 
 		/// <summary>What config.list gives as assetsHost: the client takes the last segment as the data version.</summary>
@@ -294,7 +295,7 @@ namespace GameServer
 		internal void AnswerLive(LiveConnection connection, string line)
 		{
 			JsonObject message = ParseObject(line);
-			string cmd = message == null ? null : Call.Str(message, "cmd");
+			string cmd = message == null ? null : Call.Str(message, "cmd") ?? Call.Str(message, "c");
 			JsonObject reply;
 			lock (State)
 			{
@@ -313,7 +314,7 @@ namespace GameServer
 				else
 					reply = route(connection, message);
 			}
-			if (cmd != "system.ping")
+			if (cmd != "system.ping" && cmd != "ds" && cmd != "da" && cmd != "darturn.playfieldSync")
 				Log("Live() --> " + line + " -> " + (reply == null ? "(none)" : reply.ToJsonString(Printing)));
 			if (reply == null)
 				return;

@@ -26,6 +26,20 @@ namespace GameServer
 		/// <summary>While the live server is down, user.liveTokenLocation hands out no token (GroupRoutes.TakeLiveDown).</summary>
 		public bool LiveDown;
 
+		// ---- online matches (MatchRoutes) ----
+		/// <summary>The players waiting for an opponent, first come first.</summary>
+		public readonly List<Waiting> Waiting = new List<Waiting>();
+		/// <summary>The matches between two players, by their id.</summary>
+		public readonly Dictionary<string, LiveGame> LiveGames = new Dictionary<string, LiveGame>();
+		/// <summary>The challenges sent and not yet answered.</summary>
+		public readonly List<Challenge> Challenges = new List<Challenge>();
+		/// <summary>What each live connection has asked to hear of (status.subscribe): the users' status changes.</summary>
+		public readonly Dictionary<LiveConnection, HashSet<string>> StatusListeners = new Dictionary<LiveConnection, HashSet<string>>();
+		/// <summary>The server keeps time by a waiting player's pings (system.ping, one each 15 s of the game's time): a player
+		/// alone on a planet gets a bot at this ping when the request allows one, else match.timeout at MatchWaitPings (2 minutes);
+		/// a turn times out at TurnPings of its player's pings, and a player whose rival's socket closed wins at ReconnectPings.</summary>
+		public int BotWaitPings = 1, MatchWaitPings = 8, TurnPings = 2, ReconnectPings = 2;
+
 		int m_LastId;
 
 		public Account FindByEmail(string email)
@@ -129,6 +143,11 @@ namespace GameServer
 		// ---- groups (GroupRoutes) ----
 		/// <summary>The users this one has challenged or played: user.rivals.</summary>
 		public readonly List<string> Rivals = new List<string>();
+
+		// ---- online matches (MatchRoutes) ----
+		/// <summary>The device's push id (user.pushRegister), and the pushes the server sent it: message and url.</summary>
+		public string PushToken;
+		public readonly List<KeyValuePair<string, string>> Pushes = new List<KeyValuePair<string, string>>();
 
 		int m_LastShooter;
 

@@ -16,7 +16,7 @@ namespace GameServer
 			server.Add("multibot.end", End);
 			server.Add("skillshot.made", SkillShotMade);
 			server.AddLive("match.add", MatchAdd);
-			server.AddLive("match.remove", (connection, message) => new JsonObject { ["event"] = "match.remove" });
+			server.AddLive("match.remove", MatchRoutes.Remove);
 		}
 
 		static List<JsonObject> Bots(Catalog catalog)
@@ -29,7 +29,7 @@ namespace GameServer
 			return Bots(catalog).Find(b => Call.Str(b, "oid") == oid);
 		}
 
-		static JsonObject Tier(Catalog catalog, string tier)
+		internal static JsonObject Tier(Catalog catalog, string tier)
 		{
 			return Items(catalog, "battle.json", null).Find(t => Call.Str(t, "tier") == tier);
 		}
@@ -84,20 +84,26 @@ namespace GameServer
 		/// <summary>A new battle against the bot on the planet: its cost is taken and one of its playfields is picked in turn.</summary>
 		static BotGame NewGame(GameState state, Catalog catalog, Account account, JsonObject tier, string botId)
 		{
-			JsonArray fields = tier["fieldIds"].AsArray();
 			BotGame game = new BotGame
 			{
 				Id = Guid.NewGuid().ToString("N").Substring(0, 24),
 				Oid = account.Oid,
 				BotId = botId,
 				Tier = Call.Str(tier, "tier"),
-				Playfield = (string)fields[(int)(account.Stat("battleCount") % fields.Count)]
+				Playfield = Enter(account, tier)
 			};
+			state.BotGames[game.Id] = game;
+			return game;
+		}
+
+		/// <summary>The planet's cost taken from a player who enters a battle there, and the playfield picked in turn.</summary>
+		internal static string Enter(Account account, JsonObject tier)
+		{
+			JsonArray fields = tier["fieldIds"].AsArray();
 			JsonObject cost = tier["cost"] as JsonObject ?? new JsonObject();
 			account.Cyvavel -= Math.Min(account.Cyvavel, (uint)Catalog.Number(cost, "cyvavel", 0));
 			account.Cubes -= Math.Min(account.Cubes, (uint)Catalog.Number(cost, "premium", 0));
-			state.BotGames[game.Id] = game;
-			return game;
+			return (string)fields[(int)(account.Stat("battleCount") % fields.Count)];
 		}
 
 		// {tier, botId?} -> {game: {oid, playfieldId, players: [the user, the bot]}}
@@ -121,16 +127,25 @@ namespace GameServer
 			return Reply.Ok(new JsonObject { ["game"] = new JsonObject { ["oid"] = game.Id, ["playfieldId"] = game.Playfield, ["players"] = players } });
 		}
 
-		// live {tier, allowBot, forceBot?}: no other player waits here, so a planet with bots answers at once with one.
+		// live {tier, allowBot, forceBot?}: a forced bot comes at once; else the player is paired with one who waits on the planet,
+		// or waits there (MatchRoutes), to get an allowed bot once the wait is over.
 		static JsonObject MatchAdd(LiveConnection connection, JsonObject message)
 		{
 			JsonObject tier = Tier(connection.Server.Catalog, Call.Str(message, "tier"));
-			JsonObject bot = NextBot(connection.Server.Catalog, connection.Account);
 			bool allowBot = message["allowBot"] is JsonValue allow && allow.TryGetValue(out bool a) && a;
 			bool forceBot = message["forceBot"] is JsonValue force && force.TryGetValue(out bool f) && f;
 			if (tier == null)
 				return new JsonObject { ["event"] = "match.error", ["message"] = "No such planet: " + Call.Str(message, "tier") };
-			if (bot == null || !(allowBot || forceBot))
+			if (forceBot)
+				return BotMatch(connection, tier);
+			return MatchRoutes.Add(connection, tier, allowBot && NextBot(connection.Server.Catalog, connection.Account) != null);
+		}
+
+		/// <summary>match.made with the next bot the user can play on the planet; match.timeout when no bot is ready.</summary>
+		internal static JsonObject BotMatch(LiveConnection connection, JsonObject tier)
+		{
+			JsonObject bot = NextBot(connection.Server.Catalog, connection.Account);
+			if (bot == null)
 				return new JsonObject { ["event"] = "match.timeout" };
 			connection.Send(new JsonObject { ["event"] = "match.add" });
 			BotGame game = NewGame(connection.Server.State, connection.Server.Catalog, connection.Account, tier, Call.Str(bot, "oid"));
@@ -170,7 +185,27 @@ namespace GameServer
 			bool knockoutWin = !surrendered && (playerKnockouts >= 3 || botKnockouts >= 3);
 			bool won = !surrendered && (knockoutWin ? botKnockouts >= 3 : Catalog.Number(player, "score", 0) > Catalog.Number(bot, "score", 0));
 
-			JsonObject tier = Tier(call.Catalog, game.Tier);
+			JsonObject prizes = Settle(call.Catalog, account, game.Tier, won, knockoutWin);
+			JsonObject botData = Bot(call.Catalog, game.BotId);
+			if (botData != null && Catalog.Number(botData, "cooldown", 0) > 0)
+				account.BotTimes[game.BotId] = Now + (long)Catalog.Number(botData, "cooldown", 0) * 1000;
+
+			JsonObject reply = UserRoutes.UserReply(account);
+			reply["result"] = new JsonObject
+			{
+				["winner"] = won ? game.Oid : game.BotId,
+				["knockoutWin"] = knockoutWin,
+				["reward"] = prizes["reward"].DeepClone(),
+				["loserReward"] = prizes["loserReward"].DeepClone()
+			};
+			return Reply.Ok(reply);
+		}
+
+		/// <summary>A battle's result for one of its players: the winner's reward or the loser's (half the exp), the counters, and on
+		/// a stealing planet the repair time of a loser's shooter. Answers the planet's {reward, loserReward}.</summary>
+		internal static JsonObject Settle(Catalog catalog, Account account, string tierId, bool won, bool knockoutWin)
+		{
+			JsonObject tier = Tier(catalog, tierId);
 			JsonObject reward = (tier["reward"] as JsonObject ?? new JsonObject()).DeepClone().AsObject();
 			JsonObject loserReward = new JsonObject { ["exp"] = (uint)Catalog.Number(reward, "exp", 0) / 2 };
 			JsonObject mine = won ? reward : loserReward;
@@ -179,11 +214,11 @@ namespace GameServer
 			account.Exp += (uint)Catalog.Number(mine, "exp", 0);
 			account.PlayCount++;
 			Count(account, "battleCount", 1);
-			Count(account, "tierPlays:" + game.Tier, 1);
+			Count(account, "tierPlays:" + tierId, 1);
 			if (won)
 			{
 				Count(account, "battleWins", 1);
-				Count(account, "tierWins:" + game.Tier, 1);
+				Count(account, "tierWins:" + tierId, 1);
 				Count(account, "battleWinStreak", 1);
 				if (knockoutWin)
 					Count(account, "knockoutWins", 1);
@@ -194,23 +229,11 @@ namespace GameServer
 				account.Stats["battleWinStreak"] = 0;
 				account.LossStreak++;
 				ShooterInstance lead = account.Lead;
-				JsonObject shooter = lead == null ? null : call.Catalog.Shooter(lead.ShooterId);
+				JsonObject shooter = lead == null ? null : catalog.Shooter(lead.ShooterId);
 				if (tier["stealing"] is JsonValue steal && steal.GetValue<bool>() && shooter != null && !(shooter["premium"] is JsonValue p && p.GetValue<bool>()))
-					lead.ReadyAt = Now + RepairHours(call.Catalog, (int)Catalog.Number(shooter, "stars", 0)) * 3600000L;
+					lead.ReadyAt = Now + RepairHours(catalog, (int)Catalog.Number(shooter, "stars", 0)) * 3600000L;
 			}
-			JsonObject botData = Bot(call.Catalog, game.BotId);
-			if (botData != null && Catalog.Number(botData, "cooldown", 0) > 0)
-				account.BotTimes[game.BotId] = Now + (long)Catalog.Number(botData, "cooldown", 0) * 1000;
-
-			JsonObject reply = UserRoutes.UserReply(account);
-			reply["result"] = new JsonObject
-			{
-				["winner"] = won ? game.Oid : game.BotId,
-				["knockoutWin"] = knockoutWin,
-				["reward"] = reward,
-				["loserReward"] = loserReward
-			};
-			return Reply.Ok(reply);
+			return new JsonObject { ["reward"] = reward, ["loserReward"] = loserReward };
 		}
 
 		static void Count(Account account, string stat, long by)

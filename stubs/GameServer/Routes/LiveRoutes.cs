@@ -40,6 +40,7 @@ namespace GameServer
 
 			connection.Account = connection.Server.State.Accounts[ticket.Oid];
 			connection.Ticket = ticket;
+			MatchRoutes.Notify(connection.Server, ticket.Oid, "online");
 			connection.Salt = Convert.ToHexString(RandomNumberGenerator.GetBytes(2)).ToLowerInvariant() + (RandomNumberGenerator.GetInt32(2) + 1);
 			return new JsonObject
 			{
@@ -51,6 +52,8 @@ namespace GameServer
 
 		static JsonObject Ping(LiveConnection connection, JsonObject message)
 		{
+			if (connection.Account != null)
+				MatchRoutes.Pinged(connection);
 			return new JsonObject { ["event"] = "system.ping", ["data"] = new JsonObject { ["time"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() } };
 		}
 

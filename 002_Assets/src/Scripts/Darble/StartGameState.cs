@@ -246,7 +246,7 @@ public sealed class StartGameState : IFSMState<GameManager>
 		SoundManager.PlaySound(SoundManager.Sound.Countdown);
 
 		//start the countdown
-		GameManager.Instance.StartCountdown(3);
+		GameManager.Instance.StartCountdown(3, false);
 
 		GameManager.Instance.waitForTimeCo(0.75f, () =>
 		{
