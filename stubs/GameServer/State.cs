@@ -37,8 +37,8 @@ namespace GameServer
 		public readonly Dictionary<LiveConnection, HashSet<string>> StatusListeners = new Dictionary<LiveConnection, HashSet<string>>();
 		/// <summary>The server keeps time by a waiting player's pings (system.ping, one each 15 s of the game's time): a player
 		/// alone on a planet gets a bot at this ping when the request allows one, else match.timeout at MatchWaitPings (2 minutes);
-		/// a turn times out at TurnPings of its player's pings, and a player whose rival's socket closed wins at ReconnectPings.</summary>
-		public int BotWaitPings = 1, MatchWaitPings = 8, TurnPings = 2, ReconnectPings = 2;
+		/// a turn times out at TurnPings of its player's pings (past its 20-second clock), and a player whose rival's socket closed wins at ReconnectPings.</summary>
+		public int BotWaitPings = 1, MatchWaitPings = 8, TurnPings = 3, ReconnectPings = 2;
 
 		int m_LastId;
 

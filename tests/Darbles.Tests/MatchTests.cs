@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using GameServer;
 using UnityEngine;
 using Xunit;
@@ -22,7 +25,10 @@ namespace Darbles.Tests
 			try { Directory.Delete(m_Data, true); } catch (IOException) { }
 		}
 
-		void RunTwo(string first, string second) { Game.RunTwo(GetType(), first, second, m_Server, m_Data); }
+		/// <summary>What the two starts tell each other (their fields at a turn's end), by name.</summary>
+		readonly ConcurrentDictionary<string, string> m_Shared = new ConcurrentDictionary<string, string>();
+
+		void RunTwo(string first, string second) { Game.RunTwo(GetType(), first, second, m_Server, m_Data, m_Shared); }
 
 		static Account Account(Server server, string name) { lock (server.State) return server.State.FindByName(name); }
 
@@ -40,7 +46,16 @@ namespace Darbles.Tests
 
 		static bool MyTurn { get { return GameManager.Instance?.GetLocalPlayer()?.GetComponent<ShooterInputLocal>()?.InputActive == true; } }
 
-		static string State { get { return GameManager.Instance == null ? null : typeof(GameManager).GetField("m_FSM", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(GameManager.Instance).ToString(); } }
+		/// <summary>The name of the battle's state (GameManager's state machine), "" outside a battle.</summary>
+		static string State
+		{
+			get
+			{
+				const BindingFlags FIELD = BindingFlags.NonPublic | BindingFlags.Instance;
+				object fsm = GameManager.Instance == null ? null : typeof(GameManager).GetField("m_FSM", FIELD).GetValue(GameManager.Instance);
+				return fsm?.GetType().GetField("m_CurrentState", FIELD).GetValue(fsm)?.GetType().Name ?? "";
+			}
+		}
 
 		/// <summary>Both players on the planet: the first waits there, the second is paired with it.</summary>
 		static Game ToMatch(Server server, string data, string name, bool first)
@@ -63,19 +78,92 @@ namespace Darbles.Tests
 			RunTwo(nameof(PairAnn), nameof(PairBob));
 		}
 
-		static void PairAnn(Server server, string data)
+		static void PairAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
 		{
 			Game game = ToMatch(server, data, "Ann", true);
 			Assert.True(game.RunUntil(() => CPlayField.Instance.Matchup == null || CPlayField.Instance.Matchup.Player2Name.text == "Bob"), CPlayField.Instance.Matchup?.Player2Name.text + "|" + State + string.Join("\n", game.Log.Skip(game.Log.Count - 30)));
 			Assert.True(game.RunUntil(() => MyTurn, 3000), State + string.Join("\n", game.Exceptions));
 		}
 
-		static void PairBob(Server server, string data)
+		static void PairBob(Server server, string data, ConcurrentDictionary<string, string> shared)
 		{
 			Game game = ToMatch(server, data, "Bob", false);
 			Assert.True(game.RunUntil(() => CPlayField.Instance.Matchup == null || CPlayField.Instance.Matchup.Player2Name.text == "Ann"), string.Join("\n", game.Log));
 			Assert.True(game.RunUntil(() => Match(server)?.TurnRunning == true, 3000), string.Join("\n", game.Log));
 			Assert.False(MyTurn);
+		}
+	
+
+		// ---- 2. turns ----
+
+		/// <summary>The field as this start shows it: each moving body (by its network id) where it lies, and the scores and knockouts.</summary>
+		static Dictionary<int, Vector3> Field()
+		{
+			return UnityEngine.Object.FindObjectsOfType<NetworkRigidbody>().Where(b => !b.PlayfieldType && b.gameObject.activeInHierarchy).ToDictionary(b => b.ID, b => b.transform.position);
+		}
+
+		static string Print(Dictionary<int, Vector3> field)
+		{
+			return string.Join(";", field.OrderBy(b => b.Key).Select(b => b.Key + ":" + b.Value.x.ToString("F3") + "," + b.Value.z.ToString("F3")))
+				+ "|" + string.Join(",", GameManager.Instance.Scores) + "|" + string.Join(",", GameManager.Instance.KnockOuts);
+		}
+
+		static void AssertAlike(string expected, string actual)
+		{
+			string[] e = expected.Split('|'), a = actual.Split('|');
+			Assert.Equal(e.Skip(1), a.Skip(1));
+			Func<string, Dictionary<string, float[]>> bodies = s => s.Split(';').Where(b => b.Length > 0).ToDictionary(b => b.Split(':')[0], b => b.Split(':')[1].Split(',').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray());
+			Dictionary<string, float[]> eb = bodies(e[0]), ab = bodies(a[0]);
+			Assert.Equal(eb.Keys.OrderBy(k => k), ab.Keys.OrderBy(k => k));
+			foreach (string id in eb.Keys)
+				Assert.True(Math.Abs(eb[id][0] - ab[id][0]) < 0.02f && Math.Abs(eb[id][1] - ab[id][1]) < 0.02f, id + ": " + expected + " / " + actual);
+		}
+
+		/// <summary>The clock of a player (its share of the 20-second turn) on this field's portrait.</summary>
+		static float Clock(int player)
+		{
+			Material timer = (player == 0 ? GameManager.Instance.PFData.MultiPlayer1 : GameManager.Instance.PFData.MultiPlayer2).TimerGraphic.material;
+			var values = (Dictionary<string, object>)typeof(Material).GetField("m_Properties", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(timer);
+			return values.TryGetValue("_Cutoff", out object cutoff) ? (float)cutoff : 0;
+		}
+
+		[Fact]
+		public void Turns_AShotIsReplayedOnTheOtherField_BothEndItAlike_TheClockRunsOut_ATauntShows()
+		{
+			lock (m_Server.State)
+				m_Server.State.BotWaitPings = 100;
+			RunTwo(nameof(TurnsAnn), nameof(TurnsBob));
+		}
+
+		static void TurnsAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToMatch(server, data, "Ann", true);
+			Assert.True(game.RunUntil(() => MyTurn, 3000), string.Join("\n", game.Exceptions));
+			Host.Player.Command("drag 360 600 360 344 10");
+			Assert.True(game.RunUntil(() => State == "PassivePlayerTurnState", 2500), string.Join("\n", game.Exceptions));
+			shared["Ann"] = Print(Field());
+
+			// Bob's turn: Ann taunts him, and his clock runs out.
+			Assert.True(game.RunUntil(() => Match(server).TurnRunning, 2500));
+			game.Click("PlayField/UI/TauntButton");
+			game.Click("PlayField/UI/TauntPane/TauntTable/TauntEntry(Clone)");
+			Assert.True(game.RunUntil(() => Clock(1) > 0.5f, 1000));
+			Assert.True(game.RunUntil(() => MyTurn, 2500), string.Join("\n", game.Exceptions));
+			Assert.Empty(game.Exceptions);
+		}
+
+		static void TurnsBob(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToMatch(server, data, "Bob", false);
+			Assert.True(game.RunUntil(() => MyTurn, 5000), string.Join("\n", game.Exceptions));
+			Assert.True(shared.ContainsKey("Ann"));
+			AssertAlike(shared["Ann"], Print(Field()));
+
+			Assert.True(game.RunUntil(() => game.Text("PlayField/UI/TauntBubble(Clone)/Label") == "Good luck!", 1000), string.Join("\n", game.Log.Skip(game.Log.Count - 20)));
+			float clock = 0;
+			Assert.True(game.RunUntil(() => (clock = Math.Max(clock, Clock(1))) > 0 && State == "PassivePlayerTurnState", 2500), string.Join("\n", game.Exceptions));
+			Assert.True(clock > 0.95f, "clock " + clock);
+			Assert.Empty(game.Exceptions);
 		}
 	}
 }
