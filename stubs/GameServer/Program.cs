@@ -22,6 +22,8 @@ namespace GameServer
 			using (Server server = new Server())
 			{
 				server.Start(port);
+				// The start popup config.list hands out, as the game's server is configured with one: DARBLES_START_POPUP holds its JSON.
+				server.State.StartPopup = Server.ParseObject(Environment.GetEnvironmentVariable("DARBLES_START_POPUP") ?? "null");
 				Console.WriteLine("GameServer --> http://127.0.0.1:" + server.Port + "/api/, assets " + server.AssetsHost + ", live 127.0.0.1:" + server.LivePort);
 				Console.WriteLine("GameServer --> the game reaches it with build mode CUSTOM and PlayerPrefs customServerIP = 127.0.0.1:" + server.Port);
 				stop.Wait();

@@ -13,6 +13,13 @@ namespace GameServer
 		public readonly Dictionary<string, LiveTicket> LiveTickets = new Dictionary<string, LiveTicket>();
 		/// <summary>Mails the server sent (reg.emailPassword): address and text.</summary>
 		public readonly List<KeyValuePair<string, string>> Outbox = new List<KeyValuePair<string, string>>();
+		/// <summary>Settings config.list hands out (issue 11): the start popup (null: none), the level that shows the recovery popup,
+		/// the levels that ask for a rating, and the store page the rating opens.</summary>
+		public System.Text.Json.Nodes.JsonObject StartPopup;
+		public int RecoveryPopupLevel = 3;
+		public uint[] RatingPromptLevels = { 4 };
+		public string AndroidStore = "market://details?id=com.darbles.game";
+
 		/// <summary>The salt handed out in every reg.* answer; the client signs authenticated bodies with it (header lgs).</summary>
 		public readonly string Lgc = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant() + "1";
 
@@ -107,6 +114,17 @@ namespace GameServer
 		public readonly List<string> Groups = new List<string>();
 		/// <summary>The counters user.stats answers (battleCount, battleWins, "tierWins:&lt;tier&gt;", ...); a missing one is 0.</summary>
 		public readonly Dictionary<string, long> Stats = new Dictionary<string, long>();
+
+		// Home and account (issue 11): rewards waiting for store.redeemRewards (StarReward objects), quests, linked sign-ins, the rating and the language.
+		public readonly List<System.Text.Json.Nodes.JsonObject> QueuedStarRewards = new List<System.Text.Json.Nodes.JsonObject>();
+		/// <summary>Progress by quest id; a quest is complete when its progress reaches the quest's maxProgress.</summary>
+		public readonly Dictionary<string, int> QuestProgress = new Dictionary<string, int>();
+		/// <summary>Quests whose reward is redeemed (a repeatable one starts again from 0).</summary>
+		public readonly List<string> QuestsCompleted = new List<string>();
+		public string FacebookId = string.Empty;
+		public string GooglePlayId = string.Empty;
+		public bool Reviewed;
+		public string Language = string.Empty;
 
 		int m_LastShooter;
 

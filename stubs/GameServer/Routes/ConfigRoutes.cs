@@ -26,6 +26,12 @@ namespace GameServer
 				["staticVersions"] = call.Catalog.StaticVersions.DeepClone(),
 				["ratingPromptLevels"] = new JsonArray()
 			};
+			foreach (uint level in call.State.RatingPromptLevels)
+				settings["ratingPromptLevels"].AsArray().Add(level);
+			settings["recoveryPopupLevel"] = call.State.RecoveryPopupLevel;
+			settings["androidStore"] = call.State.AndroidStore;
+			if (call.State.StartPopup != null)
+				settings["startPopup"] = call.State.StartPopup.DeepClone();
 			return Reply.Ok(new JsonObject { ["settings"] = settings });
 		}
 

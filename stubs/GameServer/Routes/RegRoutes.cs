@@ -7,7 +7,7 @@ namespace GameServer
 	public static class RegRoutes
 	{
 		/// <summary>The name length CRegistrationEmail allows.</summary>
-		const int NAME_LIMIT = 16;
+		internal const int NAME_LIMIT = 16;
 
 		public static void Add(Server server)
 		{
@@ -20,7 +20,7 @@ namespace GameServer
 			server.Add("reg.emailPassword", EmailPassword, false);
 		}
 
-		static bool IsEmail(string email)
+		internal static bool IsEmail(string email)
 		{
 			int at = email == null ? -1 : email.IndexOf('@');
 			return at > 0 && email.IndexOf('.', at) > at + 1 && !email.EndsWith(".") && email.IndexOf(' ') < 0;
@@ -112,7 +112,7 @@ namespace GameServer
 		}
 
 		// The email's name, numbered when another account has it.
-		static string FreeName(GameState state, string wanted)
+		internal static string FreeName(GameState state, string wanted)
 		{
 			wanted = wanted.Length > NAME_LIMIT - 3 ? wanted.Substring(0, NAME_LIMIT - 3) : wanted;
 			string name = wanted;

@@ -50,7 +50,9 @@ namespace GameServer
 
 		static Reply GetWithStats(Call call)
 		{
+			bool freeShooter = AccountRoutes.FreeShooter(call);
 			JsonObject reply = UserReply(call.Account);
+			reply["freeShooter"] = freeShooter;
 			reply["userStats"] = StatsJson(call.Account);
 			return Reply.Ok(reply);
 		}
@@ -72,7 +74,7 @@ namespace GameServer
 			JsonArray groups = new JsonArray();
 			foreach (string group in account.Groups)
 				groups.Add(group);
-			return new JsonObject
+			JsonObject user = new JsonObject
 			{
 				["oid"] = account.Oid,
 				["email"] = account.Email,
@@ -92,6 +94,8 @@ namespace GameServer
 				["leadShooter"] = lead == null ? new JsonObject() : ShooterJson(lead),
 				["groups"] = groups
 			};
+			AccountRoutes.AddUserFields(user, account);
+			return user;
 		}
 
 		/// <summary>The inventory object of User.ReadInventoryObject.</summary>

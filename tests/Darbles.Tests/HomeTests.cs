@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json.Nodes;
+using GameServer;
+using UnityEngine;
+using Xunit;
+
+namespace Darbles.Tests
+{
+	/// <summary>Home and account (issue 11): the Lobby's rewards and popups, settings, profile, log out, Facebook and Google Play, rating,
+	/// recovery email, quests, level-up and collection notices.</summary>
+	public class HomeTests : IDisposable
+	{
+		readonly Server m_Server = new Server();
+		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
+
+		public HomeTests() { m_Server.Start(0); }
+
+		public void Dispose()
+		{
+			m_Server.Dispose();
+			try { Directory.Delete(m_Data, true); } catch (IOException) { }
+		}
+
+		void Run(string body, string data = null) { Game.Run(GetType(), body, m_Server, data ?? m_Data); }
+
+		Account Bob { get { lock (m_Server.State) return m_Server.State.FindByName("Bob"); } }
+
+		static Account Me(Server server) { lock (server.State) return server.State.FindByName(User.Me.Name); }
+
+		static void Register(Server server, string data) { Game.ToLobby(server, data, "Bob"); }
+
+		/// <summary>The next start of the saved account, up to the Lobby.</summary>
+		static Game NextStart(Server server, string data)
+		{
+			var game = new Game(data, server);
+			game.ConfirmServer();
+			game.Click("Splash/SkipButton");
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			return game;
+		}
+
+		static bool Popup(Game game, string path) { return game.Shows("PopupManager/" + path); }
+
+		// ---- 1. Home ----
+
+		[Fact]
+		public void LobbyRedeemsQueuedStarRewardsInTheirPopups()
+		{
+			Run(nameof(Register));
+			Account bob = Bob;
+			lock (m_Server.State)
+			{
+				foreach (JsonNode reward in JsonNode.Parse("[{\"rewardType\": \"Cyvavel\", \"quantity\": 250}, {\"rewardType\": \"Premium\", \"quantity\": 5}, {\"rewardType\": \"Gacha\", \"itemId\": \"pod-basic\"}]").AsArray())
+					bob.QueuedStarRewards.Add(reward.DeepClone().AsObject());
+				bob.Lead.ReadyAt = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds();
+			}
+			Run(nameof(RewardsFlow));
+		}
+
+		static void RewardsFlow(Server server, string data)
+		{
+			Game game = NextStart(server, data);
+			Assert.True(game.Shows("Lobby/BattleSelectArea/tier-1"));
+
+			// all shooters under repair: the server hands the starting shooter again
+			Assert.True(Popup(game, "FreeShooterPopup(Clone)"), string.Join("\n", game.Log));
+			game.Click("PopupManager/FreeShooterPopup(Clone)/OkayButton");
+
+			Assert.True(Popup(game, "DarbleRewardPopup(Clone)"));
+			Assert.Equal("You earned 250 cyvavel!", game.Text("PopupManager/DarbleRewardPopup(Clone)/BodyLabel"));
+			game.Click("PopupManager/DarbleRewardPopup(Clone)/OkayButton");
+			Assert.True(Popup(game, "BonusPopup(Clone)"));
+			Assert.Equal("You earned 5 cubes!", game.Text("PopupManager/BonusPopup(Clone)/BodyLabel"));
+			game.Click("PopupManager/BonusPopup(Clone)/Button1");
+			Assert.True(game.RunUntil(() => game.Text("Lobby/HeaderBar/CyvavelButton/Count") == "750"));
+			Assert.Equal("15", game.Text("Lobby/HeaderBar/CubezButton/Count"));
+
+			Assert.True(Popup(game, "DialogPopup(Clone)"));
+			Assert.Equal("You earned a Basic Pod!", game.Text("PopupManager/DialogPopup(Clone)/BodyLabel"));
+			game.Click("PopupManager/DialogPopup(Clone)/Button1");
+			GachaScreen.InitData gacha = DataStore.Get<GachaScreen.InitData>("gachaInitData");
+			Assert.Equal("pod-basic", gacha.Gacha.ItemId);
+			Assert.True(game.RunUntil(() => Application.loadedLevelName == "Gacha"));
+			Account bob = Me(server);
+			lock (server.State)
+			{
+				Assert.Empty(bob.QueuedStarRewards);
+				Assert.Equal(750u, bob.Cyvavel);
+				Assert.Equal(bob.Shooters[bob.Shooters.Count - 1].ShooterId, gacha.ShooterWon);
+			}
+		}
+
+		[Fact]
+		public void StartPopupCopiesTheInviteLinkAndShowsAgainOnlyAfterItsCooldown_HeaderAndBackKey()
+		{
+			Run(nameof(Register));
+			lock (m_Server.State)
+				m_Server.State.StartPopup = (JsonObject)JsonNode.Parse("{\"itemId\": \"invite\", \"popupType\": \"link\", \"title\": \"Invite friends\", \"text\": \"Share your link!\", \"image\": \"start/invite.png\", \"actionInfo\": \"\", \"cooldown\": 60}");
+			Run(nameof(StartPopupFlow));
+			Run(nameof(HeaderFlow));
+			Run(nameof(CooldownPassedFlow));
+		}
+
+		static void StartPopupFlow(Server server, string data)
+		{
+			Game game = NextStart(server, data);
+			Assert.True(Popup(game, "StartPopup(Clone)"));
+			Assert.Equal("Invite friends", game.Text("PopupManager/StartPopup(Clone)/TitleLabel"));
+			game.Click("PopupManager/StartPopup(Clone)/Button");
+			Assert.True(Popup(game, "ToastPopup(Clone)"), string.Join("\n", game.Log));
+			Assert.Equal("http://127.0.0.1:" + server.Port + "/invite/" + User.Me.Uid, GUIUtility.systemCopyBuffer);
+
+			// the planet's rewards a star
+			game.Click("Lobby/BattleSelectArea/tier-1/InfoButton");
+			Assert.True(game.Shows("TierRewardWindow(Clone)/Reward1"));
+			Assert.Equal("250", game.Text("TierRewardWindow(Clone)/Reward1/CurrencyLabel"));
+			Assert.Equal("Basic\nPod", game.Text("TierRewardWindow(Clone)/Reward3/PodLabel"));
+			Assert.True(game.RunUntil(() => !Host.Player.Find("TierRewardWindow(Clone)").GetComponent<TweenAlpha>().enabled));
+			game.Click("TierRewardWindow(Clone)/CloseButton");
+			Assert.True(game.RunUntil(() => Host.Player.Find("TierRewardWindow(Clone)") == null));
+
+			// the back key on the Lobby asks to quit
+			Host.Player.Command("key Escape");
+			Assert.True(Popup(game, "ArceeMessageConfirmPopup(Clone)"));
+			Assert.Equal("Do you want to leave Darbles?", game.Text("PopupManager/ArceeMessageConfirmPopup(Clone)/BodyLabel"));
+			game.Click("PopupManager/ArceeMessageConfirmPopup(Clone)/Button2");
+			Assert.Equal("Lobby", Application.loadedLevelName);
+		}
+
+		static void HeaderFlow(Server server, string data)
+		{
+			Game game = NextStart(server, data);
+			game.RunUntil(() => false, 100);
+			Assert.Null(Host.Player.Find("PopupManager/StartPopup(Clone)"));
+			game.Click("Lobby/HeaderBar/CubezButton");
+			Assert.Equal("Cubes", DataStore.Get<string>("targetShop"));
+			Assert.True(game.RunUntil(() => Application.loadedLevelName == "Buy"));
+		}
+
+		static void CooldownPassedFlow(Server server, string data)
+		{
+			var game = new Game(data, server);
+			PlayerPrefs.SetString("invite_lastSeen", DateTimeOffset.UtcNow.AddMinutes(-61).ToUnixTimeMilliseconds().ToString());
+			game.ConfirmServer();
+			game.Click("Splash/SkipButton");
+			Assert.True(game.Reach("Lobby"));
+			Assert.True(Popup(game, "StartPopup(Clone)"));
+		}
+	}
+}
