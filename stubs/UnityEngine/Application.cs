@@ -53,7 +53,10 @@ namespace UnityEngine
 		public static void LoadLevel(string name) { PlayerLoop.RequestLevel(name); }
 		public static AsyncOperation LoadLevelAsync(string levelName) { return PlayerLoop.RequestLevel(levelName); }
 
-		public static void OpenURL(string url) { Debug.Log("Application.OpenURL(" + url + ")"); }
+		/// <summary>Every url the game opened since the start, for a test to read.</summary>
+		public static readonly System.Collections.Generic.List<string> openedURLs = new System.Collections.Generic.List<string>();
+
+		public static void OpenURL(string url) { openedURLs.Add(url); Debug.Log("Application.OpenURL(" + url + ")"); }
 
 		public static void Quit()
 		{
@@ -74,6 +77,7 @@ namespace UnityEngine
 			s_PersistentDataPath = null;
 			loadedLevelName = "";
 			logMessageReceived = null;
+			openedURLs.Clear();
 			targetFrameRate = -1;
 		}
 	}

@@ -148,5 +148,47 @@ namespace Darbles.Tests
 			Assert.True(game.Reach("Lobby"));
 			Assert.True(Popup(game, "StartPopup(Clone)"));
 		}
+
+		// ---- 2. Settings ----
+
+		[Fact]
+		public void SettingsToggleSoundPickTheLanguageOpenLinksAndCredits() { Run(nameof(SettingsFlow)); }
+
+		static void SettingsFlow(Server server, string data)
+		{
+			Game game = Game.ToLobby(server, data, "Bob");
+			game.Click("Lobby/SettingsDropdown/SoundButton");
+			Assert.True(SoundManager.SoundMuted);
+			game.Click("Lobby/SettingsDropdown/SettingsButton");
+			Assert.True(game.Reach("Settings"), string.Join("\n", game.Log));
+			Assert.Equal("Sound off", game.Text("Settings/SoundLabel"));
+			game.Click("Settings/SoundButton");
+			Assert.Equal("Sound on", game.Text("Settings/SoundLabel"));
+			game.Click("Settings/MusicButton");
+			Assert.Equal("Music off", game.Text("Settings/MusicLabel"));
+			Assert.True(SoundManager.MusicMuted);
+
+			game.Click("Settings/LangButton");
+			game.Click("Settings/LangPop/French");
+			Assert.Equal("French", UserPreferences.Lang);
+			Assert.Equal("French", Localization.language);
+			Assert.True(game.RunUntil(() => { lock (server.State) return Me(server).Language == "fr"; }));
+			game.Click("Settings/LangPop/CloseButton");
+			Assert.True(game.RunUntil(() => Host.Player.Find("Settings/CountryFlag").GetComponent<UI2DSprite>().sprite2D != null));
+
+			game.Click("Settings/PoliciesButton");
+			game.Click("Settings/TermsButton");
+			game.Click("Settings/SupportButton");
+			Assert.Equal(new[] { "https://legal.example/info/PrivacyPolicy.html", "https://legal.example/info/TermsofService.html" }, Application.openedURLs.GetRange(0, 2));
+			Assert.StartsWith("mailto:support@legal.example?subject=", Application.openedURLs[2]);
+
+			game.Click("Settings/CreditsButton");
+			Assert.True(game.Reach("Credits"));
+			Host.Player.Command("key Escape");
+			Assert.True(game.Reach("Settings"));
+			game.Click("Settings/HeaderBar/BackButton");
+			Assert.True(game.Reach("Lobby"));
+			Assert.Empty(game.Exceptions);
+		}
 	}
 }
