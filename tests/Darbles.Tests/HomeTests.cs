@@ -190,5 +190,82 @@ namespace Darbles.Tests
 			Assert.True(game.Reach("Lobby"));
 			Assert.Empty(game.Exceptions);
 		}
+
+		// ---- 3. Profile ----
+
+		[Fact]
+		public void ProfileShowsTheStatsAndRenames_ATakenNameIsRefused()
+		{
+			Run(nameof(Register));
+			lock (m_Server.State)
+			{
+				m_Server.State.CreateAccount("Ann", null, null, m_Server.Catalog);
+				foreach (KeyValuePair<string, long> stat in new Dictionary<string, long> { { "battleCount", 10 }, { "battleWins", 4 }, { "battleWinStreak", 2 }, { "knockoutWins", 3 } })
+					Bob.Stats[stat.Key] = stat.Value;
+			}
+			Run(nameof(ProfileFlow));
+		}
+
+		static void ProfileFlow(Server server, string data)
+		{
+			Game game = NextStart(server, data);
+			game.Click("Lobby/ProfileButton");
+			Assert.True(game.Reach("Profile"));
+			Assert.Equal("Bob", game.Text("Profile/UserName"));
+			Assert.Equal("1", game.Text("Profile/LevelLabel"));
+			Assert.True(game.RunUntil(() => game.Text("Profile/WinLossLabel") == "4 / 6"));
+			Assert.Equal("40%", game.Text("Profile/WinPercentLabel"));
+			Assert.Equal("2", game.Text("Profile/WinStreakLabel"));
+
+			game.Click("Profile/UserNameButton");
+			game.Type("Profile/UserNameInput", "Bobby");
+			Assert.True(game.RunUntil(() => game.Text("Profile/UserName") == "Bobby"));
+			lock (server.State)
+				Assert.NotNull(server.State.FindByName("Bobby"));
+			string name = null;
+			User.GetPlayerInfo(user => name = user.Name);
+			Assert.True(game.RunUntil(() => name == "Bobby"));
+
+			game.Click("Profile/UserNameButton");
+			game.Type("Profile/UserNameInput", "Ann");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ErrorPopup(Clone)/BodyLabel") == "That name is taken."));
+			Assert.Equal("Bobby", game.Text("Profile/UserName"));
+
+			game.Click("Profile/HomeButton");
+			Assert.True(game.Reach("Lobby"));
+			game.Click("Lobby/ProfileButton");
+			Assert.True(game.Reach("Profile"));
+			game.Click("Profile/BuyButton");
+			Assert.Equal("Shooters", DataStore.Get<string>("targetShop"));
+			Assert.True(game.RunUntil(() => Application.loadedLevelName == "Buy"));
+		}
+
+		// ---- 4. Log out ----
+
+		[Fact]
+		public void LogOutForgetsTheAccountAndTheNextStartAsksToRegister() { Run(nameof(LogoutFlow)); Run(nameof(AfterLogoutFlow)); }
+
+		static void LogoutFlow(Server server, string data)
+		{
+			Game game = Game.ToLobby(server, data, "Bob");
+			game.Click("Lobby/SettingsDropdown/SettingsButton");
+			Assert.True(game.Reach("Settings"));
+			game.Click("Settings/LogoutButton");
+			Assert.True(Popup(game, "ArceeConfirmPopup(Clone)"));
+			Assert.Equal("Do you want to log out?", game.Text("PopupManager/ArceeConfirmPopup(Clone)/BodyLabel"));
+			game.Click("PopupManager/ArceeConfirmPopup(Clone)/Button1");
+			Assert.True(game.Reach("Registration"), string.Join("\n", game.Log));
+			Assert.True(string.IsNullOrEmpty(UserPreferences.Oid));
+			Assert.Null(User.Me);
+			Assert.False(Directory.Exists(Path.Combine(data, "cache/CUSTOM/Temp")) && Directory.GetFiles(Path.Combine(data, "cache/CUSTOM/Temp"), "*", SearchOption.AllDirectories).Length > 0);
+		}
+
+		static void AfterLogoutFlow(Server server, string data)
+		{
+			var game = new Game(data, server);
+			game.ConfirmServer();
+			game.Click("Splash/SkipButton");
+			Assert.True(game.Reach("Registration"));
+		}
 	}
 }
