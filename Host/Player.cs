@@ -20,11 +20,11 @@ namespace Host
 
 		/// <summary>Starts the player on its first scene, Splash unless another is named. DARBLES_SERVER ("127.0.0.1:5000") points CSplash's own
 		/// custom-server setting at a server on this machine, as a user would enter it on the Splash. The geo-IP service
-		/// that the game asks is not here: unless DARBLES_HOSTS says otherwise, it points at a closed port of this machine.</summary>
+		/// that the game asks is not here, nor Facebook's picture host: unless DARBLES_HOSTS says otherwise, they point at a closed port of this machine.</summary>
 		public static void Start(string scene = "Splash")
 		{
 			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DARBLES_HOSTS")))
-				Environment.SetEnvironmentVariable("DARBLES_HOSTS", "geoip.nekudo.com=127.0.0.1:9");
+				Environment.SetEnvironmentVariable("DARBLES_HOSTS", "geoip.nekudo.com=127.0.0.1:9,graph.facebook.com=127.0.0.1:9");
 			string server = Environment.GetEnvironmentVariable("DARBLES_SERVER");
 			if (!string.IsNullOrEmpty(server))
 			{

@@ -267,5 +267,54 @@ namespace Darbles.Tests
 			game.Click("Splash/SkipButton");
 			Assert.True(game.Reach("Registration"));
 		}
+
+		// ---- 5. Facebook ----
+
+		[Fact]
+		public void FacebookLogsInFromRegistrationAndLinksFromSettings_ACancelledLogInStays()
+		{
+			Run(nameof(FacebookRegistrationFlow));
+			Run(nameof(FacebookLinkFlow), Path.Combine(m_Data, "another-device"));
+		}
+
+		static void FacebookRegistrationFlow(Server server, string data)
+		{
+			Game game = Game.ToRegistration(server, data);
+			game.Click("Registration/FacebookButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ErrorPopup(Clone)/BodyLabel") == "Unable to log in. Please try again."));
+			Assert.Equal("Registration", Application.loadedLevelName);
+
+			Facebook.Unity.FB.SignInForTest("fb-100", "Fay Book", "fay@example.com");
+			Assert.True(game.RunUntil(() => Host.Player.Find("Registration/FacebookButton").GetComponent<UIButton>().isEnabled));
+			game.Click("Registration/FacebookButton");
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			lock (server.State)
+			{
+				Account fay = server.State.FindByEmail("fay@example.com");
+				Assert.Equal("fb-100", fay.FacebookId);
+				Assert.Equal(fay.Oid, User.Me.Uid);
+				Assert.Equal("https://graph.facebook.com/fb-100/picture?type=large", fay.Pict);
+			}
+		}
+
+		static void FacebookLinkFlow(Server server, string data)
+		{
+			Game game = Game.ToLobby(server, data, "Bob");
+			game.Click("Lobby/SettingsDropdown/SettingsButton");
+			Assert.True(game.Reach("Settings"));
+			Assert.Equal("Log in with Facebook", game.Text("Settings/FacebookButton/FacebookLabel"));
+			Facebook.Unity.FB.SignInForTest("fb-200", "Bob Book", "");
+			game.Click("Settings/FacebookButton");
+			Assert.True(game.RunUntil(() => game.Text("Settings/FacebookButton/FacebookLabel") == "Log out"), string.Join("\n", game.Log));
+			lock (server.State)
+				Assert.Equal("fb-200", Me(server).FacebookId);
+
+			game.Click("Settings/FacebookButton");
+			Assert.True(Popup(game, "ArceeConfirmPopup(Clone)"));
+			Assert.Equal("Do you want to log out of Facebook?", game.Text("PopupManager/ArceeConfirmPopup(Clone)/BodyLabel"));
+			game.Click("PopupManager/ArceeConfirmPopup(Clone)/Button1");
+			Assert.Equal("Log in with Facebook", game.Text("Settings/FacebookButton/FacebookLabel"));
+			Assert.False(FacebookManager.IsLoggedIn);
+		}
 	}
 }
