@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Social and its SocialPlatforms interfaces as on a desktop player: nobody is signed in, Authenticate and reports answer false, loads answer empty arrays.
+// Stand-in for UnityEngine.Social and its SocialPlatforms interfaces as on a desktop player: nobody is signed in, Authenticate and reports answer false, loads answer empty arrays;
+// unless a test's own call (Social.SignInForTest) signs a player in: then Authenticate signs that player in.
 using System;
 using UnityEngine.SocialPlatforms;
 
@@ -30,16 +31,25 @@ namespace UnityEngine
 	{
 		class LocalUser : ILocalUser
 		{
-			public string userName { get { return ""; } }
-			public string id { get { return ""; } }
+			internal string m_Id, m_Name;
+
+			public string userName { get { return authenticated ? m_Name : ""; } }
+			public string id { get { return authenticated ? m_Id : ""; } }
 			public Texture2D image { get { return null; } }
-			public bool authenticated { get { return false; } }
+			public bool authenticated { get; private set; }
 			public IUserProfile[] friends { get { return new IUserProfile[0]; } }
-			public void Authenticate(Action<bool> callback) { callback?.Invoke(false); }
+			public void Authenticate(Action<bool> callback) { authenticated = m_Id != null; callback?.Invoke(authenticated); }
 			public void LoadFriends(Action<bool> callback) { callback?.Invoke(false); }
 		}
 
-		static readonly ILocalUser s_LocalUser = new LocalUser();
+		static readonly LocalUser s_LocalUser = new LocalUser();
+
+		/// <summary>A test's own call: the player whom the next Authenticate signs in.</summary>
+		public static void SignInForTest(string id, string userName)
+		{
+			s_LocalUser.m_Id = id;
+			s_LocalUser.m_Name = userName;
+		}
 
 		public static ILocalUser localUser { get { return s_LocalUser; } }
 

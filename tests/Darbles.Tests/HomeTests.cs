@@ -316,5 +316,43 @@ namespace Darbles.Tests
 			Assert.Equal("Log in with Facebook", game.Text("Settings/FacebookButton/FacebookLabel"));
 			Assert.False(FacebookManager.IsLoggedIn);
 		}
+
+		// ---- 6. Google Play ----
+
+		[Fact]
+		public void GooglePlaySignsInFromRegistrationAndLinksFromSettings_NobodySignedInShowsTheGameMessage()
+		{
+			Run(nameof(GooglePlayRegistrationFlow));
+			Run(nameof(GooglePlayLinkFlow), Path.Combine(m_Data, "another-device"));
+		}
+
+		static void GooglePlayRegistrationFlow(Server server, string data)
+		{
+			Game game = Game.ToRegistration(server, data);
+			game.Click("Registration/GPButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ErrorPopup(Clone)/BodyLabel") == "Could not sign in to Google Play."));
+			Assert.Equal("Registration", Application.loadedLevelName);
+
+			Social.SignInForTest("gp-300", "Gail");
+			Assert.True(game.RunUntil(() => Host.Player.Find("Registration/GPButton").GetComponent<UIButton>().isEnabled));
+			game.Click("Registration/GPButton");
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			lock (server.State)
+				Assert.Equal("gp-300", server.State.FindByName("Gail").GooglePlayId);
+			Assert.Equal("Gail", User.Me.Name);
+		}
+
+		static void GooglePlayLinkFlow(Server server, string data)
+		{
+			Game game = Game.ToLobby(server, data, "Bob");
+			game.Click("Lobby/SettingsDropdown/SettingsButton");
+			Assert.True(game.Reach("Settings"));
+			Social.SignInForTest("gp-400", "Bobby Play");
+			game.Click("Settings/GCButton");
+			Assert.True(game.RunUntil(() => game.Text("Settings/GCLoggedIn/GCLoggedInLabel") == "Bobby Play"), string.Join("\n", game.Log));
+			Assert.Null(Host.Player.Find("Settings/GCButton"));
+			lock (server.State)
+				Assert.Equal("gp-400", Me(server).GooglePlayId);
+		}
 	}
 }
