@@ -31,10 +31,12 @@ namespace Darbles.Tests
 
 		static void Register(Server server, string data) { Game.ToLobby(server, data, "Bob"); }
 
-		/// <summary>The next start of the saved account, up to the Lobby.</summary>
-		static Game NextStart(Server server, string data)
+		/// <summary>The next start of the saved account, up to the Lobby (with PlayerPrefs need_rate set first, if asked).</summary>
+		static Game NextStart(Server server, string data, bool needRate = false)
 		{
 			var game = new Game(data, server);
+			if (needRate)
+				PlayerPrefs.SetInt("need_rate", 1);
 			game.ConfirmServer();
 			game.Click("Splash/SkipButton");
 			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
@@ -353,6 +355,62 @@ namespace Darbles.Tests
 			Assert.Null(Host.Player.Find("Settings/GCButton"));
 			lock (server.State)
 				Assert.Equal("gp-400", Me(server).GooglePlayId);
+		}
+
+		// ---- 7. Rating ----
+
+		[Fact]
+		public void RatingPromptAtARatingLevel_RateLaterAndNever()
+		{
+			Run(nameof(Register));
+			lock (m_Server.State)
+			{
+				m_Server.State.RecoveryPopupLevel = 0;
+				Bob.Exp = 600;
+			}
+			Run(nameof(RateFlow));
+			Run(nameof(LaterFlow));
+			Run(nameof(NeverFlow));
+			Run(nameof(NeverAgainFlow));
+		}
+
+		static void RateFlow(Server server, string data)
+		{
+			Game game = NextStart(server, data);
+			Assert.Equal(4u, User.Me.Level);
+			Assert.True(Popup(game, "RatingPromptPopup(Clone)"));
+			game.Click("PopupManager/RatingPromptPopup(Clone)/RateButton");
+			Assert.Contains("market://details?id=com.darbles.game", Application.openedURLs);
+			Assert.Equal(0, PlayerPrefs.GetInt("need_rate"));
+			Assert.True(game.RunUntil(() => Host.Player.Find("PopupManager/RatingPromptPopup(Clone)") == null));
+			lock (server.State)
+				Assert.True(Me(server).Reviewed);
+		}
+
+		static void LaterFlow(Server server, string data)
+		{
+			Game game = NextStart(server, data, true);
+			Assert.True(Popup(game, "RatingPromptPopup(Clone)"));
+			game.Click("PopupManager/RatingPromptPopup(Clone)/LaterButton");
+			Assert.Equal(0, PlayerPrefs.GetInt("need_rate"));
+			Assert.False(PlayerPrefs.HasKey("never_rate"));
+		}
+
+		static void NeverFlow(Server server, string data)
+		{
+			Game game = NextStart(server, data, true);
+			Assert.True(Popup(game, "RatingPromptPopup(Clone)"));
+			game.Click("PopupManager/RatingPromptPopup(Clone)/NeverButton");
+			Assert.Equal(1, PlayerPrefs.GetInt("never_rate"));
+			Assert.True(game.RunUntil(() => Host.Player.Find("PopupManager/RatingPromptPopup(Clone)") == null));
+			PlayerPrefs.Save();
+		}
+
+		static void NeverAgainFlow(Server server, string data)
+		{
+			Game game = NextStart(server, data, true);
+			game.RunUntil(() => false, 100);
+			Assert.Null(Host.Player.Find("PopupManager/RatingPromptPopup(Clone)"));
 		}
 	}
 }
