@@ -412,5 +412,62 @@ namespace Darbles.Tests
 			game.RunUntil(() => false, 100);
 			Assert.Null(Host.Player.Find("PopupManager/RatingPromptPopup(Clone)"));
 		}
+
+		// ---- 8. Recovery email ----
+
+		[Fact]
+		public void RecoveryEmailIsAddedOnceAndLogsIn_AMalformedOrTakenEmailIsRefused()
+		{
+			Run(nameof(Register));
+			lock (m_Server.State)
+				Bob.Exp = 300;
+			Run(nameof(RecoveryFlow));
+			Run(nameof(EmailLoginFlow), Path.Combine(m_Data, "another-device"));
+
+			foreach (string[] refused in new[] { new[] { "Carl", "bob@example.com", "That email can't be added to your account." }, new[] { "Dan", "dan@example", "That email address is not valid." } })
+			{
+				string device = Path.Combine(m_Data, refused[0]);
+				Game.Run(GetType(), nameof(RegisterAs), m_Server, device, refused[0]);
+				lock (m_Server.State)
+					m_Server.State.FindByName(refused[0]).Exp = 300;
+				Game.Run(GetType(), nameof(RefusedEmailFlow), m_Server, device, refused[1], refused[2]);
+			}
+		}
+
+		static void RegisterAs(Server server, string data, string name) { Game.ToLobby(server, data, name); }
+
+		static void RecoveryFlow(Server server, string data)
+		{
+			Game game = NextStart(server, data);
+			Assert.True(Popup(game, "RecoveryPopup(Clone)"));
+			game.Type("PopupManager/RecoveryPopup(Clone)/EmailInput", "Bob@Example.com");
+			Assert.True(game.RunUntil(() => UserPreferences.Email == "bob@example.com"), string.Join("\n", game.Log));
+			Assert.True(UserPreferences.RecoveryShown);
+			lock (server.State)
+				Assert.Equal("bob@example.com", Me(server).Email);
+		}
+
+		static void EmailLoginFlow(Server server, string data)
+		{
+			Game game = Game.ToRegistration(server, data);
+			game.Type("Registration/UserNameInput", "bob@example.com");
+			Assert.True(game.RunUntil(() => game.Text("Registration/WelcomeLabel") == "bob@example.com"));
+			string password;
+			lock (server.State)
+				password = server.State.FindByEmail("bob@example.com").Password;
+			game.Type("Registration/PasswordInput", password);
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			Assert.Equal("Bob", User.Me.Name);
+		}
+
+		static void RefusedEmailFlow(Server server, string data, string email, string message)
+		{
+			Game game = NextStart(server, data);
+			Assert.True(Popup(game, "RecoveryPopup(Clone)"));
+			game.Type("PopupManager/RecoveryPopup(Clone)/EmailInput", email);
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ErrorPopup(Clone)/BodyLabel") == message));
+			lock (server.State)
+				Assert.Equal("", Me(server).Email);
+		}
 	}
 }

@@ -68,16 +68,16 @@ public class RecoveryPopup : PopupBase {
         m_email = m_email.ToLower();
 		if(CVersion.isValidServerVersion())
 		{
-			RegNet.CheckEmail(UserPreferences.Email, delegate(NetworkException error, JSONObject result)		
+			RegNet.CheckEmail(m_email, delegate(NetworkException error, JSONObject result)		
 				{
 					if(error == null)
 					{
-                        if (result.Get("emailAvailable", false))
+                        if (!result.Get("emailAvailable", false))
                         {
                             m_email = string.Empty;
                             EmailInput.value = string.Empty;
                             Close();
-                            string err = error.Code;
+                            string err = "emailAvailable == FALSE";
                             PopupManager.SpawnError("addEmailError", null, 2, err);
                             setButtonsEnabled(true);
                         }
@@ -104,7 +104,14 @@ public class RecoveryPopup : PopupBase {
 				                });
                         }
 					}
-					
+					else
+					{
+						m_email = string.Empty;
+						EmailInput.value = string.Empty;
+						Close();
+						PopupManager.SpawnError("invalidEmailAddress", null, 2, error.Code);
+						setButtonsEnabled(true);
+					}
 				});
 		}
 		else
