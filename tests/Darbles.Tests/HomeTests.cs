@@ -45,6 +45,12 @@ namespace Darbles.Tests
 
 		static bool Popup(Game game, string path) { return game.Shows("PopupManager/" + path); }
 
+		/// <summary>The popup is up and its entry animation done, as a user sees it before tapping in it.</summary>
+		static bool PopupUp(Game game, string path)
+		{
+			return Popup(game, path) && game.RunUntil(() => !Host.Player.Find("PopupManager/" + path).GetComponent<TweenAlpha>().enabled);
+		}
+
 		// ---- 1. Home ----
 
 		[Fact]
@@ -468,6 +474,67 @@ namespace Darbles.Tests
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/ErrorPopup(Clone)/BodyLabel") == message));
 			lock (server.State)
 				Assert.Equal("", Me(server).Email);
+		}
+
+		// ---- 9. Quests ----
+
+		[Fact]
+		public void AnInvitedPlayerCompletesTheInviteQuest_ClaimedOnce_AndTheInviteSharesItsLink()
+		{
+			Run(nameof(Register));
+			Run(nameof(InvitedFlow), Path.Combine(m_Data, "friend"));
+			lock (m_Server.State)
+				Assert.Equal(1, Bob.QuestProgress["quest-invite-1"]);
+			Run(nameof(QuestFlow));
+		}
+
+		static void InvitedFlow(Server server, string data)
+		{
+			Game game = Game.ToRegistration(server, data);
+			string bob;
+			lock (server.State)
+				bob = server.State.FindByName("Bob").Oid;
+			DataStore.Add("inviteUrl", "http://127.0.0.1:" + server.Port + "/invite/" + bob);
+			game.Type("Registration/UserNameInput", "Ann");
+			Assert.True(game.Reach("Lobby"));
+		}
+
+		static void QuestFlow(Server server, string data)
+		{
+			Game game = NextStart(server, data);
+			Assert.True(game.RunUntil(() => Host.Player.Find("Lobby/QuestsPanel/Quest1/Complete").GetComponent<UIWidget>().alpha == 1));
+			Assert.Equal("Complete! +250", game.Text("Lobby/QuestsPanel/Quest1/Complete/CompleteLabel"));
+			game.Click("Lobby/QuestsPanel/Quest1");
+			Assert.True(Popup(game, "DarbleRewardPopup(Clone)"));
+			Assert.Equal("You earned 250!", game.Text("PopupManager/DarbleRewardPopup(Clone)/BodyLabel"));
+			Assert.True(game.RunUntil(() => game.Text("Lobby/HeaderBar/CyvavelButton/Count") == "750"));
+			game.Click("PopupManager/DarbleRewardPopup(Clone)/OkayButton");
+			Assert.True(game.RunUntil(() => Host.Player.Find("Lobby/QuestsPanel/Quest1/Complete").GetComponent<UIWidget>().alpha == 0));
+			NetworkException again = null;
+			User.Me.RedeemQuest("quest-invite-1", (ex, json) => again = ex);
+			Assert.True(game.RunUntil(() => again != null));
+			lock (server.State)
+				Assert.Equal(750u, Me(server).Cyvavel);
+
+			// not complete: the invite, shared by each channel of share.json
+			const string POPUP = "PopupManager/FriendQuestPopup(Clone)";
+			game.Click("Lobby/QuestsPanel/Quest1");
+			Assert.True(PopupUp(game, "FriendQuestPopup(Clone)"));
+			Assert.Equal("Copy link", game.Text(POPUP + "/Page4Widget/Page4ShareGrid/0/NameLabel"));
+			game.Click(POPUP + "/Page4Widget/Page4ShareGrid/0/Button");
+			Assert.True(game.RunUntil(() => GUIUtility.systemCopyBuffer.StartsWith("Bob challenges you to a game of Darbles! http://127.0.0.1:")));
+			Assert.True(game.RunUntil(() => Host.Player.Find(POPUP) == null && Host.Player.Find("PopupManager/ToastPopup(Clone)") == null));
+
+			game.Click("Lobby/QuestsPanel/Quest1");
+			Assert.True(PopupUp(game, "FriendQuestPopup(Clone)"));
+			game.Click(POPUP + "/Page4Widget/Page4ShareGrid/1/Button");
+			Assert.True(game.RunUntil(() => game.Log.Exists(l => l.Contains("Opening URL \"sms:&body=Bob%20challenges%20you"))));
+			Assert.True(game.RunUntil(() => Host.Player.Find(POPUP) == null));
+
+			game.Click("Lobby/QuestsPanel/Quest1");
+			Assert.True(PopupUp(game, "FriendQuestPopup(Clone)"));
+			game.Click(POPUP + "/Page4Widget/Page4ShareGrid/2/Button");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ToastPopup(Clone)/TitleLabel") == "Not shared"));
 		}
 	}
 }

@@ -108,17 +108,19 @@ namespace GameServer
 			}
 		}
 
-		static JsonObject CatalogItem(Call call, string file, string list, string itemId)
+		static JsonArray CatalogList(Call call, string file, string list)
 		{
 			byte[] data;
 			JsonObject json = call.Catalog.Files.TryGetValue(file, out data) ? Server.ParseObject(Encoding.UTF8.GetString(data)) : null;
-			if (json != null && json[list] is JsonArray items)
+			return json?[list] as JsonArray ?? new JsonArray();
+		}
+
+		static JsonObject CatalogItem(Call call, string file, string list, string itemId)
+		{
+			foreach (JsonNode item in CatalogList(call, file, list))
 			{
-				foreach (JsonNode item in items)
-				{
-					if (item is JsonObject found && Call.Str(found, "itemId") == itemId)
-						return found;
-				}
+				if (item is JsonObject found && Call.Str(found, "itemId") == itemId)
+					return found;
 			}
 			return null;
 		}
@@ -152,6 +154,21 @@ namespace GameServer
 			else
 				call.Account.QuestsCompleted.Add(questId);
 			return Reply.Ok(UserRoutes.UserReply(call.Account));
+		}
+
+		/// <summary>A new account that came by a player's invite link (the inviteUrl a registration carries) advances that player's invite quests.</summary>
+		public static void Invited(Call call)
+		{
+			string link = call.Str("inviteUrl") ?? string.Empty;
+			Account inviter;
+			if (link.IndexOf("/invite/") < 0 || !call.State.Accounts.TryGetValue(link.Substring(link.IndexOf("/invite/") + 8), out inviter))
+				return;
+			foreach (JsonNode quest in CatalogList(call, "quests.json", "quests"))
+			{
+				string questId = Call.Str(quest.AsObject(), "itemId") ?? string.Empty;
+				if (questId.StartsWith("quest-invite"))
+					inviter.QuestProgress[questId] = (inviter.QuestProgress.TryGetValue(questId, out int progress) ? progress : 0) + 1;
+			}
 		}
 
 		/// <summary>A player with no shooter ready to play (none, or all under repair) gets the starting shooter again, equipped: the answer says freeShooter.</summary>

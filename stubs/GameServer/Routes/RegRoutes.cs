@@ -73,6 +73,7 @@ namespace GameServer
 
 		static Reply Created(Call call, Account account)
 		{
+			AccountRoutes.Invited(call);
 			return Reply.Ok(new JsonObject { ["success"] = true, ["password"] = account.Password, ["user"] = UserRoutes.UserJson(account) });
 		}
 

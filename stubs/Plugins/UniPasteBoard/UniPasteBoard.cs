@@ -1,10 +1,8 @@
-// Stand-in for the UniPasteBoard clipboard plugin: the clipboard is a string kept in memory.
+// Stand-in for the UniPasteBoard clipboard plugin: the text goes to the device's clipboard, the engine's GUIUtility.systemCopyBuffer.
 public class UniPasteBoard
 {
-	static string s_ClipBoard = string.Empty;
-
 	public static void SetClipBoardString(string text)
 	{
-		s_ClipBoard = text;
+		UnityEngine.GUIUtility.systemCopyBuffer = text;
 	}
 }
