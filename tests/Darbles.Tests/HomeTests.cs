@@ -536,5 +536,33 @@ namespace Darbles.Tests
 			game.Click(POPUP + "/Page4Widget/Page4ShareGrid/2/Button");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/ToastPopup(Clone)/TitleLabel") == "Not shared"));
 		}
+
+		// ---- 10. Level-up and collection progress ----
+
+		[Fact]
+		public void AnAnswerThatRaisesTheLevelShowsLevelUp_ANewShooterShowsTheCollectionsProgress() { Run(nameof(LevelUpFlow)); }
+
+		static void LevelUpFlow(Server server, string data)
+		{
+			Game game = Game.ToLobby(server, data, "Bob");
+			lock (server.State)
+				Me(server).Exp = 100;
+			User.GetPlayerInfo();
+			Assert.True(game.RunUntil(() => User.Me.Level == 2));
+			bool done = false;
+			User.Me.ShowLevelUp(() => done = true);
+			Assert.True(game.Shows("LevelUpPopup(Clone)/OkayButton"));
+			game.Click("LevelUpPopup(Clone)/OkayButton");
+			Assert.True(done);
+
+			lock (server.State)
+				Me(server).AddShooter("shoot-tank");
+			User.Me.UpdateInventory(User.Me.CheckCollectionProgress);
+			Assert.True(game.Shows("Lobby/CollectionProgressToast(Clone)/Label"));
+			Assert.Equal("Cosmic Crew: 1/2", game.Text("Lobby/CollectionProgressToast(Clone)/Label"));
+			game.Click("Lobby/CollectionProgressToast(Clone)");
+			Assert.Equal("shoot-tank", DataStore.Get<string>("focusShooter"));
+			Assert.True(game.RunUntil(() => Application.loadedLevelName == "InventoryNew"));
+		}
 	}
 }
