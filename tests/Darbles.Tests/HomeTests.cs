@@ -522,13 +522,13 @@ namespace Darbles.Tests
 			Assert.True(PopupUp(game, "FriendQuestPopup(Clone)"));
 			Assert.Equal("Copy link", game.Text(POPUP + "/Page4Widget/Page4ShareGrid/0/NameLabel"));
 			game.Click(POPUP + "/Page4Widget/Page4ShareGrid/0/Button");
-			Assert.True(game.RunUntil(() => GUIUtility.systemCopyBuffer.StartsWith("Bob challenges you to a game of Darbles! http://127.0.0.1:")));
+			Assert.True(game.RunUntil(() => GUIUtility.systemCopyBuffer == "Bob invites you to play Darbles."));
 			Assert.True(game.RunUntil(() => Host.Player.Find(POPUP) == null && Host.Player.Find("PopupManager/ToastPopup(Clone)") == null));
 
 			game.Click("Lobby/QuestsPanel/Quest1");
 			Assert.True(PopupUp(game, "FriendQuestPopup(Clone)"));
 			game.Click(POPUP + "/Page4Widget/Page4ShareGrid/1/Button");
-			Assert.True(game.RunUntil(() => game.Log.Exists(l => l.Contains("Opening URL \"sms:&body=Bob%20challenges%20you"))));
+			Assert.True(game.RunUntil(() => game.Log.Exists(l => l.Contains("Opening URL \"sms:&body=Bob%20invites%20you%20to%20play%20Darbles.\""))));
 			Assert.True(game.RunUntil(() => Host.Player.Find(POPUP) == null));
 
 			game.Click("Lobby/QuestsPanel/Quest1");

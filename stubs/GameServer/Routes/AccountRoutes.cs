@@ -14,7 +14,7 @@ namespace GameServer
 			server.Add("user.inviteLink", call => Reply.Ok(new JsonObject { ["challengeLink"] = InviteLink(call) }));
 			server.Add("user.inviteMessage", call => Reply.Ok(new JsonObject
 			{
-				["message"] = call.Account.Name + " challenges you to a game of Darbles! " + InviteLink(call),
+				["message"] = call.Account.Name + " invites you to play Darbles.",
 				["link"] = InviteLink(call)
 			}));
 			server.Add("user.setName", SetName);

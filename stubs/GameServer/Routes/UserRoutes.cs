@@ -60,6 +60,8 @@ namespace GameServer
 		// {locType: public|group|local, location} -> {liveAuthToken, liveHost, liveDown}
 		static Reply LiveTokenLocation(Call call)
 		{
+			if (call.State.LiveDown)
+				return Reply.Error(503, "liveDown", "The live server is down.");
 			LiveTicket ticket = new LiveTicket { Oid = call.Account.Oid, LocType = call.Str("locType") ?? "public", Location = call.Str("location") ?? string.Empty };
 			string token = GameState.NewSecret(24);
 			call.State.LiveTickets.Add(token, ticket);
@@ -92,7 +94,8 @@ namespace GameServer
 				["currentNodeId"] = account.CurrentNodeId,
 				["installDate"] = account.InstallDate,
 				["leadShooter"] = lead == null ? new JsonObject() : ShooterJson(lead),
-				["groups"] = groups
+				["groups"] = groups,
+				["stars"] = Stars(account.PlanetStars)
 			};
 			AccountRoutes.AddUserFields(user, account);
 			return user;
@@ -130,11 +133,19 @@ namespace GameServer
 			return stats;
 		}
 
-		static JsonObject ShooterJson(ShooterInstance shooter)
+		public static JsonObject ShooterJson(ShooterInstance shooter)
 		{
 			JsonObject json = new JsonObject { ["id"] = shooter.Id, ["shooterId"] = shooter.ShooterId };
 			if (shooter.ReadyAt > 0)
 				json["readyAt"] = shooter.ReadyAt;
+			return json;
+		}
+
+		static JsonObject Stars(Dictionary<string, uint> stars)
+		{
+			JsonObject json = new JsonObject();
+			foreach (KeyValuePair<string, uint> planet in stars)
+				json[planet.Key] = planet.Value;
 			return json;
 		}
 
