@@ -109,6 +109,18 @@ namespace Darbles.Tests
 			Run(nameof(StartPopupFlow));
 			Run(nameof(HeaderFlow));
 			Run(nameof(CooldownPassedFlow));
+			lock (m_Server.State)
+				m_Server.State.StartPopup = (JsonObject)JsonNode.Parse("{\"itemId\": \"cubes-sale\", \"popupType\": \"store\", \"title\": \"Cube sale\", \"text\": \"\", \"image\": \"start/sale.png\", \"actionInfo\": \"cubez\", \"cooldown\": 60}");
+			Run(nameof(StorePopupFlow));
+		}
+
+		static void StorePopupFlow(Server server, string data)
+		{
+			Game game = NextStart(server, data);
+			Assert.True(PopupUp(game, "StartPopup(Clone)"));
+			game.Click("PopupManager/StartPopup(Clone)/Button");
+			Assert.Equal("Cubes", DataStore.Get<string>("targetShop"));
+			Assert.True(game.RunUntil(() => Application.loadedLevelName == "Buy"));
 		}
 
 		static void StartPopupFlow(Server server, string data)
