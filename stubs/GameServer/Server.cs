@@ -41,6 +41,7 @@ namespace GameServer
 			BattleRoutes.Add(this);
 			StoreRoutes.Add(this);
 			GroupRoutes.Add(this);
+			AccountRoutes.Add(this);
 			MatchRoutes.Add(this);
 		}
 

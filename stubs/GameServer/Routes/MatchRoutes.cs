@@ -1,8 +1,7 @@
 // Stand-in for the game's live match server: players paired on a planet (match.add, through BattleRoutes, and match.remove), the
 // match between two players (darturn.get, ready, turnStart, turnEnd, end, taunt; the active player's aim "da", its bodies "ds" and
 // darturn.playfieldSync relayed to the other; system.echo), challenges (challenge.request, accept, reject, user.challengeReject),
-// the players' status (status.subscribe, status.get, user.status), push (user.pushRegister) and user.inviteLink (issue 11's,
-// in its plainest form).
+// the players' status (status.subscribe, status.get, user.status) and push (user.pushRegister).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -130,11 +129,6 @@ namespace GameServer
 				call.Account.PushToken = call.Str("token");
 				return Reply.Ok(new JsonObject());
 			});
-			server.Add("user.inviteLink", call => Reply.Ok(new JsonObject
-			{
-				["landingLink"] = "http://127.0.0.1:" + call.Server.Port + "/invite/" + call.Account.Oid,
-				["challengeLink"] = "cyvavel://up/" + call.Account.Oid
-			}));
 
 			server.LiveClosed += connection =>
 			{
