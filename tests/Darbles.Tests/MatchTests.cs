@@ -165,5 +165,128 @@ namespace Darbles.Tests
 			Assert.True(clock > 0.95f, "clock " + clock);
 			Assert.Empty(game.Exceptions);
 		}
+	
+
+		// ---- 3. the end ----
+
+		/// <summary>Shoots at full strength up the field on each of the player's turns until the match ends on the EndGame screen.</summary>
+		static void PlayToTheEnd(Game game)
+		{
+			for (int shot = 0; shot < 30 && Application.loadedLevelName != "EndGame"; shot++)
+			{
+				Assert.True(game.RunUntil(() => Application.loadedLevelName == "EndGame" || MyTurn, 4000), State + string.Join("\n", game.Exceptions));
+				if (MyTurn)
+				{
+					Host.Player.Command("drag 360 600 360 344 10");
+					Assert.True(game.RunUntil(() => !MyTurn, 5));
+				}
+			}
+			Assert.True(game.Reach("EndGame"));
+		}
+
+		/// <summary>The EndGame screen shows the player's side of the settled match: won or lost, and the exp it brought (none to
+		/// a player who quit, whose game does not wait for the result).</summary>
+		static void AssertEndGame(Server server, Game game, string name, bool quit = false)
+		{
+			bool won = (string)Match(server).Result["winner"]["oid"] == Account(server, name).Oid;
+			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+" + (quit ? 0 : won ? 20 : 10) + " XP"), game.Text("EndGame/PrizeContainer/XPLine"));
+			Assert.Equal(won, Host.Player.Find("EndGame/WinContainer") != null);
+		}
+
+		[Fact]
+		public void End_TheMatchPlayedToItsEndIsSettledOnceForBoth_EachSeesItsSideOnEndGame()
+		{
+			lock (m_Server.State)
+				m_Server.State.BotWaitPings = 100;
+			RunTwo(nameof(EndAnn), nameof(EndBob));
+			Account ann = Account(m_Server, "Ann"), bob = Account(m_Server, "Bob");
+			LiveGame match = Match(m_Server);
+			Account winner = (string)match.Result["winner"]["oid"] == ann.Oid ? ann : bob, loser = winner == ann ? bob : ann;
+			Assert.Equal(new[] { 1L, 1L, 1L, 0L }, new[] { winner.Stat("battleCount"), loser.Stat("battleCount"), winner.Stat("battleWins"), loser.Stat("battleWins") });
+			Assert.Equal(new uint[] { 500 - 100 + 200, 400, 20, 10 }, new[] { winner.Cyvavel - Prizes(winner), loser.Cyvavel - Prizes(loser), winner.Exp, loser.Exp });
+			Assert.Contains(ann.Oid, bob.Rivals);
+			Assert.Contains(bob.Oid, ann.Rivals);
+		}
+
+		/// <summary>The cyvavel a player's skill shots brought (skillshots.json).</summary>
+		uint Prizes(Account player)
+		{
+			var prizes = System.Text.Json.Nodes.JsonNode.Parse(m_Server.Catalog.Files["skillshots.json"])["skillshots"];
+			return (uint)player.SkillShots.Sum(id => (int)prizes[id]);
+		}
+
+		static void EndAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToMatch(server, data, "Ann", true);
+			PlayToTheEnd(game);
+			AssertEndGame(server, game, "Ann");
+		}
+
+		static void EndBob(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToMatch(server, data, "Bob", false);
+			PlayToTheEnd(game);
+			AssertEndGame(server, game, "Bob");
+		}
+	
+
+		[Fact]
+		public void End_APlayerWhoQuitsLosesAndTheRivalWins()
+		{
+			lock (m_Server.State)
+				m_Server.State.BotWaitPings = 100;
+			RunTwo(nameof(QuitAnn), nameof(QuitBob));
+			Assert.Equal(new[] { 1L, 0L }, new[] { Account(m_Server, "Ann").Stat("battleWins"), Account(m_Server, "Bob").Stat("battleWins") });
+			Assert.Equal("surrender", (string)Match(m_Server).Result["winner"]["reason"]);
+		}
+
+		static void QuitAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToMatch(server, data, "Ann", true);
+			Assert.True(game.Reach("EndGame"), State + string.Join("\n", game.Exceptions));
+			AssertEndGame(server, game, "Ann");
+		}
+
+		static void QuitBob(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToMatch(server, data, "Bob", false);
+			Assert.True(game.RunUntil(() => State == "PassivePlayerTurnState", 3000));
+			game.Click("PlayField/UI/BackButton");
+			game.Click("PlayField/UI/MenuWindow/GiveUpButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ArceeMessageConfirmPopup(Clone)/BodyLabel") == "Quit this battle? You lose the 100 cyvavel you paid."), string.Join("\n", Host.Player.Screen()));
+			game.Click("PopupManager/ArceeMessageConfirmPopup(Clone)/Button1");
+			Assert.True(game.Reach("EndGame"));
+			AssertEndGame(server, game, "Bob", true);
+		}
+
+		[Fact]
+		public void End_APlayerWhoseRivalsSocketClosesSeesTheCountdownAndWinsByDefault()
+		{
+			lock (m_Server.State)
+				m_Server.State.BotWaitPings = 100;
+			RunTwo(nameof(GoneAnn), nameof(GoneBob));
+			Assert.Equal(1, Account(m_Server, "Ann").Stat("battleWins"));
+		}
+
+		static void GoneAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToMatch(server, data, "Ann", true);
+			Assert.True(game.RunUntil(() => MyTurn, 3000));
+			Assert.True(game.RunUntil(() => shared.ContainsKey("Bob gone"), 100));
+			foreach (LiveConnection bob in server.Connections.Where(c => c.Account?.Name == "Bob"))
+				bob.Close();
+			Assert.True(game.RunUntil(() => game.Text("PlayField/UI/TurnLabel/Message")?.StartsWith("Your rival has left. They have 1") == true, 200), game.Text("PlayField/UI/TurnLabel/Message"));
+			Assert.True(game.RunUntil(() => game.Text("PlayField/UI/TurnLabel/Message") == "You win by default!", 1000), game.Text("PlayField/UI/TurnLabel/Message"));
+			Assert.True(game.Reach("EndGame"), string.Join("\n", game.Exceptions));
+			AssertEndGame(server, game, "Ann");
+		}
+
+		/// <summary>Bob's game stops (the phone is off), once his match has started.</summary>
+		static void GoneBob(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToMatch(server, data, "Bob", false);
+			Assert.True(game.RunUntil(() => State == "PassivePlayerTurnState", 3000));
+			shared["Bob gone"] = "";
+		}
 	}
 }
