@@ -94,6 +94,39 @@ namespace Darbles.Tests
 		}
 	
 
+		[Fact]
+		public void Matchmaking_BackWhileWaitingLeavesTheQueue_ALonePlayerWithNoBotTimesOut()
+		{
+			lock (m_Server.State)
+				m_Server.State.MatchWaitPings = 1;
+			Game.Run(GetType(), nameof(AloneFlow), m_Server, m_Data);
+		}
+
+		static void AloneFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data, "Ann");
+			lock (server.State)
+				foreach (string bot in new[] { "bot-optico", "bot-ratchet", "bot-brick" })
+					Account(server, "Ann").BotTimes[bot] = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds();
+			game.Click("Lobby/BattleSelectArea/tier-1/PlayButton");
+			Assert.True(game.Reach("PlayField"));
+			Assert.True(game.RunUntil(() => { lock (server.State) return server.State.Waiting.Count == 1; }));
+			game.Click("PlayField/UI/Matchup/BackButton");
+			Assert.True(game.Reach("Lobby"));
+			lock (server.State)
+				Assert.Empty(server.State.Waiting);
+
+			// Alone on the planet past the wait, with every bot resting: the code's timeout message, then the Lobby.
+			game.Click("Lobby/BattleSelectArea/tier-1/PlayButton");
+			Assert.True(game.Reach("PlayField"));
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/FriendQuestPopup(Clone)/Title") == "No match is available right now. Invite a friend to play!", 1500), string.Join("\n", Host.Player.Screen()));
+			lock (server.State)
+				Assert.Empty(server.State.Waiting);
+			Assert.True(game.RunUntil(() => !Host.Player.Find("PopupManager/FriendQuestPopup(Clone)").GetComponent<TweenAlpha>().enabled));
+			game.Click("PopupManager/FriendQuestPopup(Clone)/Page4Widget/Page4Button");
+			Assert.True(game.Reach("Lobby"));
+		}
+
 		// ---- 2. turns ----
 
 		/// <summary>The field as this start shows it: each moving body (by its network id) where it lies, and the scores and knockouts.</summary>
