@@ -321,5 +321,133 @@ namespace Darbles.Tests
 			Assert.True(game.RunUntil(() => State == "PassivePlayerTurnState", 3000));
 			shared["Bob gone"] = "";
 		}
+	
+
+		// ---- 4. challenges ----
+
+		static string PathOf(Component c) { return c.transform.parent == null ? c.name : PathOf(c.transform.parent) + "/" + c.name; }
+
+		/// <summary>A new guest of that name on the "home" planet's group list, then in the chat of its group with the other player
+		/// (made in the server's state once both accounts are there: a group of friends as group.addUsers leaves it).</summary>
+		static Game ToGroupChat(Server server, string data, string name, string other)
+		{
+			Game game = ToPlanets(server, data, name);
+			game.Click("Lobby/BattleSelectArea/home/PlayButton");
+			Assert.True(game.Reach("GroupManager"));
+			Assert.True(game.RunUntil(() => Account(server, other) != null));
+			lock (server.State)
+				if (!server.State.Groups.ContainsKey("friends"))
+				{
+					Group group = new Group { Oid = "friends", Name = "Friends" };
+					foreach (Account member in new[] { Account(server, name), Account(server, other) })
+					{
+						group.Members.Add(new GroupMember { UserId = member.Oid });
+						member.Groups.Add(group.Oid);
+					}
+					server.State.Groups.Add(group.Oid, group);
+				}
+			// The Lobby reloads the user, and with it the groups.
+			game.Click("GroupManager/BackButton");
+			Assert.True(game.Reach("Lobby"));
+			game.Click("Lobby/BattleSelectArea/home/PlayButton");
+			Assert.True(game.Reach("GroupManager"));
+			Assert.True(game.Shows("GroupManager/EntryGrid/Friends/PlayButton") || UnityEngine.Object.FindObjectsOfType<GroupEntry>().Length == 1);
+			game.Click(PathOf(UnityEngine.Object.FindObjectsOfType<GroupEntry>().Single(e => e.gameObject.activeInHierarchy)) + "/PlayButton");
+			Assert.True(game.Reach("GroupChat"));
+			// The chat's socket is connected once it listens to the group.
+			Assert.True(game.RunUntil(() => { lock (server.State) return server.State.Presence.Any(p => p.Key.Account?.Name == name && p.Value.Subscribed.Contains("friends")); }));
+			return game;
+		}
+
+		/// <summary>The code loads the playfield as "Playfield" or "PlayField": one scene.</summary>
+		static bool ReachPlayField(Game game)
+		{
+			return game.RunUntil(() => string.Equals(Application.loadedLevelName, "PlayField", StringComparison.OrdinalIgnoreCase) && Host.Player.Find("LevelTransitionManager/Load(Clone)") == null);
+		}
+
+		static UIButton PlayAgainst(string name)
+		{
+			GroupMemberEntry entry = UnityEngine.Object.FindObjectsOfType<GroupMemberEntry>().FirstOrDefault(m => m.NameLabel.text == name);
+			return entry?.PlayButton;
+		}
+
+		[Fact]
+		public void Challenge_TheChallengedPlayerAcceptsInTheConfirm_TheMatchStartsForBoth()
+		{
+			RunTwo(nameof(ChallengeAnn), nameof(ChallengedBob));
+			lock (m_Server.State)
+				Assert.Equal("home", Match(m_Server).Tier);
+		}
+
+		static void ChallengeAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToGroupChat(server, data, "Ann", "Bob");
+			Assert.True(game.RunUntil(() => PlayAgainst("Bob")?.isEnabled == true), string.Join("\n", Host.Player.Screen()));
+			game.Click(PathOf(PlayAgainst("Bob")));
+			Assert.True(ReachPlayField(game));
+			bool waiting = false;
+			Assert.True(game.RunUntil(() => (waiting |= game.Text("Playfield/UI/Matchup/WaitingStatusLabel") == "Waiting for\nBob") && MyTurn, 3000), State + string.Join("\n", game.Exceptions));
+		}
+
+		static void ChallengedBob(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToGroupChat(server, data, "Bob", "Ann");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ArceeMessageConfirmPopup(Clone)/TitleLabel") == "Challenge!", 2000), string.Join("\n", Host.Player.Screen()));
+			Assert.Equal("Ann challenges you to a battle!", game.Text("PopupManager/ArceeMessageConfirmPopup(Clone)/BodyLabel"));
+			game.Click("PopupManager/ArceeMessageConfirmPopup(Clone)/Button1");
+			Assert.True(ReachPlayField(game));
+			Assert.True(game.RunUntil(() => State == "PassivePlayerTurnState", 3000), State + string.Join("\n", game.Exceptions));
+		}
+	
+
+		[Fact]
+		public void Challenge_TheChallengedPlayerDeclines_TheChallengerIsToldAndGoesBack() { RunTwo(nameof(DeclinedAnn), nameof(DecliningBob)); }
+
+		static void DeclinedAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToGroupChat(server, data, "Ann", "Bob");
+			Assert.True(game.RunUntil(() => PlayAgainst("Bob")?.isEnabled == true));
+			game.Click(PathOf(PlayAgainst("Bob")));
+			Assert.True(ReachPlayField(game));
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/TitleLabel") == "Challenge Declined", 2000), string.Join("\n", Host.Player.Screen()));
+			Assert.Equal("Bob can't play right now.", game.Text("PopupManager/DialogPopup(Clone)/BodyLabel"));
+			game.Click("PopupManager/DialogPopup(Clone)/Button1");
+			Assert.True(game.Reach("GroupChat"));
+			lock (server.State)
+				Assert.Empty(server.State.Challenges);
+		}
+
+		static void DecliningBob(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToGroupChat(server, data, "Bob", "Ann");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ArceeMessageConfirmPopup(Clone)/TitleLabel") == "Challenge!", 2000));
+			game.Click("PopupManager/ArceeMessageConfirmPopup(Clone)/Button2");
+			Assert.True(game.RunUntil(() => { lock (server.State) return server.State.Challenges.Count == 0; }, 500));
+			Assert.Equal("GroupChat", Application.loadedLevelName);
+		}
+
+		[Fact]
+		public void Challenge_AnOfflinePlayerGetsAPush_TheChallengerWaitsThenMayGoBack() { Game.Run(GetType(), nameof(OfflineFlow), m_Server, m_Data); }
+
+		static void OfflineFlow(Server server, string data)
+		{
+			Account bob;
+			lock (server.State)
+			{
+				bob = server.State.CreateAccount("Bob", null, null, server.Catalog);
+				bob.PushToken = "bob-phone";
+			}
+			Game game = ToGroupChat(server, data, "Ann", "Bob");
+			Assert.True(game.RunUntil(() => PlayAgainst("Bob")?.isEnabled == true));
+			game.Click(PathOf(PlayAgainst("Bob")));
+			Assert.True(ReachPlayField(game));
+			Assert.True(game.RunUntil(() => { lock (server.State) return bob.Pushes.Count > 0; }, 1000));
+			Assert.Single(bob.Pushes);
+			Assert.Equal("cyvavel://gp/friends/" + Account(server, "Ann").Oid, bob.Pushes[0].Value);
+			Assert.True(game.RunUntil(() => game.Text("Playfield/UI/Matchup/WaitingStatusLabel") == "Bob\nis not answering.", 3500));
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ArceeConfirmPopup(Clone)/BodyLabel") == "Your rival is not available. Go back, or keep waiting?", 500), string.Join("\n", game.Exceptions));
+			game.Click("PopupManager/ArceeConfirmPopup(Clone)/Button1");
+			Assert.True(game.Reach("GroupChat"));
+		}
 	}
 }

@@ -291,7 +291,7 @@ public class PushManager : Singleton<PushManager>
 			PopupManager.SpawnArceeMessageConfirm(Localization.Get("challengeTitle"), message,
 				new KeyValuePair<string, Callback>(Localization.Get("challengeAcceptOption"), hitAccept),
 				new KeyValuePair<string, Callback>(Localization.Get("challengeRejectOption"), hitDecline),
-				hitDecline);
+				hitDecline, true);
 		}
 		else
 		{
