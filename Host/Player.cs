@@ -1,6 +1,6 @@
 // The start: plays the Unity player's part. It loads the first scene (Splash, or the one named), runs the player loop,
 // prints the log, and takes the user's input from standard input, one command a line: frames N, click <path>,
-// type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], screen, quit.
+// type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], link <url>, screen, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -128,6 +128,10 @@ namespace Host
 				case "drag":
 					Drag(line.Trim().Split(' ').Skip(1).Select(float.Parse).ToArray());
 					break;
+				case "link":
+					OneSignal.Open(words[1]);
+					PlayerLoop.RunFrame();
+					break;
 				case "screen":
 					foreach (string shown in Screen())
 						Console.WriteLine(shown);
@@ -136,7 +140,7 @@ namespace Host
 					Application.Quit();
 					return false;
 				default:
-					Console.WriteLine("Commands: frames N, click <path>, type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], screen, quit");
+					Console.WriteLine("Commands: frames N, click <path>, type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], link <url>, screen, quit");
 					break;
 			}
 			return !PlayerLoop.QuitRequested;

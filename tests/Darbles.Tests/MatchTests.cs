@@ -449,5 +449,60 @@ namespace Darbles.Tests
 			game.Click("PopupManager/ArceeConfirmPopup(Clone)/Button1");
 			Assert.True(game.Reach("GroupChat"));
 		}
+	
+
+		// ---- 5. invite links, deep links and push ----
+
+		[Fact]
+		public void Push_TheGameRegisters_AnOfflinePlayerOpensTheChallengesPushAndTheMatchStarts() { RunTwo(nameof(PushAnn), nameof(PushBob)); }
+
+		static void PushAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToGroupChat(server, data, "Ann", "Bob");
+			Assert.True(game.RunUntil(() => shared.ContainsKey("Bob in the Lobby") && PlayAgainst("Bob")?.isEnabled == true));
+			game.Click(PathOf(PlayAgainst("Bob")));
+			Assert.True(ReachPlayField(game));
+			Assert.True(game.RunUntil(() => MyTurn, 4000), State + string.Join("\n", game.Exceptions));
+		}
+
+		static void PushBob(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToPlanets(server, data, "Bob");
+			Account bob = Account(server, "Bob");
+			Assert.True(game.RunUntil(() => { lock (server.State) return bob.PushToken == SystemInfo.deviceUniqueIdentifier; }));
+			// The group Ann makes: the Lobby loads it with the user.
+			Assert.True(game.RunUntil(() => { lock (server.State) return bob.Groups.Contains("friends"); }));
+			game.Click("Lobby/BattleSelectArea/home/PlayButton");
+			Assert.True(game.Reach("GroupManager"));
+			game.Click("GroupManager/BackButton");
+			Assert.True(game.Reach("Lobby"));
+			shared["Bob in the Lobby"] = "";
+
+			Assert.True(game.RunUntil(() => { lock (server.State) return bob.Pushes.Count > 0; }, 6000));
+			Assert.Equal("cyvavel://gp/friends/" + Account(server, "Ann").Oid, bob.Pushes[0].Value);
+			Host.Player.Command("link " + bob.Pushes[0].Value);
+			Assert.True(ReachPlayField(game));
+			Assert.True(game.RunUntil(() => State == "PassivePlayerTurnState", 4000), State + string.Join("\n", game.Exceptions));
+		}
+	
+
+		[Fact]
+		public void Links_AUserInviteJoinsTheRivalGroupAndOffersItsChat() { Game.Run(GetType(), nameof(InviteFlow), m_Server, m_Data); }
+
+		static void InviteFlow(Server server, string data)
+		{
+			Account ann;
+			lock (server.State)
+				ann = server.State.CreateAccount("Ann", null, null, server.Catalog);
+			Game game = ToPlanets(server, data, "Bob");
+			Host.Player.Command("link cyvavel://ui/" + ann.Oid);
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ConfirmPopup(Clone)/TitleLabel") == "You are now rivals! Go to your chat?", 500), string.Join("\n", Host.Player.Screen()));
+			Account bob = Account(server, "Bob");
+			lock (server.State)
+				Assert.Contains(ann.Oid, bob.Rivals);
+			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(game.Reach("GroupRival"), string.Join("\n", game.Exceptions));
+			Assert.Equal(string.Join("|", new[] { ann.Oid, bob.Oid }.OrderBy(o => o, StringComparer.Ordinal)), DataStore.Get<string>("groupId"));
+		}
 	}
 }
