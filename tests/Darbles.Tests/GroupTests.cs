@@ -32,6 +32,8 @@ namespace Darbles.Tests
 		static Game ToGroups(Server server, string data, string name)
 		{
 			Game game = Game.ToLobby(server, Path.Combine(data, name), name);
+			// A new guest's Lobby completes the tutorial and loads itself again.
+			Assert.True(game.RunUntil(() => game.Log.SkipWhile(l => !l.Contains("Force complete tutorial.")).Any(l => l.Contains("Level Loaded"))) && game.Reach("Lobby"));
 			game.Click("Lobby/BattleSelectArea/home/PlayButton");
 			Assert.True(game.Reach("GroupManager"), string.Join("\n", game.Log));
 			return game;
@@ -98,7 +100,7 @@ namespace Darbles.Tests
 			Assert.True(game.RunUntil(() => game.Shows("PopupManager/FriendQuestPopup(Clone)")));
 			Assert.Equal(bob.Name + " invites you to play Darbles.", User.Me.ShareMessage);
 
-			Assert.Equal(lobbyExceptions, game.Exceptions.Count());
+			Assert.True(lobbyExceptions == game.Exceptions.Count(), string.Join("\n====\n", game.Exceptions));
 
 			game.Click("GroupManager/BackButton");
 			Assert.True(game.Reach("Lobby"));
@@ -175,6 +177,118 @@ namespace Darbles.Tests
 			Assert.Equal(3, game.Log.Count(l => l.Contains("Group Chat: Socket Error \"NoToken\". Reconnecting...")));
 			game.Click("PopupManager/ErrorPopup(Clone)");
 			Assert.True(game.Reach("GroupManager"));
+		}
+
+		// ---- 3. rival chat ----
+
+		[Fact]
+		public void RivalChat_OpensFromTheRivalEntry_PlayStartsABattleWithTheRival() { Run(nameof(RivalFlow)); }
+
+		static void RivalFlow(Server server, string data)
+		{
+			Game game = ToGroups(server, data, "Bob");
+			Account bob = Account(server, "Bob"), ann;
+			Group rival;
+			lock (server.State)
+			{
+				ann = server.State.CreateAccount("Ann", null, null, server.Catalog);
+				rival = new Group { Oid = bob.Oid + "|" + ann.Oid, Name = "Bob vs Ann", Rival = true, CreatedAt = GroupRoutes.NextTs() };
+				rival.Members.Add(new GroupMember { UserId = bob.Oid, Wins = 2, Losses = 1 });
+				rival.Members.Add(new GroupMember { UserId = ann.Oid, Wins = 1, Losses = 2 });
+				server.State.Groups.Add(rival.Oid, rival);
+				bob.Groups.Add(rival.Oid);
+				ann.Groups.Add(rival.Oid);
+				GroupRoutes.Post(server.State, rival, new JsonObject { ["msgType"] = "simple", ["data"] = "Rematch?", ["sender"] = new JsonObject { ["userId"] = ann.Oid, ["name"] = "Ann" } }, null);
+			}
+			ReloadGroups(game);
+			Assert.True(game.RunUntil(() => All<GroupEntryRival>().Any(e => e.NameLabel.text == "Ann")), string.Join("\n", game.Log));
+
+			game.Click(PathOf(All<GroupEntryRival>().Single()) + "/PlayButton");
+			Assert.True(game.Reach("GroupRival"));
+			Assert.True(game.RunUntil(() => Bubbles().SequenceEqual(new[] { "R:Ann:Rematch?" })), string.Join("\n", game.Log));
+			Assert.Equal("Ann", game.Text("GroupRival/RivalNameLabel"));
+			Assert.Equal("2 - 1", game.Text("GroupRival/StatsLabel"));
+
+			game.Type("GroupRival/ChatInput", "Sure");
+			Assert.True(game.RunUntil(() => Bubbles().Last() == "L:Sure"));
+			lock (server.State)
+				Assert.Equal("Sure", rival.Messages.Last()["data"].ToString());
+
+			Assert.True(game.RunUntil(() => Host.Player.Find("GroupRival/PlayButton").GetComponent<UIButton>().isEnabled));
+			game.Click("GroupRival/PlayButton");
+			Assert.True(game.RunUntil(() => Application.loadedLevelName == "Playfield"));
+			Assert.Equal(GameManager.GameMode.MULTI_TURN, DataStore.Get<GameManager.GameMode>("gamemode"));
+			Assert.Equal(ann.Oid, DataStore.Get<string>("rivalId"));
+			Assert.Equal("Ann", DataStore.Get<string>("rivalName"));
+			Assert.Equal(rival.Oid, DataStore.Get<string>("groupId"));
+		}
+
+		// ---- 4. rename a group and add members ----
+
+		[Fact]
+		public void RenameAndAddMembers_RivalsAndNearbyPlayersAreCandidates_NewMembersReadTheChat()
+		{
+			Environment.SetEnvironmentVariable("DARBLES_LOCATION", "48.8584,2.2945");
+			RunTwo(nameof(AddedAnn), nameof(AddingBob));
+		}
+
+		/// <summary>Turns on local play on the group list, as the user does, and opens the nearby players.</summary>
+		static void ToNearby(Game game)
+		{
+			game.Click("GroupManager/LocationToggles/LocationOnToggle");
+			Assert.True(game.RunUntil(() => UserPreferences.LocalEnabled && game.Shows("GroupManager/EntryGrid/LocalEntry")), string.Join("\n", game.Log));
+			game.Click("GroupManager/EntryGrid/LocalEntry/PlayButton");
+			Assert.True(game.Reach("GroupLocal"));
+		}
+
+		static bool Queued(Server server, string name)
+		{
+			lock (server.State)
+				return server.State.Presence.Any(p => p.Value.Queued && p.Key.Account.Name == name);
+		}
+
+		static void AddedAnn(Server server, string data)
+		{
+			Game game = ToGroups(server, data, "Ann");
+			ToNearby(game);
+			Assert.True(game.RunUntil(() => Queued(server, "Ann")));
+			Assert.True(game.RunUntil(() => GroupOf(server, "Ann") != null, 6000));
+
+			game.Click("GroupLocal/BackButton");
+			Assert.True(game.Reach("GroupManager"));
+			ReloadGroups(game);
+			Assert.True(game.RunUntil(() => All<GroupEntry>().Any(e => e.NameLabel.text == "Friends")));
+			game.Click(PathOf(All<GroupEntry>().Single()) + "/PlayButton");
+			Assert.True(game.Reach("GroupChat"));
+			Assert.True(game.RunUntil(() => Bubbles().Contains("S:Bob added Ann.")), string.Join("\n", game.Log));
+			Assert.Equal(new[] { "S:Bob added Ann.", "S:Bob added Cy.", "S:Bob created the group.", "S:Bob renamed the group Friends." }, Bubbles().OrderBy(b => b));
+		}
+
+		static void AddingBob(Server server, string data)
+		{
+			Game game = ToGroups(server, data, "Bob");
+			lock (server.State)
+				Account(server, "Bob").Rivals.Add(server.State.CreateAccount("Cy", null, null, server.Catalog).Oid);
+			game.Click("GroupManager/LocationToggles/LocationOnToggle");
+			Assert.True(game.RunUntil(() => UserPreferences.LocalEnabled && Queued(server, "Ann")));
+
+			game.Click("GroupManager/NewGroupButton");
+			Assert.True(game.Reach("GroupChat"));
+			Assert.True(game.RunUntil(() => GroupChat.Instance.AddMemberWindow.Active));
+			Assert.True(game.RunUntil(() => All<GroupMemberAddWindowEntry>().Length == 2), string.Join("\n", game.Log));
+			Assert.Equal(new[] { "Ann", "Cy" }, All<GroupMemberAddWindowEntry>().Select(e => e.NameLabel.text).OrderBy(n => n));
+
+			game.Type("GroupChat/AddMemberWindow/GroupNameInput", "Friends");
+			Assert.True(game.RunUntil(() => game.Text("GroupChat/GroupNameTranslationLabel") == "Friends"));
+			Assert.Equal("Friends", GroupOf(server, "Bob").Name);
+
+			foreach (GroupMemberAddWindowEntry entry in All<GroupMemberAddWindowEntry>().OrderBy(e => e.NameLabel.text))
+				game.Click(PathOf(entry.CheckBox));
+			game.Click("GroupChat/AddMemberWindow/AddButton");
+			Assert.True(game.RunUntil(() => All<GroupMemberEntry>().Length == 3), string.Join("\n", game.Log));
+			Assert.Equal(new[] { "Ann", "Bob", "Cy" }, All<GroupMemberEntry>().Select(m => m.NameLabel.text).OrderBy(n => n));
+			Assert.Equal(3, GroupOf(server, "Bob").Members.Count);
+			Assert.True(game.RunUntil(() => All<GroupMemberAddWindowEntry>().Length == 0));
 		}
 	}
 }
