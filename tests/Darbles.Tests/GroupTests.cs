@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -289,6 +290,131 @@ namespace Darbles.Tests
 			Assert.Equal(new[] { "Ann", "Bob", "Cy" }, All<GroupMemberEntry>().Select(m => m.NameLabel.text).OrderBy(n => n));
 			Assert.Equal(3, GroupOf(server, "Bob").Members.Count);
 			Assert.True(game.RunUntil(() => All<GroupMemberAddWindowEntry>().Length == 0));
+		}
+
+		// ---- 5. notification settings ----
+
+		[Fact]
+		public void NotificationSettings_TogglesSendTheGroupsPrefs_TheNextGroupGetGivesThemBack() { Run(nameof(SettingsFlow)); }
+
+		static void SettingsFlow(Server server, string data)
+		{
+			Game game = ToGroups(server, data, "Bob");
+			game.Click("GroupManager/NewGroupButton");
+			Assert.True(game.Reach("GroupChat"));
+			Assert.True(game.RunUntil(() => GroupChat.Instance.SettingsWindow.ChatNotifOnToggle.value));
+
+			game.Click("GroupChat/SettingsButton");
+			Assert.True(GroupChat.Instance.SettingsWindow.Active);
+			game.Click("GroupChat/SettingsWindow/ChatNotifOffToggle");
+			game.Click("GroupChat/SettingsWindow/BattleNotifOffToggle");
+			GroupMember bob = GroupOf(server, "Bob").Member(Account(server, "Bob").Oid);
+			Assert.True(game.RunUntil(() => { lock (server.State) return bob.Prefs.GetValueOrDefault("chat") == "False" && bob.Prefs.GetValueOrDefault("battle") == "False"; }));
+			game.Click("GroupChat/SettingsWindow/CloseButton");
+			Assert.False(GroupChat.Instance.SettingsWindow.Active);
+
+			game.Click("GroupChat/BackButton");
+			Assert.True(game.Reach("GroupManager"));
+			game.Click(PathOf(All<GroupEntry>().Single()) + "/PlayButton");
+			Assert.True(game.Reach("GroupChat"));
+			Assert.True(game.RunUntil(() => GroupChat.Instance.SettingsWindow.ChatNotifOffToggle.value && GroupChat.Instance.SettingsWindow.BattleNotifOffToggle.value));
+			Assert.False(GroupChat.Instance.Group.ChatNotifs);
+			Assert.False(GroupChat.Instance.Group.BattleNotifs);
+			Assert.False(GroupChat.Instance.SettingsWindow.ChatNotifOnToggle.value);
+		}
+
+		// ---- 6. nearby players ----
+
+		[Fact]
+		public void NearbyPlayers_ListThePlayersAtTheSameSpot_StatusUpdatesLive_RefreshAndBackLeaveTheQueue()
+		{
+			Environment.SetEnvironmentVariable("DARBLES_LOCATION", "48.8584,2.2945");
+			RunTwo(nameof(NearbyAnn), nameof(NearbyBob));
+		}
+
+		static string[] Nearby() { return All<GroupMemberEntry>().Where(e => e.transform.parent.name == "MemberGrid").Select(e => e.NameLabel.text).OrderBy(n => n).ToArray(); }
+
+		static void NearbyAnn(Server server, string data)
+		{
+			Game game = ToGroups(server, data, "Ann");
+			ToNearby(game);
+			Assert.Equal("Nearby Players", game.Text("GroupLocal/GroupNameLabel"));
+			Assert.True(game.RunUntil(() => Nearby().SequenceEqual(new[] { "Bob" }), 6000), string.Join("\n", game.Log));
+			Assert.Equal("online", All<GroupMemberEntry>().Single().Member.Status);
+
+			Assert.True(game.RunUntil(() => File.Exists(Path.Combine(data, "refreshed")), 6000));
+			game.Click("GroupLocal/BackButton");
+			Assert.True(game.Reach("GroupManager"));
+			Assert.False(Queued(server, "Ann"));
+		}
+
+		static void NearbyBob(Server server, string data)
+		{
+			Game game = ToGroups(server, data, "Bob");
+			Assert.True(game.RunUntil(() => Queued(server, "Ann"), 6000));
+			ToNearby(game);
+			Assert.True(game.RunUntil(() => Nearby().SequenceEqual(new[] { "Ann" })), string.Join("\n", game.Log));
+
+			game.Click("GroupLocal/RefreshButton");
+			Assert.False(Host.Player.Find("GroupLocal/RefreshButton").GetComponent<UIButton>().isEnabled);
+			Assert.True(game.RunUntil(() => Nearby().SequenceEqual(new[] { "Ann" }) && Host.Player.Find("GroupLocal/RefreshButton").GetComponent<UIButton>().isEnabled));
+			File.WriteAllText(Path.Combine(data, "refreshed"), "");
+
+			Assert.True(game.RunUntil(() => Nearby().Length == 0, 6000));
+			game.Click("GroupLocal/BackButton");
+			Assert.True(game.Reach("GroupManager"));
+			Assert.True(game.RunUntil(() => !Queued(server, "Bob")));
+		}
+
+		[Fact]
+		public void NearbyPlayers_WithoutALocation_TheFallbackFailsAndSaysSo() { Run(nameof(NoLocationFlow)); }
+
+		static void NoLocationFlow(Server server, string data)
+		{
+			Game game = ToGroups(server, data, "Bob");
+			game.Click("GroupManager/LocationToggles/LocationOnToggle");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/TitleLabel") == "Location Unavailable"), string.Join("\n", game.Log));
+			Assert.Equal("Turn on location services, then try again.", game.Text("PopupManager/DialogPopup(Clone)/BodyLabel"));
+			Assert.False(UserPreferences.LocalEnabled);
+			Assert.Null(Host.Player.Find("GroupManager/EntryGrid/LocalEntry"));
+			Assert.Equal(LocationService.State.Fail, LocationService.ServiceState);
+		}
+
+		// ---- 7. challenge a friend from a group ----
+
+		[Fact]
+		public void Challenge_ANearbyPlayerFromTheList_GetsTheRivalGroupAndOpensThePlayField()
+		{
+			Environment.SetEnvironmentVariable("DARBLES_LOCATION", "48.8584,2.2945");
+			RunTwo(nameof(ChallengedAnn), nameof(ChallengingBob));
+		}
+
+		static void ChallengedAnn(Server server, string data)
+		{
+			Game game = ToGroups(server, data, "Ann");
+			ToNearby(game);
+			Assert.True(game.RunUntil(() => Account(server, "Bob")?.Rivals.Count == 1, 6000));
+		}
+
+		static void ChallengingBob(Server server, string data)
+		{
+			Game game = ToGroups(server, data, "Bob");
+			Assert.True(game.RunUntil(() => Queued(server, "Ann"), 6000));
+			ToNearby(game);
+			Assert.True(game.RunUntil(() => Nearby().SequenceEqual(new[] { "Ann" })));
+
+			game.Click(PathOf(All<GroupMemberEntry>().Single(e => e.transform.parent.name == "MemberGrid")) + "/PlayButton");
+			Assert.True(game.RunUntil(() => Application.loadedLevelName == "Playfield"), string.Join("\n", game.Log));
+			Account ann = Account(server, "Ann"), bob = Account(server, "Bob");
+			string rival = string.CompareOrdinal(ann.Oid, bob.Oid) < 0 ? ann.Oid + "|" + bob.Oid : bob.Oid + "|" + ann.Oid;
+			Assert.Equal(rival, DataStore.Get<string>("groupId"));
+			Assert.Equal("Bob vs Ann", DataStore.Get<string>("groupName"));
+			Assert.Equal(ann.Oid, DataStore.Get<string>("rivalId"));
+			Assert.Equal("Ann", DataStore.Get<string>("rivalName"));
+			Assert.Equal(GameManager.GameMode.MULTI_TURN, DataStore.Get<GameManager.GameMode>("gamemode"));
+			Assert.Equal("home", DataStore.Get<string>("tier"));
+			Assert.Contains(rival, User.Me.Groups);
+			Assert.Equal(new[] { ann.Oid }, bob.Rivals);
 		}
 	}
 }
