@@ -38,6 +38,8 @@ namespace GameServer
 			RegRoutes.Add(this);
 			UserRoutes.Add(this);
 			LiveRoutes.Add(this);
+			BattleRoutes.Add(this);
+			StoreRoutes.Add(this);
 			GroupRoutes.Add(this);
 		}
 

@@ -16,6 +16,9 @@ namespace GameServer
 		/// <summary>The salt handed out in every reg.* answer; the client signs authenticated bodies with it (header lgs).</summary>
 		public readonly string Lgc = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant() + "1";
 
+		// Battles against bots (issue 14): the games made by multibot.create or a bot's match.made, by their id.
+		public readonly Dictionary<string, BotGame> BotGames = new Dictionary<string, BotGame>();
+
 		// ---- groups, chat and nearby players (GroupRoutes) ----
 		public readonly Dictionary<string, Group> Groups = new Dictionary<string, Group>();
 		/// <summary>What each open live connection has asked for: the groups it listens to, its place in the local queue.</summary>
@@ -114,13 +117,18 @@ namespace GameServer
 		public readonly List<string> Groups = new List<string>();
 		/// <summary>The counters user.stats answers (battleCount, battleWins, "tierWins:&lt;tier&gt;", ...); a missing one is 0.</summary>
 		public readonly Dictionary<string, long> Stats = new Dictionary<string, long>();
+		// The store (StoreRoutes): the stars won on each planet (tier), which pods ask for; the IAP orders redeemed.
+		public readonly Dictionary<string, uint> PlanetStars = new Dictionary<string, uint>();
+		public readonly HashSet<string> RedeemedOrders = new HashSet<string>();
 
-		// ---- groups and bots (GroupRoutes) ----
+		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made, losses in a row.
+		public readonly Dictionary<string, long> BotTimes = new Dictionary<string, long>();
+		public readonly List<string> SkillShots = new List<string>();
+		public uint LossStreak;
+
+		// ---- groups (GroupRoutes) ----
 		/// <summary>The users this one has challenged or played: user.rivals.</summary>
 		public readonly List<string> Rivals = new List<string>();
-		public bool IsBot;
-		/// <summary>When each bot of this user's set can be played again (ms since the epoch): user.getBotSetTimes.</summary>
-		public readonly Dictionary<string, long> BotReadyAt = new Dictionary<string, long>();
 
 		int m_LastShooter;
 
@@ -183,5 +191,16 @@ namespace GameServer
 		public string Oid;
 		public string LocType;
 		public string Location;
+	}
+
+	/// <summary>A battle against a bot: whose it is, the bot, the planet and the playfield; Ended once multibot.end has answered.</summary>
+	public sealed class BotGame
+	{
+		public string Id;
+		public string Oid;
+		public string BotId;
+		public string Tier;
+		public string Playfield;
+		public bool Ended;
 	}
 }

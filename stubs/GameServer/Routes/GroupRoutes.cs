@@ -1,7 +1,7 @@
 // Stand-in for the game's group, chat and presence server: groups (group.*), users.get, user.rivals, and on the live socket
 // the group chat (group.subscribe, group.messageList, group.message, group.userStatus, group.usersOnline, group.memberUpdate)
 // and the local queue of nearby players (queue.add, queue.localUsers, queue.remove, presence.connected/disconnected).
-// user.inviteMessage (issue 11's) and user.getBotSetTimes (issue 14's) are here in their plainest form.
+// user.inviteMessage (issue 11's) is here in its plainest form.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -79,7 +79,6 @@ namespace GameServer
 				["message"] = call.Account.Name + " invites you to play Darbles.",
 				["link"] = "http://127.0.0.1:" + call.Server.Port + "/invite/" + call.Account.Oid
 			}));
-			server.Add("user.getBotSetTimes", BotSetTimes);
 
 			server.AddLive("group.subscribe", Subscribe);
 			server.AddLive("group.messageList", (connection, message) => WithGroup(connection, message, group =>
@@ -289,26 +288,6 @@ namespace GameServer
 					users.Add(new JsonObject { ["oid"] = user.Oid, ["name"] = user.Name, ["level"] = user.Level, ["pict"] = user.Pict, ["lastSeen"] = user.InstallDate });
 			}
 			return users;
-		}
-
-		// -> {bots: [users], botTimes: {oid: ms until ready}}: the user's bot set (one bot, "optico", made on first asking).
-		static Reply BotSetTimes(Call call)
-		{
-			List<string> bots = call.State.Accounts.Values.Where(a => a.IsBot).Select(a => a.Oid).ToList();
-			if (bots.Count == 0)
-			{
-				Account bot = call.State.CreateAccount("optico", null, null, call.Catalog);
-				bot.IsBot = true;
-				bots.Add(bot.Oid);
-			}
-			JsonObject times = new JsonObject();
-			long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-			foreach (string bot in bots)
-			{
-				long readyAt;
-				times[bot] = call.Account.BotReadyAt.TryGetValue(bot, out readyAt) && readyAt > now ? readyAt - now : 0;
-			}
-			return Reply.Ok(new JsonObject { ["bots"] = Users(call.State, bots), ["botTimes"] = times });
 		}
 
 		// ---- chat ----
