@@ -1,7 +1,6 @@
 // Stand-in for the game's group, chat and presence server: groups (group.*), users.get, user.rivals, and on the live socket
 // the group chat (group.subscribe, group.messageList, group.message, group.userStatus, group.usersOnline, group.memberUpdate)
 // and the local queue of nearby players (queue.add, queue.localUsers, queue.remove, presence.connected/disconnected).
-// user.inviteMessage (issue 11's) is here in its plainest form.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -74,11 +73,6 @@ namespace GameServer
 			})));
 			server.Add("users.get", UsersGet);
 			server.Add("user.rivals", call => Reply.Ok(new JsonObject { ["users"] = Users(call.State, call.Account.Rivals) }));
-			server.Add("user.inviteMessage", call => Reply.Ok(new JsonObject
-			{
-				["message"] = call.Account.Name + " invites you to play Darbles.",
-				["link"] = "http://127.0.0.1:" + call.Server.Port + "/invite/" + call.Account.Oid
-			}));
 
 			server.AddLive("group.subscribe", Subscribe);
 			server.AddLive("group.messageList", (connection, message) => WithGroup(connection, message, group =>
