@@ -1,6 +1,6 @@
 // The start: plays the Unity player's part. It loads the first scene (Splash, or the one named), runs the player loop,
 // prints the log, and takes the user's input from standard input, one command a line: frames N, click <path>,
-// type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], screen, quit.
+// type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], pick <path>, screen, quit.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -81,9 +81,12 @@ namespace Host
 
 		static string PathOf(Transform t) { return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name; }
 
-		/// <summary>What the screen shows: the path and text of every active UILabel and UIInput.</summary>
+		/// <summary>What the screen shows: the path and text of every active UILabel and UIInput, and the open file browser.</summary>
 		public static IEnumerable<string> Screen()
 		{
+			StandaloneEditor.FileBrowserComponent browser = OpenBrowser();
+			if (browser != null)
+				yield return "FileBrowser \"" + browser.Browser.heading + "\" [" + browser.Browser.CurrentDirectory.FullName + "]";
 			foreach (GameObject go in PlayerLoop.LiveObjects().Where(o => o.activeInHierarchy))
 			{
 				UIInput input = go.GetComponent<UIInput>();
@@ -107,7 +110,7 @@ namespace Host
 					PlayerLoop.Run(int.Parse(words[1]));
 					break;
 				case "click":
-					UICamera.Click(Required(words[1]));
+					UICamera.Click(Required(line.Trim().Substring(6)));
 					PlayerLoop.RunFrame();
 					break;
 				case "type":
@@ -123,6 +126,10 @@ namespace Host
 				case "drag":
 					Drag(line.Trim().Split(' ').Skip(1).Select(float.Parse).ToArray());
 					break;
+				case "pick":
+					Pick(line.Trim().Length > 4 ? line.Trim().Substring(5) : null);
+					PlayerLoop.RunFrame();
+					break;
 				case "screen":
 					foreach (string shown in Screen())
 						Console.WriteLine(shown);
@@ -131,7 +138,7 @@ namespace Host
 					Application.Quit();
 					return false;
 				default:
-					Console.WriteLine("Commands: frames N, click <path>, type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], screen, quit");
+					Console.WriteLine("Commands: frames N, click <path>, type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], pick <path>, screen, quit");
 					break;
 			}
 			return !PlayerLoop.QuitRequested;
@@ -152,6 +159,23 @@ namespace Host
 			Input.SetTouches(new Touch { position = to, phase = TouchPhase.Ended });
 			PlayerLoop.RunFrame();
 			Input.SetTouches();
+		}
+
+		/// <summary>The open FileBrowser's window, if one is shown.</summary>
+		static StandaloneEditor.FileBrowserComponent OpenBrowser()
+		{
+			return UnityEngine.Object.FindObjectsOfType<StandaloneEditor.FileBrowserComponent>().FirstOrDefault(b => b.Active);
+		}
+
+		/// <summary>The user's pick in the open FileBrowser: a file or folder (a full path, or a name in the folder shown), or nothing to cancel.</summary>
+		static void Pick(string path)
+		{
+			StandaloneEditor.FileBrowserComponent browser = OpenBrowser();
+			if (browser == null)
+				Console.WriteLine("No file browser is open");
+			else
+				try { browser.Browser.Select(path); }
+				catch (ArgumentException e) { Console.WriteLine(e.Message); }
 		}
 
 		static GameObject Required(string path)

@@ -1,0 +1,222 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using GameServer;
+using StandaloneEditor;
+using UnityEngine;
+using Xunit;
+
+namespace Darbles.Tests
+{
+	/// <summary>The standalone editors, started on EditorSplash, on checkouts of cyvavel-data and cyvavel-shooters that each test makes.</summary>
+	public class EditorTests : IDisposable
+	{
+		readonly Server m_Server = new Server();
+		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
+
+		public EditorTests()
+		{
+			m_Server.Start(0);
+			MakeRepos(m_Data);
+		}
+
+		public void Dispose()
+		{
+			m_Server.Dispose();
+			try { Directory.Delete(m_Data, true); } catch (IOException) { }
+		}
+
+		void Run(string body) { Game.Run(GetType(), body, m_Server, m_Data); }
+
+		// The editors were written for checkouts under /Users/: EditorTools' index updates prefix any other path that starts
+		// with "/" with the data folder a second time. A folder kept as a relative path is used as it is.
+		static string DataRepo(string data) { return Path.GetRelativePath(Directory.GetCurrentDirectory(), Path.Combine(data, "repos", "cyvavel-data")); }
+		static string ShootersRepo(string data) { return Path.GetRelativePath(Directory.GetCurrentDirectory(), Path.Combine(data, "repos", "cyvavel-shooters")); }
+
+		static byte[] Png(int size) { return new Texture2D(size, size).EncodeToPNG(); }
+
+		// A JPEG's start and its frame header: all that the engine stand-in reads of one.
+		static byte[] Jpg(int size) { return new byte[] { 0xFF, 0xD8, 0xFF, 0xC0, 0, 17, 8, (byte)(size >> 8), (byte)size, (byte)(size >> 8), (byte)size, 3, 1, 0x11, 0, 2, 0x11, 0, 3, 0x11, 0, 0xFF, 0xD9 }; }
+
+		/// <summary>Boards: play-bumpers and play-diamond live (in the index), play-local only on disk. Shooters: shoot-optico-a
+		/// and shoot-flag-usa live, shoot-local only on disk, each with its sprites and zips; the source art of optico.</summary>
+		static void MakeRepos(string data)
+		{
+			string repo = DataRepo(data), source = Path.Combine(ShootersRepo(data), "shooters", "optico");
+			foreach (string dir in new[] { "data", "multifields", "shooters" })
+				Directory.CreateDirectory(Path.Combine(repo, dir));
+			Directory.CreateDirectory(source);
+			File.WriteAllText(Path.Combine(repo, "data/multifields.json"), "{\"multifields\": [{\"itemId\": \"play-diamond\", \"name\": \"Diamond\", \"version\": 2}, {\"itemId\": \"play-bumpers\", \"name\": \"Bumpers\"}]}");
+			File.WriteAllText(Path.Combine(repo, "multifields/play-bumpers.json"), "{\"data\": {\"itemId\": \"play-bumpers\", \"name\": \"Bumpers\"}, "
+				+ "\"ui\": {\"multiPlayer1\": {\"x\": -1.8, \"y\": 0, \"z\": -4.2}, \"multiPlayer2\": {\"x\": 1.8, \"y\": 0, \"z\": 4.2}}, "
+				+ "\"spawn\": {\"spawn1\": {\"x\": 0, \"y\": 0.25, \"z\": -3.5}, \"spawn2\": {\"x\": 0, \"y\": 0.25, \"z\": 3.5}}, "
+				+ "\"obstacle\": {\"JetBumper\": [{\"pos\": {\"x\": -1.5, \"y\": 0.25, \"z\": 0}}]}, \"darble\": {\"Darble\": [{\"pos\": {\"x\": 1, \"y\": 0.25, \"z\": 1}}]}}");
+			File.WriteAllText(Path.Combine(repo, "multifields/play-diamond.json"), "{\"data\": {\"itemId\": \"play-diamond\", \"name\": \"Diamond\", \"version\": 2}, \"darble\": {\"Darble\": [{\"pos\": {\"x\": 0, \"y\": 0.25, \"z\": 0}}]}}");
+			File.WriteAllText(Path.Combine(repo, "multifields/play-local.json"), "{\"data\": {\"itemId\": \"play-local\", \"name\": \"Alpha\"}}");
+
+			File.WriteAllText(Path.Combine(repo, "data/shooters.json"), "{\"shooters\": ["
+				+ "{\"itemId\": \"shoot-optico-a\", \"name\": \"Optico\", \"modelName\": \"shooter\", \"cost\": 500, \"stars\": 2, \"mass\": 6, \"maxSpeed\": 18, \"special\": 1}, "
+				+ "{\"itemId\": \"shoot-flag-usa\", \"name\": \"USA\", \"modelName\": \"shooter-flag-usa\", \"premium\": true, \"cost\": 30, \"stars\": 1}]}");
+			foreach (string shooter in new[] { "{\"itemId\": \"shoot-optico-a\", \"name\": \"Optico\", \"modelName\": \"shooter\", \"cost\": 500, \"stars\": 2, \"mass\": 6, \"maxSpeed\": 18, \"special\": 1}",
+				"{\"itemId\": \"shoot-flag-usa\", \"name\": \"USA\", \"modelName\": \"shooter-flag-usa\", \"premium\": true, \"cost\": 30, \"stars\": 1}",
+				"{\"itemId\": \"shoot-local\", \"name\": \"Local\", \"modelName\": \"shooter\", \"stars\": 1}" })
+			{
+				string id = new JSONObject(shooter).Get("itemId", ""), file = Path.Combine(repo, "shooters", id);
+				File.WriteAllText(file + ".json", shooter);
+				File.WriteAllBytes(file + ".png", Png(4));
+				File.WriteAllBytes(file + "_open.png", Png(8));
+				foreach (string zip in new[] { file + ".zip", file + "_lo.zip" })
+					using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+						foreach (string look in new[] { "opened", "closed" })
+						{
+							using (var writer = new StreamWriter(archive.CreateEntry(look + "-mat.json").Open()))
+								writer.Write("{\"_Shininess\": 0.5, \"_HeightScale\": 0.7}");
+							foreach (string map in new[] { "_texture.jpg", "_height.jpg", "_emission.jpg" })
+								using (Stream entry = archive.CreateEntry(look + map).Open())
+									entry.Write(Jpg(64));
+						}
+			}
+
+			File.WriteAllBytes(Path.Combine(source, "optico_closed.png"), Png(16));
+			File.WriteAllBytes(Path.Combine(source, "optico_open.png"), Png(32));
+			foreach (string map in new[] { "texture", "height", "emission" })
+			{
+				File.WriteAllBytes(Path.Combine(source, "optico_" + map + ".jpg"), Jpg(1024));
+				File.WriteAllBytes(Path.Combine(source, "optico_model_" + map + ".jpg"), Jpg(2048));
+			}
+		}
+
+		/// <summary>The editors started on EditorSplash with both folders already kept, as after a first start.</summary>
+		static Game Editor(Server server, string data)
+		{
+			var game = new Game(data, server, "EditorSplash");
+			PlayerPrefs.SetString("CyvavelDataPath", DataRepo(data));
+			PlayerPrefs.SetString("CyvavelShootersPath", ShootersRepo(data));
+			Assert.True(game.RunUntil(() => game.Text("EditorSplash/CyvavelShootersLabel") == "cyvavel-shooters: " + ShootersRepo(data)), string.Join("\n", game.Log));
+			return game;
+		}
+
+		static bool BrowserShows(Game game, string heading)
+		{
+			return game.RunUntil(() => Host.Player.Screen().Contains("FileBrowser \"" + heading + "\" [/Users/]"));
+		}
+
+		// ---- 1. Editor start and the data folders ----
+
+		[Fact]
+		public void FirstStartAsksForTheFoldersAndKeepsThem_NextStartUsesThem() { Run(nameof(FirstStartFlow)); Run(nameof(NextStartFlow)); }
+
+		static void FirstStartFlow(Server server, string data)
+		{
+			var game = new Game(data, server, "EditorSplash");
+			Assert.True(BrowserShows(game, "Select cyvavel-data Repo"), string.Join("\n", game.Log));
+			Host.Player.Command("pick " + Path.GetFullPath(DataRepo(data)));
+			Assert.True(BrowserShows(game, "Select cyvavel-shooters Repo"));
+			Host.Player.Command("pick " + Path.GetFullPath(ShootersRepo(data)));
+			Assert.True(game.RunUntil(() => game.Text("EditorSplash/CyvavelShootersLabel") == "cyvavel-shooters: " + Path.GetFullPath(ShootersRepo(data))));
+			Assert.Equal("cyvavel-data: " + Path.GetFullPath(DataRepo(data)), game.Text("EditorSplash/CyvavelDataLabel"));
+			Assert.Equal(Path.GetFullPath(DataRepo(data)), PlayerPrefs.GetString("CyvavelDataPath"));
+			Assert.Equal(Path.GetFullPath(ShootersRepo(data)), PlayerPrefs.GetString("CyvavelShootersPath"));
+		}
+
+		static void NextStartFlow(Server server, string data)
+		{
+			var game = new Game(data, server, "EditorSplash");
+			Assert.True(game.RunUntil(() => game.Text("EditorSplash/CyvavelShootersLabel") == "cyvavel-shooters: " + Path.GetFullPath(ShootersRepo(data))));
+			Assert.DoesNotContain(Host.Player.Screen(), line => line.StartsWith("FileBrowser"));
+			game.Click("EditorSplash/MultiButton");
+			Assert.True(game.Reach("MultiSelect"));
+			Assert.Empty(game.Exceptions);
+		}
+
+		[Fact]
+		public void AKeptFolderThatIsGoneIsAskedForAgain_ACancelOffersToTryAgain() { Run(nameof(FirstStartFlow)); Directory.Move(DataRepo(m_Data), DataRepo(m_Data) + "-moved"); Run(nameof(GoneFolderFlow)); }
+
+		static void GoneFolderFlow(Server server, string data)
+		{
+			var game = new Game(data, server, "EditorSplash");
+			Assert.True(BrowserShows(game, "Select cyvavel-data Repo"));
+			Assert.False(PlayerPrefs.HasKey("CyvavelDataPath"));
+			Host.Player.Command("pick");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ConfirmPopup(Clone)/TitleLabel") == "Failed to get cyvavel-data repo.  Try again?"));
+			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(BrowserShows(game, "Select cyvavel-data Repo"));
+			Host.Player.Command("pick " + Path.GetFullPath(DataRepo(data)) + "-moved");
+			Assert.True(game.RunUntil(() => game.Text("EditorSplash/CyvavelDataLabel") == "cyvavel-data: " + Path.GetFullPath(DataRepo(data)) + "-moved"));
+		}
+
+		// ---- 2. Browse and delete boards and shooters ----
+
+		[Fact]
+		public void BoardsAreListedFromTheIndexAndTheFolder_DeleteRemovesTheFileAndIndexLine() { Run(nameof(BoardListFlow)); }
+
+		static void BoardListFlow(Server server, string data)
+		{
+			Game game = Editor(server, data);
+			game.Click("EditorSplash/MultiButton");
+			Assert.True(game.Reach("MultiSelect"));
+			Assert.Equal("play-bumpers \"Bumpers\"", game.Text("MultiSelect/EntryGrid/play-bumpers/IdNameLabel"));
+			Assert.NotNull(Host.Player.Find("MultiSelect/EntryGrid/play-local/LocalRootWidget"));
+			Assert.Null(Host.Player.Find("MultiSelect/EntryGrid/play-diamond/LocalRootWidget"));
+
+			game.Click("MultiSelect/FilterButton");
+			game.Click("ContextMenuPopup(Clone)/OptionGrid/02 Local");
+			Assert.Null(Host.Player.Find("MultiSelect/EntryGrid/play-bumpers"));
+			Assert.NotNull(Host.Player.Find("MultiSelect/EntryGrid/play-local"));
+			game.Click("MultiSelect/FilterButton");
+			game.Click("ContextMenuPopup(Clone)/OptionGrid/00 None");
+
+			game.Click("MultiSelect/EntryGrid/play-diamond/DeleteButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ConfirmPopup(Clone)/TitleLabel") == "Delete Diamond?"));
+			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(game.RunUntil(() => Host.Player.Find("MultiSelect/EntryGrid/play-diamond") == null));
+			Assert.False(File.Exists(Path.Combine(DataRepo(data), "multifields/play-diamond.json")));
+			Assert.Equal(new[] { "play-bumpers" }, new JSONObject(File.ReadAllText(Path.Combine(DataRepo(data), "data/multifields.json")))["multifields"].list.Select(b => b.Get("itemId", "")));
+
+			game.Click("MultiSelect/BackButton");
+			Assert.True(game.Reach("EditorSplash"));
+			Assert.Empty(game.Exceptions);
+		}
+
+		[Fact]
+		public void ShootersAreSortedFilteredAndSearched_DeleteRemovesTheirFilesAndIndexLine() { Run(nameof(ShooterListFlow)); }
+
+		static void ShooterListFlow(Server server, string data)
+		{
+			Game game = Editor(server, data);
+			game.Click("EditorSplash/ShooterEditorButton");
+			Assert.True(game.Reach("ShooterSelect"));
+			Assert.Equal("shoot-optico-a \"Optico\"", game.Text("ShooterSelect/EntryGrid/shoot-optico-a/IdNameLabel"));
+			Assert.Equal(8, ((Texture2D)Host.Player.Find("ShooterSelect/EntryGrid/shoot-local/PortraitTexture").GetComponent<UITexture>().mainTexture).width);
+
+			game.Click("ShooterSelect/SortButton");
+			game.Click("ContextMenuPopup(Clone)/OptionGrid/02 Name");
+			Assert.NotNull(Host.Player.Find("ShooterSelect/EntryGrid/Optico"));
+			game.Click("ShooterSelect/FilterButton");
+			game.Click("ContextMenuPopup(Clone)/OptionGrid/04 Flag");
+			Assert.Equal(new[] { "USA" }, Shown("ShooterSelect/EntryGrid"));
+			game.Click("ShooterSelect/FilterButton");
+			game.Click("ContextMenuPopup(Clone)/OptionGrid/00 None");
+			game.Type("ShooterSelect/SearchInput", "Loc");
+			Assert.NotNull(Host.Player.Find("ShooterSelect/SearchButton"));
+			game.Click("ShooterSelect/SearchButton");
+			Assert.Equal(new[] { "Local" }, Shown("ShooterSelect/EntryGrid"));
+			game.Type("ShooterSelect/SearchInput", "");
+			game.Click("ShooterSelect/SearchButton");
+			Assert.Equal(3, Shown("ShooterSelect/EntryGrid").Length);
+
+			game.Click("ShooterSelect/EntryGrid/Optico/DeleteButton");
+			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(game.RunUntil(() => Host.Player.Find("ShooterSelect/EntryGrid/Optico") == null));
+			Assert.Empty(Directory.GetFiles(Path.Combine(DataRepo(data), "shooters"), "shoot-optico-a*"));
+			Assert.Equal(new[] { "shoot-flag-usa" }, new JSONObject(File.ReadAllText(Path.Combine(DataRepo(data), "data/shooters.json")))["shooters"].list.Select(s => s.Get("itemId", "")));
+			Assert.Empty(game.Exceptions);
+		}
+
+		static string[] Shown(string grid)
+		{
+			return Host.Player.Find(grid).transform.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name).ToArray();
+		}
+	}
+}
