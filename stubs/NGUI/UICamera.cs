@@ -40,12 +40,15 @@ public class UICamera : CBaseComponent
 	}
 
 	/// <summary>The host's and tests' way in: the UIInput on the GameObject is selected, gets the text (onChange) and is submitted (onSubmit), as the keyboard's Done does;
-	/// on a UIPopupList the item of that text is picked (onChange), as a tap on it in the open list does.</summary>
+	/// on a UIPopupList the item of that text is picked (onChange), as a tap on it in the open list does; on a UISlider the value (0 to 1) is set, as a drag of its thumb there does.</summary>
 	public static void Type(GameObject go, string text)
 	{
 		UIPopupList list = go != null && go.activeInHierarchy ? go.GetComponent<UIPopupList>() : null;
 		if (list != null && list.enabled && list.items.Contains(text))
 			list.value = text;
+		UISlider slider = go != null && go.activeInHierarchy ? go.GetComponent<UISlider>() : null;
+		if (slider != null && float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v))
+			slider.value = v;
 		UIInput input = go != null && go.activeInHierarchy ? go.GetComponent<UIInput>() : null;
 		if (input == null)
 			return;

@@ -97,9 +97,9 @@ namespace Darbles.Tests
 			return game;
 		}
 
-		static bool BrowserShows(Game game, string heading)
+		static bool BrowserShows(Game game, string heading, string folder = "/Users/")
 		{
-			return game.RunUntil(() => Host.Player.Screen().Contains("FileBrowser \"" + heading + "\" [/Users/]"));
+			return game.RunUntil(() => Host.Player.Screen().Contains("FileBrowser \"" + heading + "\" [" + folder + "]"));
 		}
 
 		// ---- 1. Editor start and the data folders ----
@@ -210,8 +210,131 @@ namespace Darbles.Tests
 			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
 			Assert.True(game.RunUntil(() => Host.Player.Find("ShooterSelect/EntryGrid/Optico") == null));
 			Assert.Empty(Directory.GetFiles(Path.Combine(DataRepo(data), "shooters"), "shoot-optico-a*"));
-			Assert.Equal(new[] { "shoot-flag-usa" }, new JSONObject(File.ReadAllText(Path.Combine(DataRepo(data), "data/shooters.json")))["shooters"].list.Select(s => s.Get("itemId", "")));
+			Assert.Equal(new[] { "shoot-flag-usa" }, Index(data, "shooters"));
 			Assert.Empty(game.Exceptions);
+
+			game.Click("ShooterSelect/EntryGrid/Local/LoadButton");
+			Assert.True(game.Reach("ShooterEditor"));
+			Assert.True(game.RunUntil(() => game.Text("ShooterEditor/StatsWindow/NameInput/label") == "Local"));
+			Assert.Equal("shoot-local", game.Text("ShooterEditor/ItemIdInput"));
+		}
+
+		static string[] Index(string data, string name)
+		{
+			return new JSONObject(File.ReadAllText(Path.Combine(DataRepo(data), "data", name + ".json")))[name].list.Select(s => s.Get("itemId", "")).ToArray();
+		}
+
+		static JSONObject Entry(string zip, string name)
+		{
+			using (ZipArchive archive = ZipFile.OpenRead(zip))
+			using (var reader = new StreamReader(archive.GetEntry(name).Open()))
+				return new JSONObject(reader.ReadToEnd());
+		}
+
+		static int ImageSize(string zip, string name)
+		{
+			using (ZipArchive archive = ZipFile.OpenRead(zip))
+			using (var bytes = new MemoryStream())
+			{
+				archive.GetEntry(name).Open().CopyTo(bytes);
+				var texture = new Texture2D(2, 2);
+				Assert.True(texture.LoadImage(bytes.ToArray()));
+				return texture.width;
+			}
+		}
+
+		// ---- 5. Edit a shooter and save its assets ----
+
+		[Fact]
+		public void NewShooterIsEditedAndSavedWithItsSpritesAndZips_StatsKeepTheirMinimums() { Run(nameof(NewShooterFlow)); }
+
+		static void NewShooterFlow(Server server, string data)
+		{
+			Game game = Editor(server, data);
+			string source = Path.GetFullPath(Path.Combine(ShootersRepo(data), "shooters", "optico")), shooters = Path.Combine(DataRepo(data), "shooters");
+			game.Click("EditorSplash/ShooterEditorButton");
+			game.Click("ShooterSelect/NewButton");
+			Assert.True(game.Reach("ShooterEditor"));
+			Assert.True(game.RunUntil(() => !Host.Player.Find("ShooterEditor/SaveDataButton").GetComponent<UIButton>().isEnabled));
+			game.Type("ShooterEditor/ItemIdInput", "test");
+			game.Type("ShooterEditor/ModelSelectList", "shooter");
+			Assert.True(game.Shows("ShooterEditor/StatsWindow"));
+
+			game.Type("ShooterEditor/StatsWindow/NameInput", "Tester");
+			game.Type("ShooterEditor/StatsWindow/CostInput", "25");
+			game.Click("ShooterEditor/StatsWindow/CubeCostToggle");
+			game.Type("ShooterEditor/StatsWindow/SpecialPopupList", "blackHole");
+			game.Click("ShooterEditor/StatsWindow/ChargeSlider/BackgroundParent/Pip3");
+			game.Type("ShooterEditor/StatsWindow/MassInput", "2");
+			game.Type("ShooterEditor/StatsWindow/SpeedInput", "10");
+			game.Type("ShooterEditor/StatsWindow/StarsInput", "3");
+			game.Click("ShooterEditor/StatsWindow/CrystalToggle");
+
+			foreach (string window in new[] { "OpenedMatWindow", "ClosedMatWindow" })
+			{
+				game.Click("ShooterEditor/" + window + "/AutoLoadButton");
+				Host.Player.Command("pick " + source);
+			}
+			game.Type("ShooterEditor/OpenedMatWindow/ShininessSlider", "0.25");
+			game.Click("ShooterEditor/OpenedMatWindow/ColorSample");
+			game.Type("ColorPicker(Clone)/GreenSlider", "0");
+			game.Type("ColorPicker(Clone)/BlueSlider", "0");
+			game.Click("ColorPicker(Clone)/SubmitButton");
+			game.Click("ShooterEditor/IconTexture");
+			Host.Player.Command("pick " + Path.Combine(source, "optico_closed.png"));
+			game.Click("ShooterEditor/PortraitTexture");
+			Host.Player.Command("pick " + Path.Combine(source, "optico_open.png"));
+
+			Assert.True(game.RunUntil(() => Host.Player.Find("ShooterEditor/SaveDataButton").GetComponent<UIButton>().isEnabled));
+			game.Click("ShooterEditor/SaveDataButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ConfirmPopup(Clone)/TitleLabel") == "Update Shooters Index?"));
+			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(game.RunUntil(() => Index(data, "shooters").Contains("shoot-test")));
+			JSONObject saved = new JSONObject(File.ReadAllText(Path.Combine(shooters, "shoot-test.json")));
+			Assert.Equal(("Tester", "shooter", 25u, true, 3u), (saved.Get("name", ""), saved.Get("modelName", ""), saved.Get("cost", 0u), saved.Get("premium", false), saved.Get("stars", 0u)));
+			Assert.Equal((2, 3u, 5f, 15f, true), (saved.Get("special", 0), saved.Get("chargeRequired", 0u), saved.Get("mass", 0f), saved.Get("maxSpeed", 0f), saved.Get("crystal", false)));
+
+			game.Click("ShooterEditor/SaveAssetsButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/TitleLabel") == "Save Complete"), string.Join("\n", game.Log));
+			Assert.Equal(File.ReadAllBytes(Path.Combine(source, "optico_closed.png")), File.ReadAllBytes(Path.Combine(shooters, "shoot-test.png")));
+			Assert.Equal(File.ReadAllBytes(Path.Combine(source, "optico_open.png")), File.ReadAllBytes(Path.Combine(shooters, "shoot-test_open.png")));
+			JSONObject opened = Entry(Path.Combine(shooters, "shoot-test.zip"), "opened-mat.json");
+			Assert.Equal(0.25f, opened.Get("_Shininess", 0f));
+			Assert.Equal(Color.red, JSONUtils.ReadColor(opened.GetField("_IllumColor")));
+			Assert.Equal((2048, 1024), (ImageSize(Path.Combine(shooters, "shoot-test.zip"), "opened_texture.jpg"), ImageSize(Path.Combine(shooters, "shoot-test.zip"), "closed_emission.jpg")));
+			Assert.Equal((512, 256), (ImageSize(Path.Combine(shooters, "shoot-test_lo.zip"), "opened_texture.jpg"), ImageSize(Path.Combine(shooters, "shoot-test_lo.zip"), "closed_emission.jpg")));
+			Assert.True(File.Exists(Path.Combine(Application.temporaryCachePath, "AssetStaging/shoot-test/closed-mat.json")));
+			Assert.Empty(game.Exceptions);
+		}
+
+		// ---- 6. Rebuild shooter assets from source art ----
+
+		[Fact]
+		public void UpdateFromSourceRewritesTheSpritesAndZips_BatchUpdateAsksForTheSourcesItCannotFind() { Run(nameof(UpdateFromSourceFlow)); }
+
+		static void UpdateFromSourceFlow(Server server, string data)
+		{
+			Game game = Editor(server, data);
+			string source = Path.Combine(ShootersRepo(data), "shooters", "optico"), shooters = Path.Combine(DataRepo(data), "shooters");
+			game.Click("EditorSplash/ShooterEditorButton");
+			game.Click("ShooterSelect/EntryGrid/shoot-optico-a/UpdateFromSourceButton");
+			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ToastPopup(Clone)/TitleLabel") == "Files Updated Successfully\nIndex Updated"), string.Join("\n", game.Log));
+			Assert.Equal(File.ReadAllBytes(Path.Combine(source, "optico_closed.png")), File.ReadAllBytes(Path.Combine(shooters, "shoot-optico-a.png")));
+			Assert.Equal(File.ReadAllBytes(Path.Combine(source, "optico_open.png")), File.ReadAllBytes(Path.Combine(shooters, "shoot-optico-a_open.png")));
+			Assert.Equal(0.5f, Entry(Path.Combine(shooters, "shoot-optico-a.zip"), "opened-mat.json").Get("_Shininess", 0f));
+			Assert.Equal((2048, 1024), (ImageSize(Path.Combine(shooters, "shoot-optico-a.zip"), "opened_height.jpg"), ImageSize(Path.Combine(shooters, "shoot-optico-a.zip"), "closed_texture.jpg")));
+			Assert.Equal((512, 256), (ImageSize(Path.Combine(shooters, "shoot-optico-a_lo.zip"), "opened_height.jpg"), ImageSize(Path.Combine(shooters, "shoot-optico-a_lo.zip"), "closed_texture.jpg")));
+			Assert.Equal(2u, new JSONObject(File.ReadAllText(Path.Combine(DataRepo(data), "data/shooters.json")))["shooters"].list[0].Get("version", 0u));
+
+			game.Click("ShooterSelect/BatchUpdateButton");
+			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(BrowserShows(game, "Select Source folder for Local (shoot-local)", Path.GetFullPath(ShootersRepo(data)) + "/shooters/"), string.Join("\n", game.Log));
+			Host.Player.Command("pick");
+			Assert.True(BrowserShows(game, "Select Source folder for USA (shoot-flag-usa)", Path.GetFullPath(ShootersRepo(data)) + "/shooters/"));
+			Host.Player.Command("pick");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/BodyLabel") == "The asset files for shoot-local, shoot-flag-usa failed to update."));
+			Assert.Equal(3u, new JSONObject(File.ReadAllText(Path.Combine(DataRepo(data), "data/shooters.json")))["shooters"].list[0].Get("version", 0u));
 		}
 
 		static string[] Shown(string grid)
