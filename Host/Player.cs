@@ -1,6 +1,6 @@
 // The start: plays the Unity player's part. It loads the first scene (Splash, or the one named), runs the player loop,
 // prints the log, and takes the user's input from standard input, one command a line: frames N, click <path>,
-// type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], pick <path>, screen, quit.
+// rclick <path>, type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], drag <path> <x> <y>, pick <path>, screen, quit.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -113,6 +113,10 @@ namespace Host
 					UICamera.Click(Required(line.Trim().Substring(6)));
 					PlayerLoop.RunFrame();
 					break;
+				case "rclick":
+					UICamera.Click(Required(line.Trim().Substring(7)), -2);
+					PlayerLoop.RunFrame();
+					break;
 				case "type":
 					UICamera.Type(Required(words[1]), words.Length > 2 ? words[2] : "");
 					PlayerLoop.RunFrame();
@@ -124,7 +128,11 @@ namespace Host
 					Input.SetKey(key, false);
 					break;
 				case "drag":
-					Drag(line.Trim().Split(' ').Skip(1).Select(float.Parse).ToArray());
+					string[] args = line.Trim().Split(' ').Skip(1).ToArray();
+					if (float.TryParse(args[0], out _))
+						Drag(args.Select(float.Parse).ToArray());
+					else
+						DragObject(string.Join(" ", args.Take(args.Length - 2)), new Vector2(float.Parse(args[args.Length - 2]), float.Parse(args[args.Length - 1])));
 					break;
 				case "pick":
 					Pick(line.Trim().Length > 4 ? line.Trim().Substring(5) : null);
@@ -138,7 +146,7 @@ namespace Host
 					Application.Quit();
 					return false;
 				default:
-					Console.WriteLine("Commands: frames N, click <path>, type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], pick <path>, screen, quit");
+					Console.WriteLine("Commands: frames N, click <path>, type <path> <text>, rclick <path>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], drag <path> <x> <y>, pick <path>, screen, quit");
 					break;
 			}
 			return !PlayerLoop.QuitRequested;
@@ -159,6 +167,18 @@ namespace Host
 			Input.SetTouches(new Touch { position = to, phase = TouchPhase.Ended });
 			PlayerLoop.RunFrame();
 			Input.SetTouches();
+		}
+
+		/// <summary>The GameObject at the path pressed where its camera shows it, dragged to the screen point and released (NGUI's drag and drop).</summary>
+		static void DragObject(string path, Vector2 to)
+		{
+			GameObject go = Required(path);
+			if (go == null)
+				return;
+			Camera cam = NGUITools.FindCameraForLayer(go.layer);
+			Vector2 from = cam != null ? (Vector2)cam.WorldToScreenPoint(go.transform.position) : new Vector2(UnityEngine.Screen.width * 0.5f, UnityEngine.Screen.height * 0.5f);
+			UICamera.Drag(go, to - from);
+			PlayerLoop.RunFrame();
 		}
 
 		/// <summary>The open FileBrowser's window, if one is shown.</summary>

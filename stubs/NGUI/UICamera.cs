@@ -24,12 +24,13 @@ public class UICamera : CBaseComponent
 
 	public Camera cachedCamera { get { return GetCachedComponent<Camera>(); } }
 
-	/// <summary>The host's and tests' way in: a left-button tap on the GameObject (OnPress(true), OnSelect, OnPress(false), OnClick), if it is active.</summary>
-	public static void Click(GameObject go)
+	/// <summary>The host's and tests' way in: a left-button tap on the GameObject (OnPress(true), OnSelect, OnPress(false), OnClick), if it is active;
+	/// button -2 is the right mouse button's click.</summary>
+	public static void Click(GameObject go, int button = -1)
 	{
 		if (go == null || !go.activeInHierarchy)
 			return;
-		MouseOrTouch touch = BeginTouch(go);
+		MouseOrTouch touch = BeginTouch(go, button);
 		Notify(go, "OnPress", true);
 		Select(go);
 		Notify(touch.pressed, "OnPress", false);
@@ -78,9 +79,9 @@ public class UICamera : CBaseComponent
 		currentTouchID = -100;
 	}
 
-	static MouseOrTouch BeginTouch(GameObject go)
+	static MouseOrTouch BeginTouch(GameObject go, int button = -1)
 	{
-		currentTouchID = -1;
+		currentTouchID = button;
 		currentCamera = NGUITools.FindCameraForLayer(go.layer);
 		Vector2 pos = currentCamera != null ? (Vector2)currentCamera.WorldToScreenPoint(go.transform.position) : new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
 		currentTouch = new MouseOrTouch { pos = pos, current = go, pressed = go, dragged = go };

@@ -128,6 +128,7 @@ namespace UnityEngine
 		public static void RunFrame()
 		{
 			BeforeFrame?.Invoke();
+			RunDestroys(); // what a user's action between frames destroyed goes before this frame, as at the end of the frame it came in
 			Time.Advance(FrameStep);
 			CallStarts();
 

@@ -42,7 +42,7 @@ namespace UnityEngine
 
 		static Object Find(string path, Type type)
 		{
-			string file = Path.Combine(Root, path);
+			string file = Folder(Path.GetDirectoryName(path)) is string folder ? Path.Combine(folder, Path.GetFileName(path)) : Path.Combine(Root, path);
 			bool wantsPrefab = type == typeof(Object) || type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type);
 			if (wantsPrefab && File.Exists(file + PrefabExtension))
 			{
@@ -63,6 +63,19 @@ namespace UnityEngine
 			var art = (Object)Activator.CreateInstance(type, true);
 			art.name = Path.GetFileName(path);
 			return art;
+		}
+
+		// Unity's resource paths are not case-sensitive: "Prefabs/PlayField/..." and "Prefabs/Playfield/..." name one folder.
+		static string Folder(string path)
+		{
+			string dir = Root;
+			foreach (string part in path.Split('/', StringSplitOptions.RemoveEmptyEntries))
+			{
+				dir = Directory.Exists(dir) ? Directory.GetDirectories(dir).FirstOrDefault(d => string.Equals(Path.GetFileName(d), part, StringComparison.OrdinalIgnoreCase)) : null;
+				if (dir == null)
+					return null;
+			}
+			return dir;
 		}
 
 		static GameObject Prefab(string file)

@@ -160,6 +160,13 @@ namespace Darbles.Tests
 			Assert.NotNull(Host.Player.Find("MultiSelect/EntryGrid/play-local/LocalRootWidget"));
 			Assert.Null(Host.Player.Find("MultiSelect/EntryGrid/play-diamond/LocalRootWidget"));
 
+			game.Click("MultiSelect/EntryGrid/play-bumpers/PreviewButton");
+			Assert.True(game.RunUntil(() => Host.Player.Find("{Preview} play-bumpers") != null));
+			Assert.NotNull(Host.Player.Find("{Preview} play-bumpers").GetComponentInChildren<PlayfieldData>().Obstacles["JetBumper"][0]);
+			Assert.NotNull(Host.Player.Find("MultiSelect/EntryGrid/play-bumpers/PreviewTexture").GetComponent<UITexture>().mainTexture);
+			game.Click("MultiSelect/EntryGrid/play-bumpers/PreviewButton");
+			Assert.True(game.RunUntil(() => Host.Player.Find("{Preview} play-bumpers") == null));
+
 			game.Click("MultiSelect/FilterButton");
 			game.Click("ContextMenuPopup(Clone)/OptionGrid/02 Local");
 			Assert.Null(Host.Player.Find("MultiSelect/EntryGrid/play-bumpers"));
@@ -241,6 +248,103 @@ namespace Darbles.Tests
 				Assert.True(texture.LoadImage(bytes.ToArray()));
 				return texture.width;
 			}
+		}
+
+		// ---- 3. Edit a board and save it ----
+
+		static Transform Placed(string path) { return Host.Player.Find(path).transform; }
+
+		static string Complexity(float percent) { return (percent / 100f).ToString("P2"); }
+
+		[Fact]
+		public void BoardIsEditedWithTheMenusKeysGizmoContextMenuAndTrash_LeavingSavesALocalCopy() { Run(nameof(BoardEditFlow)); }
+
+		static void BoardEditFlow(Server server, string data)
+		{
+			Game game = Editor(server, data);
+			game.Click("EditorSplash/MultiButton");
+			game.Click("MultiSelect/EntryGrid/play-bumpers/LoadButton");
+			Assert.True(game.Reach("MultiEditor"));
+			Assert.Equal("bumpers", game.Text("MultiEditor/DataMenu/ItemIdInput"));
+			Assert.Equal(new Vector3(-1.5f, 0.2f, 0f), Placed("play-bumpers/Obstacles/JetBumper").localPosition);
+			Assert.True(game.RunUntil(() => game.Text("MultiEditor/ComplexityBar/Label") == Complexity(6 + 2)));
+
+			// A darble dragged in from its menu lands where it is dropped, snapped to the grid, then moves with the keys.
+			Host.Player.Command("drag MultiEditor/CyvavelMenu/Grid/Darble/Draggable 460 740");
+			Transform darble = CyvavelMenu.Cyvavel["Darble"][1].transform;
+			Assert.Equal(new Vector3(1f, 0.25f, 1f), darble.localPosition);
+			Host.Player.Command("key D");
+			Assert.Equal(1f + SettingsMenu.PositionSnapValue, darble.localPosition.x, 3);
+			Assert.True(game.RunUntil(() => game.Text("MultiEditor/ComplexityBar/Label") == Complexity(6 + 2 + 2)));
+
+			// A magnet: turned with the keys and the context menu, moved with the gizmo, then thrown away.
+			Host.Player.Command("drag MultiEditor/ObstaclesMenu/Grid/Magnet/Draggable 360 640");
+			Transform magnet = Placed("play-bumpers/Obstacles/Magnet");
+			Assert.Equal(new Vector3(0f, 0.1f, 0f), magnet.localPosition);
+			Host.Player.Command("key E");
+			Assert.Equal(SettingsMenu.RotationSnapValue, magnet.localEulerAngles.y, 3);
+			Host.Player.Command("rclick play-bumpers/Obstacles/Magnet");
+			game.Click("ContextMenuPopup(Clone)/OptionGrid/02 Rotate Clockwise (90)");
+			Assert.Equal(SettingsMenu.RotationSnapValue + 90f, magnet.localEulerAngles.y, 3);
+			Host.Player.Command("key Alpha1");
+			game.Click("play-bumpers/Obstacles/Magnet");
+			Host.Player.Command("drag GizmoAxis(Clone)/AxisX 400 640");
+			Assert.True(magnet.localPosition.x > 1f);
+			Assert.True(game.RunUntil(() => game.Text("MultiEditor/ComplexityBar/Label") == Complexity(6 + 2 + 2 + 5)));
+			game.Click("MultiEditor/TrashButton");
+			Assert.True(game.RunUntil(() => Host.Player.Find("play-bumpers/Obstacles/Magnet") == null));
+			Assert.True(game.RunUntil(() => game.Text("MultiEditor/ComplexityBar/Label") == Complexity(6 + 2 + 2)));
+
+			game.Type("MultiEditor/DataMenu/ItemIdInput", "mine");
+			game.Type("MultiEditor/DataMenu/NameInput", "Mine");
+			game.Click("MultiEditor/SettingsMenu/ExitButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ArceeConfirmPopup(Clone)/BodyLabel") == "Save local copy before exiting?"));
+			game.Click("PopupManager/ArceeConfirmPopup(Clone)/Button1");
+			Assert.True(game.Reach("MultiSelect"));
+			Assert.NotNull(Host.Player.Find("MultiSelect/EntryGrid/play-mine/LocalRootWidget"));
+			JSONObject saved = new JSONObject(File.ReadAllText(Path.Combine(DataRepo(data), "multifields/play-mine.json")));
+			Assert.Equal("Mine", saved["data"].Get("name", ""));
+			Assert.Equal(1f + SettingsMenu.PositionSnapValue, saved["darble"]["Darble"].list[1]["pos"].Get("x", 0f), 3);
+			Assert.Equal(-1.5f, saved["obstacle"]["JetBumper"].list[0]["pos"].Get("x", 0f));
+			Assert.Empty(saved["obstacle"]["Magnet"].list);
+			Assert.Equal(-3.5f, saved["spawn"]["spawn1"].Get("z", 0f));
+			Assert.Equal(1.8f, saved["ui"]["multiPlayer2"].Get("x", 0f));
+			Assert.Equal(new[] { "play-diamond", "play-bumpers" }, Index(data, "multifields"));
+			Assert.Empty(game.Exceptions);
+		}
+
+		[Fact]
+		public void SnapSettingsAreKeptForTheNextStart() { Run(nameof(SnapSettingFlow)); Run(nameof(SnapKeptFlow)); }
+
+		static Game NewBoard(Server server, string data)
+		{
+			Game game = Editor(server, data);
+			game.Click("EditorSplash/MultiButton");
+			game.Click("MultiSelect/NewButton");
+			Assert.True(game.Reach("MultiEditor"));
+			return game;
+		}
+
+		static void SnapSettingFlow(Server server, string data)
+		{
+			Game game = NewBoard(server, data);
+			game.Type("MultiEditor/SettingsMenu/MoveSnapSlider", "0.2105");
+			Assert.Equal("0.25", game.Text("MultiEditor/SettingsMenu/MoveSnapLabel"));
+			game.Click("MultiEditor/SettingsMenu/RotateSnapToggle");
+			Assert.Equal(0, PlayerPrefs.GetInt("RotationSnapping", 1));
+		}
+
+		static void SnapKeptFlow(Server server, string data)
+		{
+			Game game = NewBoard(server, data);
+			Assert.Equal("0.25", game.Text("MultiEditor/SettingsMenu/MoveSnapLabel"));
+			Host.Player.Command("drag MultiEditor/ObstaclesMenu/Grid/JetBumper/Draggable 400 700");
+			Transform bumper = Placed("PlayfieldRoot(Clone)/Obstacles/JetBumper");
+			Assert.Equal(new Vector3(0.25f, 0.2f, 0.5f), bumper.localPosition);
+			Host.Player.Command("key A");
+			Assert.Equal(0f, bumper.localPosition.x, 3);
+			Host.Player.Command("key Q");
+			Assert.Equal(355f, bumper.localEulerAngles.y, 3);
 		}
 
 		// ---- 5. Edit a shooter and save its assets ----

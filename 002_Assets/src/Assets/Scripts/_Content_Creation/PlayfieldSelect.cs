@@ -116,7 +116,15 @@ namespace StandaloneEditor
 			{
 				if( PreviewTexture.mainTexture == null )
 				{
+					mPreview = ( (UnityEngine.GameObject)Instantiate( UnityEngine.Resources.Load( LevelPreview.PREFAB_PATH ) ) ).GetComponent<LevelPreview>();
+					mPreview.SetupBoard( Layout );
+					PreviewTexture.mainTexture = mPreview.GetRenderTexture;
 				}
+				PreviewTween.PlayForward();
+			}
+			else
+			{
+				PreviewTween.PlayReverse();
 			}
 		}
 
