@@ -347,6 +347,59 @@ namespace Darbles.Tests
 			Assert.Equal(355f, bumper.localEulerAngles.y, 3);
 		}
 
+		// ---- 4. Validate and playtest a board ----
+
+		static void AssertBoardError(Game game, string error)
+		{
+			game.Click("MultiEditor/ValidateButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/BodyLabel") != null), string.Join("\n", game.Log));
+			Assert.Equal("The current layout has the following error:\n" + error, game.Text("PopupManager/DialogPopup(Clone)/BodyLabel"));
+			game.Click("PopupManager/DialogPopup(Clone)/Button1");
+			Assert.True(game.RunUntil(() => Host.Player.Find("PopupManager/DialogPopup(Clone)") == null));
+		}
+
+		[Fact]
+		public void ValidationListsTheBoardsErrors_AValidBoardIsExportedForThePlaytest() { Run(nameof(ValidateFlow)); }
+
+		static void ValidateFlow(Server server, string data)
+		{
+			Game game = Editor(server, data);
+			game.Click("EditorSplash/MultiButton");
+			game.Click("MultiSelect/EntryGrid/play-bumpers/LoadButton");
+			Assert.True(game.Reach("MultiEditor"));
+
+			game.Type("MultiEditor/DataMenu/ItemIdInput", "board-id");
+			AssertBoardError(game, "Playfield has invalid board ID: \"play-board-id\".");
+			game.Type("MultiEditor/DataMenu/ItemIdInput", "bumpers");
+
+			foreach (string point in new[] { "360 640", "360 400", "600 400" })
+				Host.Player.Command("drag MultiEditor/ObstaclesMenu/Grid/JetBumper/Draggable " + point);
+			AssertBoardError(game, "Instances of JetBumper exceed maximum of 3");
+			Host.Player.Command("key Delete");
+
+			Host.Player.Command("drag MultiEditor/ObstaclesMenu/Grid/Warp/Draggable 200 1000");
+			AssertBoardError(game, "Warps must be placed in pairs.");
+			Host.Player.Command("drag MultiEditor/ObstaclesMenu/Grid/Magnet/Draggable 600 900");
+			AssertBoardError(game, "Warp and \"Magnet\" are incompatible on the same field.");
+			Host.Player.Command("key Delete");
+			Host.Player.Command("drag MultiEditor/ObstaclesMenu/Grid/Warp/Draggable 520 1000");
+			Host.Player.Command("drag MultiEditor/ObstaclesMenu/Grid/Warp/Draggable 520 250");
+			AssertBoardError(game, "Only 2 warps can be placed on a field.");
+			Host.Player.Command("key Delete");
+
+			game.Click("play-bumpers/Darbles/Darble");
+			Host.Player.Command("key Delete");
+			AssertBoardError(game, "Playfield has too few cyvavel.");
+			Host.Player.Command("drag MultiEditor/CyvavelMenu/Grid/Darble/Draggable 460 740");
+
+			game.Click("MultiEditor/ValidateButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ConfirmPopup(Clone)/TitleLabel") == "Are you ready to playtest this field layout?"));
+			JSONObject exported = DataStore.Get<JSONObject>("levelLoad");
+			Assert.Equal("play-bumpers", exported["data"].Get("itemId", ""));
+			Assert.Equal((3, 2, 1), (exported["obstacle"]["JetBumper"].list.Count, exported["obstacle"]["Warp"].list.Count, exported["darble"]["Darble"].list.Count));
+			Assert.Empty(game.Exceptions);
+		}
+
 		// ---- 5. Edit a shooter and save its assets ----
 
 		[Fact]

@@ -151,7 +151,7 @@ namespace StandaloneEditor
 
 			foreach(KeyValuePair<string, ObstaclesMenuEntry> obstacle in m_Entries)
 			{
-				if(!Obstacles.ContainsKey(obstacle.Key))
+				if(!Obstacles.ContainsKey(obstacle.Key) || Obstacles[obstacle.Key].Count == 0)
 				{
 					continue;
 				}
