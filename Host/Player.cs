@@ -110,11 +110,11 @@ namespace Host
 					PlayerLoop.Run(int.Parse(words[1]));
 					break;
 				case "click":
-					UICamera.Click(Required(line.Trim().Substring(6)));
+					UICamera.Click(Required(line.Trim().Substring(6).Trim()));
 					PlayerLoop.RunFrame();
 					break;
 				case "rclick":
-					UICamera.Click(Required(line.Trim().Substring(7)), -2);
+					UICamera.Click(Required(line.Trim().Substring(7).Trim()), -2);
 					PlayerLoop.RunFrame();
 					break;
 				case "type":

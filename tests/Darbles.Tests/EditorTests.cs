@@ -420,7 +420,7 @@ namespace Darbles.Tests
 			game.Type("ShooterEditor/StatsWindow/NameInput", "Tester");
 			game.Type("ShooterEditor/StatsWindow/CostInput", "25");
 			game.Click("ShooterEditor/StatsWindow/CubeCostToggle");
-			game.Type("ShooterEditor/StatsWindow/SpecialPopupList", "blackHole");
+			game.Type("ShooterEditor/StatsWindow/SpecialPopupList", "Black Hole");
 			game.Click("ShooterEditor/StatsWindow/ChargeSlider/BackgroundParent/Pip3");
 			game.Type("ShooterEditor/StatsWindow/MassInput", "2");
 			game.Type("ShooterEditor/StatsWindow/SpeedInput", "10");
