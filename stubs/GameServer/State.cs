@@ -16,6 +16,16 @@ namespace GameServer
 		/// <summary>The salt handed out in every reg.* answer; the client signs authenticated bodies with it (header lgs).</summary>
 		public readonly string Lgc = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant() + "1";
 
+		// Battles against bots (issue 14): the games made by multibot.create or a bot's match.made, by their id.
+		public readonly Dictionary<string, BotGame> BotGames = new Dictionary<string, BotGame>();
+
+		// ---- groups, chat and nearby players (GroupRoutes) ----
+		public readonly Dictionary<string, Group> Groups = new Dictionary<string, Group>();
+		/// <summary>What each open live connection has asked for: the groups it listens to, its place in the local queue.</summary>
+		public readonly Dictionary<LiveConnection, Presence> Presence = new Dictionary<LiveConnection, Presence>();
+		/// <summary>While the live server is down, user.liveTokenLocation hands out no token (GroupRoutes.TakeLiveDown).</summary>
+		public bool LiveDown;
+
 		int m_LastId;
 
 		public Account FindByEmail(string email)
@@ -111,6 +121,15 @@ namespace GameServer
 		public readonly Dictionary<string, uint> PlanetStars = new Dictionary<string, uint>();
 		public readonly HashSet<string> RedeemedOrders = new HashSet<string>();
 
+		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made, losses in a row.
+		public readonly Dictionary<string, long> BotTimes = new Dictionary<string, long>();
+		public readonly List<string> SkillShots = new List<string>();
+		public uint LossStreak;
+
+		// ---- groups (GroupRoutes) ----
+		/// <summary>The users this one has challenged or played: user.rivals.</summary>
+		public readonly List<string> Rivals = new List<string>();
+
 		int m_LastShooter;
 
 		public bool IsGuest { get { return string.IsNullOrEmpty(Email); } }
@@ -172,5 +191,16 @@ namespace GameServer
 		public string Oid;
 		public string LocType;
 		public string Location;
+	}
+
+	/// <summary>A battle against a bot: whose it is, the bot, the planet and the playfield; Ended once multibot.end has answered.</summary>
+	public sealed class BotGame
+	{
+		public string Id;
+		public string Oid;
+		public string BotId;
+		public string Tier;
+		public string Playfield;
+		public bool Ended;
 	}
 }
