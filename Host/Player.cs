@@ -40,8 +40,8 @@ namespace Host
 			PlayerLoop.Track(SocketBusy);
 			PlayerLoop.SceneLoader = name =>
 			{
-				if (Scenes.TryGetValue(name, out string definition))
-					PlayerLoop.CreateSceneObject(name, definition);
+				if (Scenes.TryGetValue(name, out string definition)) // a row that names another scene shares that scene's row
+					PlayerLoop.CreateSceneObject(name, definition.StartsWith("\"") ? Scenes[JsonSerializer.Deserialize<string>(definition)] : definition);
 				else
 					UnityEngine.Debug.LogError("Host: the scene '" + name + "' is not in the scene table");
 			};

@@ -56,9 +56,9 @@ namespace Darbles.Tests
 			File.WriteAllText(Path.Combine(repo, "multifields/play-local.json"), "{\"data\": {\"itemId\": \"play-local\", \"name\": \"Alpha\"}}");
 
 			File.WriteAllText(Path.Combine(repo, "data/shooters.json"), "{\"shooters\": ["
-				+ "{\"itemId\": \"shoot-optico-a\", \"name\": \"Optico\", \"modelName\": \"shooter\", \"cost\": 500, \"stars\": 2, \"mass\": 6, \"maxSpeed\": 18, \"special\": 1}, "
+				+ "{\"itemId\": \"shoot-optico-a\", \"name\": \"Optico\", \"modelName\": \"shooter\", \"cost\": 500, \"stars\": 2, \"mass\": 6, \"maxSpeed\": 18, \"special\": 0}, "
 				+ "{\"itemId\": \"shoot-flag-usa\", \"name\": \"USA\", \"modelName\": \"shooter-flag-usa\", \"premium\": true, \"cost\": 30, \"stars\": 1}]}");
-			foreach (string shooter in new[] { "{\"itemId\": \"shoot-optico-a\", \"name\": \"Optico\", \"modelName\": \"shooter\", \"cost\": 500, \"stars\": 2, \"mass\": 6, \"maxSpeed\": 18, \"special\": 1}",
+			foreach (string shooter in new[] { "{\"itemId\": \"shoot-optico-a\", \"name\": \"Optico\", \"modelName\": \"shooter\", \"cost\": 500, \"stars\": 2, \"mass\": 6, \"maxSpeed\": 18, \"special\": 0}",
 				"{\"itemId\": \"shoot-flag-usa\", \"name\": \"USA\", \"modelName\": \"shooter-flag-usa\", \"premium\": true, \"cost\": 30, \"stars\": 1}",
 				"{\"itemId\": \"shoot-local\", \"name\": \"Local\", \"modelName\": \"shooter\", \"stars\": 1}" })
 			{
@@ -397,6 +397,40 @@ namespace Darbles.Tests
 			JSONObject exported = DataStore.Get<JSONObject>("levelLoad");
 			Assert.Equal("play-bumpers", exported["data"].Get("itemId", ""));
 			Assert.Equal((3, 2, 1), (exported["obstacle"]["JetBumper"].list.Count, exported["obstacle"]["Warp"].list.Count, exported["darble"]["Darble"].list.Count));
+			Assert.Empty(game.Exceptions);
+		}
+
+		[Fact]
+		public void PlaytestPlaysTheBoardAgainstTheBot_ItsEndSavesTheBoardAndIndexLine() { Run(nameof(PlaytestFlow)); }
+
+		static void PlaytestFlow(Server server, string data)
+		{
+			Game game = Editor(server, data);
+			game.Click("EditorSplash/MultiButton");
+			game.Click("MultiSelect/EntryGrid/play-bumpers/LoadButton");
+			Assert.True(game.Reach("MultiEditor"));
+			Host.Player.Command("drag play-bumpers/Darbles/Darble 360 640");
+			game.Click("MultiEditor/ValidateButton");
+
+			// The editor start loads no asset host: the test shooter's assets are where the game keeps a downloaded shooter.
+			using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(DataRepo(data), "shooters/shoot-optico-a.zip")))
+				zip.ExtractToDirectory(AssetCacheManager.GetCachePath(typeof(ShooterData), "shoot-optico-a", 1));
+			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(game.Reach("PlayfieldPlaytest"));
+			Assert.True(game.RunUntil(() => GameManager.Instance.GetLocalPlayer()?.GetComponent<ShooterInputLocal>()?.InputActive == true), string.Join("\n", game.Log));
+			Assert.Equal(("You", "Bot"), (GameManager.Instance.Game.players[0].name, GameManager.Instance.Game.players[1].name));
+			Host.Player.Command("drag 360 600 360 344 10");
+
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ConfirmPopup(Clone)/TitleLabel") == "Playtest Complete\nSave the board to cyvavel-data?", 5000), string.Join("\n", game.Log));
+			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ConfirmPopup(Clone)/TitleLabel") == "Update Multifields Index?"));
+			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(game.Reach("MultiEditor"));
+			JSONObject index = new JSONObject(File.ReadAllText(Path.Combine(DataRepo(data), "data/multifields.json")))["multifields"];
+			Assert.Equal(2u, index.list.Find(b => b.Get("itemId", "") == "play-bumpers").Get("version", 0u));
+			Assert.Equal(2, index.list.Count);
+			JSONObject saved = new JSONObject(File.ReadAllText(Path.Combine(DataRepo(data), "multifields/play-bumpers.json")));
+			Assert.Equal(new Vector3(0f, 0.25f, 0f), JSONUtils.ReadVector3(saved["darble"]["Darble"].list[0]["pos"]));
 			Assert.Empty(game.Exceptions);
 		}
 
