@@ -146,6 +146,29 @@ namespace Darbles.Tests
 			Assert.True(game.RunUntil(() => game.Text("EditorSplash/CyvavelDataLabel") == "cyvavel-data: " + Path.GetFullPath(DataRepo(data)) + "-moved"));
 		}
 
+		[Fact]
+		public void WithoutTheShootersFolderUpdateFromSourceWaitsUntilOneIsPicked() { Run(nameof(NoShootersFolderFlow)); }
+
+		static void NoShootersFolderFlow(Server server, string data)
+		{
+			var game = new Game(data, server, "EditorSplash");
+			PlayerPrefs.SetString("CyvavelDataPath", DataRepo(data));
+			Assert.True(BrowserShows(game, "Select cyvavel-shooters Repo"));
+			Host.Player.Command("pick");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/TitleLabel") == "Failed to get cyvavel-shooters repo."));
+			game.Click("PopupManager/DialogPopup(Clone)/Button1");
+			game.Click("EditorSplash/ShooterEditorButton");
+			Assert.True(game.Reach("ShooterSelect"));
+			Assert.Equal("Select Repo", game.Text("ShooterSelect/BatchUpdateButton/Label"));
+			Assert.False(Host.Player.Find("ShooterSelect/EntryGrid/shoot-optico-a/UpdateFromSourceButton").GetComponent<UIButton>().isEnabled);
+			game.Click("ShooterSelect/BatchUpdateButton");
+			Assert.True(BrowserShows(game, "Select cyvavel-shooters Repo"));
+			Host.Player.Command("pick " + Path.GetFullPath(ShootersRepo(data)));
+			Assert.True(game.RunUntil(() => game.Text("ShooterSelect/BatchUpdateButton/Label") == "Batch Update"));
+			Assert.True(Host.Player.Find("ShooterSelect/EntryGrid/shoot-optico-a/UpdateFromSourceButton").GetComponent<UIButton>().isEnabled);
+			Assert.Equal(Path.GetFullPath(ShootersRepo(data)), PlayerPrefs.GetString("CyvavelShootersPath"));
+		}
+
 		// ---- 2. Browse and delete boards and shooters ----
 
 		[Fact]
@@ -179,7 +202,7 @@ namespace Darbles.Tests
 			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
 			Assert.True(game.RunUntil(() => Host.Player.Find("MultiSelect/EntryGrid/play-diamond") == null));
 			Assert.False(File.Exists(Path.Combine(DataRepo(data), "multifields/play-diamond.json")));
-			Assert.Equal(new[] { "play-bumpers" }, new JSONObject(File.ReadAllText(Path.Combine(DataRepo(data), "data/multifields.json")))["multifields"].list.Select(b => b.Get("itemId", "")));
+			Assert.Equal(new[] { "play-bumpers" }, Index(data, "multifields"));
 
 			game.Click("MultiSelect/BackButton");
 			Assert.True(game.Reach("EditorSplash"));
@@ -256,15 +279,22 @@ namespace Darbles.Tests
 
 		static string Complexity(float percent) { return (percent / 100f).ToString("P2"); }
 
+		/// <summary>The board editor, opened from the board list by that button (a board's LoadButton, or NewButton).</summary>
+		static Game OpenBoard(Server server, string data, string button)
+		{
+			Game game = Editor(server, data);
+			game.Click("EditorSplash/MultiButton");
+			game.Click("MultiSelect/" + button);
+			Assert.True(game.Reach("MultiEditor"));
+			return game;
+		}
+
 		[Fact]
 		public void BoardIsEditedWithTheMenusKeysGizmoContextMenuAndTrash_LeavingSavesALocalCopy() { Run(nameof(BoardEditFlow)); }
 
 		static void BoardEditFlow(Server server, string data)
 		{
-			Game game = Editor(server, data);
-			game.Click("EditorSplash/MultiButton");
-			game.Click("MultiSelect/EntryGrid/play-bumpers/LoadButton");
-			Assert.True(game.Reach("MultiEditor"));
+			Game game = OpenBoard(server, data, "EntryGrid/play-bumpers/LoadButton");
 			Assert.Equal("bumpers", game.Text("MultiEditor/DataMenu/ItemIdInput"));
 			Assert.Equal(new Vector3(-1.5f, 0.2f, 0f), Placed("play-bumpers/Obstacles/JetBumper").localPosition);
 			Assert.True(game.RunUntil(() => game.Text("MultiEditor/ComplexityBar/Label") == Complexity(6 + 2)));
@@ -316,18 +346,10 @@ namespace Darbles.Tests
 		[Fact]
 		public void SnapSettingsAreKeptForTheNextStart() { Run(nameof(SnapSettingFlow)); Run(nameof(SnapKeptFlow)); }
 
-		static Game NewBoard(Server server, string data)
-		{
-			Game game = Editor(server, data);
-			game.Click("EditorSplash/MultiButton");
-			game.Click("MultiSelect/NewButton");
-			Assert.True(game.Reach("MultiEditor"));
-			return game;
-		}
 
 		static void SnapSettingFlow(Server server, string data)
 		{
-			Game game = NewBoard(server, data);
+			Game game = OpenBoard(server, data, "NewButton");
 			game.Type("MultiEditor/SettingsMenu/MoveSnapSlider", "0.2105");
 			Assert.Equal("0.25", game.Text("MultiEditor/SettingsMenu/MoveSnapLabel"));
 			game.Click("MultiEditor/SettingsMenu/RotateSnapToggle");
@@ -336,7 +358,7 @@ namespace Darbles.Tests
 
 		static void SnapKeptFlow(Server server, string data)
 		{
-			Game game = NewBoard(server, data);
+			Game game = OpenBoard(server, data, "NewButton");
 			Assert.Equal("0.25", game.Text("MultiEditor/SettingsMenu/MoveSnapLabel"));
 			Host.Player.Command("drag MultiEditor/ObstaclesMenu/Grid/JetBumper/Draggable 400 700");
 			Transform bumper = Placed("PlayfieldRoot(Clone)/Obstacles/JetBumper");
@@ -363,10 +385,7 @@ namespace Darbles.Tests
 
 		static void ValidateFlow(Server server, string data)
 		{
-			Game game = Editor(server, data);
-			game.Click("EditorSplash/MultiButton");
-			game.Click("MultiSelect/EntryGrid/play-bumpers/LoadButton");
-			Assert.True(game.Reach("MultiEditor"));
+			Game game = OpenBoard(server, data, "EntryGrid/play-bumpers/LoadButton");
 
 			game.Type("MultiEditor/DataMenu/ItemIdInput", "board-id");
 			AssertBoardError(game, "Playfield has invalid board ID: \"play-board-id\".");
@@ -405,10 +424,7 @@ namespace Darbles.Tests
 
 		static void PlaytestFlow(Server server, string data)
 		{
-			Game game = Editor(server, data);
-			game.Click("EditorSplash/MultiButton");
-			game.Click("MultiSelect/EntryGrid/play-bumpers/LoadButton");
-			Assert.True(game.Reach("MultiEditor"));
+			Game game = OpenBoard(server, data, "EntryGrid/play-bumpers/LoadButton");
 			Host.Player.Command("drag play-bumpers/Darbles/Darble 360 640");
 			game.Click("MultiEditor/ValidateButton");
 
