@@ -50,7 +50,9 @@ namespace GameServer
 
 		static Reply GetWithStats(Call call)
 		{
+			bool freeShooter = AccountRoutes.FreeShooter(call);
 			JsonObject reply = UserReply(call.Account);
+			reply["freeShooter"] = freeShooter;
 			reply["userStats"] = StatsJson(call.Account);
 			return Reply.Ok(reply);
 		}
@@ -74,7 +76,7 @@ namespace GameServer
 			JsonArray groups = new JsonArray();
 			foreach (string group in account.Groups)
 				groups.Add(group);
-			return new JsonObject
+			JsonObject user = new JsonObject
 			{
 				["oid"] = account.Oid,
 				["email"] = account.Email,
@@ -95,6 +97,8 @@ namespace GameServer
 				["groups"] = groups,
 				["stars"] = Stars(account.PlanetStars)
 			};
+			AccountRoutes.AddUserFields(user, account);
+			return user;
 		}
 
 		/// <summary>The inventory object of User.ReadInventoryObject.</summary>
