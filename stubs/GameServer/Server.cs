@@ -38,6 +38,7 @@ namespace GameServer
 			RegRoutes.Add(this);
 			UserRoutes.Add(this);
 			LiveRoutes.Add(this);
+			InventoryRoutes.Add(this);
 		}
 
 		/// <summary>What config.list gives as assetsHost: the client takes the last segment as the data version.</summary>

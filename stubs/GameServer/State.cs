@@ -107,6 +107,8 @@ namespace GameServer
 		public readonly List<string> Groups = new List<string>();
 		/// <summary>The counters user.stats answers (battleCount, battleWins, "tierWins:&lt;tier&gt;", ...); a missing one is 0.</summary>
 		public readonly Dictionary<string, long> Stats = new Dictionary<string, long>();
+		// Inventory: the collections whose reward was redeemed (store.redeemCollectionReward).
+		public readonly List<string> CollectionsCompleted = new List<string>();
 
 		int m_LastShooter;
 

@@ -90,6 +90,7 @@ namespace GameServer
 				["currentNodeId"] = account.CurrentNodeId,
 				["installDate"] = account.InstallDate,
 				["leadShooter"] = lead == null ? new JsonObject() : ShooterJson(lead),
+				["collectionsCompleted"] = Strings(account.CollectionsCompleted),
 				["groups"] = groups
 			};
 		}

@@ -1,0 +1,210 @@
+using System;
+using System.IO;
+using System.Linq;
+using GameServer;
+using UnityEngine;
+using Xunit;
+
+namespace Darbles.Tests
+{
+	/// <summary>The inventory: browsing and filtering shooters, equipping, repairs, collections and their rewards, selling.</summary>
+	public class InventoryTests : IDisposable
+	{
+		readonly Server m_Server = new Server();
+		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
+
+		public InventoryTests() { m_Server.Start(0); }
+
+		public void Dispose()
+		{
+			m_Server.Dispose();
+			try { Directory.Delete(m_Data, true); } catch (IOException) { }
+		}
+
+		void Run(string body) { Game.Run(GetType(), body, m_Server, m_Data); }
+
+		/// <summary>Bob on the Lobby, owning these shooters besides his first, as the server and User.Me hold them.</summary>
+		static Game Owning(Server server, string data, params string[] shooters)
+		{
+			Game game = Game.ToLobby(server, data, "Bob");
+			lock (server.State)
+				foreach (string shooter in shooters)
+					server.State.FindByName("Bob").AddShooter(shooter);
+			Refresh(game);
+			return game;
+		}
+
+		/// <summary>The game asks the server for the user and inventory again, as the Lobby does.</summary>
+		static void Refresh(Game game)
+		{
+			bool done = false;
+			User.GetPlayerInfo(user => done = true);
+			Assert.True(game.RunUntil(() => done));
+		}
+
+		static Game ToInventory(Server server, string data, params string[] shooters)
+		{
+			Game game = Owning(server, data, shooters);
+			Open(game);
+			return game;
+		}
+
+		static void Open(Game game)
+		{
+			game.Log.Clear();
+			game.Click("Lobby/InventoryButton");
+			Assert.True(game.Reach("InventoryNew"), string.Join("\n", game.Log));
+		}
+
+		const string GRID = "InventoryNew/ShootersPanel/ShootersGrid/";
+
+		static NewInventoryShooterPreview Preview { get { return Host.Player.Find("InventoryNew/PreviewPanel").GetComponent<NewInventoryShooterPreview>(); } }
+
+		/// <summary>Selects the shooter's entry and waits until its preview has loaded.</summary>
+		static void Select(Game game, string entry, string name)
+		{
+			game.Click(GRID + entry);
+			Assert.True(game.RunUntil(() => Preview.PreviewShooter?.Name == name && Preview.PreviewRenderer.GetOpenModel != null
+				&& Host.Player.Find(GRID + entry).GetComponent<UIToggle>().enabled), string.Join("\n", game.Log));
+		}
+
+		[Fact]
+		public void BrowseFilterAndPreviewTheOwnedShooters() { Run(nameof(BrowseFlow)); }
+
+		static void BrowseFlow(Server server, string data)
+		{
+			Game game = ToInventory(server, data, "shoot-bolt", "shoot-bolt");
+			Assert.True(game.RunUntil(() => Preview.PreviewShooter?.Name == "Rookie"));
+			Assert.False(Host.Player.Find(GRID + "98_95_93_81_Rookie/CountBadge") != null);
+			Assert.Equal("2", game.Text(GRID + "98_96_94_77_Bolt/CountBadge/CountLabel"));
+
+			Select(game, "98_96_94_77_Bolt", "Bolt");
+			Assert.Equal("1", game.Text("InventoryNew/PreviewPanel/StarPips"));
+			Assert.Equal("05:00", game.Text("InventoryNew/PreviewPanel/MaxCooldownLabel"));
+			Assert.Equal("Rollaboom", game.Text("InventoryNew/PreviewPanel/SuperNameLabel"));
+			Transform model = Preview.PreviewRenderer.GetOpenModel.transform;
+			Quaternion turned = model.localRotation;
+			UICamera.Drag(Host.Player.Find("InventoryNew/PreviewPanel/PreviewTexture"), new Vector2(90, 0));
+			Assert.NotEqual(turned, model.localRotation);
+
+			game.Click("InventoryNew/PreviewPanel/SuperInfoButton");
+			Assert.Equal("Rollaboom", game.Text("InventoryNew/SuperDescriptionWindow/NameBody"));
+			SuperDemonstrationWindow demo = SuperDemonstrationWindow.Open(Preview.PreviewShooter.GetSpecial);
+			Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Video is ready! Starting playback"))));
+			Assert.Equal(Preview.PreviewShooter.GetSpecial.Description, demo.DescriptionBody.text);
+
+			game.Click("InventoryNew/FilterPanel/PrevFilterButton");
+			Assert.Equal("SPEED", game.Text("InventoryNew/FilterPanel/CurrentFilterLabel"));
+			Assert.True(game.RunUntil(() => Host.Player.Find("InventoryNew/ShootersPanel/ShootersGrid").GetComponent<UIGrid>().GetChild(0).name.EndsWith("Bolt")));
+			Assert.Empty(game.Exceptions);
+		}
+
+		[Fact]
+		public void AFocusedShooterOpensItsCollectionAndItsPod() { Run(nameof(FocusFlow)); }
+
+		static void FocusFlow(Server server, string data)
+		{
+			Game game = Owning(server, data);
+			DataStore.Add("focusShooter", "shoot-tank");
+			Open(game);
+			Assert.True(Host.Player.Find("InventoryNew/Tabs/CollectToggle").GetComponent<UIToggle>().value);
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/BuyGachaPopup(Clone)/BodyLabel") == "Tank can be found in the Basic Pod."));
+			Assert.False(DataStore.Has<string>("focusShooter"));
+		}
+
+		[Fact]
+		public void EquipTheSelectedShooterOnLeaving() { Run(nameof(EquipFlow)); }
+
+		static void EquipFlow(Server server, string data)
+		{
+			Game game = ToInventory(server, data, "shoot-bolt");
+			Select(game, "98_96_94_77_Bolt", "Bolt");
+			game.Click("InventoryNew/HeaderBar/BackButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ArceeMessageConfirmPopup(Clone)/BodyLabel") == "Do you want to equip Bolt?"));
+			Press(game, "PopupManager/ArceeMessageConfirmPopup(Clone)/Button1");
+			Assert.True(game.Reach("Lobby"));
+
+			string bolt;
+			lock (server.State)
+				bolt = server.State.FindByName("Bob").Lead.ShooterId;
+			Assert.Equal("shoot-bolt", bolt);
+			Assert.Equal("shoot-bolt", User.Me.EquippedShooter.ShooterID);
+			Assert.Contains("shoot-bolt", SecurePrefs.Get("recentlyUsedShooters", "{}"));
+			Assert.Empty(game.Exceptions);
+		}
+
+		/// <summary>Bob's shooters of that id are repairing for minutes more, as after a lost match; his cubes are set.</summary>
+		static void Repairing(Server server, string shooterId, int minutes, uint cubes)
+		{
+			lock (server.State)
+			{
+				Account bob = server.State.FindByName("Bob");
+				bob.Shooters.FindAll(s => s.ShooterId == shooterId).ForEach(s => s.ReadyAt = DateTimeOffset.UtcNow.AddMinutes(minutes).ToUnixTimeMilliseconds());
+				bob.Cubes = cubes;
+			}
+		}
+
+		/// <summary>Clicks a popup's button once the popup has come in, as a user sees it.</summary>
+		static void Press(Game game, string path)
+		{
+			Assert.True(game.RunUntil(() => Host.Player.Find(path) != null && Host.Player.Find("PopupManager/WasinkCamera(Clone)") == null));
+			game.Click(path);
+		}
+
+		const string SPEED_REPAIRS = "PopupManager/SpeedRepairsPopup(Clone)/";
+
+		[Fact]
+		public void SpeedRepairARepairingShooterForCubes() { Run(nameof(RepairFlow)); }
+
+		static void RepairFlow(Server server, string data)
+		{
+			Game game = Owning(server, data, "shoot-tank");
+			Repairing(server, "shoot-tank", 10, 10);
+			Refresh(game);
+			Open(game);
+
+			game.Click(GRID + "97_95_90_83_Tank");
+			Assert.True(game.RunUntil(() => game.Text(SPEED_REPAIRS + "CostLabel") == "2"), string.Join("\n", Host.Player.Screen().Where(l => !l.Contains("Filter"))) + string.Join("\n", game.Exceptions));
+			Assert.Equal("TANK", game.Text(SPEED_REPAIRS + "ShooterNameLabel"));
+			Press(game, SPEED_REPAIRS + "Button");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/RepairsCompletePopup(Clone)/BodyLabel") == "Tank is ready for battle!"), string.Join("\n", Host.Player.Screen().Where(l => !l.Contains("Filter"))) + string.Join("\n", game.Log.SkipWhile(l => !l.Contains("repairShooter"))) + string.Join("\n", PlayerLoop.LiveObjects().Where(o => o.transform.parent == null).Select(o => o.name + " " + o.activeInHierarchy)));
+			lock (server.State)
+			{
+				Account bob = server.State.FindByName("Bob");
+				Assert.Equal(8u, bob.Cubes);
+				Assert.Equal(0, bob.Shooters.Find(s => s.ShooterId == "shoot-tank").ReadyAt);
+			}
+			Press(game, "PopupManager/RepairsCompletePopup(Clone)/Button");
+			Assert.True(game.RunUntil(() => game.Text("InventoryNew/HeaderBar/CubezButton/Count") == "8" && User.Me.ReadyAtForShooter("shoot-tank") == 0));
+			Assert.Empty(game.Exceptions);
+		}
+
+		[Fact]
+		public void TooFewCubesOpenTheCubeStore_ARepairWhoseTimeHasPassedIsFree() { Run(nameof(RepairRulesFlow)); }
+
+		static void RepairRulesFlow(Server server, string data)
+		{
+			Game game = Owning(server, data, "shoot-tank");
+			Repairing(server, "shoot-tank", 10, 10);
+			Refresh(game);
+			Open(game);
+			Repairing(server, "shoot-tank", -1, 10);
+			game.Click(GRID + "97_95_90_83_Tank");
+			Press(game, SPEED_REPAIRS + "Button");
+			Assert.True(game.Shows("PopupManager/RepairsCompletePopup(Clone)"));
+			lock (server.State)
+				Assert.Equal(10u, server.State.FindByName("Bob").Cubes);
+			Press(game, "PopupManager/RepairsCompletePopup(Clone)/Button");
+
+			Repairing(server, "shoot-tank", 10, 1);
+			Refresh(game);
+			Select(game, "98_95_93_81_Rookie", "Rookie");
+			Select(game, "97_95_90_83_Tank", "Tank");
+			Press(game, SPEED_REPAIRS + "Button");
+			Assert.True(game.Shows("CubePurchaseWindow(Clone)"));
+			lock (server.State)
+				Assert.True(server.State.FindByName("Bob").Shooters.Find(s => s.ShooterId == "shoot-tank").ReadyAt > 0);
+			Assert.Empty(game.Exceptions);
+		}
+	}
+}
