@@ -107,7 +107,7 @@ namespace Host
 					PlayerLoop.Run(int.Parse(words[1]));
 					break;
 				case "click":
-					UICamera.Click(Required(words[1]));
+					UICamera.Click(Required(line.Trim().Substring(6)));
 					PlayerLoop.RunFrame();
 					break;
 				case "type":

@@ -206,5 +206,84 @@ namespace Darbles.Tests
 				Assert.True(server.State.FindByName("Bob").Shooters.Find(s => s.ShooterId == "shoot-tank").ReadyAt > 0);
 			Assert.Empty(game.Exceptions);
 		}
+
+		[Fact]
+		public void ACompletedCollectionIsRedeemedOnceAndItsRewardShown() { Run(nameof(CollectionFlow)); }
+
+		static void CollectionFlow(Server server, string data)
+		{
+			Game game = Owning(server, data, "shoot-bolt");
+			User.Me.CheckCollectionProgress();
+			Press(game, "PopupManager/CollectionCompletedPopup(Clone)/Button");
+			Assert.True(game.Reach("InventoryNew"));
+			Assert.True(Host.Player.Find("InventoryNew/Tabs/CollectToggle").GetComponent<UIToggle>().value);
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ShooterRewardPopup(Clone)/ShooterNameLabel") == "Tank"), string.Join("\n", game.Log));
+			lock (server.State)
+			{
+				Account bob = server.State.FindByName("Bob");
+				Assert.Contains("col-starter", bob.CollectionsCompleted);
+				Assert.Contains(bob.Shooters, s => s.ShooterId == "shoot-tank");
+			}
+			Assert.Equal("Complete", game.Text("InventoryNew/CollectionsPanel/CollectionsTable/000 Starter Squad/CompletionProgressLabel"));
+			Press(game, "PopupManager/ShooterRewardPopup(Clone)/OkButton");
+
+			game.Click("InventoryNew/CollectionsPanel/CollectionsTable/001 Cosmic Crew/InfoButton");
+			Assert.True(game.RunUntil(() => game.Text("InventoryNew/CollectionRewardWindow/Title") == "Cosmic Crew"));
+			Assert.Equal("shoot-ember", Host.Player.Find("InventoryNew/CollectionRewardWindow/RewardPortrait").GetComponent<ShooterPortrait>().ShooterID);
+			Assert.True(!game.Exceptions.Any(), string.Join("\n", game.Exceptions));
+
+			NetworkException refused = null;
+			User.Me.RedeemCollectionRewards("col-starter", (ex, response) => refused = ex);
+			Assert.True(game.RunUntil(() => refused != null));
+			Assert.Equal("alreadyRedeemed", refused.Code);
+		}
+
+		const string SELL = "InventoryNew/SellShooterWindow/";
+
+		/// <summary>Clicks a button of the sell window, past its debounce.</summary>
+		static void Tap(Game game, string button)
+		{
+			game.Click(SELL + button);
+			game.RunUntil(() => false, 10);
+		}
+
+		[Fact]
+		public void SellCopiesWithinWhatIsOwned_NoneLeftCantBeSold() { Run(nameof(SellFlow)); }
+
+		static void SellFlow(Server server, string data)
+		{
+			Game game = ToInventory(server, data, "shoot-bolt", "shoot-bolt", "shoot-bolt");
+			Select(game, "98_96_94_77_Bolt", "Bolt");
+			game.Click("InventoryNew/PreviewPanel/SellButton");
+			Assert.Equal("3", game.Text(SELL + "QuantityOwned"));
+			Assert.Equal("500", game.Text(SELL + "QuantitySellingValue"));
+			foreach (string button in new[] { "AddButton", "AddButton", "AddButton" })
+				Tap(game, button);
+			Assert.Equal("3", game.Text(SELL + "QuantitySelling"));
+			foreach (string button in new[] { "SubtractButton", "SubtractButton", "SubtractButton", "AddButton" })
+				Tap(game, button);
+			Assert.Equal("2", game.Text(SELL + "QuantitySelling"));
+			Assert.Equal("1000", game.Text(SELL + "QuantitySellingValue"));
+
+			Tap(game, "SellButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ConfirmPopup(Clone)/TitleLabel") == "Sell Bolt for 1000 Cyvavel?"));
+			Press(game, "PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ToastPopup(Clone)/TitleLabel") == "Sold Bolt for 1000 Cyvavel!"));
+			lock (server.State)
+			{
+				Account bob = server.State.FindByName("Bob");
+				Assert.Equal(1, bob.Shooters.Count(s => s.ShooterId == "shoot-bolt"));
+				Assert.Equal(1500u, bob.Cyvavel);
+			}
+			Assert.True(game.RunUntil(() => game.Text(SELL + "QuantityOwned") == "1"));
+
+			Tap(game, "SellButton");
+			Press(game, "PopupManager/ConfirmPopup(Clone)/Button1");
+			Assert.True(game.RunUntil(() => User.Me.GetShooterCount("shoot-bolt") == 0));
+			game.Click("InventoryNew/PreviewPanel/SellButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ErrorPopup(Clone)/BodyLabel") == "You have none of this shooter to sell."));
+			lock (server.State)
+				Assert.Equal(2000u, server.State.FindByName("Bob").Cyvavel);
+		}
 	}
 }

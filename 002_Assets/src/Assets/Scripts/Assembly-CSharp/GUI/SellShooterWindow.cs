@@ -148,7 +148,7 @@ public class SellShooterWindow : MonoBehaviour {
 
         //populate the write data
         ShooterName.text = shooterdata.Name;
-        m_ShooterCost = 0;
+        m_ShooterCost = (int)shooterdata.Cost;
         m_AmtOwned = (int)User.Me.GetShooterCount(shooterdata.ItemId);
 
         QuantityOwned.text = m_AmtOwned.ToString();
