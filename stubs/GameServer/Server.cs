@@ -39,6 +39,7 @@ namespace GameServer
 			UserRoutes.Add(this);
 			LiveRoutes.Add(this);
 			InventoryRoutes.Add(this);
+			StoreRoutes.Add(this);
 		}
 
 		/// <summary>What config.list gives as assetsHost: the client takes the last segment as the data version.</summary>

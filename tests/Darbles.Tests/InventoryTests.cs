@@ -108,7 +108,7 @@ namespace Darbles.Tests
 			DataStore.Add("focusShooter", "shoot-tank");
 			Open(game);
 			Assert.True(Host.Player.Find("InventoryNew/Tabs/CollectToggle").GetComponent<UIToggle>().value);
-			Assert.True(game.RunUntil(() => game.Text("PopupManager/BuyGachaPopup(Clone)/BodyLabel") == "Tank can be found in the Basic Pod."));
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/BuyGachaPopup(Clone)/BodyLabel") == "Tank can be won from the Basic Pod."));
 			Assert.False(DataStore.Has<string>("focusShooter"));
 		}
 
