@@ -23,7 +23,8 @@ namespace Darbles.Tests
 
 		void Run(string body) { Game.Run(GetType(), body, m_Server, m_Data); }
 
-		/// <summary>Bob on the Lobby, owning these shooters besides his first, as the server and User.Me hold them.</summary>
+		/// <summary>Bob on the Lobby, owning these shooters besides his first, as the server and User.Me hold them; the log
+		/// starts there (the Lobby's first-start tutorial is issue 14's).</summary>
 		static Game Owning(Server server, string data, params string[] shooters)
 		{
 			Game game = Game.ToLobby(server, data, "Bob");
@@ -31,6 +32,7 @@ namespace Darbles.Tests
 				foreach (string shooter in shooters)
 					server.State.FindByName("Bob").AddShooter(shooter);
 			Refresh(game);
+			game.Log.Clear();
 			return game;
 		}
 
@@ -51,8 +53,7 @@ namespace Darbles.Tests
 
 		static void Open(Game game)
 		{
-			game.Log.Clear();
-			game.Click("Lobby/InventoryButton");
+			game.Click("Lobby/HeaderBar/InventoryButton");
 			Assert.True(game.Reach("InventoryNew"), string.Join("\n", game.Log));
 		}
 
@@ -75,7 +76,7 @@ namespace Darbles.Tests
 		{
 			Game game = ToInventory(server, data, "shoot-bolt", "shoot-bolt");
 			Assert.True(game.RunUntil(() => Preview.PreviewShooter?.Name == "Rookie"));
-			Assert.False(Host.Player.Find(GRID + "98_95_93_81_Rookie/CountBadge") != null);
+			Assert.Null(Host.Player.Find(GRID + "98_95_93_81_Rookie/CountBadge"));
 			Assert.Equal("2", game.Text(GRID + "98_96_94_77_Bolt/CountBadge/CountLabel"));
 
 			Select(game, "98_96_94_77_Bolt", "Bolt");
@@ -89,9 +90,7 @@ namespace Darbles.Tests
 
 			game.Click("InventoryNew/PreviewPanel/SuperInfoButton");
 			Assert.Equal("Rollaboom", game.Text("InventoryNew/SuperDescriptionWindow/NameBody"));
-			SuperDemonstrationWindow demo = SuperDemonstrationWindow.Open(Preview.PreviewShooter.GetSpecial);
-			Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Video is ready! Starting playback"))));
-			Assert.Equal(Preview.PreviewShooter.GetSpecial.Description, demo.DescriptionBody.text);
+			Assert.Equal("Explodes where it stops rolling.", game.Text("InventoryNew/SuperDescriptionWindow/DescriptionBody"));
 
 			game.Click("InventoryNew/FilterPanel/PrevFilterButton");
 			Assert.Equal("SPEED", game.Text("InventoryNew/FilterPanel/CurrentFilterLabel"));
@@ -100,16 +99,27 @@ namespace Darbles.Tests
 		}
 
 		[Fact]
-		public void AFocusedShooterOpensItsCollectionAndItsPod() { Run(nameof(FocusFlow)); }
+		public void AShooterMissingFromACollectionOffersItsPod_BackFromThePodTheInventoryFocusesIt() { Run(nameof(FocusFlow)); }
 
 		static void FocusFlow(Server server, string data)
 		{
-			Game game = Owning(server, data);
-			DataStore.Add("focusShooter", "shoot-tank");
-			Open(game);
+			Game game = ToInventory(server, data);
+			game.Click("InventoryNew/Tabs/CollectToggle");
+			game.Click("InventoryNew/CollectionsPanel/CollectionsTable/000 Starter Squad/ShootersWidget/ShootersGrid/11_13_15_32_Bolt");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/BuyGachaPopup(Clone)/BodyLabel") == "Bolt can be won from the Basic Pod."));
+			Press(game, "PopupManager/BuyGachaPopup(Clone)/BuyButton");
+			Assert.True(game.Reach("Gacha"), string.Join("\n", game.Log));
+			Assert.Equal("shoot-bolt", DataStore.Get<string>("focusShooter"));
+
+			Assert.True(game.RunUntil(() => Host.Player.Find("Gacha/TapToStop").GetComponent<UILabel>().alpha == 1f));
+			game.Click("Gacha/TapArea");
+			Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Video is ready! Starting playback"))));
+			game.Click("SuperDemonstrationWindow(Clone)/CloseButton");
+			game.Click("Gacha/OkayButtonAlpha");
+			Assert.True(game.Reach("InventoryNew"), string.Join("\n", game.Log));
 			Assert.True(Host.Player.Find("InventoryNew/Tabs/CollectToggle").GetComponent<UIToggle>().value);
-			Assert.True(game.RunUntil(() => game.Text("PopupManager/BuyGachaPopup(Clone)/BodyLabel") == "Tank can be won from the Basic Pod."));
-			Assert.False(DataStore.Has<string>("focusShooter"));
+			// A won Tank brings issue 11's CollectionProgressToast, which finds no UIRoot to anchor on yet.
+			Assert.Empty(game.Exceptions.Where(e => !e.Contains("CollectionProgressToast.ShowCollectionProgressToast")));
 		}
 
 		[Fact]
@@ -164,10 +174,10 @@ namespace Darbles.Tests
 			Open(game);
 
 			game.Click(GRID + "97_95_90_83_Tank");
-			Assert.True(game.RunUntil(() => game.Text(SPEED_REPAIRS + "CostLabel") == "2"), string.Join("\n", Host.Player.Screen().Where(l => !l.Contains("Filter"))) + string.Join("\n", game.Exceptions));
+			Assert.True(game.RunUntil(() => game.Text(SPEED_REPAIRS + "CostLabel") == "2"));
 			Assert.Equal("TANK", game.Text(SPEED_REPAIRS + "ShooterNameLabel"));
 			Press(game, SPEED_REPAIRS + "Button");
-			Assert.True(game.RunUntil(() => game.Text("PopupManager/RepairsCompletePopup(Clone)/BodyLabel") == "Tank is ready for battle!"), string.Join("\n", Host.Player.Screen().Where(l => !l.Contains("Filter"))) + string.Join("\n", game.Log.SkipWhile(l => !l.Contains("repairShooter"))) + string.Join("\n", PlayerLoop.LiveObjects().Where(o => o.transform.parent == null).Select(o => o.name + " " + o.activeInHierarchy)));
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/RepairsCompletePopup(Clone)/BodyLabel") == "Tank is ready for battle!"));
 			lock (server.State)
 			{
 				Account bob = server.State.FindByName("Bob");
@@ -212,6 +222,7 @@ namespace Darbles.Tests
 
 		static void CollectionFlow(Server server, string data)
 		{
+			// Bolt won (as a match or a pod gives it) completes Starter Squad; the end of the match asks, as GachaScreen does.
 			Game game = Owning(server, data, "shoot-bolt");
 			User.Me.CheckCollectionProgress();
 			Press(game, "PopupManager/CollectionCompletedPopup(Clone)/Button");
@@ -230,7 +241,7 @@ namespace Darbles.Tests
 			game.Click("InventoryNew/CollectionsPanel/CollectionsTable/001 Cosmic Crew/InfoButton");
 			Assert.True(game.RunUntil(() => game.Text("InventoryNew/CollectionRewardWindow/Title") == "Cosmic Crew"));
 			Assert.Equal("shoot-ember", Host.Player.Find("InventoryNew/CollectionRewardWindow/RewardPortrait").GetComponent<ShooterPortrait>().ShooterID);
-			Assert.True(!game.Exceptions.Any(), string.Join("\n", game.Exceptions));
+			Assert.Empty(game.Exceptions);
 
 			NetworkException refused = null;
 			User.Me.RedeemCollectionRewards("col-starter", (ex, response) => refused = ex);
