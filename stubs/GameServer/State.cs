@@ -13,8 +13,25 @@ namespace GameServer
 		public readonly Dictionary<string, LiveTicket> LiveTickets = new Dictionary<string, LiveTicket>();
 		/// <summary>Mails the server sent (reg.emailPassword): address and text.</summary>
 		public readonly List<KeyValuePair<string, string>> Outbox = new List<KeyValuePair<string, string>>();
+		/// <summary>Settings config.list hands out (issue 11): the start popup (null: none), the level that shows the recovery popup,
+		/// the levels that ask for a rating, and the store page the rating opens.</summary>
+		public System.Text.Json.Nodes.JsonObject StartPopup;
+		public int RecoveryPopupLevel = 3;
+		public uint[] RatingPromptLevels = { 4 };
+		public string AndroidStore = "market://details?id=com.darbles.game";
+
 		/// <summary>The salt handed out in every reg.* answer; the client signs authenticated bodies with it (header lgs).</summary>
 		public readonly string Lgc = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant() + "1";
+
+		// Battles against bots (issue 14): the games made by multibot.create or a bot's match.made, by their id.
+		public readonly Dictionary<string, BotGame> BotGames = new Dictionary<string, BotGame>();
+
+		// ---- groups, chat and nearby players (GroupRoutes) ----
+		public readonly Dictionary<string, Group> Groups = new Dictionary<string, Group>();
+		/// <summary>What each open live connection has asked for: the groups it listens to, its place in the local queue.</summary>
+		public readonly Dictionary<LiveConnection, Presence> Presence = new Dictionary<LiveConnection, Presence>();
+		/// <summary>While the live server is down, user.liveTokenLocation hands out no token (GroupRoutes.TakeLiveDown).</summary>
+		public bool LiveDown;
 
 		int m_LastId;
 
@@ -113,6 +130,26 @@ namespace GameServer
 		// Inventory: the collections whose reward was redeemed (store.redeemCollectionReward).
 		public readonly List<string> CollectionsCompleted = new List<string>();
 
+		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made, losses in a row.
+		public readonly Dictionary<string, long> BotTimes = new Dictionary<string, long>();
+		public readonly List<string> SkillShots = new List<string>();
+		public uint LossStreak;
+
+		// ---- groups (GroupRoutes) ----
+		/// <summary>The users this one has challenged or played: user.rivals.</summary>
+		public readonly List<string> Rivals = new List<string>();
+
+		// Home and account (issue 11): rewards waiting for store.redeemRewards (StarReward objects), quests, linked sign-ins, the rating and the language.
+		public readonly List<System.Text.Json.Nodes.JsonObject> QueuedStarRewards = new List<System.Text.Json.Nodes.JsonObject>();
+		/// <summary>Progress by quest id; a quest is complete when its progress reaches the quest's maxProgress.</summary>
+		public readonly Dictionary<string, int> QuestProgress = new Dictionary<string, int>();
+		/// <summary>Quests whose reward is redeemed (a repeatable one starts again from 0).</summary>
+		public readonly List<string> QuestsCompleted = new List<string>();
+		public string FacebookId = string.Empty;
+		public string GooglePlayId = string.Empty;
+		public bool Reviewed;
+		public string Language = string.Empty;
+
 		int m_LastShooter;
 
 		public bool IsGuest { get { return string.IsNullOrEmpty(Email); } }
@@ -174,5 +211,16 @@ namespace GameServer
 		public string Oid;
 		public string LocType;
 		public string Location;
+	}
+
+	/// <summary>A battle against a bot: whose it is, the bot, the planet and the playfield; Ended once multibot.end has answered.</summary>
+	public sealed class BotGame
+	{
+		public string Id;
+		public string Oid;
+		public string BotId;
+		public string Tier;
+		public string Playfield;
+		public bool Ended;
 	}
 }
