@@ -53,7 +53,7 @@ namespace Darbles.Tests
 
 		static void Open(Game game)
 		{
-			game.Click("Lobby/HeaderBar/InventoryButton");
+			game.Click("Lobby/CollectionButton");
 			Assert.True(game.Reach("InventoryNew"), string.Join("\n", game.Log));
 		}
 
