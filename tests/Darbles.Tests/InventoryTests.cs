@@ -85,7 +85,7 @@ namespace Darbles.Tests
 			Assert.Equal("Rollaboom", game.Text("InventoryNew/PreviewPanel/SuperNameLabel"));
 			Transform model = Preview.PreviewRenderer.GetOpenModel.transform;
 			Quaternion turned = model.localRotation;
-			UICamera.Drag(Host.Player.Find("InventoryNew/PreviewPanel/PreviewTexture"), new Vector2(90, 0));
+			Host.Player.Command("drag InventoryNew/PreviewPanel/PreviewTexture 500 360");
 			Assert.NotEqual(turned, model.localRotation);
 
 			game.Click("InventoryNew/PreviewPanel/SuperInfoButton");
