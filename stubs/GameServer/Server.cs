@@ -38,6 +38,7 @@ namespace GameServer
 			RegRoutes.Add(this);
 			UserRoutes.Add(this);
 			LiveRoutes.Add(this);
+			InventoryRoutes.Add(this);
 			BattleRoutes.Add(this);
 			StoreRoutes.Add(this);
 			GroupRoutes.Add(this);

@@ -127,6 +127,8 @@ namespace GameServer
 		// The store (StoreRoutes): the stars won on each planet (tier), which pods ask for; the IAP orders redeemed.
 		public readonly Dictionary<string, uint> PlanetStars = new Dictionary<string, uint>();
 		public readonly HashSet<string> RedeemedOrders = new HashSet<string>();
+		// Inventory: the collections whose reward was redeemed (store.redeemCollectionReward).
+		public readonly List<string> CollectionsCompleted = new List<string>();
 
 		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made, losses in a row.
 		public readonly Dictionary<string, long> BotTimes = new Dictionary<string, long>();
