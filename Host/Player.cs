@@ -19,12 +19,14 @@ namespace Host
 			File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Scenes.json"))).ToDictionary(kv => kv.Key, kv => kv.Value.GetRawText());
 
 		/// <summary>Starts the player on its first scene, Splash unless another is named. DARBLES_SERVER ("127.0.0.1:5000") points CSplash's own
-		/// custom-server setting at a server on this machine, as a user would enter it on the Splash. The geo-IP service
-		/// that the game asks is not here: unless DARBLES_HOSTS says otherwise, it points at a closed port of this machine.</summary>
+		/// custom-server setting at a server on this machine, as a user would enter it on the Splash. DARBLES_HOSTS points the
+		/// hosts that the code names (NetworkManager's GLOBAL host "api.backend.example", for the Intro start) at this machine.
+		/// The geo-IP service that the game asks is not here: unless DARBLES_HOSTS says otherwise, it points at a closed port.</summary>
 		public static void Start(string scene = "Splash")
 		{
-			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DARBLES_HOSTS")))
-				Environment.SetEnvironmentVariable("DARBLES_HOSTS", "geoip.nekudo.com=127.0.0.1:9");
+			string hosts = Environment.GetEnvironmentVariable("DARBLES_HOSTS") ?? "";
+			if (!hosts.Contains("geoip.nekudo.com="))
+				Environment.SetEnvironmentVariable("DARBLES_HOSTS", "geoip.nekudo.com=127.0.0.1:9" + (hosts.Length > 0 ? "," + hosts : ""));
 			string server = Environment.GetEnvironmentVariable("DARBLES_SERVER");
 			if (!string.IsNullOrEmpty(server))
 			{

@@ -38,6 +38,7 @@ namespace GameServer
 			RegRoutes.Add(this);
 			UserRoutes.Add(this);
 			LiveRoutes.Add(this);
+			ToolsRoutes.Add(this);
 		}
 
 		/// <summary>What config.list gives as assetsHost: the client takes the last segment as the data version.</summary>
@@ -173,7 +174,11 @@ namespace GameServer
 
 			Reply reply;
 			lock (State)
-				reply = Answer(cmd, body, request.QueryString, request.Headers["X-Auth-Token"], request.Headers["lgs"]);
+			{
+				reply = ToolsRoutes.Signed(State, request.Headers, body) ? Answer(cmd, body, request.QueryString, request.Headers["X-Auth-Token"], request.Headers["lgs"])
+					: Reply.Error(400, "badSignature", "The request's x-sig does not match its body.");
+				ToolsRoutes.Attach(State.FromSession(request.Headers["X-Auth-Token"]), reply);
+			}
 			Log("Api() --> " + request.HttpMethod + " " + cmd + " " + body + " -> " + reply.Status + " " + reply.Body.ToJsonString(Printing));
 			Write(context, reply);
 		}

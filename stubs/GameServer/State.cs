@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
+using System.Text.Json.Nodes;
 
 namespace GameServer
 {
@@ -17,6 +18,23 @@ namespace GameServer
 		public readonly string Lgc = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant() + "1";
 
 		int m_LastId;
+
+		// ---- the production start, services and tools (ConfigRoutes, ToolsRoutes) ----
+		/// <summary>What config.list says: the server's version, the oldest client it serves, the key of the x-sf/x-sig
+		/// signature (its letters a and b stand for the request's language and client version), the advertisements
+		/// (id, imageUrl, targetUrl, rotation, displayTime, displayFrequency, displayLocation, enabled) and the start popup.</summary>
+		public string ServerVersion = "1.0.1085";
+		public string ClientMinVersion = "0";
+		public string Sf = "a" + NewSecret(6) + "b" + NewSecret(6);
+		public readonly List<JsonObject> Ads = new List<JsonObject>();
+		public JsonObject StartPopup;
+		/// <summary>Logs sent with user.uploadLog: the account's oid and the log.</summary>
+		public readonly List<KeyValuePair<string, string>> UploadedLogs = new List<KeyValuePair<string, string>>();
+		/// <summary>The render benchmark's reports: perfTest.device and perfTest.complete bodies.</summary>
+		public readonly List<JsonObject> PerfDevices = new List<JsonObject>();
+		public readonly List<JsonObject> PerfResults = new List<JsonObject>();
+		/// <summary>The network tests run over the live socket (network.test start ... stop).</summary>
+		public readonly List<NetworkTest> NetworkTests = new List<NetworkTest>();
 
 		public Account FindByEmail(string email)
 		{
@@ -108,6 +126,12 @@ namespace GameServer
 		/// <summary>The counters user.stats answers (battleCount, battleWins, "tierWins:&lt;tier&gt;", ...); a missing one is 0.</summary>
 		public readonly Dictionary<string, long> Stats = new Dictionary<string, long>();
 
+		// ---- the production start, services and tools (ToolsRoutes) ----
+		/// <summary>Popups (toast, dialog, reward, error) that the account's next answers carry, one an answer.</summary>
+		public readonly Queue<JsonObject> Popups = new Queue<JsonObject>();
+		/// <summary>The account's next answer tells the client to reload its configuration and restart.</summary>
+		public bool ConfigReload;
+
 		int m_LastShooter;
 
 		public bool IsGuest { get { return string.IsNullOrEmpty(Email); } }
@@ -169,5 +193,16 @@ namespace GameServer
 		public string Oid;
 		public string LocType;
 		public string Location;
+	}
+
+	/// <summary>One network test over the live socket: the device, the run packets and their bytes, and whether it was stopped.</summary>
+	public sealed class NetworkTest
+	{
+		public string Device;
+		public long StartedAt;
+		public long Packets;
+		public long Bytes;
+		public bool Stopped;
+		public LiveConnection Connection;
 	}
 }

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Application: a desktop player; dataPath is 002_Assets, persistentDataPath comes from
-// DARBLES_DATA (else a folder under the user's home); LoadLevel and Quit go through the player loop.
+// DARBLES_DATA (else a folder under the user's home); LoadLevel and Quit go through the player loop (Quit destroys every
+// object, as the player does, then saves PlayerPrefs).
 using System;
 using System.IO;
 
@@ -60,6 +61,9 @@ namespace UnityEngine
 			if (PlayerLoop.QuitRequested)
 				return;
 			PlayerLoop.SendToAll("OnApplicationQuit", null);
+			foreach (GameObject go in PlayerLoop.LiveObjects())
+				if (go.transform.parent == null)
+					PlayerLoop.DestroyNow(go);
 			PlayerPrefs.Save();
 			PlayerLoop.QuitRequested = true;
 		}

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.WWW: real HTTP GETs with System.Net.Http and file reads (file:// or a rooted path, done at once); a coroutine yielding it waits until isDone, as its MoveNext returns !isDone.
-// A host that the code names is reached where the setting DARBLES_HOSTS ("name=host:port,...") points it, on this machine.
+// A host that the code names is reached where the setting DARBLES_HOSTS ("name=host:port,...") points it, on this machine, over plain HTTP (BestHTTP's replacement asks Redirect too).
 using System;
 using System.Collections;
 using System.IO;
@@ -31,7 +31,7 @@ namespace UnityEngine
 				PlayerLoop.Track(Task.Run(() => Fetch(Redirect(url))));
 		}
 
-		static string Redirect(string url)
+		public static string Redirect(string url)
 		{
 			var uri = new UriBuilder(url);
 			foreach (string entry in (Environment.GetEnvironmentVariable("DARBLES_HOSTS") ?? "").Split(','))
@@ -40,6 +40,7 @@ namespace UnityEngine
 				if (map.Length == 2 && map[0].Trim() == uri.Host)
 				{
 					string[] to = map[1].Trim().Split(':');
+					uri.Scheme = "http";
 					uri.Host = to[0];
 					uri.Port = to.Length > 1 ? int.Parse(to[1]) : 80;
 				}

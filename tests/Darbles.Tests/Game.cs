@@ -106,18 +106,19 @@ namespace Darbles.Tests
 			}
 		}
 
-		/// <summary>Starts the game on the Splash scene, with its data under dataPath, against the server stand-in; its frames
-		/// wait while the server has lines of the game's live socket to answer.</summary>
-		public Game(string dataPath, Server server)
+		/// <summary>Starts the game on the Splash scene (or the one named), with its data under dataPath, against the server
+		/// stand-in, which NetworkManager's GLOBAL host also points at; its frames wait while the server has lines of the game's
+		/// live socket to answer.</summary>
+		public Game(string dataPath, Server server, string scene = "Splash")
 		{
 			PlayerLoop.BeforeFrame?.Invoke();
 			Environment.SetEnvironmentVariable("DARBLES_DATA", dataPath);
 			Environment.SetEnvironmentVariable("DARBLES_SERVER", "127.0.0.1:" + server.Port);
-			Environment.SetEnvironmentVariable("DARBLES_HOSTS", null);
+			Environment.SetEnvironmentVariable("DARBLES_HOSTS", "api.backend.example=127.0.0.1:" + server.Port);
 			UnityEngine.Debug.WriteToConsole = false;
 			PlayerLoop.Reset();
 			Application.logMessageReceived += (text, stack, type) => Log.Add(type == LogType.Exception ? text + "\n" + stack : text);
-			Host.Player.Start();
+			Host.Player.Start(scene);
 			PlayerLoop.Track(() => server.LiveBusy);
 		}
 

@@ -1,13 +1,12 @@
 // Stand-in for the game's server config routes: config.list (the settings ConfigData.LoadConfig reads) and config.assetsHost.
+// The version (the client wants at least its CVersion.minServerVersion, not checked in build mode CUSTOM), the oldest client
+// served, the signing key "s", the advertisements and the start popup are the server's state (GameState).
 using System.Text.Json.Nodes;
 
 namespace GameServer
 {
 	public static class ConfigRoutes
 	{
-		/// <summary>The version this server reports; the client wants at least its CVersion.minServerVersion (not checked in build mode CUSTOM).</summary>
-		public const string SERVER_VERSION = "1.0.1085";
-
 		public static void Add(Server server)
 		{
 			server.Add("config.list", List, false);
@@ -18,14 +17,18 @@ namespace GameServer
 		{
 			JsonObject settings = new JsonObject
 			{
-				["version"] = SERVER_VERSION,
-				["clientMinVersion"] = "0",
+				["version"] = call.State.ServerVersion,
+				["clientMinVersion"] = call.State.ClientMinVersion,
+				["s"] = call.State.Sf,
+				["advertisements"] = new JsonArray(call.State.Ads.ConvertAll(ad => (JsonNode)ad.DeepClone()).ToArray()),
 				["serverDown"] = false,
 				["assetsHost"] = call.Server.AssetsHost,
 				["defaultShooter"] = call.Catalog.DefaultShooter,
 				["staticVersions"] = call.Catalog.StaticVersions.DeepClone(),
 				["ratingPromptLevels"] = new JsonArray()
 			};
+			if (call.State.StartPopup != null)
+				settings["startPopup"] = call.State.StartPopup.DeepClone();
 			return Reply.Ok(new JsonObject { ["settings"] = settings });
 		}
 

@@ -1,4 +1,5 @@
-// Replacement for BestHTTP's HTTPRequest and HTTPManager: sends real requests with System.Net.Http and calls back on the player loop's thread.
+// Replacement for BestHTTP's HTTPRequest and HTTPManager: sends real requests with System.Net.Http and calls back on the player loop's thread;
+// a host named in DARBLES_HOSTS is reached where it points (WWW.Redirect).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -89,7 +90,7 @@ namespace BestHTTP
 
 		HttpRequestMessage BuildMessage()
 		{
-			var message = new HttpRequestMessage(new HttpMethod(MethodType.ToString().ToUpperInvariant()), Uri);
+			var message = new HttpRequestMessage(new HttpMethod(MethodType.ToString().ToUpperInvariant()), WWW.Redirect(Uri.ToString()));
 			bool form = false;
 			if (RawData != null)
 				message.Content = new ByteArrayContent(RawData);

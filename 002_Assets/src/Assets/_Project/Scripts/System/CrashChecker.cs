@@ -16,7 +16,10 @@ public class CrashChecker : MonoBehaviour
 		DontDestroyOnLoad(gameObject);
 
 		if (PlayerPrefs.GetInt(SHUTDOWN_KEY, SUCCESS) == FAIL)
+		{
+			m_Log = PlayerPrefs.GetString(STORAGE_KEY);
 			Report(false);
+		}
 
 		PlayerPrefs.SetInt(SHUTDOWN_KEY, FAIL);
 		Application.logMessageReceived += LogHandler;

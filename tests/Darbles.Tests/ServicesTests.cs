@@ -1,0 +1,125 @@
+using System;
+using System.IO;
+using System.Linq;
+using GameServer;
+using UnityEngine;
+using Xunit;
+
+namespace Darbles.Tests
+{
+	/// <summary>The production start from Intro, the HTTP client's rules, the app-wide services, secure save, ad banners and the
+	/// developers' tools, against the server stand-in that NetworkManager's GLOBAL host points at.</summary>
+	public class ServicesTests : IDisposable
+	{
+		readonly Server m_Server = new Server();
+		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
+
+		public ServicesTests() { m_Server.Start(0); }
+
+		public void Dispose()
+		{
+			m_Server.Dispose();
+			try { Directory.Delete(m_Data, true); } catch (IOException) { }
+		}
+
+		void Run(string body) { Game.Run(GetType(), body, m_Server, m_Data); }
+
+		/// <summary>A start from Intro that reaches the scene, with its loading ball closed.</summary>
+		static Game Intro(Server server, string data, string scene)
+		{
+			var game = new Game(data, server, "Intro");
+			Assert.True(game.Reach(scene), string.Join("\n", game.Log));
+			return game;
+		}
+
+		// ---- 1. the production start ----
+
+		[Fact]
+		public void IntroPlaysTheMovieOnce_RegistersWhenNoneIsSaved_ThenLogsTheSavedGuestIn()
+		{
+			Run(nameof(FirstIntroFlow));
+			Run(nameof(NextIntroFlow));
+		}
+
+		static void FirstIntroFlow(Server server, string data)
+		{
+			Game game = Intro(server, data, "Registration");
+			Assert.Contains("PlayMovie.Play() --> Intro.mp4", game.Log.Select(l => l.Substring(l.IndexOf("=> ") + 3)));
+			Assert.Equal(1, PlayerPrefs.GetInt("MovieLastPlayed"));
+			Assert.Equal("GLOBAL", NetworkManager.BuildMode);
+			Assert.Equal("https://api.backend.example:443", NetworkManager.GetHostUrl);
+
+			game.Type("Registration/UserNameInput", "Bob");
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			Assert.Empty(game.Exceptions);
+		}
+
+		static void NextIntroFlow(Server server, string data)
+		{
+			Game game = Intro(server, data, "Lobby");
+			Assert.Equal("Bob", User.Me.Name);
+			Assert.DoesNotContain(game.Log, l => l.EndsWith("PlayMovie.Play() --> Intro.mp4"));
+			Assert.Contains(game.Log, l => l.Contains("cmd = reg.guestLogin"));
+		}
+
+		[Fact]
+		public void IntroLogsTheSavedEmailAccountIn() { Run(nameof(EmailRegisterFlow)); Run(nameof(EmailIntroFlow)); }
+
+		static void EmailRegisterFlow(Server server, string data)
+		{
+			Game game = Intro(server, data, "Registration");
+			game.Type("Registration/UserNameInput", "ann@example.com");
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+		}
+
+		static void EmailIntroFlow(Server server, string data)
+		{
+			Game game = Intro(server, data, "Lobby");
+			Assert.Equal("ann@example.com", User.Me.Email);
+			Assert.Contains(game.Log, l => l.Contains("cmd = reg.login"));
+		}
+
+		[Fact]
+		public void IntroAppliesTheSavedProxy()
+		{
+			Run(nameof(ProxyFlow));
+		}
+
+		static void ProxyFlow(Server server, string data)
+		{
+			var game = new Game(data, server, "Intro");
+			UserPreferences.ProxyEnable = true;
+			UserPreferences.ProxyHost = "127.0.0.1";
+			UserPreferences.ProxyPort = server.Port.ToString();
+			Assert.True(game.Reach("Registration"), string.Join("\n", game.Log));
+			Assert.Equal(new Uri("http://127.0.0.1:" + server.Port), BestHTTP.HTTPManager.Proxy.Address);
+		}
+
+		[Fact]
+		public void AnOldServerOrClientVersionIsShown()
+		{
+			lock (m_Server.State)
+				m_Server.State.ServerVersion = "1.0.1000";
+			Run(nameof(OldServerFlow));
+			lock (m_Server.State)
+				m_Server.State.ClientMinVersion = "9.0";
+			Run(nameof(OldClientFlow));
+		}
+
+		static void OldServerFlow(Server server, string data)
+		{
+			Game game = Intro(server, data, "Registration");
+			game.Type("Registration/UserNameInput", "Bob");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ErrorPopup(Clone)/BodyLabel") == "The server (1.0.1000) is older than this game needs (1.0.1085)."), string.Join("\n", game.Log));
+			lock (server.State)
+				Assert.Empty(server.State.Accounts);
+		}
+
+		static void OldClientFlow(Server server, string data)
+		{
+			var game = new Game(data, server, "Intro");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/TitleLabel") == "Update needed"), string.Join("\n", game.Log));
+			Assert.Equal("Loading", Application.loadedLevelName);
+		}
+	}
+}
