@@ -156,7 +156,7 @@ namespace UnityEngine
 			}
 			foreach (MonoBehaviour b in Active())
 				Call(b, "Update");
-			StepCoroutines(w => w == null || w is WaitForSeconds || w is Coroutine || w is AsyncOperation || w is IEnumerator);
+			StepCoroutines(w => !(w is WaitForFixedUpdate) && !(w is WaitForEndOfFrame));
 			RunInvokes();
 			Animator.SendEvents();
 			foreach (MonoBehaviour b in Active())

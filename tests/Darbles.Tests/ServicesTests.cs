@@ -121,5 +121,102 @@ namespace Darbles.Tests
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/TitleLabel") == "Update needed"), string.Join("\n", game.Log));
 			Assert.Equal("Loading", Application.loadedLevelName);
 		}
+
+		// ---- 2. the HTTP client's rules ----
+
+		/// <summary>A new email account registered from Intro, on the Lobby.</summary>
+		static Game EmailLobby(Server server, string data)
+		{
+			Game game = Intro(server, data, "Registration");
+			game.Type("Registration/UserNameInput", "ann@example.com");
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			return game;
+		}
+
+		[Fact]
+		public void AnExpiredSessionLogsInAgainAndTheCallIsRetried() { Run(nameof(ExpiredSessionFlow)); }
+
+		static void ExpiredSessionFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			string expired = UserPreferences.Session;
+			lock (server.State)
+				server.State.Sessions.Clear();
+
+			User answered = null;
+			User.GetPlayerInfo(user => answered = user);
+			Assert.True(game.RunUntil(() => answered != null), string.Join("\n", game.Log));
+			Assert.Contains(game.Log, l => l.Contains("401 Invalid Auth error during user.get call."));
+			Assert.NotEqual(expired, UserPreferences.Session);
+			lock (server.State)
+				Assert.Equal("ann@example.com", server.State.FromSession(UserPreferences.Session).Email);
+			Assert.Equal("Lobby", Application.loadedLevelName);
+		}
+
+		[Fact]
+		public void AFailedLoginOutsideRegistrationForgetsTheAccount() { Run(nameof(FailedLoginFlow)); }
+
+		static void FailedLoginFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			lock (server.State)
+			{
+				server.State.Sessions.Clear();
+				server.State.FindByEmail("ann@example.com").Password = "changed";
+			}
+
+			User.GetPlayerInfo();
+			Assert.True(game.Reach("Registration"), string.Join("\n", game.Log));
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/TitleLabel") == "Logged out"), string.Join("\n", game.Log));
+			Assert.Equal("", UserPreferences.Email);
+			Assert.Null(User.Me);
+		}
+
+		[Fact]
+		public void PopupsThatAnswersNameAreShown() { Run(nameof(PopupFlow)); }
+
+		static void PopupFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			Func<string, string> popup = type => type + "(Clone)/";
+			var shown = new[]
+			{
+				new { Popup = "{\"type\": \"toast\", \"title\": \"Hello\", \"body\": \"A toast\", \"time\": 1}", Path = "ToastPopup", Label = "BodyLabel", Text = "A toast", Close = (string)null },
+				new { Popup = "{\"type\": \"dialog\", \"title\": \"News\", \"body\": \"A dialog\", \"button\": \"okay\"}", Path = "DialogPopup", Label = "BodyLabel", Text = "A dialog", Close = "Button1" },
+				new { Popup = "{\"type\": \"dialog\", \"title\": \"News\", \"body\": \"A picture\", \"image\": \"popups/news.png\"}", Path = "DialogPopupWithImage", Label = "BodyLabel", Text = "A picture", Close = "Button1" },
+				new { Popup = "{\"type\": \"reward\", \"title\": \"Gift\", \"reward\": \"cyvavel:100\"}", Path = "DarbleRewardPopup", Label = "BodyLabel", Text = "You won 100 cyvavel!", Close = "OkayButton" },
+				new { Popup = "{\"type\": \"error\", \"body\": \"An error\", \"code\": \"E42\"}", Path = "ErrorPopup", Label = "BodyLabel", Text = "An error", Close = "CancelButton" }
+			};
+			foreach (var expected in shown)
+			{
+				lock (server.State)
+					server.State.FindByEmail("ann@example.com").Popups.Enqueue(Server.ParseObject(expected.Popup));
+				User.GetPlayerInfo();
+				string path = "PopupManager/" + expected.Path + "(Clone)/";
+				Assert.True(game.RunUntil(() => game.Text(path + expected.Label) == expected.Text), expected.Path + "\n" + string.Join("\n", game.Log));
+				if (expected.Close != null)
+					game.Click(path + expected.Close);
+				Assert.True(game.RunUntil(() => Host.Player.Find(path) == null));
+			}
+			Assert.Empty(game.Exceptions);
+		}
+
+		[Fact]
+		public void ConfigReloadReloadsTheConfigurationAndRestartsAtIntro() { Run(nameof(ConfigReloadFlow)); }
+
+		static void ConfigReloadFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			lock (server.State)
+			{
+				server.State.FindByEmail("ann@example.com").ConfigReload = true;
+				server.State.ServerVersion = "1.0.2000";
+			}
+			User.GetPlayerInfo();
+			Assert.True(game.RunUntil(() => Application.loadedLevelName == "Intro"), string.Join("\n", game.Log));
+			Assert.Equal("1.0.2000", ConfigData.ServerVersion.ToString());
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			Assert.Equal("ann@example.com", User.Me.Email);
+		}
 	}
 }
