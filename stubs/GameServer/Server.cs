@@ -23,7 +23,8 @@ namespace GameServer
 		public int Port { get; private set; }
 		public int LivePort { get; private set; }
 		public readonly GameState State = new GameState();
-		public readonly Catalog Catalog = new Catalog(Catalog.FindRepoRoot());
+		/// <summary>The data the asset host serves; a new Catalog is a new data.zip, with a version of its own.</summary>
+		public Catalog Catalog = new Catalog(Catalog.FindRepoRoot());
 
 		readonly Dictionary<string, Route> m_Routes = new Dictionary<string, Route>();
 		readonly HashSet<string> m_OpenRoutes = new HashSet<string>();

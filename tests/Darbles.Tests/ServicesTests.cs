@@ -51,7 +51,7 @@ namespace Darbles.Tests
 
 			game.Type("Registration/UserNameInput", "Bob");
 			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
-			Assert.Empty(game.Exceptions);
+			Assert.True(!game.Exceptions.Any(), string.Join("\n", game.Exceptions));
 		}
 
 		static void NextIntroFlow(Server server, string data)
@@ -217,6 +217,93 @@ namespace Darbles.Tests
 			Assert.Equal("1.0.2000", ConfigData.ServerVersion.ToString());
 			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
 			Assert.Equal("ann@example.com", User.Me.Email);
+		}
+
+		// ---- 3. app-wide services ----
+
+		[Fact]
+		public void TheBackKeyGoesBackFromThePasswordPanel() { Run(nameof(EmailRegisterFlow)); Run(nameof(BackKeyFlow)); }
+
+		static void BackKeyFlow(Server server, string data)
+		{
+			Game game = Intro(server, Path.Combine(data, "another-device"), "Registration");
+			game.Type("Registration/UserNameInput", "ann@example.com");
+			Assert.True(game.RunUntil(() => game.Text("Registration/WelcomeLabel") == "ann@example.com"));
+			Assert.Equal(1f, Host.Player.Find("Registration/PasswordPanel").GetComponent<UIPanel>().alpha);
+
+			Host.Player.Command("key Escape");
+			Assert.Equal(1f, Host.Player.Find("Registration/EmailPanel").GetComponent<UIPanel>().alpha);
+			Assert.Equal(0f, Host.Player.Find("Registration/PasswordPanel").GetComponent<UIPanel>().alpha);
+		}
+
+		[Fact]
+		public void NoServerResponseShowsTheFatalErrorWhoseRetryLoadsTheConfigurationAgain() { Run(nameof(FatalErrorFlow)); }
+
+		static void FatalErrorFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			int port = server.Port;
+			server.Stop();
+			User.GetPlayerInfo();
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/BodyLabel") == "Something went wrong. Please try again."), string.Join("\n", game.Log));
+			Assert.Equal("Error", game.Text("PopupManager/DialogPopup(Clone)/TitleLabel"));
+
+			server.Start(port);
+			game.Click("PopupManager/DialogPopup(Clone)/Button1");
+			Assert.True(game.RunUntil(() => Application.loadedLevelName == "Intro"), string.Join("\n", game.Log));
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			Assert.Equal("ann@example.com", User.Me.Email);
+		}
+
+		[Fact]
+		public void AFullDiskShowsTheDiskFullPopup() { Run(nameof(DiskFullFlow)); }
+
+		static void DiskFullFlow(Server server, string data)
+		{
+			Game game = Intro(server, data, "Registration");
+			File.CreateSymbolicLink(AssetCacheManager.GetSaveFile() + ".tmp", "/dev/full");
+			game.Type("Registration/UserNameInput", "Bob");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ErrorPopup(Clone)/BodyLabel") == "Your device is out of storage space. Free some space and try again."), string.Join("\n", game.Log));
+			Assert.Contains(game.Log, l => l.Contains("Handle Disk Full"));
+			Assert.Null(Host.Player.Find("PopupManager/ErrorPopup(Clone)/CancelButton"));
+		}
+
+		[Fact]
+		public void ReturningAfterFiveMinutesAwayDownloadsANewDataVersion() { Run(nameof(ReturnFlow)); }
+
+		static void ReturnFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			int version = ConfigData.ActiveVersion;
+			PlayerLoop.SendToAll("OnApplicationFocus", false);
+			Assert.NotEqual("", PlayerPrefs.GetString("lostFocusTime"));
+
+			string root = Path.Combine(data, "server");
+			CopyFolder(Path.Combine(Catalog.FindRepoRoot(), "stubs", "GameServer", "Data"), Path.Combine(root, "stubs", "GameServer", "Data"));
+			File.WriteAllText(Path.Combine(root, "stubs", "GameServer", "Data", "news.json"), "{\"news\": []}");
+			server.Catalog = new Catalog(root);
+
+			PlayerLoop.SendToAll("OnApplicationFocus", true);
+			game.RunUntil(() => false, 20);
+			Assert.Equal("Lobby", Application.loadedLevelName);
+
+			PlayerPrefs.SetString("lostFocusTime", (DateTimeExtensions.TimeStamp() - 6 * 60 * 1000).ToString());
+			PlayerLoop.SendToAll("OnApplicationFocus", true);
+			Assert.True(game.RunUntil(() => Application.loadedLevelName == "Intro"), string.Join("\n", game.Log));
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			Assert.Equal(server.Catalog.Version, ConfigData.ActiveVersion);
+			Assert.NotEqual(version, ConfigData.ActiveVersion);
+			Assert.True(File.Exists(AssetCacheManager.GetDataCacheFile("news.json")));
+		}
+
+		static void CopyFolder(string from, string to)
+		{
+			foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+			{
+				string target = Path.Combine(to, Path.GetRelativePath(from, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(file, target);
+			}
 		}
 	}
 }
