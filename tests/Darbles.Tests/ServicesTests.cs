@@ -305,5 +305,49 @@ namespace Darbles.Tests
 				File.Copy(file, target);
 			}
 		}
+
+		// ---- 4. secure save ----
+
+		[Fact]
+		public void SecureSaveIsKeptEncryptedForThisDevice_AnotherDevicesFileIsNotRead_ClearingEmptiesIt()
+		{
+			Run(nameof(SecureSaveFlow));
+			Run(nameof(SecureReadBackFlow));
+			Run(nameof(AnotherDeviceFlow));
+		}
+
+		static void SecureSaveFlow(Server server, string data)
+		{
+			Game game = Intro(server, data, "Registration");
+			game.Type("Registration/UserNameInput", "Bob");
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			SecurePrefs.Set("recentlyUsedShooters", "{\"shoot-rookie\":1448928000123}");
+			SecurePrefs.Save();
+
+			string saved = File.ReadAllText(AssetCacheManager.GetSaveFile());
+			Assert.DoesNotContain("recentlyUsedShooters", saved);
+			Assert.Contains("recentlyUsedShooters|{\"shoot-rookie\":1448928000123}", SecurePrefs.Decrypt(saved, SystemInfo.deviceUniqueIdentifier));
+		}
+
+		static void SecureReadBackFlow(Server server, string data)
+		{
+			Intro(server, data, "Lobby");
+			Assert.Equal(1448928000123, User.Me.RecentlyUsedShooters["shoot-rookie"]);
+
+			Singleton<CGlobals>.Instance.vClearData();
+			Assert.Equal("", File.ReadAllText(AssetCacheManager.GetSaveFile()));
+			Assert.Equal("", UserPreferences.Oid);
+		}
+
+		static void AnotherDeviceFlow(Server server, string data)
+		{
+			var game = new Game(data, server, "Intro");
+			Account bob;
+			lock (server.State)
+				bob = server.State.FindByName("Bob");
+			File.WriteAllText(Path.Combine(data, "GLOBAL", "Save", "user.sav"), SecurePrefs.Encrypt("oid|" + bob.Oid + "\rpassword|" + bob.Password + "\r", "another-device"));
+			Assert.True(game.Reach("Registration"), string.Join("\n", game.Log));
+			Assert.Equal("", UserPreferences.Oid);
+		}
 	}
 }
