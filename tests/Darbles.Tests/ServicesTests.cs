@@ -349,5 +349,35 @@ namespace Darbles.Tests
 			Assert.True(game.Reach("Registration"), string.Join("\n", game.Log));
 			Assert.Equal("", UserPreferences.Oid);
 		}
+
+		// ---- 5. ad banners ----
+
+		[Fact]
+		public void AdBannersTurnByThemselves_ATapOpensTheirLinkOrTheStoreTab() { Run(nameof(AdBannerFlow)); }
+
+		static void AdBannerFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			Func<string, Vector3> at = path => Host.Player.Find(path).transform.localPosition;
+			Assert.True(game.Shows("Lobby/AdBanner/ad-cubes"));
+			Assert.Null(Host.Player.Find("Lobby/AdBanner/ad-shooters"));
+			Assert.True(Host.Player.Find("Lobby/AdBanner/ad-news/Image").GetComponent<UI2DSprite>().enabled);
+			Assert.Equal(Vector3.zero, at("Lobby/AdBanner/ad-news"));
+			Assert.Equal(new Vector3(-640, 0, 0), at("Lobby/AdBanner/ad-cubes"));
+
+			Assert.True(game.RunUntil(() => at("Lobby/AdBanner/ad-cubes") == Vector3.zero, 300));
+			Assert.Equal(new Vector3(640, 0, 0), at("Lobby/AdBanner/ad-news"));
+
+			game.Click("Lobby/AdBanner/ad-news");
+			Assert.Contains("Application.OpenURL(https://news.example/darbles)", game.Log);
+
+			game.Click("Lobby/AdBanner/ad-cubes");
+			Assert.True(game.Reach("Buy"), string.Join("\n", game.Log));
+			Assert.True(game.Shows("Buy/AdBanner/ad-shooters"));
+			Assert.Null(Host.Player.Find("Buy/AdBanner/ad-news"));
+			game.Click("Buy/AdBanner/ad-shooters");
+			Assert.False(DataStore.Has("targetShop"));
+			Assert.Equal("Buy", Application.loadedLevelName);
+		}
 	}
 }
