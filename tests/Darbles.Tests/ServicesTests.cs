@@ -379,5 +379,82 @@ namespace Darbles.Tests
 			Assert.False(DataStore.Has("targetShop"));
 			Assert.Equal("Buy", Application.loadedLevelName);
 		}
+
+		// ---- 6. the debug menu ----
+
+		/// <summary>Fifteen taps on the Lobby's hidden trigger show the debug button, which opens the debug menu.</summary>
+		static void OpenDebugMenu(Game game)
+		{
+			for (int i = 0; i < 15; i++)
+				game.Click("Lobby/DebugTrigger");
+			game.Click("Lobby/DebugButton");
+			Assert.True(game.Shows("Lobby/DebugMenu/LevelUpButton"));
+		}
+
+		[Fact]
+		public void DebugMenuCheats() { Run(nameof(DebugCheatsFlow)); }
+
+		static void DebugCheatsFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			for (int i = 0; i < 14; i++)
+				game.Click("Lobby/DebugTrigger");
+			Assert.Null(Host.Player.Find("Lobby/DebugButton"));
+			OpenDebugMenu(game);
+
+			game.Click("Lobby/DebugMenu/LevelUpButton");
+			Assert.True(game.RunUntil(() => { lock (server.State) return server.State.FindByEmail("ann@example.com").Level == 2; }, 100));
+
+			game.Click("Lobby/DebugMenu/LogButton");
+			Assert.True(Singleton<LogManager>.Instance.ManagerEnabled);
+
+			game.Click("Lobby/DebugMenu/DeviceButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ToastPopup(Clone)/TitleLabel") == "::::: Device Details :::::"));
+			Assert.Contains("Processor Count: " + Environment.ProcessorCount, game.Text("PopupManager/ToastPopup(Clone)/BodyLabel"));
+			game.Click("Lobby/DebugMenu/GraphicsButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ToastPopup(Clone)/TitleLabel") == "::::: Graphics Device Details :::::"));
+
+			game.Click("Lobby/DebugMenu/DoubleDoubleButton");
+			Assert.Equal("Double Double", Localization.language);
+			Assert.Equal("Double Double", UserPreferences.Lang);
+			game.Click("Lobby/DebugMenu/DoubleDoubleButton");
+			Assert.Equal("English", Localization.language);
+
+			game.Click("Lobby/DebugMenu/ServerInfoButton");
+			Assert.True(CSettings.ShowServerInfo);
+
+			game.Click("Lobby/DebugMenu/GodModeButton");
+			Assert.Contains("Application.OpenURL(https://api.backend.example:443/admin/user/" + User.Me.Uid + ")", game.Log);
+
+			game.Click("Lobby/DebugMenu/UnlockedShootersButton");
+			Assert.True(game.Shows("UnlockedShootersWindow(Clone)/CloseButton"));
+			Assert.True(!game.Exceptions.Any(), string.Join("\n", game.Exceptions));
+
+			game.Click("Lobby/DebugMenu/ForceShooterButton");
+			Assert.True(game.RunUntil(() => Application.loadedLevelName == "Buy"), string.Join("\n", game.Log));
+			Assert.Equal("shoot-bumblebee-a", DataStore.Get<string>("forceShooterPurchase"));
+		}
+
+		[Fact]
+		public void DebugMenuFromAHeldTriggerLogsOutToSplash() { Run(nameof(DebugLogoutFlow)); }
+
+		static void DebugLogoutFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			GameObject trigger = Host.Player.Find("Lobby/DebugTrigger");
+			trigger.SendMessage("OnPress", true);
+			game.RunUntil(() => false, 400);
+			trigger.SendMessage("OnPress", false);
+			Assert.Null(Host.Player.Find("Lobby/DebugButton"));
+			trigger.SendMessage("OnPress", true);
+			game.RunUntil(() => false, 500);
+			trigger.SendMessage("OnPress", false);
+			game.Click("Lobby/DebugButton");
+
+			game.Click("Lobby/DebugMenu/LogoutButton");
+			Assert.True(game.Reach("Splash"), string.Join("\n", game.Log));
+			Assert.Null(User.Me);
+			Assert.Equal("", UserPreferences.Email);
+		}
 	}
 }

@@ -76,7 +76,7 @@ public class DebugMenu : MonoBehaviour {
 
     List<string> targetShooters = new List<string>(3);
     for(int i = 0; i < 3; i++) {
-      targetShooters.Add(validShooters[CRandomizer.nRandomInRange(-1, validShooters.Count - 1)]);
+      targetShooters.Add(validShooters[CRandomizer.nRandomInRange(0, validShooters.Count - 1)]);
     }
     UnlockedShootersWindow.OpenWindow(targetShooters);
 
