@@ -456,5 +456,64 @@ namespace Darbles.Tests
 			Assert.Null(User.Me);
 			Assert.Equal("", UserPreferences.Email);
 		}
+
+		// ---- 7. log console, log upload and crash check ----
+
+		[Fact]
+		public void LogConsoleFiltersAndFormatsTheLog_DumpWritesAndUploadsIt() { Run(nameof(LogConsoleFlow)); }
+
+		static void LogConsoleFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			OpenDebugMenu(game);
+			game.Click("Lobby/DebugMenu/LogButton");
+			User.GetPlayerInfo();
+			Assert.True(game.RunUntil(() => game.Text("LogManager/TextList").Contains("cmd = user.get,")));
+
+			game.Type("LogManager/FilterInput", "cmd = user.get,");
+			Assert.All(game.Text("LogManager/TextList").Split('\n'), line => Assert.Contains("cmd = user.get,", line));
+			game.Type("LogManager/FilterInput", "");
+			game.Click("LogManager/LogToggle");
+			Assert.DoesNotContain("][Log][-]", game.Text("LogManager/TextList"));
+			Assert.Contains("][Warning][-]", game.Text("LogManager/TextList"));
+			game.Click("LogManager/LogToggle");
+
+			game.Click("LogManager/ToolsButton");
+			game.Click("LogManager/Tools/ShowTimeToggle");
+			game.Click("LogManager/Tools/ShowFileToggle");
+			Assert.False(UserPreferences.LogShowTimeEnable);
+			Assert.False(UserPreferences.LogShowFileEnable);
+			User.GetPlayerInfo();
+			Assert.Contains(game.Log, l => l.StartsWith("(181): ProcessWrite() => WriteHTTP() Get -> api.backend.example:443, cmd = user.get,"));
+
+			game.Click("LogManager/Tools/DumpButton");
+			string dump = Directory.GetFiles(Path.Combine(data, "GLOBAL", "Logs"), "debugLog-*.txt").Single();
+			Assert.StartsWith("--- Log File for User ann@example.com from ", File.ReadAllText(dump));
+			Assert.True(game.RunUntil(() => game.Text("LogManager/TextList").Contains("[DEBUG] Log file successfully uploaded to api.backend.example")));
+			lock (server.State)
+				Assert.Contains(server.State.UploadedLogs, log => log.Value.StartsWith("--- Log File for User ann@example.com"));
+		}
+
+		[Fact]
+		public void AStartAfterAnUncleanEndUploadsTheStoredLog()
+		{
+			Run(nameof(EmailRegisterFlow));
+			Run(nameof(CrashReportFlow));
+			Run(nameof(CleanStartFlow));
+		}
+
+		static void CrashReportFlow(Server server, string data)
+		{
+			Game game = Intro(server, data, "Lobby");
+			Assert.Contains(game.Log, l => l.EndsWith("App failed to close successfully."));
+			Assert.True(game.RunUntil(() => { lock (server.State) return server.State.UploadedLogs.Any(log => log.Value.Contains("PlayMovie.Play() --> Intro.mp4")); }, 100));
+			Application.Quit();
+		}
+
+		static void CleanStartFlow(Server server, string data)
+		{
+			Game game = Intro(server, data, "Lobby");
+			Assert.DoesNotContain(game.Log, l => l.EndsWith("App failed to close successfully."));
+		}
 	}
 }
