@@ -515,5 +515,34 @@ namespace Darbles.Tests
 			Game game = Intro(server, data, "Lobby");
 			Assert.DoesNotContain(game.Log, l => l.EndsWith("App failed to close successfully."));
 		}
+
+		// ---- 8. network tests ----
+
+		[Fact]
+		public void NetworkTestRunsOverTheLiveSocketAndShowsItsFigures() { Run(nameof(NetworkTestFlow)); }
+
+		static void NetworkTestFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			OpenDebugMenu(game);
+			game.Click("Lobby/DebugMenu/NetworkTestButton");
+			Assert.True(game.Reach("TestNetwork"), string.Join("\n", game.Log));
+			Assert.Equal("5000", game.Text("TestNetwork/PacketCountWidget"));
+
+			game.Type("TestNetwork/PacketCountWidget", "100");
+			game.Click("TestNetwork/StartButton");
+			Assert.True(game.RunUntil(() => game.Text("TestNetwork/StatusLabel") == "Finished!", 2000), string.Join("\n", game.Log));
+			Assert.Equal("100 : 0", game.Text("TestNetwork/SuccessFailLabel"));
+			Assert.Matches(@"^\d+ms \{Max: \d+\}$", game.Text("TestNetwork/AverageDelayLabel"));
+			Assert.Matches(@"^[1-9][\d,]*\.\d\d bytes$", game.Text("TestNetwork/AverageSizeLabel"));
+			Assert.EndsWith(" cmd/sec", game.Text("TestNetwork/AverageCPSLabel"));
+			Assert.EndsWith(" kbps", game.Text("TestNetwork/AverageBPSLabel"));
+			Assert.True(game.RunUntil(() => { lock (server.State) return server.State.NetworkTests.Single().Stopped; }, 100));
+			lock (server.State)
+			{
+				Assert.Equal(100, server.State.NetworkTests[0].Packets);
+				Assert.Equal("PC", server.State.NetworkTests[0].Device);
+			}
+		}
 	}
 }
