@@ -484,7 +484,7 @@ namespace Darbles.Tests
 			Assert.False(UserPreferences.LogShowTimeEnable);
 			Assert.False(UserPreferences.LogShowFileEnable);
 			User.GetPlayerInfo();
-			Assert.Contains(game.Log, l => l.StartsWith("(181): ProcessWrite() => WriteHTTP() Get -> api.backend.example:443, cmd = user.get,"));
+			Assert.Contains(game.Log, l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^\(\d+\): ProcessWrite\(\) => WriteHTTP\(\) Get -> api\.backend\.example:443, cmd = user\.get,"));
 
 			game.Click("LogManager/Tools/DumpButton");
 			string dump = Directory.GetFiles(Path.Combine(data, "GLOBAL", "Logs"), "debugLog-*.txt").Single();
@@ -542,6 +542,25 @@ namespace Darbles.Tests
 			{
 				Assert.Equal(100, server.State.NetworkTests[0].Packets);
 				Assert.Equal("PC", server.State.NetworkTests[0].Device);
+			}
+		}
+
+		// ---- 9. the render benchmark ----
+
+		[Fact]
+		public void RenderBenchmarkReportsTheDeviceAndEachQualityStepThenQuits() { Run(nameof(BenchmarkFlow)); }
+
+		static void BenchmarkFlow(Server server, string data)
+		{
+			var game = new Game(data, server, "TestPerformanceSplash");
+			Assert.True(game.RunUntil(() => PlayerLoop.QuitRequested, 6000), string.Join("\n", game.Log));
+			Assert.Equal("GLOBAL", NetworkManager.BuildMode);
+			lock (server.State)
+			{
+				Assert.Equal("PC", Call.Str(server.State.PerfDevices.Single(), "device"));
+				Assert.Equal(new[] { "Low", "Medium", "High" }, server.State.PerfResults.Select(r => Call.Str(r, "shaderVariant")));
+				Assert.All(server.State.PerfResults, r => Assert.Equal("shoot-rookie", Call.Str(r, "shooterId")));
+				Assert.All(server.State.PerfResults, r => Assert.InRange((double)r["results"]["totalFrames"], 1499, 1501));
 			}
 		}
 	}

@@ -61,7 +61,7 @@ namespace PerformanceTest
     }
     
     private void ClearCache() {
-      AssetCacheManager.ClearCache();
+      AssetCacheManager.ClearCache(false);
     }
     
     private void BeginTest() {
