@@ -17,6 +17,16 @@ namespace GameServer
 		/// <summary>The salt handed out in every reg.* answer; the client signs authenticated bodies with it (header lgs).</summary>
 		public readonly string Lgc = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant() + "1";
 
+		// Battles against bots (issue 14): the games made by multibot.create or a bot's match.made, by their id.
+		public readonly Dictionary<string, BotGame> BotGames = new Dictionary<string, BotGame>();
+
+		// ---- groups, chat and nearby players (GroupRoutes) ----
+		public readonly Dictionary<string, Group> Groups = new Dictionary<string, Group>();
+		/// <summary>What each open live connection has asked for: the groups it listens to, its place in the local queue.</summary>
+		public readonly Dictionary<LiveConnection, Presence> Presence = new Dictionary<LiveConnection, Presence>();
+		/// <summary>While the live server is down, user.liveTokenLocation hands out no token (GroupRoutes.TakeLiveDown).</summary>
+		public bool LiveDown;
+
 		int m_LastId;
 
 		// ---- the production start, services and tools (ConfigRoutes, ToolsRoutes) ----
@@ -125,6 +135,18 @@ namespace GameServer
 		public readonly List<string> Groups = new List<string>();
 		/// <summary>The counters user.stats answers (battleCount, battleWins, "tierWins:&lt;tier&gt;", ...); a missing one is 0.</summary>
 		public readonly Dictionary<string, long> Stats = new Dictionary<string, long>();
+		// The store (StoreRoutes): the stars won on each planet (tier), which pods ask for; the IAP orders redeemed.
+		public readonly Dictionary<string, uint> PlanetStars = new Dictionary<string, uint>();
+		public readonly HashSet<string> RedeemedOrders = new HashSet<string>();
+
+		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made, losses in a row.
+		public readonly Dictionary<string, long> BotTimes = new Dictionary<string, long>();
+		public readonly List<string> SkillShots = new List<string>();
+		public uint LossStreak;
+
+		// ---- groups (GroupRoutes) ----
+		/// <summary>The users this one has challenged or played: user.rivals.</summary>
+		public readonly List<string> Rivals = new List<string>();
 
 		// ---- the production start, services and tools (ToolsRoutes) ----
 		/// <summary>Popups (toast, dialog, reward, error) that the account's next answers carry, one an answer.</summary>
@@ -204,5 +226,16 @@ namespace GameServer
 		public long Bytes;
 		public bool Stopped;
 		public LiveConnection Connection;
+	}
+
+	/// <summary>A battle against a bot: whose it is, the bot, the planet and the playfield; Ended once multibot.end has answered.</summary>
+	public sealed class BotGame
+	{
+		public string Id;
+		public string Oid;
+		public string BotId;
+		public string Tier;
+		public string Playfield;
+		public bool Ended;
 	}
 }

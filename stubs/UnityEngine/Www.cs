@@ -31,6 +31,7 @@ namespace UnityEngine
 				PlayerLoop.Track(Task.Run(() => Fetch(Redirect(url))));
 		}
 
+		/// <summary>The url with its host replaced where DARBLES_HOSTS points it (BestHTTP's requests go the same way).</summary>
 		public static string Redirect(string url)
 		{
 			var uri = new UriBuilder(url);
