@@ -154,6 +154,7 @@ namespace UnityEngine
 				}
 				Guard(action);
 			}
+			CallStarts(); // what the actions added starts before its first Update, as in Unity
 			foreach (MonoBehaviour b in Active())
 				Call(b, "Update");
 			StepCoroutines(w => !(w is WaitForFixedUpdate) && !(w is WaitForEndOfFrame)); // null, WaitForSeconds, Coroutine, AsyncOperation, or any other value: the next frame

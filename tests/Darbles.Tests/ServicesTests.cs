@@ -545,6 +545,25 @@ namespace Darbles.Tests
 			}
 		}
 
+		[Fact]
+		public void SyncTestEchoesThePlayfieldOverTheLiveSocketAndLogsTheTimings() { Run(nameof(SyncTestFlow)); }
+
+		static void SyncTestFlow(Server server, string data)
+		{
+			Game game = EmailLobby(server, data);
+			DataStore.Add("tier", "tier-1");
+			DataStore.Add("level", "field-square");
+			DataStore.Add("gamemode", GameManager.GameMode.SYNCTEST);
+			LevelTransitionManager.Instance.LoadScene("PlayField");
+			Assert.True(game.RunUntil(() => game.Log.Any(l => l.EndsWith("Starting Echo")), 2000), string.Join("\n", game.Log));
+			Assert.Equal("optico", GameManager.Instance.Game.players[1].name);
+			Assert.True(game.RunUntil(() => game.Log.Any(l => l.Contains("Average Transmission Time:")), 3000), string.Join("\n", game.Log));
+			Assert.Contains(game.Log, l => l.Contains("Bad Transmissions:"));
+			Assert.Contains(game.Log, l => l.Contains("Interval Duration:"));
+			Assert.DoesNotContain(game.Log, l => l.Contains("OUT OF ORDER"));
+			Assert.True(!game.Exceptions.Any(), string.Join("\n", game.Exceptions));
+		}
+
 		// ---- 9. the render benchmark ----
 
 		[Fact]

@@ -19,7 +19,7 @@ namespace GameServer
 			server.AddLive("match.remove", (connection, message) => new JsonObject { ["event"] = "match.remove" });
 		}
 
-		static List<JsonObject> Bots(Catalog catalog)
+		internal static List<JsonObject> Bots(Catalog catalog)
 		{
 			return Items(catalog, "bots.json", "bots");
 		}

@@ -1,6 +1,8 @@
 // Stand-in for the game's server config routes: config.list (the settings ConfigData.LoadConfig reads) and config.assetsHost.
 // The version (the client wants at least its CVersion.minServerVersion, not checked in build mode CUSTOM), the oldest client
-// served, the signing key "s", the advertisements and the start popup are the server's state (GameState).
+// served, the signing key "s", the advertisements and the start popup are the server's state (GameState); botinfo is the
+// first of the bots (Data/bots.json).
+using System.Collections.Generic;
 using System.Text.Json.Nodes;
 
 namespace GameServer
@@ -27,6 +29,9 @@ namespace GameServer
 				["staticVersions"] = call.Catalog.StaticVersions.DeepClone(),
 				["ratingPromptLevels"] = new JsonArray()
 			};
+			List<JsonObject> bots = BattleRoutes.Bots(call.Catalog);
+			if (bots.Count > 0)
+				settings["botinfo"] = new JsonObject { ["oid"] = Call.Str(bots[0], "oid"), ["name"] = Call.Str(bots[0], "name"), ["leadShooter"] = Call.Str(bots[0], "shooter"), ["pict"] = Call.Str(bots[0], "pict") };
 			if (call.State.StartPopup != null)
 				settings["startPopup"] = call.State.StartPopup.DeepClone();
 			return Reply.Ok(new JsonObject { ["settings"] = settings });

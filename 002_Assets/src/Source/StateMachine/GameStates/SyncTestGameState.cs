@@ -62,7 +62,10 @@ public sealed class SyncTestGameState : IFSMState<GameManager>
 
         SocketManager.EchoResponseEvent += this.HandleEchoResponseEvent;
 
-        SocketManager.Instance.SetupSocket(delegate (bool b) { Setup(); }, null);
+        if (SocketManager.Instance == null)
+            new GameObject("SocketManager", typeof(SocketManager));
+
+        SocketManager.Instance.SetupSocket(delegate (bool b) { GameManager.Instance.LoadLevel(DataStore.Get<string>("level"), Setup); }, null);
     }
 
     public void Exit(bool forced = false)
@@ -117,6 +120,7 @@ public sealed class SyncTestGameState : IFSMState<GameManager>
                 shooterData, GameManager.Instance.PFData.transform.TransformPoint(spawnPoint), Quaternion.LookRotation(otherSpawnPoint - spawnPoint));
             GameManager.Instance.Players[i] = shooter.GetComponent<global::Player>();
             GameManager.Instance.Players[i].Initialize(remote, shooterData);
+            GameManager.Instance.Players[i].LoadShadow();
         }
 
         GameManager.Instance.LocalPlayer = 0;
