@@ -43,6 +43,7 @@ namespace GameServer
 			BattleRoutes.Add(this);
 			StoreRoutes.Add(this);
 			GroupRoutes.Add(this);
+			AccountRoutes.Add(this);
 		}
 
 		/// <summary>What config.list gives as assetsHost: the client takes the last segment as the data version.</summary>

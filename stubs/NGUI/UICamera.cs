@@ -24,12 +24,13 @@ public class UICamera : CBaseComponent
 
 	public Camera cachedCamera { get { return GetCachedComponent<Camera>(); } }
 
-	/// <summary>The host's and tests' way in: a left-button tap on the GameObject (OnPress(true), OnSelect, OnPress(false), OnClick), if it is active.</summary>
-	public static void Click(GameObject go)
+	/// <summary>The host's and tests' way in: a left-button tap on the GameObject (OnPress(true), OnSelect, OnPress(false), OnClick), if it is active;
+	/// button -2 is the right mouse button's click.</summary>
+	public static void Click(GameObject go, int button = -1)
 	{
 		if (go == null || !go.activeInHierarchy)
 			return;
-		MouseOrTouch touch = BeginTouch(go);
+		MouseOrTouch touch = BeginTouch(go, button);
 		Notify(go, "OnPress", true);
 		Select(go);
 		Notify(touch.pressed, "OnPress", false);
@@ -40,12 +41,15 @@ public class UICamera : CBaseComponent
 	}
 
 	/// <summary>The host's and tests' way in: the UIInput on the GameObject is selected, gets the text (onChange) and is submitted (onSubmit), as the keyboard's Done does;
-	/// on a UIPopupList the item of that text is picked (onChange), as a tap on it in the open list does.</summary>
+	/// on a UIPopupList the item of that text is picked (onChange), as a tap on it in the open list does; on a UISlider the value (0 to 1) is set, as a drag of its thumb there does.</summary>
 	public static void Type(GameObject go, string text)
 	{
 		UIPopupList list = go != null && go.activeInHierarchy ? go.GetComponent<UIPopupList>() : null;
 		if (list != null && list.enabled && list.items.Contains(text))
 			list.value = text;
+		UISlider slider = go != null && go.activeInHierarchy ? go.GetComponent<UISlider>() : null;
+		if (slider != null && float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v))
+			slider.value = v;
 		UIInput input = go != null && go.activeInHierarchy ? go.GetComponent<UIInput>() : null;
 		if (input == null)
 			return;
@@ -75,9 +79,9 @@ public class UICamera : CBaseComponent
 		currentTouchID = -100;
 	}
 
-	static MouseOrTouch BeginTouch(GameObject go)
+	static MouseOrTouch BeginTouch(GameObject go, int button = -1)
 	{
-		currentTouchID = -1;
+		currentTouchID = button;
 		currentCamera = NGUITools.FindCameraForLayer(go.layer);
 		Vector2 pos = currentCamera != null ? (Vector2)currentCamera.WorldToScreenPoint(go.transform.position) : new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
 		currentTouch = new MouseOrTouch { pos = pos, current = go, pressed = go, dragged = go };
