@@ -20,13 +20,18 @@ namespace Host
 			File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Scenes.json"))).ToDictionary(kv => kv.Key, kv => kv.Value.GetRawText(), StringComparer.OrdinalIgnoreCase);
 
 		/// <summary>Starts the player on its first scene, Splash unless another is named. DARBLES_SERVER ("127.0.0.1:5000") points CSplash's own
-		/// custom-server setting at a server on this machine, as a user would enter it on the Splash. The geo-IP service
-		/// that the game asks is not here, nor Facebook's picture host: unless DARBLES_HOSTS says otherwise, they point at a closed port of this machine.
+		/// custom-server setting at a server on this machine, as a user would enter it on the Splash. DARBLES_HOSTS points the
+		/// hosts that the code names (NetworkManager's GLOBAL host "api.backend.example", for the Intro start) at this machine.
+		/// The geo-IP services that the game asks are not here, nor Facebook's picture host: unless DARBLES_HOSTS says otherwise,
+		/// they point at a closed port of this machine.
 		/// DARBLES_LOCATION ("lat,lon") is what the device's location service reports; without it the device has none.</summary>
 		public static void Start(string scene = "Splash")
 		{
-			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DARBLES_HOSTS")))
-				Environment.SetEnvironmentVariable("DARBLES_HOSTS", "geoip.nekudo.com=127.0.0.1:9,www.telize.com=127.0.0.1:9,graph.facebook.com=127.0.0.1:9");
+			string hosts = Environment.GetEnvironmentVariable("DARBLES_HOSTS") ?? "";
+			foreach (string name in new[] { "geoip.nekudo.com", "www.telize.com", "graph.facebook.com" })
+				if (!hosts.Contains(name + "="))
+					hosts += (hosts.Length > 0 ? "," : "") + name + "=127.0.0.1:9";
+			Environment.SetEnvironmentVariable("DARBLES_HOSTS", hosts);
 			string[] location = (Environment.GetEnvironmentVariable("DARBLES_LOCATION") ?? "").Split(',');
 			if (location.Length == 2)
 				Input.location.SetFix(float.Parse(location[0], CultureInfo.InvariantCulture), float.Parse(location[1], CultureInfo.InvariantCulture));

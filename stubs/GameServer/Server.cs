@@ -23,7 +23,8 @@ namespace GameServer
 		public int Port { get; private set; }
 		public int LivePort { get; private set; }
 		public readonly GameState State = new GameState();
-		public readonly Catalog Catalog = new Catalog(Catalog.FindRepoRoot());
+		/// <summary>The data the asset host serves; a new Catalog is a new data.zip, with a version of its own.</summary>
+		public Catalog Catalog = new Catalog(Catalog.FindRepoRoot());
 
 		readonly Dictionary<string, Route> m_Routes = new Dictionary<string, Route>();
 		readonly HashSet<string> m_OpenRoutes = new HashSet<string>();
@@ -39,6 +40,7 @@ namespace GameServer
 			UserRoutes.Add(this);
 			LiveRoutes.Add(this);
 			InventoryRoutes.Add(this);
+			ToolsRoutes.Add(this);
 			BattleRoutes.Add(this);
 			StoreRoutes.Add(this);
 			GroupRoutes.Add(this);
@@ -178,7 +180,11 @@ namespace GameServer
 
 			Reply reply;
 			lock (State)
-				reply = Answer(cmd, body, request.QueryString, request.Headers["X-Auth-Token"], request.Headers["lgs"]);
+			{
+				reply = ToolsRoutes.Signed(State, request.Headers, body) ? Answer(cmd, body, request.QueryString, request.Headers["X-Auth-Token"], request.Headers["lgs"])
+					: Reply.Error(400, "badSignature", "The request's x-sig does not match its body.");
+				ToolsRoutes.Attach(State.FromSession(request.Headers["X-Auth-Token"]), reply);
+			}
 			Log("Api() --> " + request.HttpMethod + " " + cmd + " " + body + " -> " + reply.Status + " " + reply.Body.ToJsonString(Printing));
 			Write(context, reply);
 		}
