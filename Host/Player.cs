@@ -1,6 +1,7 @@
 // The start: plays the Unity player's part. It loads the first scene (Splash, or the one named), runs the player loop,
 // prints the log, and takes the user's input from standard input, one command a line: frames N, click <path>,
-// type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], link <url>, screen, quit.
+// rclick <path>, type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], drag <path> <x> <y>, pick <path>, link <url>,
+// screen, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -20,13 +21,18 @@ namespace Host
 			File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Scenes.json"))).ToDictionary(kv => kv.Key, kv => kv.Value.GetRawText(), StringComparer.OrdinalIgnoreCase);
 
 		/// <summary>Starts the player on its first scene, Splash unless another is named. DARBLES_SERVER ("127.0.0.1:5000") points CSplash's own
-		/// custom-server setting at a server on this machine, as a user would enter it on the Splash. The geo-IP service
-		/// that the game asks is not here, nor Facebook's picture host: unless DARBLES_HOSTS says otherwise, they point at a closed port of this machine.
+		/// custom-server setting at a server on this machine, as a user would enter it on the Splash. DARBLES_HOSTS points the
+		/// hosts that the code names (NetworkManager's GLOBAL host "api.backend.example", for the Intro start) at this machine.
+		/// The geo-IP services that the game asks are not here, nor Facebook's picture host: unless DARBLES_HOSTS says otherwise,
+		/// they point at a closed port of this machine.
 		/// DARBLES_LOCATION ("lat,lon") is what the device's location service reports; without it the device has none.</summary>
 		public static void Start(string scene = "Splash")
 		{
-			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DARBLES_HOSTS")))
-				Environment.SetEnvironmentVariable("DARBLES_HOSTS", "geoip.nekudo.com=127.0.0.1:9,www.telize.com=127.0.0.1:9,graph.facebook.com=127.0.0.1:9");
+			string hosts = Environment.GetEnvironmentVariable("DARBLES_HOSTS") ?? "";
+			foreach (string name in new[] { "geoip.nekudo.com", "www.telize.com", "graph.facebook.com" })
+				if (!hosts.Contains(name + "="))
+					hosts += (hosts.Length > 0 ? "," : "") + name + "=127.0.0.1:9";
+			Environment.SetEnvironmentVariable("DARBLES_HOSTS", hosts);
 			string[] location = (Environment.GetEnvironmentVariable("DARBLES_LOCATION") ?? "").Split(',');
 			if (location.Length == 2)
 				Input.location.SetFix(float.Parse(location[0], CultureInfo.InvariantCulture), float.Parse(location[1], CultureInfo.InvariantCulture));
@@ -40,8 +46,8 @@ namespace Host
 			PlayerLoop.Track(SocketBusy);
 			PlayerLoop.SceneLoader = name =>
 			{
-				if (Scenes.TryGetValue(name, out string definition))
-					PlayerLoop.CreateSceneObject(name, definition);
+				if (Scenes.TryGetValue(name, out string definition)) // a row that names another scene shares that scene's row
+					PlayerLoop.CreateSceneObject(name, definition.StartsWith("\"") ? Scenes[JsonSerializer.Deserialize<string>(definition)] : definition);
 				else
 					UnityEngine.Debug.LogError("Host: the scene '" + name + "' is not in the scene table");
 			};
@@ -86,9 +92,12 @@ namespace Host
 
 		static string PathOf(Transform t) { return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name; }
 
-		/// <summary>What the screen shows: the path and text of every active UILabel and UIInput.</summary>
+		/// <summary>What the screen shows: the path and text of every active UILabel and UIInput, and the open file browser.</summary>
 		public static IEnumerable<string> Screen()
 		{
+			StandaloneEditor.FileBrowserComponent browser = OpenBrowser();
+			if (browser != null)
+				yield return "FileBrowser \"" + browser.Browser.heading + "\" [" + browser.Browser.CurrentDirectory.FullName + "]";
 			foreach (GameObject go in PlayerLoop.LiveObjects().Where(o => o.activeInHierarchy))
 			{
 				UIInput input = go.GetComponent<UIInput>();
@@ -115,6 +124,10 @@ namespace Host
 					UICamera.Click(Required(line.Trim().Substring(6).Trim()));
 					PlayerLoop.RunFrame();
 					break;
+				case "rclick":
+					UICamera.Click(Required(line.Trim().Substring(7).Trim()), -2);
+					PlayerLoop.RunFrame();
+					break;
 				case "type":
 					UICamera.Type(Required(words[1]), words.Length > 2 ? words[2] : "");
 					PlayerLoop.RunFrame();
@@ -126,7 +139,15 @@ namespace Host
 					Input.SetKey(key, false);
 					break;
 				case "drag":
-					Drag(line.Trim().Split(' ').Skip(1).Select(float.Parse).ToArray());
+					string[] args = line.Trim().Split(' ').Skip(1).ToArray();
+					if (float.TryParse(args[0], out _))
+						Drag(args.Select(float.Parse).ToArray());
+					else
+						DragObject(string.Join(" ", args.Take(args.Length - 2)), new Vector2(float.Parse(args[args.Length - 2]), float.Parse(args[args.Length - 1])));
+					break;
+				case "pick":
+					Pick(line.Trim().Length > 4 ? line.Trim().Substring(5) : null);
+					PlayerLoop.RunFrame();
 					break;
 				case "link":
 					OneSignal.Open(words[1]);
@@ -140,7 +161,7 @@ namespace Host
 					Application.Quit();
 					return false;
 				default:
-					Console.WriteLine("Commands: frames N, click <path>, type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], link <url>, screen, quit");
+					Console.WriteLine("Commands: frames N, click <path>, type <path> <text>, rclick <path>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], drag <path> <x> <y>, pick <path>, link <url>, screen, quit");
 					break;
 			}
 			return !PlayerLoop.QuitRequested;
@@ -161,6 +182,35 @@ namespace Host
 			Input.SetTouches(new Touch { position = to, phase = TouchPhase.Ended });
 			PlayerLoop.RunFrame();
 			Input.SetTouches();
+		}
+
+		/// <summary>The GameObject at the path pressed where its camera shows it, dragged to the screen point and released (NGUI's drag and drop).</summary>
+		static void DragObject(string path, Vector2 to)
+		{
+			GameObject go = Required(path);
+			if (go == null)
+				return;
+			Camera cam = NGUITools.FindCameraForLayer(go.layer);
+			Vector2 from = cam != null ? (Vector2)cam.WorldToScreenPoint(go.transform.position) : new Vector2(UnityEngine.Screen.width * 0.5f, UnityEngine.Screen.height * 0.5f);
+			UICamera.Drag(go, to - from);
+			PlayerLoop.RunFrame();
+		}
+
+		/// <summary>The open FileBrowser's window, if one is shown.</summary>
+		static StandaloneEditor.FileBrowserComponent OpenBrowser()
+		{
+			return UnityEngine.Object.FindObjectsOfType<StandaloneEditor.FileBrowserComponent>().FirstOrDefault(b => b.Active);
+		}
+
+		/// <summary>The user's pick in the open FileBrowser: a file or folder (a full path, or a name in the folder shown), or nothing to cancel.</summary>
+		static void Pick(string path)
+		{
+			StandaloneEditor.FileBrowserComponent browser = OpenBrowser();
+			if (browser == null)
+				Console.WriteLine("No file browser is open");
+			else
+				try { browser.Browser.Select(path); }
+				catch (ArgumentException e) { Console.WriteLine(e.Message); }
 		}
 
 		static GameObject Required(string path)

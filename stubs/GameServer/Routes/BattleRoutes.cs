@@ -19,7 +19,7 @@ namespace GameServer
 			server.AddLive("match.remove", MatchRoutes.Remove);
 		}
 
-		static List<JsonObject> Bots(Catalog catalog)
+		internal static List<JsonObject> Bots(Catalog catalog)
 		{
 			return Items(catalog, "bots.json", "bots");
 		}

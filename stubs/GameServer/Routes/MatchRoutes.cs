@@ -1,6 +1,6 @@
 // Stand-in for the game's live match server: players paired on a planet (match.add, through BattleRoutes, and match.remove), the
 // match between two players (darturn.get, ready, turnStart, turnEnd, end, taunt; the active player's aim "da", its bodies "ds" and
-// darturn.playfieldSync relayed to the other; system.echo), challenges (challenge.request, accept, reject, user.challengeReject),
+// darturn.playfieldSync relayed to the other), challenges (challenge.request, accept, reject, user.challengeReject),
 // the players' status (status.subscribe, status.get, user.status) and push (user.pushRegister).
 using System;
 using System.Collections.Generic;
@@ -99,7 +99,6 @@ namespace GameServer
 			}));
 			server.AddLive("da", (connection, message) => Relay(connection, message, "g", game =>
 				new JsonObject { ["e"] = "da", ["g"] = game.Id, ["d"] = new JsonObject { ["p"] = message["p"]?.DeepClone(), ["a"] = message["a"]?.DeepClone() } }));
-			server.AddLive("system.echo", (connection, message) => new JsonObject { ["event"] = "system.echo", ["data"] = (message["state"] ?? new JsonObject()).DeepClone() });
 
 			server.AddLive("challenge.request", ChallengeRequest);
 			server.AddLive("challenge.accept", ChallengeAccept);
