@@ -21,16 +21,21 @@ namespace Darbles.Tests
 			try { Directory.Delete(m_Data, true); } catch (IOException) { }
 		}
 
-		void Run(string body) { Game.Run(GetType(), body, m_Server, m_Data); }
+		void Run(string body, string data = null) { Game.Run(GetType(), body, m_Server, data ?? m_Data); }
 
 		static Account Bob(Server server) { lock (server.State) return server.State.FindByName("Bob"); }
 
-		/// <summary>A new guest on the Lobby, past the tutorial, its planets shown.</summary>
-		static Game ToPlanets(Server server, string data)
+		/// <summary>Bob, past the tutorial and set up as the test needs, logged in on the Lobby with its planets shown.</summary>
+		static Game ToPlanets(Server server, string data, Action<Account> setUp = null)
 		{
-			Game game = Game.ToLobby(server, data, "Bob");
-			Assert.True(game.RunUntil(() => User.Me.TutorialStep == TutorialStep.COMPLETED));
-			Assert.True(game.Reach("Lobby"));
+			Account bob;
+			lock (server.State)
+			{
+				bob = server.State.CreateAccount("Bob", "bob" + server.State.Accounts.Count + "@example.com", null, server.Catalog);
+				bob.TutorialStep = TutorialStep.COMPLETED;
+				setUp?.Invoke(bob);
+			}
+			Game game = Game.LogIn(server, data, bob);
 			Assert.True(game.Shows("Lobby/BattleSelectArea/tier-1/PlayButton"));
 			return game;
 		}
@@ -50,6 +55,90 @@ namespace Darbles.Tests
 				}
 			}
 			Assert.True(game.Reach("EndGame"));
+		}
+
+		[Fact]
+		public void HomePlanetListsTheBotsAndOneStartsABattle() { Run(nameof(HomeFlow)); }
+
+		static void HomeFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data);
+			int from = game.Log.Count;
+			game.Click("Lobby/BattleSelectArea/home/PlayButton");
+			Assert.True(game.Reach("GroupManager"));
+			Assert.Equal("home", DataStore.Get<string>("tier"));
+			Assert.True(game.RunUntil(() => game.Text("GroupManager/EntryGrid/BOT 0/NameLabel") == "optico"));
+
+			game.Click("GroupManager/EntryGrid/BOT 0/PlayButton");
+			Assert.True(game.Reach("Playfield"));
+			Assert.True(game.RunUntil(() => MyTurn), string.Join("\n", game.Log));
+			BotGame battle;
+			lock (server.State)
+				battle = server.State.BotGames.Values.Single();
+			Assert.Equal(GameManager.GameMode.BOT, GameManager.Instance.Mode);
+			Assert.Equal(battle.Id, GameManager.Instance.GameID);
+			Assert.Equal("home", battle.Tier);
+			Assert.Equal("bot-optico", battle.BotId);
+			Assert.Equal(battle.Playfield, GameManager.Instance.LevelData.ItemId);
+			Assert.DoesNotContain(game.Log.Skip(from), l => l.Contains("Exception"));
+		}
+
+		[Fact]
+		public void PlanetChecksShowTheirMessages_NoShooter_StarRequirement_Cost_CaptureAndAllInWarnings()
+		{
+			Run(nameof(NoShooterFlow), Path.Combine(m_Data, "1"));
+			Run(nameof(StarRequirementFlow), Path.Combine(m_Data, "2"));
+			Run(nameof(CostFlow), Path.Combine(m_Data, "3"));
+			Run(nameof(WarningsFlow), Path.Combine(m_Data, "4"));
+		}
+
+		static void NoShooterFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data, bob => bob.LeadInstanceId = null);
+			game.Click("Lobby/BattleSelectArea/tier-1/PlayButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopupWithImage(Clone)/TitleLabel") == "No shooter equipped"));
+			game.Click("PopupManager/DialogPopupWithImage(Clone)/Button1");
+			Assert.True(game.Reach("Buy"));
+			Assert.True(game.RunUntil(() => Host.Player.Find("Buy/InfoPanel/ShootersToggle").GetComponent<UIPanel>().alpha == 1f));
+		}
+
+		static void StarRequirementFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data, bob => bob.PlanetStars["tier-1"] = 2);
+			game.Click("Lobby/BattleSelectArea/tier-2/PlayButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/TitleLabel") == "2-star shooter needed"));
+			Assert.Equal("Lobby", Application.loadedLevelName);
+		}
+
+		static void CostFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data, bob =>
+			{
+				bob.PlanetStars["tier-1"] = 2;
+				bob.PlanetStars["tier-2"] = 3;
+				bob.LeadInstanceId = bob.AddShooter("shoot-nova").Id;
+				bob.Cubes = 2;
+			});
+			game.Click("Lobby/BattleSelectArea/tier-3/PlayButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/BodyLabel") == "This planet costs 5 Cubes."));
+			Assert.Equal("Lobby", Application.loadedLevelName);
+		}
+
+		static void WarningsFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data, bob =>
+			{
+				bob.PlanetStars["tier-1"] = 2;
+				bob.LeadInstanceId = bob.AddShooter("shoot-tank").Id;
+				bob.Cyvavel = 2000;
+			});
+			game.Click("Lobby/BattleSelectArea/tier-2/PlayButton");
+			game.Click("PopupManager/ShooterCapturePopup(Clone)/ConfirmButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/AllInWarningPopup(Clone)/CostLabel") == "2000"));
+			game.Click("PopupManager/AllInWarningPopup(Clone)/ConfirmButton");
+			Assert.True(game.Reach("PlayField"));
+			Assert.Equal("tier-2", DataStore.Get<string>("tier"));
+			Assert.Contains(DataStore.Get<string>("level"), new[] { "field-square", "field-bumpers" });
 		}
 
 		[Fact]

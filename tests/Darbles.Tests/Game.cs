@@ -182,5 +182,16 @@ namespace Darbles.Tests
 		}
 
 		public IEnumerable<string> Exceptions { get { return Log.Where(l => l.Contains("Exception")); } }
+
+		/// <summary>An account of the server's state, logged in from the start by its email and password, on the Lobby.</summary>
+		public static Game LogIn(Server server, string data, Account account)
+		{
+			Game game = ToRegistration(server, data);
+			game.Type("Registration/UserNameInput", account.Email);
+			Xunit.Assert.True(game.RunUntil(() => game.Text("Registration/WelcomeLabel") == account.Email), string.Join("\n", game.Log));
+			game.Type("Registration/PasswordInput", account.Password);
+			Xunit.Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			return game;
+		}
 	}
 }
