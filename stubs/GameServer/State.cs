@@ -18,6 +18,8 @@ namespace GameServer
 
 		// Battles against bots (issue 14): the games made by multibot.create or a bot's match.made, by their id.
 		public readonly Dictionary<string, BotGame> BotGames = new Dictionary<string, BotGame>();
+		/// <summary>The live server is down (user.liveTokenLocation answers liveDown): battles are played against bots over HTTP.</summary>
+		public bool LiveDown;
 
 		int m_LastId;
 

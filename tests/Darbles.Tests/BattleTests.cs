@@ -142,6 +142,66 @@ namespace Darbles.Tests
 		}
 
 		[Fact]
+		public void WithTheLiveServerDownAPlanetsBattleIsMadeOverHttp() { Run(nameof(LiveDownFlow)); }
+
+		static void LiveDownFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data);
+			lock (server.State)
+				server.State.LiveDown = true;
+			game.Click("Lobby/BattleSelectArea/tier-1/PlayButton");
+			Assert.True(game.RunUntil(() => MyTurn), string.Join("\n", game.Log));
+			BotGame battle;
+			lock (server.State)
+				battle = server.State.BotGames.Values.Single();
+			Assert.Equal("tier-1", battle.Tier);
+			Assert.Equal(battle.Id, GameManager.Instance.GameID);
+			Assert.Null(SocketManager.Instance);
+		}
+
+		[Fact]
+		public void TwoTimeoutsOfThePlayerEndTheBattleAsASurrender() { Run(nameof(TimeoutsFlow)); }
+
+		static void TimeoutsFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data);
+			game.Click("Lobby/BattleSelectArea/tier-1/PlayButton");
+			Assert.True(game.RunUntil(() => MyTurn), string.Join("\n", game.Log));
+			Assert.True(game.RunUntil(() => GameManager.Instance.Timeouts == 1, 1100));
+			Assert.True(game.Reach("EndGame"));
+			Assert.Contains(game.Log, l => l.Contains("reason = surrender"));
+			Account bob = Bob(server);
+			Assert.Equal(0, bob.Stat("battleWins"));
+			Assert.Equal(1, bob.Stat("battleCount"));
+			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+10 XP"));
+			Assert.NotNull(Host.Player.Find("EndGame/LoseContainer"));
+		}
+
+		[Fact]
+		public void TheSuperMeterArmsTheChargedSuperAndATapAfterTheShotFiresIt() { Run(nameof(SuperFlow)); }
+
+		static void SuperFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data, bob => bob.LeadInstanceId = bob.AddShooter("shoot-bolt").Id);
+			game.Click("Lobby/BattleSelectArea/tier-1/PlayButton");
+			Assert.True(game.RunUntil(() => MyTurn), string.Join("\n", game.Log));
+			Player me = GameManager.Instance.GetLocalPlayer();
+			Assert.IsType<Explosion360>(me.GetComponent<Special>());
+			Assert.False(me.CanUseSpecial());
+			Host.Player.Command("drag 360 600 360 500 10");
+			Assert.True(game.RunUntil(() => !MyTurn, 5));
+			Assert.True(game.RunUntil(() => MyTurn, 2500));
+			Assert.True(me.CanUseSpecial());
+
+			string meter = new[] { "TopLeft", "TopRight", "BottomLeft", "BottomRight" }.Select(m => "PlayField/UI/SuperMeterManager/" + m).First(m => Host.Player.Find(m) != null);
+			game.Click(meter);
+			Host.Player.Command("drag 360 600 360 344 10");
+			Host.Player.Command("drag 360 900 360 900 0");
+			Assert.True(game.RunUntil(() => CPlayField.Instance.SuperCount == 1, 50));
+			Assert.Equal(me.GetComponent<Charge>().ChargeMax - 1, me.GetComponent<Charge>().ChargeValue);
+		}
+
+		[Fact]
 		public void BotBattleIsPlayedByDragsToTheEndGameScreen() { Run(nameof(BotBattleFlow)); }
 
 		static void BotBattleFlow(Server server, string data)
@@ -166,6 +226,9 @@ namespace Darbles.Tests
 			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+" + (won ? 20 : 10) + " XP"), string.Join("\n", game.Log));
 			Assert.Equal(won, Host.Player.Find("EndGame/WinContainer") != null);
 			Assert.Equal(bob.Exp, User.Me.Exp);
+			string[] bonuses = Enumerable.Range(0, 8).Select(i => game.Text("EndGame/PrizeContainer/BonusLine" + i + "/Shot")).Where(t => t != null).ToArray();
+			foreach (string shot in bob.SkillShots)
+				Assert.Contains(bonuses, b => b.StartsWith(SkillShotData.SkillShots.First(s => s.ItemID == shot).DisplayName));
 			Assert.DoesNotContain(game.Log.Skip(from), l => l.Contains("Exception"));
 		}
 	}

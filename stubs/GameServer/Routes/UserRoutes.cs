@@ -61,7 +61,7 @@ namespace GameServer
 			LiveTicket ticket = new LiveTicket { Oid = call.Account.Oid, LocType = call.Str("locType") ?? "public", Location = call.Str("location") ?? string.Empty };
 			string token = GameState.NewSecret(24);
 			call.State.LiveTickets.Add(token, ticket);
-			return Reply.Ok(new JsonObject { ["liveAuthToken"] = token, ["liveHost"] = "127.0.0.1:" + call.Server.LivePort, ["liveDown"] = false });
+			return Reply.Ok(new JsonObject { ["liveAuthToken"] = token, ["liveHost"] = "127.0.0.1:" + call.Server.LivePort, ["liveDown"] = call.State.LiveDown });
 		}
 
 		/// <summary>The user object of User.ReadUserObject.</summary>
