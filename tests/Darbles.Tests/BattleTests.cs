@@ -202,6 +202,32 @@ namespace Darbles.Tests
 		}
 
 		[Fact]
+		public void TauntsShowInTheBubble_QuittingAsksThenSurrendersToEndGame() { Run(nameof(TauntAndQuitFlow)); }
+
+		static void TauntAndQuitFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data, bob => bob.Taunts.Add("taunt-trash"));
+			game.Click("Lobby/BattleSelectArea/tier-1/PlayButton");
+			Assert.True(game.RunUntil(() => MyTurn), string.Join("\n", game.Log));
+			string[] taunts = Host.Player.Screen().Where(l => l.StartsWith("PlayField/UI/TauntPane/TauntTable/TauntEntry(Clone): ")).Select(l => l.Split(": ", 2)[1]).ToArray();
+			Assert.Equal(new[] { "Good luck!", "Nice shot!", "Good game!", "Is that all?", "Too easy!", "Better luck next time!" }, taunts);
+
+			game.Click("PlayField/UI/TauntButton");
+			game.Click("PlayField/UI/TauntPane/TauntTable/TauntEntry(Clone)");
+			Assert.True(game.RunUntil(() => game.Text("PlayField/UI/TauntBubble(Clone)/Label") == "Good luck!"));
+
+			Host.Player.Command("key Escape");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ArceeMessageConfirmPopup(Clone)/TitleLabel") == "QUIT?"));
+			Assert.Equal("Quit this battle? You lose the 100 cyvavel you paid.", game.Text("PopupManager/ArceeMessageConfirmPopup(Clone)/BodyLabel"));
+			game.Click("PopupManager/ArceeMessageConfirmPopup(Clone)/Button1");
+			Assert.True(game.Reach("EndGame"));
+			Assert.Contains(game.Log, l => l.Contains("reason = surrender"));
+			Account bob = Bob(server);
+			Assert.Equal(1, bob.Stat("battleCount"));
+			Assert.Equal(0, bob.Stat("battleWins"));
+		}
+
+		[Fact]
 		public void BotBattleIsPlayedByDragsToTheEndGameScreen() { Run(nameof(BotBattleFlow)); }
 
 		static void BotBattleFlow(Server server, string data)
