@@ -228,6 +228,84 @@ namespace Darbles.Tests
 		}
 
 		[Fact]
+		public void AWinShowsItsPrizeAndXP_ALevelUp_PlayAgainReturnsToThePlanets() { Run(nameof(WinFlow)); }
+
+		static void WinFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data, bob =>
+			{
+				bob.Exp = 90;
+				bob.Stats["battleCount"] = 3;
+			});
+			game.Click("Lobby/BattleSelectArea/tier-1/PlayButton");
+			Assert.True(game.RunUntil(() => MyTurn), string.Join("\n", game.Log));
+			Assert.Equal("field-duel", GameManager.Instance.LevelData.ItemId);
+			Host.Player.Command("drag 360 600 360 344 10");
+			Assert.True(game.Reach("EndGame"));
+
+			Account bob = Bob(server);
+			Assert.Equal(1, bob.Stat("battleWins"));
+			Assert.Equal(2u, bob.Level);
+			Assert.NotNull(Host.Player.Find("EndGame/WinContainer"));
+			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+20 XP"));
+			Assert.Equal("200", game.Text("EndGame/PrizeContainer/PrizeLine/Reward"));
+			Assert.True(game.Shows("LevelUpPopup(Clone)/OkayButton"));
+			game.Click("LevelUpPopup(Clone)/OkayButton");
+			game.Click("PopupManager/BonusPopup(Clone)/Button1");
+			Assert.Equal(bob.Cubes, User.Me.PremiumCount);
+
+			game.Click("EndGame/WinContainer/PlayAgainButton");
+			Assert.True(game.Reach("Lobby"));
+		}
+
+		[Fact]
+		public void Losses_ALostShootersRepairCountdown_BackAfterThreeLossesOffersTheShootersTab() { Run(nameof(LossesFlow)); }
+
+		static void QuitBattle(Game game, string planet)
+		{
+			game.Click("Lobby/BattleSelectArea/" + planet + "/PlayButton");
+			if (planet == "tier-2")
+			{
+				game.Click("PopupManager/ShooterCapturePopup(Clone)/ConfirmButton");
+				game.Click("PopupManager/AllInWarningPopup(Clone)/ConfirmButton");
+			}
+			Assert.True(game.RunUntil(() => MyTurn), string.Join("\n", game.Log));
+			Host.Player.Command("key Escape");
+			game.Click("PopupManager/ArceeMessageConfirmPopup(Clone)/Button1");
+			Assert.True(game.Reach("EndGame"));
+			Assert.NotNull(Host.Player.Find("EndGame/LoseContainer"));
+		}
+
+		static void LossesFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data, bob =>
+			{
+				bob.PlanetStars["tier-1"] = 2;
+				bob.LeadInstanceId = bob.AddShooter("shoot-tank").Id;
+				bob.Cyvavel = 5000;
+			});
+			QuitBattle(game, "tier-1");
+			game.Click("EndGame/LoseContainer/PlayAgainButton");
+			Assert.True(game.Reach("Lobby"));
+
+			QuitBattle(game, "tier-1");
+			game.Click("EndGame/LoseContainer/SelectButton");
+			Assert.True(game.Reach("Lobby"));
+			Assert.False(game.RunUntil(() => Host.Player.Find("PopupManager/DialogPopupWithImage(Clone)") != null, 50));
+
+			QuitBattle(game, "tier-2");
+			Account bob = Bob(server);
+			Assert.True(bob.Lead.ReadyAt > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 9 * 3600000L);
+			Assert.True(game.RunUntil(() => game.Text("EndGame/LostStatusLabel") == "TANK is being repaired"));
+			Assert.True(game.RunUntil(() => System.Text.RegularExpressions.Regex.IsMatch(game.Text("EndGame/CooldownInventoryWidget/RepairCountdownLabel") ?? "", "^[0-5][0-9]:[0-5][0-9]$")));
+			game.Click("EndGame/LoseContainer/SelectButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopupWithImage(Clone)/TitleLabel") == "Need an upgrade?"));
+			game.Click("PopupManager/DialogPopupWithImage(Clone)/Button1");
+			Assert.True(game.Reach("Buy"));
+			Assert.True(game.RunUntil(() => Host.Player.Find("Buy/InfoPanel/ShootersToggle").GetComponent<UIPanel>().alpha == 1f));
+		}
+
+		[Fact]
 		public void BotBattleIsPlayedByDragsToTheEndGameScreen() { Run(nameof(BotBattleFlow)); }
 
 		static void BotBattleFlow(Server server, string data)

@@ -172,7 +172,7 @@ namespace GameServer
 
 			JsonObject tier = Tier(call.Catalog, game.Tier);
 			JsonObject reward = (tier["reward"] as JsonObject ?? new JsonObject()).DeepClone().AsObject();
-			JsonObject loserReward = new JsonObject { ["exp"] = (uint)Catalog.Number(reward, "exp", 0) / 2 };
+			JsonObject loserReward = new JsonObject { ["exp"] = Math.Floor(Catalog.Number(reward, "exp", 0) / 2) };
 			JsonObject mine = won ? reward : loserReward;
 			account.Cyvavel += (uint)Catalog.Number(mine, "cyvavel", 0);
 			account.Cubes += (uint)Catalog.Number(mine, "premium", 0);
