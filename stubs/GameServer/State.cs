@@ -65,6 +65,7 @@ namespace GameServer
 			if (!string.IsNullOrEmpty(catalog.DefaultShooter))
 				account.LeadInstanceId = account.AddShooter(catalog.DefaultShooter).Id;
 			account.Taunts.AddRange(catalog.StarterTaunts);
+			account.QueuedStarRewards.AddRange(BattleRoutes.StartingRewards(catalog));
 			Accounts.Add(account.Oid, account);
 			Server.Log("CreateAccount() --> " + account.Oid + " \"" + account.Name + "\" " + account.Email);
 			return account;
@@ -116,10 +117,11 @@ namespace GameServer
 		public readonly Dictionary<string, uint> PlanetStars = new Dictionary<string, uint>();
 		public readonly HashSet<string> RedeemedOrders = new HashSet<string>();
 
-		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made, losses in a row.
+		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made.
 		public readonly Dictionary<string, long> BotTimes = new Dictionary<string, long>();
 		public readonly List<string> SkillShots = new List<string>();
-		public uint LossStreak;
+		/// <summary>Star rewards earned and not yet redeemed (store.redeemRewards): a new account's starting pod, a planet's stars.</summary>
+		public readonly List<System.Text.Json.Nodes.JsonObject> QueuedStarRewards = new List<System.Text.Json.Nodes.JsonObject>();
 
 		int m_LastShooter;
 

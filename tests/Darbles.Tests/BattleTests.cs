@@ -33,6 +33,7 @@ namespace Darbles.Tests
 			{
 				bob = server.State.CreateAccount("Bob", "bob" + server.State.Accounts.Count + "@example.com", null, server.Catalog);
 				bob.TutorialStep = TutorialStep.COMPLETED;
+				bob.QueuedStarRewards.Clear();
 				setUp?.Invoke(bob);
 			}
 			Game game = Game.LogIn(server, data, bob);
@@ -303,6 +304,52 @@ namespace Darbles.Tests
 			game.Click("PopupManager/DialogPopupWithImage(Clone)/Button1");
 			Assert.True(game.Reach("Buy"));
 			Assert.True(game.RunUntil(() => Host.Player.Find("Buy/InfoPanel/ShootersToggle").GetComponent<UIPanel>().alpha == 1f));
+		}
+
+		[Fact]
+		public void TheTutorial_StartingPodInGacha_ThenTheTipsAndOpticoBattleToEndGame() { Run(nameof(TutorialFlow)); }
+
+		static void TutorialFlow(Server server, string data)
+		{
+			Game game = Game.ToRegistration(server, data);
+			game.Type("Registration/UserNameInput", "Bob");
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/TitleLabel") == "Welcome!"), string.Join("\n", game.Log));
+			Assert.Null(Host.Player.Find("Lobby/BattleSelectArea/tier-1"));
+			game.Click("PopupManager/DialogPopup(Clone)/Button1");
+			Assert.True(game.Reach("Gacha"), string.Join("\n", game.Log));
+			Assert.True(game.RunUntil(() => Host.Player.Find("Gacha/TapToStop").GetComponent<UILabel>().alpha == 1f), string.Join("\n", game.Log));
+			game.Click("Gacha/TapArea");
+			Assert.True(game.RunUntil(() => game.Text("Gacha/PodName") == ShooterData.GetShooterFromID(Bob(server).Shooters[1].ShooterId).Name.ToUpper()), string.Join("\n", game.Log));
+			if (game.RunUntil(() => Host.Player.Find("SuperDemonstrationWindow(Clone)/CloseButton") != null, 100))
+				game.Click("SuperDemonstrationWindow(Clone)/CloseButton");
+			game.Click("Gacha/OkayButtonAlpha");
+			Assert.True(game.Reach("PlayField"), string.Join("\n", game.Log));
+			Assert.Equal(2u, Bob(server).TutorialStep);
+
+			int tips = 0;
+			for (int i = 0; i < 400 && Application.loadedLevelName != "EndGame"; i++)
+			{
+				if (Time.timeScale == 0f)
+				{
+					float held = Time.time;
+					game.RunUntil(() => false, 20);
+					Assert.Equal(held, Time.time);
+					tips++;
+					game.Click("TutorialUITip(Clone)/Panel/OKButton");
+				}
+				else if (MyTurn)
+				{
+					Host.Player.Command("drag 360 600 360 472 10");
+					game.RunUntil(() => !MyTurn, 5);
+				}
+				else
+					game.RunUntil(() => false, 20);
+			}
+			Assert.True(game.Reach("EndGame"), string.Join("\n", game.Log));
+			Assert.Contains(game.Log, l => l.Contains("layout data for play-npvp20_06"));
+			Assert.True(tips >= 2);
+			Assert.Equal(3u, Bob(server).TutorialStep);
 		}
 
 		[Fact]

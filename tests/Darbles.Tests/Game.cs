@@ -131,13 +131,18 @@ namespace Darbles.Tests
 			return game;
 		}
 
-		/// <summary>A new guest of that name, registered from the start, on the Lobby.</summary>
+		/// <summary>A returning user of that name, past the tutorial (an account of the server's, made with its tutorial done), logged
+		/// in from the start by email and password, on the Lobby.</summary>
 		public static Game ToLobby(Server server, string data, string name)
 		{
-			Game game = ToRegistration(server, data);
-			game.Type("Registration/UserNameInput", name);
-			Xunit.Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
-			return game;
+			Account account;
+			lock (server.State)
+			{
+				account = server.State.CreateAccount(name, name.ToLowerInvariant() + "@example.com", null, server.Catalog);
+				account.TutorialStep = TutorialStep.COMPLETED;
+				account.QueuedStarRewards.Clear();
+			}
+			return LogIn(server, data, account);
 		}
 
 		/// <summary>Runs frames until the condition holds; false if it still does not after that many frames.</summary>

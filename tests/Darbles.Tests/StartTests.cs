@@ -49,7 +49,9 @@ namespace Darbles.Tests
 
 		static void GuestFlow(Server server, string data)
 		{
-			Game game = Game.ToLobby(server, data, "Bob");
+			Game game = Game.ToRegistration(server, data);
+			game.Type("Registration/UserNameInput", "Bob");
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
 
 			Account bob = Find(server, s => s.FindByName("Bob"));
 			Assert.True(bob.IsGuest);

@@ -15,6 +15,7 @@ namespace GameServer
 			server.Add("multibot.create", Create);
 			server.Add("multibot.end", End);
 			server.Add("skillshot.made", SkillShotMade);
+			server.Add("store.redeemRewards", RedeemRewards);
 			server.AddLive("match.add", MatchAdd);
 			server.AddLive("match.remove", (connection, message) => new JsonObject { ["event"] = "match.remove" });
 		}
@@ -187,12 +188,11 @@ namespace GameServer
 				Count(account, "battleWinStreak", 1);
 				if (knockoutWin)
 					Count(account, "knockoutWins", 1);
-				account.LossStreak = 0;
+				CheckStar(account, tier, game.Tier);
 			}
 			else
 			{
 				account.Stats["battleWinStreak"] = 0;
-				account.LossStreak++;
 				ShooterInstance lead = account.Lead;
 				JsonObject shooter = lead == null ? null : call.Catalog.Shooter(lead.ShooterId);
 				if (tier["stealing"] is JsonValue steal && steal.GetValue<bool>() && shooter != null && !(shooter["premium"] is JsonValue p && p.GetValue<bool>()))
@@ -223,6 +223,55 @@ namespace GameServer
 		{
 			JsonObject repair = Items(catalog, "repairs.json", "repairs").Find(r => Catalog.Number(r, "stars", -1) == stars);
 			return repair == null ? 0 : (long)Catalog.Number(repair, "time", 0);
+		}
+
+		/// <summary>What a new account starts with in its queue: the first pod of the store that costs cyvavel, as a star reward.</summary>
+		public static List<JsonObject> StartingRewards(Catalog catalog)
+		{
+			JsonObject pod = catalog.List("gacha.json", "gachas").Find(g => !(g["premium"] is JsonValue p && p.GetValue<bool>()));
+			return pod == null ? new List<JsonObject>() : new List<JsonObject> { new JsonObject { ["rewardType"] = "Gacha", ["itemId"] = Call.Str(pod, "itemId") } };
+		}
+
+		// {} -> {user, inventory, gachaShooters}: every queued star reward credited once (issue 11's route, in its plainest form):
+		// a pod gives one of its shooters, picked in turn by the shooters the user has.
+		static Reply RedeemRewards(Call call)
+		{
+			JsonArray gachaShooters = new JsonArray();
+			foreach (JsonObject reward in call.Account.QueuedStarRewards)
+			{
+				string type = Call.Str(reward, "rewardType"), itemId = Call.Str(reward, "itemId");
+				JsonObject pod = type == "Gacha" ? call.Catalog.List("gacha.json", "gachas").Find(g => Call.Str(g, "itemId") == itemId) : null;
+				if (pod != null)
+				{
+					JsonArray shooters = pod["shooters"].AsArray();
+					gachaShooters.Add(UserRoutes.ShooterJson(call.Account.AddShooter((string)shooters[call.Account.Shooters.Count % shooters.Count])));
+				}
+				else if (type == "Shooter")
+					call.Account.AddShooter(itemId);
+				call.Account.Cyvavel += type == "Cyvavel" ? (uint)Catalog.Number(reward, "quantity", 0) : 0;
+				call.Account.Cubes += type == "Premium" ? (uint)Catalog.Number(reward, "quantity", 0) : 0;
+			}
+			call.Account.QueuedStarRewards.Clear();
+			JsonObject reply = UserRoutes.UserReply(call.Account);
+			reply["gachaShooters"] = gachaShooters;
+			return Reply.Ok(reply);
+		}
+
+		// A win may earn the planet's next star: its requirements met by the user's wins and plays there, its reward queued.
+		static void CheckStar(Account account, JsonObject tier, string tierId)
+		{
+			uint stars;
+			account.PlanetStars.TryGetValue(tierId, out stars);
+			JsonArray all = tier["stars"] as JsonArray;
+			if (all == null || stars >= all.Count)
+				return;
+			JsonObject needs = all[(int)stars]["starRequirements"] as JsonObject ?? new JsonObject();
+			if (account.Stat("tierWins:" + tierId) < Catalog.Number(needs, "wins", 0) || account.Stat("tierPlays:" + tierId) < Catalog.Number(needs, "played", 0)
+				|| account.Stat("rivalCount") < Catalog.Number(needs, "rivals", 0))
+				return;
+			account.PlanetStars[tierId] = stars + 1;
+			if (all[(int)stars]["starReward"] is JsonObject reward && Call.Str(reward, "rewardType") != "Nil")
+				account.QueuedStarRewards.Add(reward.DeepClone().AsObject());
 		}
 
 		// {skillshot} -> {}: the skill shot's prize (skillshots.json) is the user's.

@@ -91,7 +91,8 @@ namespace GameServer
 				["installDate"] = account.InstallDate,
 				["leadShooter"] = lead == null ? new JsonObject() : ShooterJson(lead),
 				["groups"] = groups,
-				["stars"] = Stars(account.PlanetStars)
+				["stars"] = Stars(account.PlanetStars),
+				["queuedStarRewards"] = new JsonArray(account.QueuedStarRewards.ConvertAll(r => (JsonNode)r.DeepClone()).ToArray())
 			};
 		}
 
