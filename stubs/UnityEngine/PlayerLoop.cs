@@ -128,6 +128,7 @@ namespace UnityEngine
 		public static void RunFrame()
 		{
 			BeforeFrame?.Invoke();
+			RunDestroys(); // what a user's action between frames destroyed goes before this frame, as at the end of the frame it came in
 			Time.Advance(FrameStep);
 			CallStarts();
 
@@ -156,7 +157,7 @@ namespace UnityEngine
 			}
 			foreach (MonoBehaviour b in Active())
 				Call(b, "Update");
-			StepCoroutines(w => w == null || w is WaitForSeconds || w is Coroutine || w is AsyncOperation || w is IEnumerator);
+			StepCoroutines(w => !(w is WaitForFixedUpdate) && !(w is WaitForEndOfFrame)); // null, WaitForSeconds, Coroutine, AsyncOperation, or any other value: the next frame
 			RunInvokes();
 			Animator.SendEvents();
 			foreach (MonoBehaviour b in Active())

@@ -31,7 +31,7 @@ namespace Darbles.Tests
 			Account bob;
 			lock (server.State)
 			{
-				bob = server.State.CreateAccount("Bob", "bob" + server.State.Accounts.Count + "@example.com", null, server.Catalog);
+				bob = server.State.CreateAccount("Bob", null, null, server.Catalog);
 				bob.TutorialStep = TutorialStep.COMPLETED;
 				bob.QueuedStarRewards.Clear();
 				setUp?.Invoke(bob);

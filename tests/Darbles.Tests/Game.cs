@@ -106,9 +106,9 @@ namespace Darbles.Tests
 			}
 		}
 
-		/// <summary>Starts the game on the Splash scene, with its data under dataPath, against the server stand-in; its frames
-		/// wait while the server has lines of the game's live socket to answer.</summary>
-		public Game(string dataPath, Server server)
+		/// <summary>Starts the game on the Splash scene (or the one named), with its data under dataPath, against the server stand-in;
+		/// its frames wait while the server has lines of the game's live socket to answer.</summary>
+		public Game(string dataPath, Server server, string scene = "Splash")
 		{
 			PlayerLoop.BeforeFrame?.Invoke();
 			Environment.SetEnvironmentVariable("DARBLES_DATA", dataPath);
@@ -117,7 +117,7 @@ namespace Darbles.Tests
 			UnityEngine.Debug.WriteToConsole = false;
 			PlayerLoop.Reset();
 			Application.logMessageReceived += (text, stack, type) => Log.Add(type == LogType.Exception ? text + "\n" + stack : text);
-			Host.Player.Start();
+			Host.Player.Start(scene);
 			PlayerLoop.Track(() => server.LiveBusy);
 		}
 
@@ -131,14 +131,14 @@ namespace Darbles.Tests
 			return game;
 		}
 
-		/// <summary>A returning user of that name, past the tutorial (an account of the server's, made with its tutorial done), logged
-		/// in from the start by email and password, on the Lobby.</summary>
+		/// <summary>A returning guest of that name, past the tutorial: an account of the server's, made with its tutorial done,
+		/// whose login the device has saved; the start logs it in, on the Lobby.</summary>
 		public static Game ToLobby(Server server, string data, string name)
 		{
 			Account account;
 			lock (server.State)
 			{
-				account = server.State.CreateAccount(name, name.ToLowerInvariant() + "@example.com", null, server.Catalog);
+				account = server.State.CreateAccount(name, null, null, server.Catalog);
 				account.TutorialStep = TutorialStep.COMPLETED;
 				account.QueuedStarRewards.Clear();
 			}
@@ -188,13 +188,15 @@ namespace Darbles.Tests
 
 		public IEnumerable<string> Exceptions { get { return Log.Where(l => l.Contains("Exception")); } }
 
-		/// <summary>An account of the server's state, logged in from the start by its email and password, on the Lobby.</summary>
+		/// <summary>A guest account of the server's state whose login the device has saved (as its first start saves it), logged
+		/// in from the start, on the Lobby.</summary>
 		public static Game LogIn(Server server, string data, Account account)
 		{
-			Game game = ToRegistration(server, data);
-			game.Type("Registration/UserNameInput", account.Email);
-			Xunit.Assert.True(game.RunUntil(() => game.Text("Registration/WelcomeLabel") == account.Email), string.Join("\n", game.Log));
-			game.Type("Registration/PasswordInput", account.Password);
+			var game = new Game(data, server);
+			game.ConfirmServer();
+			UserPreferences.Oid = account.Oid;
+			UserPreferences.Password = account.Password;
+			game.Click("Splash/SkipButton");
 			Xunit.Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
 			return game;
 		}

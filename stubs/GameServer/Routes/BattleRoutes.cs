@@ -15,7 +15,6 @@ namespace GameServer
 			server.Add("multibot.create", Create);
 			server.Add("multibot.end", End);
 			server.Add("skillshot.made", SkillShotMade);
-			server.Add("store.redeemRewards", RedeemRewards);
 			server.AddLive("match.add", MatchAdd);
 			server.AddLive("match.remove", (connection, message) => new JsonObject { ["event"] = "match.remove" });
 		}
@@ -230,31 +229,6 @@ namespace GameServer
 		{
 			JsonObject pod = catalog.List("gacha.json", "gachas").Find(g => !(g["premium"] is JsonValue p && p.GetValue<bool>()));
 			return pod == null ? new List<JsonObject>() : new List<JsonObject> { new JsonObject { ["rewardType"] = "Gacha", ["itemId"] = Call.Str(pod, "itemId") } };
-		}
-
-		// {} -> {user, inventory, gachaShooters}: every queued star reward credited once (issue 11's route, in its plainest form):
-		// a pod gives one of its shooters, picked in turn by the shooters the user has.
-		static Reply RedeemRewards(Call call)
-		{
-			JsonArray gachaShooters = new JsonArray();
-			foreach (JsonObject reward in call.Account.QueuedStarRewards)
-			{
-				string type = Call.Str(reward, "rewardType"), itemId = Call.Str(reward, "itemId");
-				JsonObject pod = type == "Gacha" ? call.Catalog.List("gacha.json", "gachas").Find(g => Call.Str(g, "itemId") == itemId) : null;
-				if (pod != null)
-				{
-					JsonArray shooters = pod["shooters"].AsArray();
-					gachaShooters.Add(UserRoutes.ShooterJson(call.Account.AddShooter((string)shooters[call.Account.Shooters.Count % shooters.Count])));
-				}
-				else if (type == "Shooter")
-					call.Account.AddShooter(itemId);
-				call.Account.Cyvavel += type == "Cyvavel" ? (uint)Catalog.Number(reward, "quantity", 0) : 0;
-				call.Account.Cubes += type == "Premium" ? (uint)Catalog.Number(reward, "quantity", 0) : 0;
-			}
-			call.Account.QueuedStarRewards.Clear();
-			JsonObject reply = UserRoutes.UserReply(call.Account);
-			reply["gachaShooters"] = gachaShooters;
-			return Reply.Ok(reply);
 		}
 
 		// A win may earn the planet's next star: its requirements met by the user's wins and plays there, its reward queued.

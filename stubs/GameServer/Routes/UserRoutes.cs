@@ -50,7 +50,9 @@ namespace GameServer
 
 		static Reply GetWithStats(Call call)
 		{
+			bool freeShooter = AccountRoutes.FreeShooter(call);
 			JsonObject reply = UserReply(call.Account);
+			reply["freeShooter"] = freeShooter;
 			reply["userStats"] = StatsJson(call.Account);
 			return Reply.Ok(reply);
 		}
@@ -58,10 +60,12 @@ namespace GameServer
 		// {locType: public|group|local, location} -> {liveAuthToken, liveHost, liveDown}
 		static Reply LiveTokenLocation(Call call)
 		{
+			if (call.State.LiveDown)
+				return Reply.Error(503, "liveDown", "The live server is down.");
 			LiveTicket ticket = new LiveTicket { Oid = call.Account.Oid, LocType = call.Str("locType") ?? "public", Location = call.Str("location") ?? string.Empty };
 			string token = GameState.NewSecret(24);
 			call.State.LiveTickets.Add(token, ticket);
-			return Reply.Ok(new JsonObject { ["liveAuthToken"] = token, ["liveHost"] = "127.0.0.1:" + call.Server.LivePort, ["liveDown"] = call.State.LiveDown });
+			return Reply.Ok(new JsonObject { ["liveAuthToken"] = token, ["liveHost"] = "127.0.0.1:" + call.Server.LivePort, ["liveDown"] = false });
 		}
 
 		/// <summary>The user object of User.ReadUserObject.</summary>
@@ -72,7 +76,7 @@ namespace GameServer
 			JsonArray groups = new JsonArray();
 			foreach (string group in account.Groups)
 				groups.Add(group);
-			return new JsonObject
+			JsonObject user = new JsonObject
 			{
 				["oid"] = account.Oid,
 				["email"] = account.Email,
@@ -91,9 +95,10 @@ namespace GameServer
 				["installDate"] = account.InstallDate,
 				["leadShooter"] = lead == null ? new JsonObject() : ShooterJson(lead),
 				["groups"] = groups,
-				["stars"] = Stars(account.PlanetStars),
-				["queuedStarRewards"] = new JsonArray(account.QueuedStarRewards.ConvertAll(r => (JsonNode)r.DeepClone()).ToArray())
+				["stars"] = Stars(account.PlanetStars)
 			};
+			AccountRoutes.AddUserFields(user, account);
+			return user;
 		}
 
 		/// <summary>The inventory object of User.ReadInventoryObject.</summary>
