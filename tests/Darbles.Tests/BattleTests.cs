@@ -247,6 +247,11 @@ namespace Darbles.Tests
 			Account bob = Bob(server);
 			Assert.Equal(1, bob.Stat("battleWins"));
 			Assert.Equal(2u, bob.Level);
+			lock (server.State)
+			{
+				Assert.Equal(1u, bob.PlanetStars["tier-1"]);
+				Assert.Equal(250, Catalog.Number(bob.QueuedStarRewards.Single(), "quantity", 0));
+			}
 			Assert.NotNull(Host.Player.Find("EndGame/WinContainer"));
 			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+20 XP"));
 			Assert.Equal("200", game.Text("EndGame/PrizeContainer/PrizeLine/Reward"));
