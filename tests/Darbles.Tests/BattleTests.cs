@@ -63,12 +63,15 @@ namespace Darbles.Tests
 
 		static void HomeFlow(Server server, string data)
 		{
-			Game game = ToPlanets(server, data);
+			Game game = ToPlanets(server, data, bob => bob.BotTimes["bot-ratchet"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 600000);
 			int from = game.Log.Count;
 			game.Click("Lobby/BattleSelectArea/home/PlayButton");
 			Assert.True(game.Reach("GroupManager"));
 			Assert.Equal("home", DataStore.Get<string>("tier"));
 			Assert.True(game.RunUntil(() => game.Text("GroupManager/EntryGrid/BOT 0/NameLabel") == "optico"));
+			GameObject resting = PlayerLoop.LiveObjects().Single(o => o.name.StartsWith("XBOT "));
+			Assert.Equal("Ratchet", resting.transform.Find("NameLabel").GetComponent<UILabel>().text);
+			Assert.True(game.RunUntil(() => resting.transform.Find("TimeRemainingLabel").GetComponent<UILabel>().text.StartsWith("00h:09m:")));
 
 			game.Click("GroupManager/EntryGrid/BOT 0/PlayButton");
 			Assert.True(game.Reach("Playfield"));
