@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
+using System.Text.Json.Nodes;
 
 namespace GameServer
 {
@@ -34,6 +35,22 @@ namespace GameServer
 		public bool LiveDown;
 
 		int m_LastId;
+
+		// ---- the production start, services and tools (ConfigRoutes, ToolsRoutes) ----
+		/// <summary>What config.list says: the server's version, the oldest client it serves, the key of the x-sf/x-sig
+		/// signature (its letters a and b stand for the request's language and client version), the advertisements
+		/// (id, imageUrl, targetUrl, rotation, displayTime, displayFrequency, displayLocation, enabled).</summary>
+		public string ServerVersion = "1.0.1085";
+		public string ClientMinVersion = "0";
+		public string Sf = "a" + NewSecret(6) + "b" + NewSecret(6);
+		public readonly List<JsonObject> Ads = new List<JsonObject>();
+		/// <summary>Logs sent with user.uploadLog: the account's oid and the log.</summary>
+		public readonly List<KeyValuePair<string, string>> UploadedLogs = new List<KeyValuePair<string, string>>();
+		/// <summary>The render benchmark's reports: perfTest.device and perfTest.complete bodies.</summary>
+		public readonly List<JsonObject> PerfDevices = new List<JsonObject>();
+		public readonly List<JsonObject> PerfResults = new List<JsonObject>();
+		/// <summary>The network tests run over the live socket (network.test start ... stop).</summary>
+		public readonly List<NetworkTest> NetworkTests = new List<NetworkTest>();
 
 		public Account FindByEmail(string email)
 		{
@@ -128,6 +145,8 @@ namespace GameServer
 		// The store (StoreRoutes): the stars won on each planet (tier), which pods ask for; the IAP orders redeemed.
 		public readonly Dictionary<string, uint> PlanetStars = new Dictionary<string, uint>();
 		public readonly HashSet<string> RedeemedOrders = new HashSet<string>();
+		// Inventory: the collections whose reward was redeemed (store.redeemCollectionReward).
+		public readonly List<string> CollectionsCompleted = new List<string>();
 
 		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made.
 		public readonly Dictionary<string, long> BotTimes = new Dictionary<string, long>();
@@ -147,6 +166,12 @@ namespace GameServer
 		public string GooglePlayId = string.Empty;
 		public bool Reviewed;
 		public string Language = string.Empty;
+
+		// ---- the production start, services and tools (ToolsRoutes) ----
+		/// <summary>Popups (toast, dialog, reward, error) that the account's next answers carry, one an answer.</summary>
+		public readonly Queue<JsonObject> Popups = new Queue<JsonObject>();
+		/// <summary>The account's next answer tells the client to reload its configuration and restart.</summary>
+		public bool ConfigReload;
 
 		int m_LastShooter;
 
@@ -209,6 +234,17 @@ namespace GameServer
 		public string Oid;
 		public string LocType;
 		public string Location;
+	}
+
+	/// <summary>One network test over the live socket: the device, the run packets and their bytes, and whether it was stopped.</summary>
+	public sealed class NetworkTest
+	{
+		public string Device;
+		public long StartedAt;
+		public long Packets;
+		public long Bytes;
+		public bool Stopped;
+		public LiveConnection Connection;
 	}
 
 	/// <summary>A battle against a bot: whose it is, the bot, the planet and the playfield; Ended once multibot.end has answered.</summary>

@@ -224,11 +224,14 @@ namespace Darbles.Tests
 			game.Click("SuperDemonstrationWindow(Clone)/CloseButton");
 			game.Click("Gacha/OkayButtonAlpha");
 			Assert.True(game.Reach("Buy"), string.Join("\n", game.Log));
+			int owned;
+			lock (server.State)
+				owned = bob.Shooters.Count;
 
 			game.Click(SHOOTERS + "/RandomShootersGrid/Basic Pod/BuyButton");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/NotEnoughCyvavelPopup(Clone)/BodyLabel") == "The Pod costs 500 Cyvavel, you have 0."));
 			lock (server.State)
-				Assert.Equal(2, bob.Shooters.Count);
+				Assert.Equal(owned, bob.Shooters.Count);
 		}
 	}
 }

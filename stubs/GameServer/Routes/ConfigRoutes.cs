@@ -1,13 +1,14 @@
 // Stand-in for the game's server config routes: config.list (the settings ConfigData.LoadConfig reads) and config.assetsHost.
+// The version (the client wants at least its CVersion.minServerVersion, not checked in build mode CUSTOM), the oldest client
+// served, the signing key "s", the advertisements, the start popup, the rating and recovery settings are the server's
+// state (GameState); botinfo is the first of the bots (Data/bots.json).
+using System.Collections.Generic;
 using System.Text.Json.Nodes;
 
 namespace GameServer
 {
 	public static class ConfigRoutes
 	{
-		/// <summary>The version this server reports; the client wants at least its CVersion.minServerVersion (not checked in build mode CUSTOM).</summary>
-		public const string SERVER_VERSION = "1.0.1085";
-
 		public static void Add(Server server)
 		{
 			server.Add("config.list", List, false);
@@ -18,14 +19,19 @@ namespace GameServer
 		{
 			JsonObject settings = new JsonObject
 			{
-				["version"] = SERVER_VERSION,
-				["clientMinVersion"] = "0",
+				["version"] = call.State.ServerVersion,
+				["clientMinVersion"] = call.State.ClientMinVersion,
+				["s"] = call.State.Sf,
+				["advertisements"] = new JsonArray(call.State.Ads.ConvertAll(ad => (JsonNode)ad.DeepClone()).ToArray()),
 				["serverDown"] = false,
 				["assetsHost"] = call.Server.AssetsHost,
 				["defaultShooter"] = call.Catalog.DefaultShooter,
 				["staticVersions"] = call.Catalog.StaticVersions.DeepClone(),
 				["ratingPromptLevels"] = new JsonArray()
 			};
+			List<JsonObject> bots = BattleRoutes.Bots(call.Catalog);
+			if (bots.Count > 0)
+				settings["botinfo"] = new JsonObject { ["oid"] = Call.Str(bots[0], "oid"), ["name"] = Call.Str(bots[0], "name"), ["leadShooter"] = Call.Str(bots[0], "shooter"), ["pict"] = Call.Str(bots[0], "pict") };
 			foreach (uint level in call.State.RatingPromptLevels)
 				settings["ratingPromptLevels"].AsArray().Add(level);
 			settings["recoveryPopupLevel"] = call.State.RecoveryPopupLevel;
