@@ -47,7 +47,12 @@ namespace Host
 			PlayerLoop.SceneLoader = name =>
 			{
 				if (Scenes.TryGetValue(name, out string definition)) // a row that names another scene shares that scene's row
-					PlayerLoop.CreateSceneObject(name, definition.StartsWith("\"") ? Scenes[JsonSerializer.Deserialize<string>(definition)] : definition);
+				{
+					definition = definition.StartsWith("\"") ? Scenes[JsonSerializer.Deserialize<string>(definition)] : definition;
+					// a scene with more roots than its own lists them after it, each with its name
+					foreach (JsonElement root in definition.StartsWith("[") ? JsonDocument.Parse(definition).RootElement.EnumerateArray().ToArray() : new[] { JsonDocument.Parse(definition).RootElement })
+						PlayerLoop.CreateSceneObject(root.TryGetProperty("name", out JsonElement rootName) ? rootName.GetString() : name, root.GetRawText());
+				}
 				else
 					UnityEngine.Debug.LogError("Host: the scene '" + name + "' is not in the scene table");
 			};

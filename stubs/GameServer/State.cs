@@ -108,6 +108,7 @@ namespace GameServer
 			if (!string.IsNullOrEmpty(catalog.DefaultShooter))
 				account.LeadInstanceId = account.AddShooter(catalog.DefaultShooter).Id;
 			account.Taunts.AddRange(catalog.StarterTaunts);
+			account.QueuedStarRewards.AddRange(BattleRoutes.StartingRewards(catalog));
 			Accounts.Add(account.Oid, account);
 			Server.Log("CreateAccount() --> " + account.Oid + " \"" + account.Name + "\" " + account.Email);
 			return account;
@@ -161,10 +162,9 @@ namespace GameServer
 		// Inventory: the collections whose reward was redeemed (store.redeemCollectionReward).
 		public readonly List<string> CollectionsCompleted = new List<string>();
 
-		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made, losses in a row.
+		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made.
 		public readonly Dictionary<string, long> BotTimes = new Dictionary<string, long>();
 		public readonly List<string> SkillShots = new List<string>();
-		public uint LossStreak;
 
 		// ---- groups (GroupRoutes) ----
 		/// <summary>The users this one has challenged or played: user.rivals.</summary>

@@ -132,13 +132,18 @@ namespace Darbles.Tests
 			return game;
 		}
 
-		/// <summary>A new guest of that name, registered from the start, on the Lobby.</summary>
+		/// <summary>A returning guest of that name, past the tutorial: an account of the server's, made with its tutorial done,
+		/// whose login the device has saved; the start logs it in, on the Lobby.</summary>
 		public static Game ToLobby(Server server, string data, string name)
 		{
-			Game game = ToRegistration(server, data);
-			game.Type("Registration/UserNameInput", name);
-			Xunit.Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
-			return game;
+			Account account;
+			lock (server.State)
+			{
+				account = server.State.CreateAccount(name, null, null, server.Catalog);
+				account.TutorialStep = TutorialStep.COMPLETED;
+				account.QueuedStarRewards.Clear();
+			}
+			return LogIn(server, data, account);
 		}
 
 		/// <summary>Runs frames until the condition holds; false if it still does not after that many frames.</summary>
@@ -183,5 +188,18 @@ namespace Darbles.Tests
 		}
 
 		public IEnumerable<string> Exceptions { get { return Log.Where(l => l.Contains("Exception")); } }
+
+		/// <summary>A guest account of the server's state whose login the device has saved (as its first start saves it), logged
+		/// in from the start, on the Lobby.</summary>
+		public static Game LogIn(Server server, string data, Account account)
+		{
+			var game = new Game(data, server);
+			game.ConfirmServer();
+			UserPreferences.Oid = account.Oid;
+			UserPreferences.Password = account.Password;
+			game.Click("Splash/SkipButton");
+			Xunit.Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			return game;
+		}
 	}
 }

@@ -29,12 +29,10 @@ namespace Darbles.Tests
 
 		void RunTwo(string first, string second) { Game.RunTwo(GetType(), first, second, m_Server, m_Data); }
 
-		/// <summary>A new guest of that name (its own data folder) on the Lobby, then the "home" planet's group list.</summary>
+		/// <summary>A guest of that name (its own data folder) on the Lobby, then the "home" planet's group list.</summary>
 		static Game ToGroups(Server server, string data, string name)
 		{
 			Game game = Game.ToLobby(server, Path.Combine(data, name), name);
-			// A new guest's Lobby completes the tutorial and loads itself again.
-			Assert.True(game.RunUntil(() => game.Log.SkipWhile(l => !l.Contains("Force complete tutorial.")).Any(l => l.Contains("Level Loaded"))) && game.Reach("Lobby"));
 			game.Click("Lobby/BattleSelectArea/home/PlayButton");
 			Assert.True(game.Reach("GroupManager"), string.Join("\n", game.Log));
 			return game;

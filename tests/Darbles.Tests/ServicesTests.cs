@@ -127,8 +127,17 @@ namespace Darbles.Tests
 		/// <summary>A new email account registered from Intro, on the Lobby.</summary>
 		static Game EmailLobby(Server server, string data)
 		{
+			Account ann;
+			lock (server.State)
+			{
+				ann = server.State.CreateAccount("ann", "ann@example.com", null, server.Catalog);
+				ann.TutorialStep = TutorialStep.COMPLETED;
+				ann.QueuedStarRewards.Clear();
+			}
 			Game game = Intro(server, data, "Registration");
 			game.Type("Registration/UserNameInput", "ann@example.com");
+			Assert.True(game.RunUntil(() => game.Text("Registration/WelcomeLabel") == "ann@example.com"), string.Join("\n", game.Log));
+			game.Type("Registration/PasswordInput", ann.Password);
 			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
 			return game;
 		}
