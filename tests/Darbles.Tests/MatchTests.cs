@@ -30,6 +30,14 @@ namespace Darbles.Tests
 
 		void RunTwo(string first, string second) { Game.RunTwo(GetType(), first, second, m_Server, m_Data, m_Shared); }
 
+		/// <summary>Two starts that meet on a planet: the first waits there for the second, and no bot comes meanwhile.</summary>
+		void RunPaired(string first, string second)
+		{
+			lock (m_Server.State)
+				m_Server.State.BotWaitPings = 100;
+			RunTwo(first, second);
+		}
+
 		static Account Account(Server server, string name) { lock (server.State) return server.State.FindByName(name); }
 
 		static LiveGame Match(Server server) { lock (server.State) return server.State.LiveGames.Values.LastOrDefault(); }
@@ -71,28 +79,26 @@ namespace Darbles.Tests
 		// ---- 1. matchmaking ----
 
 		[Fact]
-		public void Matchmaking_TwoPlayersOnAPlanetArePairedAndTheFirstTakesTheFirstTurn()
+		public void Matchmaking_TwoPlayersOnAPlanetArePaired_EachMatchupShowsTheOther_TheFirstTakesTheFirstTurn()
 		{
-			lock (m_Server.State)
-				m_Server.State.BotWaitPings = 100;
-			RunTwo(nameof(PairAnn), nameof(PairBob));
+			RunPaired(nameof(PairAnn), nameof(PairBob));
+			LiveGame match = Match(m_Server);
+			Assert.Equal(new[] { "Ann", "Bob" }, match.Players.Select(p => p.Name));
+			Assert.Equal("tier-1", match.Tier);
 		}
 
-		static void PairAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
+		/// <summary>The matchup shows the rival's name before the match begins; then the player's turn comes, or the rival's.</summary>
+		static void Matchup(Game game, string rival, bool first)
 		{
-			Game game = ToMatch(server, data, "Ann", true);
-			Assert.True(game.RunUntil(() => CPlayField.Instance.Matchup == null || CPlayField.Instance.Matchup.Player2Name.text == "Bob"), CPlayField.Instance.Matchup?.Player2Name.text + "|" + State + string.Join("\n", game.Log.Skip(game.Log.Count - 30)));
-			Assert.True(game.RunUntil(() => MyTurn, 3000), State + string.Join("\n", game.Exceptions));
+			bool shown = false;
+			Assert.True(game.RunUntil(() => (shown |= CPlayField.Instance.Matchup != null && CPlayField.Instance.Matchup.Player2Name.text == rival)
+				&& State == (first ? "ActivePlayerTurnState" : "PassivePlayerTurnState"), 3000), State + string.Join("\n", game.Exceptions));
+			Assert.Equal(first, MyTurn);
 		}
 
-		static void PairBob(Server server, string data, ConcurrentDictionary<string, string> shared)
-		{
-			Game game = ToMatch(server, data, "Bob", false);
-			Assert.True(game.RunUntil(() => CPlayField.Instance.Matchup == null || CPlayField.Instance.Matchup.Player2Name.text == "Ann"), string.Join("\n", game.Log));
-			Assert.True(game.RunUntil(() => Match(server)?.TurnRunning == true, 3000), string.Join("\n", game.Log));
-			Assert.False(MyTurn);
-		}
-	
+		static void PairAnn(Server server, string data, ConcurrentDictionary<string, string> shared) { Matchup(ToMatch(server, data, "Ann", true), "Bob", true); }
+
+		static void PairBob(Server server, string data, ConcurrentDictionary<string, string> shared) { Matchup(ToMatch(server, data, "Bob", false), "Ann", false); }
 
 		[Fact]
 		public void Matchmaking_BackWhileWaitingLeavesTheQueue_ALonePlayerWithNoBotTimesOut()
@@ -163,9 +169,7 @@ namespace Darbles.Tests
 		[Fact]
 		public void Turns_AShotIsReplayedOnTheOtherField_BothEndItAlike_TheClockRunsOut_ATauntShows()
 		{
-			lock (m_Server.State)
-				m_Server.State.BotWaitPings = 100;
-			RunTwo(nameof(TurnsAnn), nameof(TurnsBob));
+			RunPaired(nameof(TurnsAnn), nameof(TurnsBob));
 		}
 
 		static void TurnsAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
@@ -198,7 +202,6 @@ namespace Darbles.Tests
 			Assert.True(clock > 0.95f, "clock " + clock);
 			Assert.Empty(game.Exceptions);
 		}
-	
 
 		// ---- 3. the end ----
 
@@ -229,9 +232,7 @@ namespace Darbles.Tests
 		[Fact]
 		public void End_TheMatchPlayedToItsEndIsSettledOnceForBoth_EachSeesItsSideOnEndGame()
 		{
-			lock (m_Server.State)
-				m_Server.State.BotWaitPings = 100;
-			RunTwo(nameof(EndAnn), nameof(EndBob));
+			RunPaired(nameof(EndAnn), nameof(EndBob));
 			Account ann = Account(m_Server, "Ann"), bob = Account(m_Server, "Bob");
 			LiveGame match = Match(m_Server);
 			Account winner = (string)match.Result["winner"]["oid"] == ann.Oid ? ann : bob, loser = winner == ann ? bob : ann;
@@ -261,14 +262,11 @@ namespace Darbles.Tests
 			PlayToTheEnd(game);
 			AssertEndGame(server, game, "Bob");
 		}
-	
 
 		[Fact]
 		public void End_APlayerWhoQuitsLosesAndTheRivalWins()
 		{
-			lock (m_Server.State)
-				m_Server.State.BotWaitPings = 100;
-			RunTwo(nameof(QuitAnn), nameof(QuitBob));
+			RunPaired(nameof(QuitAnn), nameof(QuitBob));
 			Assert.Equal(new[] { 1L, 0L }, new[] { Account(m_Server, "Ann").Stat("battleWins"), Account(m_Server, "Bob").Stat("battleWins") });
 			Assert.Equal("surrender", (string)Match(m_Server).Result["winner"]["reason"]);
 		}
@@ -295,9 +293,7 @@ namespace Darbles.Tests
 		[Fact]
 		public void End_APlayerWhoseRivalsSocketClosesSeesTheCountdownAndWinsByDefault()
 		{
-			lock (m_Server.State)
-				m_Server.State.BotWaitPings = 100;
-			RunTwo(nameof(GoneAnn), nameof(GoneBob));
+			RunPaired(nameof(GoneAnn), nameof(GoneBob));
 			Assert.Equal(1, Account(m_Server, "Ann").Stat("battleWins"));
 		}
 
@@ -321,7 +317,6 @@ namespace Darbles.Tests
 			Assert.True(game.RunUntil(() => State == "PassivePlayerTurnState", 3000));
 			shared["Bob gone"] = "";
 		}
-	
 
 		// ---- 4. challenges ----
 
@@ -398,7 +393,6 @@ namespace Darbles.Tests
 			Assert.True(ReachPlayField(game));
 			Assert.True(game.RunUntil(() => State == "PassivePlayerTurnState", 3000), State + string.Join("\n", game.Exceptions));
 		}
-	
 
 		[Fact]
 		public void Challenge_TheChallengedPlayerDeclines_TheChallengerIsToldAndGoesBack() { RunTwo(nameof(DeclinedAnn), nameof(DecliningBob)); }
@@ -449,7 +443,6 @@ namespace Darbles.Tests
 			game.Click("PopupManager/ArceeConfirmPopup(Clone)/Button1");
 			Assert.True(game.Reach("GroupChat"));
 		}
-	
 
 		// ---- 5. invite links, deep links and push ----
 
@@ -484,7 +477,6 @@ namespace Darbles.Tests
 			Assert.True(ReachPlayField(game));
 			Assert.True(game.RunUntil(() => State == "PassivePlayerTurnState", 4000), State + string.Join("\n", game.Exceptions));
 		}
-	
 
 		[Fact]
 		public void Links_AUserInviteJoinsTheRivalGroupAndOffersItsChat() { Game.Run(GetType(), nameof(InviteFlow), m_Server, m_Data); }
