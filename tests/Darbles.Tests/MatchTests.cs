@@ -496,5 +496,26 @@ namespace Darbles.Tests
 			Assert.True(game.Reach("GroupRival"), string.Join("\n", game.Exceptions));
 			Assert.Equal(string.Join("|", new[] { ann.Oid, bob.Oid }.OrderBy(o => o, StringComparer.Ordinal)), DataStore.Get<string>("groupId"));
 		}
+
+		// DeepLinker acts on a link only past the tutorial's step 4: before it, the rival group is joined and nothing is offered.
+		[Fact]
+		public void Links_DuringTheTutorialJoinTheRivalGroupButOfferNothing() { Game.Run(GetType(), nameof(TutorialLinkFlow), m_Server, m_Data); }
+
+		static void TutorialLinkFlow(Server server, string data)
+		{
+			Account ann;
+			lock (server.State)
+				ann = server.State.CreateAccount("Ann", null, null, server.Catalog);
+			Game game = Game.ToRegistration(server, data);
+			game.Type("Registration/UserNameInput", "Bob");
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			Assert.True(User.Me.TutorialStep < 4);
+			Host.Player.Command("link cyvavel://ui/" + ann.Oid);
+			Account bob = Account(server, "Bob");
+			Assert.True(game.RunUntil(() => { lock (server.State) return bob.Rivals.Contains(ann.Oid); }, 500));
+			game.Click("PopupManager/DialogPopup(Clone)/Button1");
+			game.RunUntil(() => false, 50);
+			Assert.DoesNotContain(Host.Player.Screen(), line => line.Contains("You are now rivals"));
+		}
 	}
 }
