@@ -8,21 +8,8 @@ using Xunit;
 namespace Darbles.Tests
 {
 	/// <summary>Battles against a bot: picking a planet, the playfield, shots, the bot's turns, taunts, quitting, EndGame and the tutorial battle.</summary>
-	public class BattleTests : IDisposable
+	public class BattleTests : ServerTest
 	{
-		readonly Server m_Server = new Server();
-		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
-
-		public BattleTests() { m_Server.Start(0); }
-
-		public void Dispose()
-		{
-			m_Server.Dispose();
-			try { Directory.Delete(m_Data, true); } catch (IOException) { }
-		}
-
-		void Run(string body, string data = null) { Game.Run(GetType(), body, m_Server, data ?? m_Data); }
-
 		static Account Bob(Server server) { lock (server.State) return server.State.FindByName("Bob"); }
 
 		/// <summary>Bob, past the tutorial and set up as the test needs, logged in on the Lobby with its planets shown.</summary>

@@ -10,24 +10,12 @@ using Xunit;
 namespace Darbles.Tests
 {
 	/// <summary>The standalone editors, started on EditorSplash, on checkouts of cyvavel-data and cyvavel-shooters that each test makes.</summary>
-	public class EditorTests : IDisposable
+	public class EditorTests : ServerTest
 	{
-		readonly Server m_Server = new Server();
-		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
-
 		public EditorTests()
 		{
-			m_Server.Start(0);
 			MakeRepos(m_Data);
 		}
-
-		public void Dispose()
-		{
-			m_Server.Dispose();
-			try { Directory.Delete(m_Data, true); } catch (IOException) { }
-		}
-
-		void Run(string body) { Game.Run(GetType(), body, m_Server, m_Data); }
 
 		// The editors were written for checkouts under /Users/: EditorTools' index updates prefix any other path that starts
 		// with "/" with the data folder a second time. A folder kept as a relative path is used as it is.

@@ -30,4 +30,22 @@ namespace Darbles.Tests
 			try { Directory.Delete(DataPath, true); } catch (IOException) { }
 		}
 	}
+
+	/// <summary>Each test against its own server stand-in, on a free port, with a data folder of its own; Run starts the game
+	/// in a fresh load of its assemblies (Game.Run) with the server and that folder.</summary>
+	public abstract class ServerTest : IDisposable
+	{
+		protected readonly GameServer.Server m_Server = new GameServer.Server();
+		protected readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
+
+		protected ServerTest() { m_Server.Start(0); }
+
+		protected void Run(string body, string data = null) { Game.Run(GetType(), body, m_Server, data ?? m_Data); }
+
+		public virtual void Dispose()
+		{
+			m_Server.Dispose();
+			try { Directory.Delete(m_Data, true); } catch (IOException) { }
+		}
+	}
 }

@@ -11,21 +11,13 @@ namespace Darbles.Tests
 {
 	/// <summary>Groups and chat: the group list on the "home" planet, group and rival chat between two starts, renaming and
 	/// adding members, notification settings, nearby players and challenging a friend.</summary>
-	public class GroupTests : IDisposable
+	public class GroupTests : ServerTest
 	{
-		readonly Server m_Server = new Server();
-		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
-
-		public GroupTests() { m_Server.Start(0); }
-
-		public void Dispose()
+		public override void Dispose()
 		{
 			Environment.SetEnvironmentVariable("DARBLES_LOCATION", null);
-			m_Server.Dispose();
-			try { Directory.Delete(m_Data, true); } catch (IOException) { }
+			base.Dispose();
 		}
-
-		void Run(string body) { Game.Run(GetType(), body, m_Server, m_Data); }
 
 		void RunTwo(string first, string second) { Game.RunTwo(GetType(), first, second, m_Server, m_Data); }
 

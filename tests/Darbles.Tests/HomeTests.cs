@@ -10,21 +10,8 @@ namespace Darbles.Tests
 {
 	/// <summary>Home and account (issue 11): the Lobby's rewards and popups, settings, profile, log out, Facebook and Google Play, rating,
 	/// recovery email, quests, level-up and collection notices.</summary>
-	public class HomeTests : IDisposable
+	public class HomeTests : ServerTest
 	{
-		readonly Server m_Server = new Server();
-		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
-
-		public HomeTests() { m_Server.Start(0); }
-
-		public void Dispose()
-		{
-			m_Server.Dispose();
-			try { Directory.Delete(m_Data, true); } catch (IOException) { }
-		}
-
-		void Run(string body, string data = null) { Game.Run(GetType(), body, m_Server, data ?? m_Data); }
-
 		Account Bob { get { lock (m_Server.State) return m_Server.State.FindByName("Bob"); } }
 
 		static Account Me(Server server) { lock (server.State) return server.State.FindByName(User.Me.Name); }

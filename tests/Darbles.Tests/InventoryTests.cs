@@ -8,21 +8,8 @@ using Xunit;
 namespace Darbles.Tests
 {
 	/// <summary>The inventory: browsing and filtering shooters, equipping, repairs, collections and their rewards, selling.</summary>
-	public class InventoryTests : IDisposable
+	public class InventoryTests : ServerTest
 	{
-		readonly Server m_Server = new Server();
-		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
-
-		public InventoryTests() { m_Server.Start(0); }
-
-		public void Dispose()
-		{
-			m_Server.Dispose();
-			try { Directory.Delete(m_Data, true); } catch (IOException) { }
-		}
-
-		void Run(string body) { Game.Run(GetType(), body, m_Server, m_Data); }
-
 		/// <summary>Bob on the Lobby, owning these shooters besides his first, as the server and User.Me hold them; the log
 		/// starts there (the Lobby's first-start tutorial is issue 14's).</summary>
 		static Game Owning(Server server, string data, params string[] shooters)

@@ -12,19 +12,8 @@ namespace Darbles.Tests
 {
 	/// <summary>Online matches between two starts of the game: matchmaking, turns relayed through the server, the end, challenges,
 	/// invite links and push.</summary>
-	public class MatchTests : IDisposable
+	public class MatchTests : ServerTest
 	{
-		readonly Server m_Server = new Server();
-		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
-
-		public MatchTests() { m_Server.Start(0); }
-
-		public void Dispose()
-		{
-			m_Server.Dispose();
-			try { Directory.Delete(m_Data, true); } catch (IOException) { }
-		}
-
 		/// <summary>What the two starts tell each other (their fields at a turn's end), by name.</summary>
 		readonly ConcurrentDictionary<string, string> m_Shared = new ConcurrentDictionary<string, string>();
 

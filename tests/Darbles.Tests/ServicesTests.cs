@@ -9,21 +9,8 @@ namespace Darbles.Tests
 {
 	/// <summary>The production start from Intro, the HTTP client's rules, the app-wide services, secure save, ad banners and the
 	/// developers' tools, against the server stand-in that NetworkManager's GLOBAL host points at.</summary>
-	public class ServicesTests : IDisposable
+	public class ServicesTests : ServerTest
 	{
-		readonly Server m_Server = new Server();
-		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
-
-		public ServicesTests() { m_Server.Start(0); }
-
-		public void Dispose()
-		{
-			m_Server.Dispose();
-			try { Directory.Delete(m_Data, true); } catch (IOException) { }
-		}
-
-		void Run(string body) { Game.Run(GetType(), body, m_Server, m_Data); }
-
 		/// <summary>A start from Intro that reaches the scene, with its loading ball closed.</summary>
 		static Game Intro(Server server, string data, string scene)
 		{

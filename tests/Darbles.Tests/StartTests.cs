@@ -7,21 +7,8 @@ using Xunit;
 namespace Darbles.Tests
 {
 	/// <summary>The start: Splash, the server stand-in's configuration and data, registration and login, up to the Lobby.</summary>
-	public class StartTests : IDisposable
+	public class StartTests : ServerTest
 	{
-		readonly Server m_Server = new Server();
-		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
-
-		public StartTests() { m_Server.Start(0); }
-
-		public void Dispose()
-		{
-			m_Server.Dispose();
-			try { Directory.Delete(m_Data, true); } catch (IOException) { }
-		}
-
-		void Run(string body, string data = null) { Game.Run(GetType(), body, m_Server, data ?? m_Data); }
-
 		static Account Find(Server server, Func<GameState, Account> find) { lock (server.State) return find(server.State); }
 
 		[Fact]

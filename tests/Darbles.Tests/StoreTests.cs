@@ -8,21 +8,8 @@ using Xunit;
 namespace Darbles.Tests
 {
 	/// <summary>The store: browsing the Buy scene's tabs, buying shooters, taunt packs, cube and cyvavel packs, and pods.</summary>
-	public class StoreTests : IDisposable
+	public class StoreTests : ServerTest
 	{
-		readonly Server m_Server = new Server();
-		readonly string m_Data = Path.Combine(Path.GetTempPath(), "darbles-test-" + Guid.NewGuid().ToString("N"));
-
-		public StoreTests() { m_Server.Start(0); }
-
-		public void Dispose()
-		{
-			m_Server.Dispose();
-			try { Directory.Delete(m_Data, true); } catch (IOException) { }
-		}
-
-		void Run(string body) { Game.Run(GetType(), body, m_Server, m_Data); }
-
 		static Account Bob(Server server) { lock (server.State) return server.State.FindByName("Bob"); }
 
 		const string CUBES = "Buy/InfoPanel/CubeToggle", CYVAVEL = "Buy/InfoPanel/CyvavelToggle", SHOOTERS = "Buy/InfoPanel/ShootersToggle", TAUNTS = "Buy/InfoPanel/TauntToggle";
