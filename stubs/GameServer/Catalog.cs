@@ -136,16 +136,18 @@ namespace GameServer
 			return archive;
 		}
 
+		/// <summary>The objects of a data file's list: the array under field, or the file itself when field is null.</summary>
 		public List<JsonObject> List(string file, string field)
 		{
 			List<JsonObject> items = new List<JsonObject>();
 			byte[] data;
-			JsonObject json = Files.TryGetValue(file, out data) ? Server.ParseObject(Encoding.UTF8.GetString(data)) : null;
-			if (json != null && json[field] is JsonArray)
+			JsonNode json = Files.TryGetValue(file, out data) ? JsonNode.Parse(Encoding.UTF8.GetString(data)) : null;
+			JsonArray list = (field == null ? json : json?[field]) as JsonArray;
+			if (list != null)
 			{
-				foreach (JsonNode item in json[field].AsArray())
+				foreach (JsonNode item in list)
 				{
-					if (item is JsonObject && Call.Str(item.AsObject(), "itemId") != null)
+					if (item is JsonObject)
 						items.Add(item.AsObject());
 				}
 			}

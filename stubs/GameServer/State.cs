@@ -50,6 +50,9 @@ namespace GameServer
 
 		int m_LastId;
 
+		/// <summary>The time as the server counts it: ms since the epoch.</summary>
+		public static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); } }
+
 		// ---- the production start, services and tools (ConfigRoutes, ToolsRoutes) ----
 		/// <summary>What config.list says: the server's version, the oldest client it serves, the key of the x-sf/x-sig
 		/// signature (its letters a and b stand for the request's language and client version), the advertisements
@@ -103,7 +106,7 @@ namespace GameServer
 				Password = password ?? NewSecret(8),
 				Cyvavel = Account.START_CYVAVEL,
 				Cubes = Account.START_CUBES,
-				InstallDate = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+				InstallDate = Now
 			};
 			if (!string.IsNullOrEmpty(catalog.DefaultShooter))
 				account.LeadInstanceId = account.AddShooter(catalog.DefaultShooter).Id;

@@ -174,7 +174,7 @@ namespace GameServer
 		/// <summary>A player with no shooter ready to play (none, or all under repair) gets the starting shooter again, equipped: the answer says freeShooter.</summary>
 		public static bool FreeShooter(Call call)
 		{
-			long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+			long now = GameState.Now;
 			if (call.Account.Shooters.Exists(s => s.ReadyAt <= now) || string.IsNullOrEmpty(call.Catalog.DefaultShooter))
 				return false;
 			call.Account.LeadInstanceId = call.Account.AddShooter(call.Catalog.DefaultShooter).Id;

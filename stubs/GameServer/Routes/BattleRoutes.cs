@@ -21,7 +21,7 @@ namespace GameServer
 
 		internal static List<JsonObject> Bots(Catalog catalog)
 		{
-			return Items(catalog, "bots.json", "bots");
+			return catalog.List("bots.json", "bots");
 		}
 
 		static JsonObject Bot(Catalog catalog, string oid)
@@ -31,28 +31,13 @@ namespace GameServer
 
 		internal static JsonObject Tier(Catalog catalog, string tier)
 		{
-			return Items(catalog, "battle.json", null).Find(t => Call.Str(t, "tier") == tier);
+			return catalog.List("battle.json", null).Find(t => Call.Str(t, "tier") == tier);
 		}
-
-		static List<JsonObject> Items(Catalog catalog, string file, string field)
-		{
-			List<JsonObject> items = new List<JsonObject>();
-			byte[] data;
-			if (catalog.Files.TryGetValue(file, out data))
-			{
-				JsonNode json = JsonNode.Parse(Encoding.UTF8.GetString(data));
-				foreach (JsonNode item in (field == null ? json : json[field]).AsArray())
-					items.Add(item.AsObject());
-			}
-			return items;
-		}
-
-		static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); } }
 
 		static long TimeRemaining(Account account, string botId)
 		{
 			long readyAt;
-			return account.BotTimes.TryGetValue(botId, out readyAt) ? Math.Max(0, readyAt - Now) : 0;
+			return account.BotTimes.TryGetValue(botId, out readyAt) ? Math.Max(0, readyAt - GameState.Now) : 0;
 		}
 
 		// -> {bots: [{oid, name, level, pict, shooter}], botTimes: {oid: ms until the bot can be played}}
@@ -188,7 +173,7 @@ namespace GameServer
 			JsonObject prizes = Settle(call.Catalog, account, game.Tier, won, knockoutWin);
 			JsonObject botData = Bot(call.Catalog, game.BotId);
 			if (botData != null && Catalog.Number(botData, "cooldown", 0) > 0)
-				account.BotTimes[game.BotId] = Now + (long)Catalog.Number(botData, "cooldown", 0) * 1000;
+				account.BotTimes[game.BotId] = GameState.Now + (long)Catalog.Number(botData, "cooldown", 0) * 1000;
 
 			JsonObject reply = UserRoutes.UserReply(account);
 			reply["result"] = new JsonObject
@@ -230,7 +215,7 @@ namespace GameServer
 				ShooterInstance lead = account.Lead;
 				JsonObject shooter = lead == null ? null : catalog.Shooter(lead.ShooterId);
 				if (tier["stealing"] is JsonValue steal && steal.GetValue<bool>() && shooter != null && !(shooter["premium"] is JsonValue p && p.GetValue<bool>()))
-					lead.ReadyAt = Now + RepairHours(catalog, (int)Catalog.Number(shooter, "stars", 0)) * 3600000L;
+					lead.ReadyAt = GameState.Now + RepairHours(catalog, (int)Catalog.Number(shooter, "stars", 0)) * 3600000L;
 			}
 			return new JsonObject { ["reward"] = reward, ["loserReward"] = loserReward };
 		}
@@ -243,7 +228,7 @@ namespace GameServer
 		/// <summary>repairs.json's time (hours) for a shooter of that many stars.</summary>
 		static long RepairHours(Catalog catalog, int stars)
 		{
-			JsonObject repair = Items(catalog, "repairs.json", "repairs").Find(r => Catalog.Number(r, "stars", -1) == stars);
+			JsonObject repair = catalog.List("repairs.json", "repairs").Find(r => Catalog.Number(r, "stars", -1) == stars);
 			return repair == null ? 0 : (long)Catalog.Number(repair, "time", 0);
 		}
 

@@ -238,7 +238,7 @@ namespace GameServer
 		public static long NextTs()
 		{
 			lock (s_Clock)
-				return s_LastTs = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), s_LastTs + 1);
+				return s_LastTs = Math.Max(GameState.Now, s_LastTs + 1);
 		}
 
 		/// <summary>The group object of GroupData: oid, name, groupType, members with their status and prefs, dates.</summary>

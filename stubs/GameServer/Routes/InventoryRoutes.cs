@@ -21,15 +21,13 @@ namespace GameServer
 			server.Add("store.sell", Sell);
 		}
 
-		static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); } }
-
 		// {instanceId}: a shooter of the account's that is not repairing becomes its lead.
 		static Reply EquipShooterById(Call call)
 		{
 			ShooterInstance shooter = call.Account.Shooters.Find(s => s.Id == call.Str("instanceId"));
 			if (shooter == null)
 				return Reply.Error(400, "shooterNotOwned", "The user has no shooter " + call.Str("instanceId") + ".");
-			if (shooter.ReadyAt > Now)
+			if (shooter.ReadyAt > GameState.Now)
 				return Reply.Error(400, "shooterRepairing", "The shooter is repairing until " + shooter.ReadyAt + ".");
 			call.Account.LeadInstanceId = shooter.Id;
 			return Reply.Ok(UserRoutes.UserReply(call.Account));
@@ -42,7 +40,7 @@ namespace GameServer
 			ShooterInstance shooter = account.Shooters.Find(s => s.Id == call.Str("instanceId"));
 			if (shooter == null)
 				return Reply.Error(400, "shooterNotOwned", "The user has no shooter " + call.Str("instanceId") + ".");
-			if (shooter.ReadyAt > Now)
+			if (shooter.ReadyAt > GameState.Now)
 			{
 				JsonObject data = call.Catalog.Shooter(shooter.ShooterId);
 				double stars = data == null ? 0 : Catalog.Number(data, "stars", 0);

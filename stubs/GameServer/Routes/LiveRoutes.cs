@@ -54,7 +54,7 @@ namespace GameServer
 		{
 			if (connection.Account != null)
 				MatchRoutes.Pinged(connection);
-			return new JsonObject { ["event"] = "system.ping", ["data"] = new JsonObject { ["time"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() } };
+			return new JsonObject { ["event"] = "system.ping", ["data"] = new JsonObject { ["time"] = GameState.Now } };
 		}
 
 		static JsonObject Disconnect(LiveConnection connection, JsonObject message)

@@ -95,7 +95,7 @@ namespace GameServer
 		{
 			GameState state = connection.Server.State;
 			NetworkTest test = state.NetworkTests.FindLast(t => t.Device != null && !t.Stopped && t.Connection == connection);
-			long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+			long now = GameState.Now;
 			switch (Call.Str(message, "test"))
 			{
 				case "start":
