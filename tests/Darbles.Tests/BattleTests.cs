@@ -10,8 +10,6 @@ namespace Darbles.Tests
 	/// <summary>Battles against a bot: picking a planet, the playfield, shots, the bot's turns, taunts, quitting, EndGame and the tutorial battle.</summary>
 	public class BattleTests : ServerTest
 	{
-		static Account Bob(Server server) { lock (server.State) return server.State.FindByName("Bob"); }
-
 		/// <summary>Bob, past the tutorial and set up as the test needs, logged in on the Lobby with its planets shown.</summary>
 		static Game ToPlanets(Server server, string data, Action<Account> setUp = null)
 		{
@@ -161,7 +159,7 @@ namespace Darbles.Tests
 			Assert.True(game.RunUntil(() => GameManager.Instance.Timeouts == 1, 1100));
 			Assert.True(game.Reach("EndGame"));
 			Assert.Contains(game.Log, l => l.Contains("reason = surrender"));
-			Account bob = Bob(server);
+			Account bob = Account(server, "Bob");
 			Assert.Equal(0, bob.Stat("battleWins"));
 			Assert.Equal(1, bob.Stat("battleCount"));
 			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+10 XP"));
@@ -213,7 +211,7 @@ namespace Darbles.Tests
 			game.Click("PopupManager/ArceeMessageConfirmPopup(Clone)/Button1");
 			Assert.True(game.Reach("EndGame"));
 			Assert.Contains(game.Log, l => l.Contains("reason = surrender"));
-			Account bob = Bob(server);
+			Account bob = Account(server, "Bob");
 			Assert.Equal(1, bob.Stat("battleCount"));
 			Assert.Equal(0, bob.Stat("battleWins"));
 		}
@@ -234,7 +232,7 @@ namespace Darbles.Tests
 			Host.Player.Command("drag 360 600 360 344 10");
 			Assert.True(game.Reach("EndGame"));
 
-			Account bob = Bob(server);
+			Account bob = Account(server, "Bob");
 			Assert.Equal(1, bob.Stat("battleWins"));
 			Assert.Equal(2u, bob.Level);
 			lock (server.State)
@@ -290,7 +288,7 @@ namespace Darbles.Tests
 			Assert.False(game.RunUntil(() => Host.Player.Find("PopupManager/DialogPopupWithImage(Clone)") != null, 50));
 
 			QuitBattle(game, "tier-2");
-			Account bob = Bob(server);
+			Account bob = Account(server, "Bob");
 			Assert.True(bob.Lead.ReadyAt > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 9 * 3600000L);
 			Assert.True(game.RunUntil(() => game.Text("EndGame/LostStatusLabel") == "TANK is being repaired"));
 			Assert.True(game.RunUntil(() => System.Text.RegularExpressions.Regex.IsMatch(game.Text("EndGame/CooldownInventoryWidget/RepairCountdownLabel") ?? "", "^[0-5][0-9]:[0-5][0-9]$")));
@@ -315,12 +313,12 @@ namespace Darbles.Tests
 			Assert.True(game.Reach("Gacha"), string.Join("\n", game.Log));
 			Assert.True(game.RunUntil(() => Host.Player.Find("Gacha/TapToStop").GetComponent<UILabel>().alpha == 1f), string.Join("\n", game.Log));
 			game.Click("Gacha/TapArea");
-			Assert.True(game.RunUntil(() => game.Text("Gacha/PodName") == ShooterData.GetShooterFromID(Bob(server).Shooters[1].ShooterId).Name.ToUpper()), string.Join("\n", game.Log));
+			Assert.True(game.RunUntil(() => game.Text("Gacha/PodName") == ShooterData.GetShooterFromID(Account(server, "Bob").Shooters[1].ShooterId).Name.ToUpper()), string.Join("\n", game.Log));
 			if (game.RunUntil(() => Host.Player.Find("SuperDemonstrationWindow(Clone)/CloseButton") != null, 100))
 				game.Click("SuperDemonstrationWindow(Clone)/CloseButton");
 			game.Click("Gacha/OkayButtonAlpha");
 			Assert.True(game.Reach("PlayField"), string.Join("\n", game.Log));
-			Assert.Equal(2u, Bob(server).TutorialStep);
+			Assert.Equal(2u, Account(server, "Bob").TutorialStep);
 
 			int tips = 0;
 			for (int i = 0; i < 400 && Application.loadedLevelName != "EndGame"; i++)
@@ -344,7 +342,7 @@ namespace Darbles.Tests
 			Assert.True(game.Reach("EndGame"), string.Join("\n", game.Log));
 			Assert.Contains(game.Log, l => l.Contains("layout data for play-npvp20_06"));
 			Assert.True(tips >= 2);
-			Assert.Equal(3u, Bob(server).TutorialStep);
+			Assert.Equal(3u, Account(server, "Bob").TutorialStep);
 		}
 
 		[Fact]
@@ -361,7 +359,7 @@ namespace Darbles.Tests
 			Assert.Equal("optico", GameManager.Instance.Game.players[1].name);
 
 			PlayToTheEnd(game);
-			Account bob = Bob(server);
+			Account bob = Account(server, "Bob");
 			BotGame battle;
 			lock (server.State)
 				battle = new System.Collections.Generic.List<BotGame>(server.State.BotGames.Values).Find(g => g.Oid == bob.Oid);

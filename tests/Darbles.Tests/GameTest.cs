@@ -42,6 +42,8 @@ namespace Darbles.Tests
 
 		protected void Run(string body, string data = null) { Game.Run(GetType(), body, m_Server, data ?? m_Data); }
 
+		protected static GameServer.Account Account(GameServer.Server server, string name) { lock (server.State) return server.State.FindByName(name); }
+
 		public virtual void Dispose()
 		{
 			m_Server.Dispose();

@@ -34,8 +34,6 @@ namespace Darbles.Tests
 
 		static string PathOf(Component c) { return c.transform.parent == null ? c.name : PathOf(c.transform.parent) + "/" + c.name; }
 
-		static Account Account(Server server, string name) { lock (server.State) return server.State.FindByName(name); }
-
 		static Group GroupOf(Server server, string name) { lock (server.State) return server.State.Groups.Values.FirstOrDefault(g => g.Member(Account(server, name)?.Oid) != null && !g.Rival); }
 
 		/// <summary>The chat's bubbles, oldest first, as "L:" (the user's own), "R:" (another's, with the sender), "S:" (system) or "G:" (a game played) and the text.</summary>

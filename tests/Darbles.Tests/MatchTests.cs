@@ -27,8 +27,6 @@ namespace Darbles.Tests
 			RunTwo(first, second);
 		}
 
-		static Account Account(Server server, string name) { lock (server.State) return server.State.FindByName(name); }
-
 		static LiveGame Match(Server server) { lock (server.State) return server.State.LiveGames.Values.LastOrDefault(); }
 
 		/// <summary>A new guest of that name (its own data folder) on the Lobby, past the tutorial, its planets shown.</summary>

@@ -10,8 +10,6 @@ namespace Darbles.Tests
 	/// <summary>The store: browsing the Buy scene's tabs, buying shooters, taunt packs, cube and cyvavel packs, and pods.</summary>
 	public class StoreTests : ServerTest
 	{
-		static Account Bob(Server server) { lock (server.State) return server.State.FindByName("Bob"); }
-
 		const string CUBES = "Buy/InfoPanel/CubeToggle", CYVAVEL = "Buy/InfoPanel/CyvavelToggle", SHOOTERS = "Buy/InfoPanel/ShootersToggle", TAUNTS = "Buy/InfoPanel/TauntToggle";
 
 		/// <summary>Bob on the Lobby, then in the store through the header bar's button.</summary>
@@ -79,7 +77,7 @@ namespace Darbles.Tests
 			Assert.Equal("1", game.Text(BOLT + "/CountLabel"));
 			Assert.True(game.RunUntil(() => game.Text("Buy/Anchor/HeaderBar/CyvavelButton/Count") == "0"));
 			Assert.Equal(1u, User.Me.GetShooterCount("shoot-bolt"));
-			Account bob = Bob(server);
+			Account bob = Account(server, "Bob");
 			lock (server.State)
 			{
 				Assert.Equal(0u, bob.Cyvavel);
@@ -108,7 +106,7 @@ namespace Darbles.Tests
 			game.Click(BOLT + "/BuyButton");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/ToastPopup(Clone)/TitleLabel") == "Please purchase Tank."));
 			lock (server.State)
-				Assert.Equal(1, Bob(server).Shooters.Count);
+				Assert.Equal(1, Account(server, "Bob").Shooters.Count);
 		}
 
 		[Fact]
@@ -118,12 +116,12 @@ namespace Darbles.Tests
 		{
 			Game game = ToPodShooters(server, data);
 			lock (server.State)
-				Bob(server).Cyvavel = 499;
+				Account(server, "Bob").Cyvavel = 499;
 			game.Click(BOLT + "/BuyButton");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/ArceeToastPopup(Clone)/BodyLabel") == "The price is 500 cyvavel."), string.Join("\n", game.Log));
 			Assert.Null(Host.Player.Find("PopupManager/ShooterPurchasedPopup(Clone)"));
 			lock (server.State)
-				Assert.Equal(1, Bob(server).Shooters.Count);
+				Assert.Equal(1, Account(server, "Bob").Shooters.Count);
 		}
 	
 		[Fact]
@@ -140,14 +138,14 @@ namespace Darbles.Tests
 			Assert.True(Host.Player.Find(TRASH + "/OwnedMessage") != null && Host.Player.Find(TRASH + "/BuyButton") == null);
 			Assert.Contains("taunt-trash", User.Me.TauntInventory);
 			lock (server.State)
-				Assert.Equal(new[] { "taunt-basic", "taunt-trash" }, Bob(server).Taunts);
+				Assert.Equal(new[] { "taunt-basic", "taunt-trash" }, Account(server, "Bob").Taunts);
 			game.Click("PopupManager/DialogPopup(Clone)/Button1");
 
 			game.Click(TAUNTS + "/TauntGrid/0000600 (taunt-cheer)/BuyButton");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/TitleLabel") == "Get more"));
 			Assert.Equal("The Taunt Pack costs 600 Cyvavel, you have 200.", game.Text("PopupManager/DialogPopup(Clone)/BodyLabel"));
 			lock (server.State)
-				Assert.Equal(200u, Bob(server).Cyvavel);
+				Assert.Equal(200u, Account(server, "Bob").Cyvavel);
 		}
 	
 		[Fact]
@@ -166,14 +164,14 @@ namespace Darbles.Tests
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/BodyLabel") == "10 cubes were added to your account."), string.Join("\n", game.Log));
 			Assert.True(game.RunUntil(() => game.Text("Buy/Anchor/HeaderBar/CubezButton/Count") == "20"));
 			lock (server.State)
-				Assert.Equal(20u, Bob(server).Cubes);
+				Assert.Equal(20u, Account(server, "Bob").Cubes);
 			game.Click("PopupManager/DialogPopup(Clone)/Button1");
 
 			game.Click(SMALL + "/PurchaseButton");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/ToastPopup(Clone)/TitleLabel") == "Purchase failed"));
 			Assert.Equal("User canceled.", game.Text("PopupManager/ToastPopup(Clone)/BodyLabel"));
 			lock (server.State)
-				Assert.Equal(20u, Bob(server).Cubes);
+				Assert.Equal(20u, Account(server, "Bob").Cubes);
 
 			CubePurchaseWindow window = ((GameObject)UnityEngine.Object.Instantiate(Resources.Load("Prefabs/GUI/CubePurchaseWindow"))).GetComponent<CubePurchaseWindow>();
 			window.Initialize(null);
@@ -187,7 +185,7 @@ namespace Darbles.Tests
 		static void BuyPodFlow(Server server, string data)
 		{
 			Game game = ToStore(server, data, "ShootersButton");
-			Account bob = Bob(server);
+			Account bob = Account(server, "Bob");
 			game.Click(SHOOTERS + "/RandomShootersGrid/Cosmic Pod/BuyButton");
 			game.Click(SHOOTERS + "/RandomShootersGrid/Basic Pod/BuyButton");
 			Assert.True(game.Reach("Gacha"), string.Join("\n", game.Log));
