@@ -245,11 +245,32 @@ namespace Darbles.Tests
 			Assert.Equal("200", game.Text("EndGame/PrizeContainer/PrizeLine/Reward"));
 			Assert.True(game.Shows("LevelUpPopup(Clone)/OkayButton"));
 			game.Click("LevelUpPopup(Clone)/OkayButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/BonusPopup(Clone)/TitleLabel") == "Level reward!"));
+			Assert.Equal("You reached level 2 and earned " + User.Me.LevelCubeReward + " cubes!", game.Text("PopupManager/BonusPopup(Clone)/BodyLabel"));
 			game.Click("PopupManager/BonusPopup(Clone)/Button1");
 			Assert.Equal(bob.Cubes, User.Me.PremiumCount);
 
 			game.Click("EndGame/WinContainer/PlayAgainButton");
 			Assert.True(game.Reach("Lobby"));
+		}
+
+		[Fact]
+		public void ABattleEndedInFrenchReachesItsEndGameScreen() { Run(nameof(FrenchFlow)); }
+
+		static void FrenchFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data);
+			game.Click("Lobby/SettingsDropdown/SettingsButton");
+			Assert.True(game.Reach("Settings") && game.RunUntil(() => !LevelTransitionManager.Instance.IsFading));
+			game.Click("Settings/LangButton");
+			game.Click("Settings/LangPop/French");
+			game.Click("Settings/LangPop/CloseButton");
+			game.Click("Settings/HeaderBar/BackButton");
+			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
+			QuitBattle(game, "tier-1");
+			Assert.True(Host.Player.Find("EndGame/LoseSecondaryTitle").activeSelf);
+			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+0 XP"), string.Join("\n", game.Log));
+			Assert.Empty(game.Exceptions);
 		}
 
 		[Fact]

@@ -105,8 +105,7 @@ namespace Darbles.Tests
 			game.Click("Gacha/OkayButtonAlpha");
 			Assert.True(game.Reach("InventoryNew"), string.Join("\n", game.Log));
 			Assert.True(Host.Player.Find("InventoryNew/Tabs/CollectToggle").GetComponent<UIToggle>().value);
-			// A won Tank brings issue 11's CollectionProgressToast, which finds no UIRoot to anchor on yet.
-			Assert.Empty(game.Exceptions.Where(e => !e.Contains("CollectionProgressToast.ShowCollectionProgressToast")));
+			Assert.Empty(game.Exceptions);
 		}
 
 		[Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using GameServer;
 using UnityEngine;
 using Xunit;
@@ -186,6 +187,8 @@ namespace Darbles.Tests
 		{
 			Game game = ToStore(server, data, "ShootersButton");
 			Account bob = Account(server, "Bob");
+			lock (server.State) // the server's Basic Pod gives a Tank, which advances the Cosmic Crew
+				server.Catalog.Files["gacha.json"] = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(server.Catalog.Files["gacha.json"]).Replace("\"shoot-rookie\", \"shoot-bolt\", \"shoot-tank\"", "\"shoot-tank\""));
 			game.Click(SHOOTERS + "/RandomShootersGrid/Cosmic Pod/BuyButton");
 			game.Click(SHOOTERS + "/RandomShootersGrid/Basic Pod/BuyButton");
 			Assert.True(game.Reach("Gacha"), string.Join("\n", game.Log));
@@ -197,7 +200,7 @@ namespace Darbles.Tests
 				won = bob.Shooters[1].ShooterId;
 			}
 			ShooterData shooter = ShooterData.GetShooterFromID(won);
-			Assert.Contains(won, new[] { "shoot-rookie", "shoot-bolt", "shoot-tank" });
+			Assert.Equal("shoot-tank", won);
 
 			Assert.True(game.RunUntil(() => Host.Player.Find("Gacha/TapToStop").GetComponent<UILabel>().alpha == 1f), string.Join("\n", game.Log));
 			game.Click("Gacha/TapArea");
@@ -207,6 +210,8 @@ namespace Darbles.Tests
 			Assert.Equal(1, PlayerPrefs.GetInt(Special.SpecialList[shooter.SpecialIndex].UnlocalizedName));
 			Assert.True(Host.Player.Find("OpenShooterRender(Clone)/OpenShooterParent/shooter(Clone)").GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).IsName("Victory"));
 			game.Click("SuperDemonstrationWindow(Clone)/CloseButton");
+			Assert.True(game.RunUntil(() => game.Text("Gacha/CollectionProgressToast(Clone)/Label") == "Cosmic Crew: 1/2"), string.Join("\n", game.Log));
+			Assert.Empty(User.Me.NewShooters);
 			game.Click("Gacha/OkayButtonAlpha");
 			Assert.True(game.Reach("Buy"), string.Join("\n", game.Log));
 			int owned;
