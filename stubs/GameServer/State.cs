@@ -139,6 +139,8 @@ namespace GameServer
 	{
 		public const uint START_CYVAVEL = 500;
 		public const uint START_CUBES = 10;
+		/// <summary>The cubes each level reached brings (user's levelCubeReward).</summary>
+		public const uint LEVEL_CUBE_REWARD = 1;
 
 		public string Oid;
 		public string Name;
@@ -269,7 +271,7 @@ namespace GameServer
 		public LiveConnection Connection;
 	}
 
-	/// <summary>A battle against a bot: whose it is, the bot, the planet and the playfield; Ended once multibot.end has answered.</summary>
+	/// <summary>A battle against a bot: whose it is, the bot, the planet, the playfield and the bet; Ended once multibot.end has answered.</summary>
 	public sealed class BotGame
 	{
 		public string Id;
@@ -277,6 +279,8 @@ namespace GameServer
 		public string BotId;
 		public string Tier;
 		public string Playfield;
+		/// <summary>What the player bet on an all-in planet (all its cyvavel); 0 elsewhere.</summary>
+		public uint Bet;
 		public bool Ended;
 	}
 }

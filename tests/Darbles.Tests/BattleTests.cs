@@ -162,7 +162,8 @@ namespace Darbles.Tests
 			Account bob = Account(server, "Bob");
 			Assert.Equal(0, bob.Stat("battleWins"));
 			Assert.Equal(1, bob.Stat("battleCount"));
-			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+10 XP"));
+			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+0 XP"));
+			Assert.Equal(0u, bob.Exp);
 			Assert.NotNull(Host.Player.Find("EndGame/LoseContainer"));
 		}
 
@@ -214,6 +215,8 @@ namespace Darbles.Tests
 			Account bob = Account(server, "Bob");
 			Assert.Equal(1, bob.Stat("battleCount"));
 			Assert.Equal(0, bob.Stat("battleWins"));
+			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+0 XP"));
+			Assert.Equal(0u, bob.Exp);
 		}
 
 		[Fact]
@@ -243,6 +246,9 @@ namespace Darbles.Tests
 			Assert.NotNull(Host.Player.Find("EndGame/WinContainer"));
 			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+20 XP"));
 			Assert.Equal("200", game.Text("EndGame/PrizeContainer/PrizeLine/Reward"));
+			Assert.Equal("Lives bonus", game.Text("EndGame/PrizeContainer/BonusLine0/Shot"));
+			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/TotalLine/Reward") == (bob.Cyvavel - 400).ToString()), game.Text("EndGame/PrizeContainer/TotalLine/Reward"));
+			Assert.Equal(GameServer.Account.START_CUBES + 1, bob.Cubes);
 			Assert.True(game.Shows("LevelUpPopup(Clone)/OkayButton"));
 			game.Click("LevelUpPopup(Clone)/OkayButton");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/BonusPopup(Clone)/TitleLabel") == "Level reward!"));
@@ -276,7 +282,7 @@ namespace Darbles.Tests
 		[Fact]
 		public void Losses_ALostShootersRepairCountdown_BackAfterThreeLossesOffersTheShootersTab() { Run(nameof(LossesFlow)); }
 
-		static void QuitBattle(Game game, string planet)
+		static void QuitBattle(Game game, string planet, string prize = null)
 		{
 			game.Click("Lobby/BattleSelectArea/" + planet + "/PlayButton");
 			if (planet == "tier-2")
@@ -284,6 +290,8 @@ namespace Darbles.Tests
 				game.Click("PopupManager/ShooterCapturePopup(Clone)/ConfirmButton");
 				game.Click("PopupManager/AllInWarningPopup(Clone)/ConfirmButton");
 			}
+			if (prize != null)
+				Assert.True(game.RunUntil(() => game.Text("PlayField/UI/Matchup/PrizeLabel") == prize), game.Text("PlayField/UI/Matchup/PrizeLabel"));
 			Assert.True(game.RunUntil(() => MyTurn), string.Join("\n", game.Log));
 			Host.Player.Command("key Escape");
 			game.Click("PopupManager/ArceeMessageConfirmPopup(Clone)/Button1");
@@ -308,11 +316,12 @@ namespace Darbles.Tests
 			Assert.True(game.Reach("Lobby"));
 			Assert.False(game.RunUntil(() => Host.Player.Find("PopupManager/DialogPopupWithImage(Clone)") != null, 50));
 
-			QuitBattle(game, "tier-2");
+			QuitBattle(game, "tier-2", "9600");
 			Account bob = Account(server, "Bob");
-			Assert.True(bob.Lead.ReadyAt > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 9 * 3600000L);
+			Assert.Equal(0u, bob.Cyvavel);
+			Assert.InRange(bob.Lead.ReadyAt - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 9 * 60000L, 10 * 60000L);
 			Assert.True(game.RunUntil(() => game.Text("EndGame/LostStatusLabel") == "TANK is being repaired"));
-			Assert.True(game.RunUntil(() => System.Text.RegularExpressions.Regex.IsMatch(game.Text("EndGame/CooldownInventoryWidget/RepairCountdownLabel") ?? "", "^[0-5][0-9]:[0-5][0-9]$")));
+			Assert.True(game.RunUntil(() => System.Text.RegularExpressions.Regex.IsMatch(game.Text("EndGame/CooldownInventoryWidget/RepairCountdownLabel") ?? "", "^(09:[0-5][0-9]|10:00)$")));
 			game.Click("EndGame/LoseContainer/SelectButton");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopupWithImage(Clone)/TitleLabel") == "Need an upgrade?"));
 			game.Click("PopupManager/DialogPopupWithImage(Clone)/Button1");

@@ -214,6 +214,7 @@ namespace Darbles.Tests
 			bool won = (string)Match(server).Result["winner"]["oid"] == Account(server, name).Oid;
 			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/XPLine") == "+" + (quit ? 0 : won ? 20 : 10) + " XP"), game.Text("EndGame/PrizeContainer/XPLine"));
 			Assert.Equal(won, Host.Player.Find("EndGame/WinContainer") != null);
+			Assert.DoesNotContain(game.Log, l => l.Contains("PROBLEMS FOR: darturn.end"));
 		}
 
 		[Fact]
@@ -224,7 +225,8 @@ namespace Darbles.Tests
 			LiveGame match = Match(m_Server);
 			Account winner = (string)match.Result["winner"]["oid"] == ann.Oid ? ann : bob, loser = winner == ann ? bob : ann;
 			Assert.Equal(new[] { 1L, 1L, 1L, 0L }, new[] { winner.Stat("battleCount"), loser.Stat("battleCount"), winner.Stat("battleWins"), loser.Stat("battleWins") });
-			Assert.Equal(new uint[] { 500 - 100 + 200, 400, 20, 10 }, new[] { winner.Cyvavel - Prizes(winner), loser.Cyvavel - Prizes(loser), winner.Exp, loser.Exp });
+			uint livesBonus = Catalog.Number(match.State["players"][winner.Oid].AsObject(), "knockouts", 0) == 0 ? 100u : 0u;
+			Assert.Equal(new uint[] { 500 - 100 + 200 + livesBonus, 400, 20, 10 }, new[] { winner.Cyvavel - Prizes(winner), loser.Cyvavel - Prizes(loser), winner.Exp, loser.Exp });
 			Assert.Contains(ann.Oid, bob.Rivals);
 			Assert.Contains(bob.Oid, ann.Rivals);
 		}
@@ -256,6 +258,7 @@ namespace Darbles.Tests
 			RunPaired(nameof(QuitAnn), nameof(QuitBob));
 			Assert.Equal(new[] { 1L, 0L }, new[] { Account(m_Server, "Ann").Stat("battleWins"), Account(m_Server, "Bob").Stat("battleWins") });
 			Assert.Equal("surrender", (string)Match(m_Server).Result["winner"]["reason"]);
+			Assert.Equal(new uint[] { 20, 0 }, new[] { Account(m_Server, "Ann").Exp, Account(m_Server, "Bob").Exp });
 		}
 
 		static void QuitAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
@@ -358,7 +361,12 @@ namespace Darbles.Tests
 		{
 			RunTwo(nameof(ChallengeAnn), nameof(ChallengedBob));
 			lock (m_Server.State)
+			{
 				Assert.Equal("home", Match(m_Server).Tier);
+				System.Text.Json.Nodes.JsonObject played = m_Server.State.Groups["friends"].Messages.Last();
+				Assert.Equal("gamePlayed", (string)played["msgType"]);
+				Assert.Equal(new[] { false, true }, played["data"]["results"].AsArray().Select(r => (bool)r["surrendered"]));
+			}
 		}
 
 		static void ChallengeAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
@@ -369,6 +377,7 @@ namespace Darbles.Tests
 			Assert.True(ReachPlayField(game));
 			bool waiting = false;
 			Assert.True(game.RunUntil(() => (waiting |= game.Text("Playfield/UI/Matchup/WaitingStatusLabel") == "Waiting for\nBob") && MyTurn, 3000), State + string.Join("\n", game.Exceptions));
+			Assert.True(game.Reach("EndGame"), State + string.Join("\n", game.Exceptions));
 		}
 
 		static void ChallengedBob(Server server, string data, ConcurrentDictionary<string, string> shared)
@@ -379,6 +388,9 @@ namespace Darbles.Tests
 			game.Click("PopupManager/ArceeMessageConfirmPopup(Clone)/Button1");
 			Assert.True(ReachPlayField(game));
 			Assert.True(game.RunUntil(() => State == "PassivePlayerTurnState", 3000), State + string.Join("\n", game.Exceptions));
+			Host.Player.Command("key Escape");
+			game.Click("PopupManager/ArceeMessageConfirmPopup(Clone)/Button1");
+			Assert.True(game.Reach("EndGame"));
 		}
 
 		[Fact]

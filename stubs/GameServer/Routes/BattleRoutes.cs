@@ -74,21 +74,29 @@ namespace GameServer
 				Id = Guid.NewGuid().ToString("N").Substring(0, 24),
 				Oid = account.Oid,
 				BotId = botId,
-				Tier = Call.Str(tier, "tier"),
-				Playfield = Enter(account, tier)
+				Tier = Call.Str(tier, "tier")
 			};
+			game.Playfield = Enter(account, tier, out game.Bet);
 			state.BotGames[game.Id] = game;
 			return game;
 		}
 
-		/// <summary>The planet's cost taken from a player who enters a battle there, and the playfield picked in turn.</summary>
-		internal static string Enter(Account account, JsonObject tier)
+		/// <summary>The planet's cost taken from a player who enters a battle there (on an all-in planet, minCyvavel, all its
+		/// cyvavel: the bet), and the playfield picked in turn.</summary>
+		internal static string Enter(Account account, JsonObject tier, out uint bet)
 		{
 			JsonArray fields = tier["fieldIds"].AsArray();
 			JsonObject cost = tier["cost"] as JsonObject ?? new JsonObject();
-			account.Cyvavel -= Math.Min(account.Cyvavel, (uint)Catalog.Number(cost, "cyvavel", 0));
+			bet = cost["minCyvavel"] == null ? 0 : account.Cyvavel;
+			account.Cyvavel -= bet + Math.Min(account.Cyvavel - bet, (uint)Catalog.Number(cost, "cyvavel", 0));
 			account.Cubes -= Math.Min(account.Cubes, (uint)Catalog.Number(cost, "premium", 0));
 			return (string)fields[(int)(account.Stat("battleCount") % fields.Count)];
+		}
+
+		/// <summary>match.made's allInReward: on an all-in planet the winner takes double its bet.</summary>
+		internal static JsonObject AllInReward(uint bet)
+		{
+			return bet == 0 ? null : new JsonObject { ["cyvavel"] = 2 * bet };
 		}
 
 		// {tier, botId?} -> {game: {oid, playfieldId, players: [the user, the bot]}}
@@ -140,6 +148,7 @@ namespace GameServer
 				["gameId"] = game.Id,
 				["fieldId"] = game.Playfield,
 				["type"] = "bot",
+				["allInReward"] = AllInReward(game.Bet),
 				["player2Info"] = new JsonObject { ["oid"] = Call.Str(bot, "oid"), ["name"] = Call.Str(bot, "name"), ["leadShooter"] = Call.Str(bot, "shooter"), ["pict"] = Call.Str(bot, "pict") }
 			};
 		}
@@ -170,7 +179,7 @@ namespace GameServer
 			bool knockoutWin = !surrendered && (playerKnockouts >= 3 || botKnockouts >= 3);
 			bool won = !surrendered && (knockoutWin ? botKnockouts >= 3 : Catalog.Number(player, "score", 0) > Catalog.Number(bot, "score", 0));
 
-			JsonObject prizes = Settle(call.Catalog, account, game.Tier, won, knockoutWin);
+			JsonObject prizes = Settle(call.Catalog, account, game.Tier, won, knockoutWin, surrendered, playerKnockouts, game.Bet);
 			JsonObject botData = Bot(call.Catalog, game.BotId);
 			if (botData != null && Catalog.Number(botData, "cooldown", 0) > 0)
 				account.BotTimes[game.BotId] = GameState.Now + (long)Catalog.Number(botData, "cooldown", 0) * 1000;
@@ -186,17 +195,24 @@ namespace GameServer
 			return Reply.Ok(reply);
 		}
 
-		/// <summary>A battle's result for one of its players: the winner's reward or the loser's (half the exp), the counters, and on
-		/// a stealing planet the repair time of a loser's shooter. Answers the planet's {reward, loserReward}.</summary>
-		internal static JsonObject Settle(Catalog catalog, Account account, string tierId, bool won, bool knockoutWin)
+		/// <summary>A battle's result for one of its players: the winner's reward (double its bet on an all-in planet, and the
+		/// lives bonus when none of its lives was lost) or the loser's (no prize, half the exp, none to one who surrendered), the
+		/// level's cubes, the counters, and on a stealing planet the repair time of a loser's shooter. Answers {reward, loserReward}.</summary>
+		internal static JsonObject Settle(Catalog catalog, Account account, string tierId, bool won, bool knockoutWin, bool surrendered, double knockouts, uint bet)
 		{
 			JsonObject tier = Tier(catalog, tierId);
 			JsonObject reward = (tier["reward"] as JsonObject ?? new JsonObject()).DeepClone().AsObject();
-			JsonObject loserReward = new JsonObject { ["exp"] = Math.Floor(Catalog.Number(reward, "exp", 0) / 2) };
+			if (bet > 0)
+				reward["cyvavel"] = 2 * bet;
+			JsonObject loserReward = new JsonObject();
+			foreach (KeyValuePair<string, JsonNode> prize in reward)
+				loserReward[prize.Key] = prize.Key == "exp" && !surrendered ? Math.Floor(Catalog.Number(reward, "exp", 0) / 2) : 0;
 			JsonObject mine = won ? reward : loserReward;
-			account.Cyvavel += (uint)Catalog.Number(mine, "cyvavel", 0);
+			uint level = account.Level;
+			account.Cyvavel += (uint)Catalog.Number(mine, "cyvavel", 0) + (won && knockouts == 0 ? (uint)Catalog.Number(SkillShotPrizes(catalog), "lives_bonus", 0) : 0);
 			account.Cubes += (uint)Catalog.Number(mine, "premium", 0);
 			account.Exp += (uint)Catalog.Number(mine, "exp", 0);
+			account.Cubes += (account.Level - level) * Account.LEVEL_CUBE_REWARD;
 			account.PlayCount++;
 			Count(account, "battleCount", 1);
 			Count(account, "tierPlays:" + tierId, 1);
@@ -215,7 +231,7 @@ namespace GameServer
 				ShooterInstance lead = account.Lead;
 				JsonObject shooter = lead == null ? null : catalog.Shooter(lead.ShooterId);
 				if (tier["stealing"] is JsonValue steal && steal.GetValue<bool>() && shooter != null && !(shooter["premium"] is JsonValue p && p.GetValue<bool>()))
-					lead.ReadyAt = GameState.Now + RepairHours(catalog, (int)Catalog.Number(shooter, "stars", 0)) * 3600000L;
+					lead.ReadyAt = GameState.Now + RepairMinutes(catalog, (int)Catalog.Number(shooter, "stars", 0)) * 60000L;
 			}
 			return new JsonObject { ["reward"] = reward, ["loserReward"] = loserReward };
 		}
@@ -225,8 +241,8 @@ namespace GameServer
 			account.Stats[stat] = account.Stat(stat) + by;
 		}
 
-		/// <summary>repairs.json's time (hours) for a shooter of that many stars.</summary>
-		static long RepairHours(Catalog catalog, int stars)
+		/// <summary>repairs.json's time (minutes, as the game shows it) for a shooter of that many stars.</summary>
+		static long RepairMinutes(Catalog catalog, int stars)
 		{
 			JsonObject repair = catalog.List("repairs.json", "repairs").Find(r => Catalog.Number(r, "stars", -1) == stars);
 			return repair == null ? 0 : (long)Catalog.Number(repair, "time", 0);
@@ -256,11 +272,17 @@ namespace GameServer
 				account.QueuedStarRewards.Add(reward.DeepClone().AsObject());
 		}
 
+		/// <summary>skillshots.json: the cyvavel each skill shot, and the lives bonus, brings.</summary>
+		static JsonObject SkillShotPrizes(Catalog catalog)
+		{
+			byte[] data;
+			return catalog.Files.TryGetValue("skillshots.json", out data) ? Server.ParseObject(Encoding.UTF8.GetString(data))["skillshots"] as JsonObject : null;
+		}
+
 		// {skillshot} -> {}: the skill shot's prize (skillshots.json) is the user's.
 		static Reply SkillShotMade(Call call)
 		{
-			byte[] data;
-			JsonObject prizes = call.Catalog.Files.TryGetValue("skillshots.json", out data) ? Server.ParseObject(Encoding.UTF8.GetString(data))["skillshots"] as JsonObject : null;
+			JsonObject prizes = SkillShotPrizes(call.Catalog);
 			string id = call.Str("skillshot");
 			if (prizes == null || id == null || prizes[id] == null)
 				return Reply.Error(400, "badSkillShot", "No such skill shot: " + id);

@@ -19,14 +19,16 @@ namespace GameServer
 		public int Pings;
 	}
 
-	/// <summary>A match between two players: its planet and playfield, the players in their order, whose turn it is, the last
-	/// turn's state, and the player whose socket closed.</summary>
+	/// <summary>A match between two players: its planet and playfield, the group whose challenge it answers, the players in their
+	/// order and their bets, whose turn it is, the last turn's state, and the player whose socket closed.</summary>
 	public sealed class LiveGame
 	{
 		public string Id;
 		public string Tier;
 		public string Playfield;
+		public string GroupId;
 		public readonly List<Account> Players = new List<Account>();
+		public readonly Dictionary<string, uint> Bets = new Dictionary<string, uint>();
 		public readonly HashSet<string> Ready = new HashSet<string>();
 		public int Active;
 		public bool TurnRunning;
@@ -166,14 +168,19 @@ namespace GameServer
 			return new JsonObject { ["event"] = "match.remove" };
 		}
 
-		/// <summary>A new match on the planet: each player pays its cost; the first is told of it (match.made) and the answer for the
-		/// second is returned.</summary>
-		static JsonObject Start(Server server, JsonObject tier, Account first, Account second)
+		/// <summary>A new match on the planet (from a group's challenge or not): each player pays its cost; the first is told of it
+		/// (match.made) and the answer for the second is returned.</summary>
+		static JsonObject Start(Server server, JsonObject tier, Account first, Account second, string groupId = null)
 		{
-			LiveGame game = new LiveGame { Id = Guid.NewGuid().ToString("N").Substring(0, 24), Tier = Call.Str(tier, "tier"), Playfield = BattleRoutes.Enter(first, tier) };
-			BattleRoutes.Enter(second, tier);
-			game.Players.Add(first);
-			game.Players.Add(second);
+			LiveGame game = new LiveGame { Id = Guid.NewGuid().ToString("N").Substring(0, 24), Tier = Call.Str(tier, "tier"), GroupId = groupId };
+			foreach (Account player in new[] { first, second })
+			{
+				uint bet;
+				string playfield = BattleRoutes.Enter(player, tier, out bet);
+				game.Playfield = game.Playfield ?? playfield;
+				game.Bets[player.Oid] = bet;
+				game.Players.Add(player);
+			}
 			server.State.LiveGames.Add(game.Id, game);
 			foreach (Account player in game.Players)
 				SetStatus(server, player, "playing");
@@ -190,6 +197,7 @@ namespace GameServer
 				["gameId"] = game.Id,
 				["fieldId"] = game.Playfield,
 				["type"] = "live",
+				["allInReward"] = BattleRoutes.AllInReward(game.Bets[to.Oid]),
 				["player2Info"] = new JsonObject { ["oid"] = rival.Oid, ["name"] = rival.Name, ["leadShooter"] = rival.Lead == null ? null : rival.Lead.ShooterId, ["pict"] = Pict(rival) }
 			};
 		}
@@ -247,7 +255,7 @@ namespace GameServer
 			Send(server, game.Players[game.Active], new JsonObject { ["event"] = "darturn.turnStart", ["gameId"] = game.Id, ["data"] = state.DeepClone() });
 		}
 
-		// {gameId, quit, state: {players: {oid: {score, knockouts}}}}: the first report settles the match. A player who quits loses;
+		// {gameId, quit, state: {players: {oid: {score, knockouts}}}}: the first report settles the match, with its state. A player who quits loses;
 		// else three knockouts lose, or the lower score.
 		static JsonObject End(LiveConnection connection, JsonObject message)
 		{
@@ -256,8 +264,8 @@ namespace GameServer
 				if (game.Ended)
 					return null;
 				Account me = connection.Account, rival = game.Other(me);
-				JsonObject players = message["state"]?["players"] as JsonObject ?? new JsonObject();
-				Func<Account, string, double> value = (player, field) => Catalog.Number(players[player.Oid] as JsonObject ?? new JsonObject(), field, 0);
+				game.State = message["state"] as JsonObject ?? game.State;
+				Func<Account, string, double> value = (player, field) => Value(game, player, field);
 				if (message["quit"] is JsonValue q && q.TryGetValue(out bool quit) && quit)
 					Settle(connection.Server, game, rival, "surrender", true);
 				else if (value(me, "knockouts") >= 3 || value(rival, "knockouts") >= 3)
@@ -268,37 +276,47 @@ namespace GameServer
 			});
 		}
 
-		/// <summary>Settles the match once for both players (BattleRoutes.Settle), makes them rivals, puts the result in their rival
-		/// group's chat, and tells both (darturn.end).</summary>
+		/// <summary>A player's score or knockouts in the match's last state.</summary>
+		static double Value(LiveGame game, Account player, string field)
+		{
+			return Catalog.Number(game.State["players"]?[player.Oid] as JsonObject ?? new JsonObject(), field, 0);
+		}
+
+		/// <summary>Settles the match once for both players (BattleRoutes.Settle; a player who quit or left gets a loser's nothing),
+		/// makes them rivals, puts the result in their rival group's chat and in that of the group whose challenge it answers, and
+		/// tells both (darturn.end).</summary>
 		static void Settle(Server server, LiveGame game, Account winner, string reason, bool quit)
 		{
 			GameState state = server.State;
 			game.Ended = true;
-			JsonObject prizes = null;
-			foreach (Account player in game.Players)
-				prizes = BattleRoutes.Settle(server.Catalog, player, game.Tier, player == winner, reason == "knockout");
 			Account loser = game.Other(winner);
+			JsonObject reward = BattleRoutes.Settle(server.Catalog, winner, game.Tier, true, reason == "knockout", quit, Value(game, winner, "knockouts"), game.Bets[winner.Oid]);
+			JsonObject loserReward = BattleRoutes.Settle(server.Catalog, loser, game.Tier, false, reason == "knockout", quit, Value(game, loser, "knockouts"), game.Bets[loser.Oid]);
 			if (!winner.Rivals.Contains(loser.Oid))
 				winner.Rivals.Add(loser.Oid);
 			if (!loser.Rivals.Contains(winner.Oid))
 				loser.Rivals.Add(winner.Oid);
-			Group group;
-			if (state.Groups.TryGetValue(string.Join("|", game.Players.Select(p => p.Oid).OrderBy(o => o, StringComparer.Ordinal)), out group))
+			string rivalGroup = string.Join("|", game.Players.Select(p => p.Oid).OrderBy(o => o, StringComparer.Ordinal));
+			foreach (string groupId in new[] { rivalGroup, game.GroupId }.Distinct())
 			{
+				Group group;
+				if (groupId == null || !state.Groups.TryGetValue(groupId, out group))
+					continue;
 				group.Member(winner.Oid).Wins++;
 				group.Member(loser.Oid).Losses++;
 				JsonArray results = new JsonArray(game.Players.Select(p => (JsonNode)new JsonObject
 				{
 					["playerId"] = p.Oid,
-					["score"] = Catalog.Number(game.State["players"]?[p.Oid] as JsonObject ?? new JsonObject(), "score", 0),
-					["knockouts"] = p == loser && reason == "knockout" ? 3 : 0
+					["score"] = Value(game, p, "score"),
+					["knockouts"] = Value(game, p, "knockouts"),
+					["surrendered"] = quit && p == loser
 				}).ToArray());
 				GroupRoutes.Post(state, group, new JsonObject { ["msgType"] = "gamePlayed", ["data"] = new JsonObject { ["results"] = results } }, null);
 			}
 			game.Result = new JsonObject
 			{
 				["quit"] = quit,
-				["winner"] = new JsonObject { ["oid"] = winner.Oid, ["reason"] = reason, ["reward"] = prizes["reward"].DeepClone(), ["loserReward"] = prizes["loserReward"].DeepClone() }
+				["winner"] = new JsonObject { ["oid"] = winner.Oid, ["reason"] = reason, ["reward"] = reward["reward"].DeepClone(), ["loserReward"] = loserReward["loserReward"].DeepClone() }
 			};
 			foreach (Account player in game.Players)
 			{
@@ -359,7 +377,7 @@ namespace GameServer
 				return new JsonObject { ["event"] = "challenge.challengerPlaying", ["opponentId"] = from };
 			server.State.Challenges.Remove(challenge);
 			server.State.Waiting.RemoveAll(w => w.Connection.Account.Oid == from || w.Connection == connection);
-			return Start(server, BattleRoutes.Tier(server.Catalog, "home"), server.State.Accounts[from], connection.Account);
+			return Start(server, BattleRoutes.Tier(server.Catalog, "home"), server.State.Accounts[from], connection.Account, challenge.GroupId);
 		}
 
 		/// <summary>The challenged user turns the challenge down: the challenger hears it (challenge.reject).</summary>

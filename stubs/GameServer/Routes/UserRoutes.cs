@@ -89,7 +89,7 @@ namespace GameServer
 				["exp"] = account.Exp,
 				["levelExpEarned"] = account.LevelExpEarned,
 				["levelExpNeeded"] = Account.ExpToPass(level),
-				["levelCubeReward"] = 1,
+				["levelCubeReward"] = Account.LEVEL_CUBE_REWARD,
 				["tutorialStep"] = account.TutorialStep,
 				["currentNodeId"] = account.CurrentNodeId,
 				["installDate"] = account.InstallDate,
