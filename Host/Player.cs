@@ -1,4 +1,5 @@
-// The start: plays the Unity player's part. It loads the first scene (Splash, or the one named), runs the player loop,
+// The start: plays the Unity player's part. It loads the first scene (Splash, or the one named; a link that opened the game
+// goes to DeepLinker at launch), runs the player loop,
 // prints the log, and takes the user's input from standard input, one command a line: frames N, click <path>,
 // rclick <path>, type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], drag <path> <x> <y>, pick <path>, link <url>,
 // screen, quit.
@@ -25,8 +26,9 @@ namespace Host
 		/// hosts that the code names (NetworkManager's GLOBAL host "api.backend.example", for the Intro start) at this machine.
 		/// The geo-IP services that the game asks are not here, nor Facebook's picture host: unless DARBLES_HOSTS says otherwise,
 		/// they point at a closed port of this machine.
-		/// DARBLES_LOCATION ("lat,lon") is what the device's location service reports; without it the device has none.</summary>
-		public static void Start(string scene = "Splash")
+		/// DARBLES_LOCATION ("lat,lon") is what the device's location service reports; without it the device has none.
+		/// A link that opened the game (an invite tapped on the phone) is handed to DeepLinker at launch, as the phone does.</summary>
+		public static void Start(string scene = "Splash", string link = null)
 		{
 			string hosts = Environment.GetEnvironmentVariable("DARBLES_HOSTS") ?? "";
 			foreach (string name in new[] { "geoip.nekudo.com", "www.telize.com", "graph.facebook.com" })
@@ -57,6 +59,8 @@ namespace Host
 					UnityEngine.Debug.LogError("Host: the scene '" + name + "' is not in the scene table");
 			};
 			Application.LoadLevel(scene);
+			if (link != null)
+				Singleton<DeepLinker>.Instance.ReceiveData(link);
 		}
 
 		static readonly FieldInfo s_Socket = typeof(SocketManager).GetField("m_Socket", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -228,7 +232,7 @@ namespace Host
 
 		static int Main(string[] args)
 		{
-			Start(args.Length > 1 ? args[1] : "Splash");
+			Start(args.Length > 1 ? args[1] : "Splash", args.Length > 2 ? args[2] : null);
 			PlayerLoop.Run(args.Length > 0 ? int.Parse(args[0]) : 500);
 			string line;
 			while (!PlayerLoop.QuitRequested && (line = Console.ReadLine()) != null)

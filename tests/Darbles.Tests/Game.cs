@@ -108,8 +108,8 @@ namespace Darbles.Tests
 
 		/// <summary>Starts the game on the Splash scene (or the one named), with its data under dataPath, against the server
 		/// stand-in, which NetworkManager's GLOBAL host also points at; its frames wait while the server has lines of the game's
-		/// live socket to answer.</summary>
-		public Game(string dataPath, Server server, string scene = "Splash")
+		/// live socket to answer. A link opens the game, as a tapped invite does.</summary>
+		public Game(string dataPath, Server server, string scene = "Splash", string link = null)
 		{
 			PlayerLoop.BeforeFrame?.Invoke();
 			Environment.SetEnvironmentVariable("DARBLES_DATA", dataPath);
@@ -118,14 +118,14 @@ namespace Darbles.Tests
 			UnityEngine.Debug.WriteToConsole = false;
 			PlayerLoop.Reset();
 			Application.logMessageReceived += (text, stack, type) => Log.Add(type == LogType.Exception ? text + "\n" + stack : text);
-			Host.Player.Start(scene);
+			Host.Player.Start(scene, link);
 			PlayerLoop.Track(() => server.LiveBusy);
 		}
 
-		/// <summary>Splash up to the Registration scene: what every user does first.</summary>
-		public static Game ToRegistration(Server server, string data)
+		/// <summary>Splash up to the Registration scene: what every user does first (on a start that a link opened, if given).</summary>
+		public static Game ToRegistration(Server server, string data, string link = null)
 		{
-			var game = new Game(data, server);
+			var game = new Game(data, server, "Splash", link);
 			game.ConfirmServer();
 			game.Click("Splash/SkipButton");
 			Xunit.Assert.True(game.Reach("Registration"), string.Join("\n", game.Log));

@@ -117,7 +117,7 @@ namespace Darbles.Tests
 			Assert.Equal("Invite friends", game.Text("PopupManager/StartPopup(Clone)/TitleLabel"));
 			game.Click("PopupManager/StartPopup(Clone)/Button");
 			Assert.True(Popup(game, "ToastPopup(Clone)"), string.Join("\n", game.Log));
-			Assert.Equal("http://127.0.0.1:" + server.Port + "/invite/" + User.Me.Uid, GUIUtility.systemCopyBuffer);
+			Assert.Equal("cyvavel://ui/" + User.Me.Uid, GUIUtility.systemCopyBuffer);
 
 			// the planet's rewards a star
 			game.Click("Lobby/BattleSelectArea/tier-1/InfoButton");
@@ -457,10 +457,13 @@ namespace Darbles.Tests
 			Game game = Game.ToRegistration(server, data);
 			game.Type("Registration/UserNameInput", "bob@example.com");
 			Assert.True(game.RunUntil(() => game.Text("Registration/WelcomeLabel") == "bob@example.com"));
-			string password;
+			game.Click("Registration/SendPasswordButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopupWithImage(Clone)/TitleLabel") == "Password sent"));
+			game.Click("PopupManager/DialogPopupWithImage(Clone)/Button1");
+			string mail;
 			lock (server.State)
-				password = server.State.FindByEmail("bob@example.com").Password;
-			game.Type("Registration/PasswordInput", password);
+				mail = server.State.Outbox.FindLast(m => m.Key == "bob@example.com").Value;
+			game.Type("Registration/PasswordInput", mail.Substring(mail.LastIndexOf(' ') + 1));
 			Assert.True(game.Reach("Lobby"), string.Join("\n", game.Log));
 			Assert.Equal("Bob", User.Me.Name);
 		}
@@ -489,11 +492,10 @@ namespace Darbles.Tests
 
 		static void InvitedFlow(Server server, string data)
 		{
-			Game game = Game.ToRegistration(server, data);
 			string bob;
 			lock (server.State)
 				bob = server.State.FindByName("Bob").Oid;
-			DataStore.Add("inviteUrl", "http://127.0.0.1:" + server.Port + "/invite/" + bob);
+			Game game = Game.ToRegistration(server, data, "cyvavel://ui/" + bob);
 			game.Type("Registration/UserNameInput", "Ann");
 			Assert.True(game.Reach("Lobby"));
 		}

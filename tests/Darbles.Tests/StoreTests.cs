@@ -150,16 +150,16 @@ namespace Darbles.Tests
 		}
 	
 		[Fact]
-		public void BuyACubePack_OnlyAPaidPurchaseIsCredited() { Run(nameof(BuyCubesFlow)); }
+		public void BuyACubeOrCyvavelPack_OnlyAPaidPurchaseIsCredited() { Run(nameof(BuyCubesFlow)); }
 
 		static void BuyCubesFlow(Server server, string data)
 		{
-			GoogleIAB.AllowPurchase("com.darbles.cubes.small", "$0.99", "USD");
+			GoogleIAB.AllowPurchase("com.darbles.cubes.small");
 			Game game = ToStore(server, data, "CubezButton");
 			const string SMALL = CUBES + "/CubeGrid/0000010 (10 Cubes)";
 			Assert.True(game.RunUntil(() => game.Text(SMALL + "/PurchaseButton/CostLabel") == "$0.99"));
-			Assert.Equal("Not available in this store", game.Text(CUBES + "/CubeGrid/0000060 (60 Cubes)/IAPUnavailable"));
-			Assert.Equal("Not available in this store", game.Text(CYVAVEL + "/CyvavelGrid/0001000 (1000 Cyvavel)/IAPUnavailable"));
+			Assert.Equal("$4.99", game.Text(CUBES + "/CubeGrid/0000060 (60 Cubes)/PurchaseButton/CostLabel"));
+			Assert.Null(Host.Player.Find(CUBES + "/CubeGrid/0000060 (60 Cubes)/IAPUnavailable"));
 
 			game.Click(SMALL + "/PurchaseButton");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/DialogPopup(Clone)/BodyLabel") == "10 cubes were added to your account."), string.Join("\n", game.Log));
@@ -174,10 +174,14 @@ namespace Darbles.Tests
 			lock (server.State)
 				Assert.Equal(20u, Account(server, "Bob").Cubes);
 
-			CubePurchaseWindow window = ((GameObject)UnityEngine.Object.Instantiate(Resources.Load("Prefabs/GUI/CubePurchaseWindow"))).GetComponent<CubePurchaseWindow>();
-			window.Initialize(null);
-			Assert.True(game.Shows("CubePurchaseWindow(Clone)/CubeGrid/0000010 (10 Cubes)/PurchaseButton"));
-			Assert.True(game.Shows("CubePurchaseWindow(Clone)/CubeGrid/0000060 (60 Cubes)/IAPUnavailable"));
+			// A cyvavel pack the phone's store does not get paid for.
+			Assert.True(game.RunUntil(() => Host.Player.Find("PopupManager/ToastPopup(Clone)") == null));
+			game.Click("Buy/Anchor/HeaderBar/CyvavelButton");
+			Assert.True(Shown(game, CYVAVEL));
+			game.Click(CYVAVEL + "/CyvavelGrid/0001000 (1000 Cyvavel)/PurchaseButton");
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ToastPopup(Clone)/TitleLabel") == "Purchase failed"));
+			lock (server.State)
+				Assert.Equal(GameServer.Account.START_CYVAVEL, Account(server, "Bob").Cyvavel);
 		}
 	
 		[Fact]

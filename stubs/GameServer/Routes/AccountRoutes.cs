@@ -51,9 +51,10 @@ namespace GameServer
 			server.Add("reg.addEmail", AddEmail);
 		}
 
+		/// <summary>The player's invite: the link that opens the game on the invite (DeepLinker's user invite).</summary>
 		static string InviteLink(Call call)
 		{
-			return "http://127.0.0.1:" + call.Server.Port + "/invite/" + call.Account.Oid;
+			return "cyvavel://ui/" + call.Account.Oid;
 		}
 
 		static Account Find(GameState state, Func<Account, string> key, string value)
@@ -156,12 +157,13 @@ namespace GameServer
 			return Reply.Ok(UserRoutes.UserReply(call.Account));
 		}
 
-		/// <summary>A new account that came by a player's invite link (the inviteUrl a registration carries) advances that player's invite quests.</summary>
+		/// <summary>A new account that came by a player's invite link (the inviteUrl a registration carries: the link that opened the
+		/// game, as DeepLinker trims it, "ui/&lt;oid&gt;") advances that player's invite quests.</summary>
 		public static void Invited(Call call)
 		{
-			string link = call.Str("inviteUrl") ?? string.Empty;
+			string[] link = (call.Str("inviteUrl") ?? string.Empty).Split('/');
 			Account inviter;
-			if (link.IndexOf("/invite/") < 0 || !call.State.Accounts.TryGetValue(link.Substring(link.IndexOf("/invite/") + 8), out inviter))
+			if (link.Length < 2 || link[0] != "ui" || !call.State.Accounts.TryGetValue(link[1], out inviter))
 				return;
 			foreach (JsonNode quest in CatalogList(call, "quests.json", "quests"))
 			{

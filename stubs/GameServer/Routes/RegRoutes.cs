@@ -102,13 +102,15 @@ namespace GameServer
 			return Reply.Ok(reply);
 		}
 
-		// {email} -> the account's password goes out by mail (State.Outbox).
+		// {email} -> the account's password goes out by mail (State.Outbox), which the console prints, where the user reads it.
 		static Reply EmailPassword(Call call)
 		{
 			Account account = call.State.FindByEmail(call.Str("email"));
 			if (account == null)
 				return Reply.Error(404, "userNotFound", "No account found for this email.");
-			call.State.Outbox.Add(new System.Collections.Generic.KeyValuePair<string, string>(account.Email, "Your Darbles password: " + account.Password));
+			string mail = "Your Darbles password: " + account.Password;
+			call.State.Outbox.Add(new System.Collections.Generic.KeyValuePair<string, string>(account.Email, mail));
+			Server.Log("EmailPassword() --> mail to " + account.Email + ": " + mail);
 			return Reply.Ok(new JsonObject { ["success"] = true });
 		}
 

@@ -1,4 +1,4 @@
-// Stand-in for Prime31's Google billing plugin (GoogleIAB, GoogleIABManager, GooglePurchase, GoogleSkuInfo, IAPProduct): answers unpaid; only a test's AllowPurchase offers a product and lets one purchase of it succeed.
+// Stand-in for Prime31's Google billing plugin (GoogleIAB, GoogleIABManager, GooglePurchase, GoogleSkuInfo, IAPProduct): billing is available and offers the store's packs at their prices, but answers every purchase unpaid (cancelled); only a test's AllowPurchase lets one purchase of a pack succeed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -73,13 +73,7 @@ public class GoogleIABManager
 	public static event Action<GooglePurchase> consumePurchaseSucceededEvent;
 	public static event Action<string> consumePurchaseFailedEvent;
 
-	internal static void BillingSupported(bool supported)
-	{
-		if (supported)
-			billingSupportedEvent?.Invoke();
-		else
-			billingNotSupportedEvent?.Invoke("Billing service unavailable on device.");
-	}
+	internal static void BillingSupported() { billingSupportedEvent?.Invoke(); }
 
 	internal static void QueryInventorySucceeded(List<GoogleSkuInfo> items) { queryInventorySucceededEvent?.Invoke(new List<GooglePurchase>(), items); }
 	internal static void PurchaseSucceeded(GooglePurchase purchase) { purchaseSucceededEvent?.Invoke(purchase); }
@@ -92,22 +86,27 @@ public class GoogleIAB
 {
 	const int BILLING_RESPONSE_RESULT_USER_CANCELED = 1;
 
-	static readonly Dictionary<string, GoogleSkuInfo> s_Catalog = new Dictionary<string, GoogleSkuInfo>();
+	// The packs the game's store listing offers (store.json's googleId), at their prices (its costUSD).
+	static readonly Dictionary<string, GoogleSkuInfo> s_Catalog = new[]
+	{
+		new GoogleSkuInfo("com.darbles.cubes.small", "$0.99", "USD"),
+		new GoogleSkuInfo("com.darbles.cubes.large", "$4.99", "USD"),
+		new GoogleSkuInfo("com.darbles.cyvavel.small", "$0.99", "USD"),
+		new GoogleSkuInfo("com.darbles.cyvavel.large", "$4.99", "USD")
+	}.ToDictionary(product => product.productId);
 	static readonly HashSet<string> s_Allowed = new HashSet<string>();
 	static readonly Dictionary<string, GooglePurchase> s_Owned = new Dictionary<string, GooglePurchase>();
 	static int s_Orders;
 
-	/// <summary>Only tests call this: offers the product in the store (billing becomes supported) and lets the next purchase of it succeed.</summary>
-	public static void AllowPurchase(string productId, string price, string currencyCode)
+	/// <summary>Only tests call this: lets the next purchase of the product succeed, as if paid.</summary>
+	public static void AllowPurchase(string productId)
 	{
-		s_Catalog[productId] = new GoogleSkuInfo(productId, price, currencyCode);
 		s_Allowed.Add(productId);
 	}
 
 	public static void init(string publicKey)
 	{
-		bool supported = s_Catalog.Count > 0;
-		PlayerLoop.RunOnMainThread(() => GoogleIABManager.BillingSupported(supported));
+		PlayerLoop.RunOnMainThread(() => GoogleIABManager.BillingSupported());
 	}
 
 	public static void setAutoVerifySignatures(bool shouldVerify)
