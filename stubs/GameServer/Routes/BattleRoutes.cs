@@ -88,7 +88,8 @@ namespace GameServer
 			JsonArray fields = tier["fieldIds"].AsArray();
 			JsonObject cost = tier["cost"] as JsonObject ?? new JsonObject();
 			bet = cost["minCyvavel"] == null ? 0 : account.Cyvavel;
-			account.Cyvavel -= bet + Math.Min(account.Cyvavel - bet, (uint)Catalog.Number(cost, "cyvavel", 0));
+			account.Cyvavel -= bet;
+			account.Cyvavel -= Math.Min(account.Cyvavel, (uint)Catalog.Number(cost, "cyvavel", 0));
 			account.Cubes -= Math.Min(account.Cubes, (uint)Catalog.Number(cost, "premium", 0));
 			return (string)fields[(int)(account.Stat("battleCount") % fields.Count)];
 		}

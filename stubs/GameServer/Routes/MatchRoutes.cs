@@ -255,8 +255,8 @@ namespace GameServer
 			Send(server, game.Players[game.Active], new JsonObject { ["event"] = "darturn.turnStart", ["gameId"] = game.Id, ["data"] = state.DeepClone() });
 		}
 
-		// {gameId, quit, state: {players: {oid: {score, knockouts}}}}: the first report settles the match, with its state. A player who quits loses;
-		// else three knockouts lose, or the lower score.
+		// {gameId, quit, state: {players: {oid: {score, knockouts}}}}: the first report settles the match, with its state. A player
+		// who quits loses; else three knockouts lose, or the lower score.
 		static JsonObject End(LiveConnection connection, JsonObject message)
 		{
 			return WithGame(connection, message, game =>
@@ -265,13 +265,12 @@ namespace GameServer
 					return null;
 				Account me = connection.Account, rival = game.Other(me);
 				game.State = message["state"] as JsonObject ?? game.State;
-				Func<Account, string, double> value = (player, field) => Value(game, player, field);
 				if (message["quit"] is JsonValue q && q.TryGetValue(out bool quit) && quit)
 					Settle(connection.Server, game, rival, "surrender", true);
-				else if (value(me, "knockouts") >= 3 || value(rival, "knockouts") >= 3)
-					Settle(connection.Server, game, value(me, "knockouts") >= 3 ? rival : me, "knockout", false);
+				else if (Value(game, me, "knockouts") >= 3 || Value(game, rival, "knockouts") >= 3)
+					Settle(connection.Server, game, Value(game, me, "knockouts") >= 3 ? rival : me, "knockout", false);
 				else
-					Settle(connection.Server, game, value(me, "score") >= value(rival, "score") ? me : rival, "darble", false);
+					Settle(connection.Server, game, Value(game, me, "score") >= Value(game, rival, "score") ? me : rival, "darble", false);
 				return null;
 			});
 		}
