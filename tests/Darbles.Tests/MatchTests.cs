@@ -228,7 +228,8 @@ namespace Darbles.Tests
 			uint livesBonus = Catalog.Number(match.State["players"][winner.Oid].AsObject(), "knockouts", 0) == 0 ? 100u : 0u;
 			Assert.Equal(new uint[] { 500 - 100 + 200 + livesBonus, 400, 20, 10 }, new[] { winner.Cyvavel - Prizes(winner), loser.Cyvavel - Prizes(loser), winner.Exp, loser.Exp });
 			Assert.Contains(ann.Oid, bob.Rivals);
-			Assert.Contains(bob.Oid, ann.Rivals);
+			Assert.Equal(new[] { 1L, 0L }, new[] { winner.Stat("rivalCount"), loser.Stat("rivalCount") });
+			Assert.Equal("gamePlayed", (string)m_Server.State.Groups[string.Join("|", new[] { ann.Oid, bob.Oid }.OrderBy(o => o, StringComparer.Ordinal))].Messages.Last()["msgType"]);
 		}
 
 		/// <summary>The cyvavel a player's skill shots brought (skillshots.json).</summary>

@@ -237,7 +237,7 @@ namespace GameServer
 			return new JsonObject { ["reward"] = reward, ["loserReward"] = loserReward };
 		}
 
-		static void Count(Account account, string stat, long by)
+		internal static void Count(Account account, string stat, long by)
 		{
 			account.Stats[stat] = account.Stat(stat) + by;
 		}

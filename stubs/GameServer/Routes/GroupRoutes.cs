@@ -126,25 +126,32 @@ namespace GameServer
 			return Reply.Ok(new JsonObject { ["group"] = GroupJson(call.Server, group) });
 		}
 
-		// {opponentId} -> {group}: the rival group of the user and the opponent, made on first asking; each becomes the other's rival.
+		// {opponentId} -> {group}: the rival group of the user and the opponent.
 		static Reply GetRival(Call call)
 		{
 			Account rival;
 			string opponentId = call.Str("opponentId") ?? string.Empty;
 			if (opponentId == call.Account.Oid || !call.State.Accounts.TryGetValue(opponentId, out rival))
 				return Reply.Error(404, "userNotFound", "No such opponent: " + opponentId);
-			string id = string.CompareOrdinal(call.Account.Oid, rival.Oid) < 0 ? call.Account.Oid + "|" + rival.Oid : rival.Oid + "|" + call.Account.Oid;
+			return Reply.Ok(new JsonObject { ["group"] = GroupJson(call.Server, RivalGroup(call.State, call.Account, rival)) });
+		}
+
+		/// <summary>The rival group of two users (asked for, or their match played), made on first asking and joined again by
+		/// one who left it; each becomes the other's rival.</summary>
+		internal static Group RivalGroup(GameState state, Account user, Account rival)
+		{
+			string id = string.CompareOrdinal(user.Oid, rival.Oid) < 0 ? user.Oid + "|" + rival.Oid : rival.Oid + "|" + user.Oid;
 			Group group;
-			if (!call.State.Groups.TryGetValue(id, out group))
-			{
-				group = NewGroup(call.State, id, call.Account.Name + " vs " + rival.Name, true, call.Account);
-				Join(group, rival);
-			}
-			if (!call.Account.Rivals.Contains(rival.Oid))
-				call.Account.Rivals.Add(rival.Oid);
-			if (!rival.Rivals.Contains(call.Account.Oid))
-				rival.Rivals.Add(call.Account.Oid);
-			return Reply.Ok(new JsonObject { ["group"] = GroupJson(call.Server, group) });
+			if (!state.Groups.TryGetValue(id, out group))
+				group = NewGroup(state, id, user.Name + " vs " + rival.Name, true, user);
+			foreach (Account member in new[] { user, rival })
+				if (group.Member(member.Oid) == null)
+					Join(group, member);
+			if (!user.Rivals.Contains(rival.Oid))
+				user.Rivals.Add(rival.Oid);
+			if (!rival.Rivals.Contains(user.Oid))
+				rival.Rivals.Add(user.Oid);
+			return group;
 		}
 
 		// {groupId, name} -> {group}

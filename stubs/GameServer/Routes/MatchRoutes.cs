@@ -282,21 +282,19 @@ namespace GameServer
 		}
 
 		/// <summary>Settles the match once for both players (BattleRoutes.Settle; a player who quit or left gets a loser's nothing),
-		/// makes them rivals, puts the result in their rival group's chat and in that of the group whose challenge it answers, and
-		/// tells both (darturn.end).</summary>
+		/// makes them rivals (the winner's rivalCount: the rivals it has beaten), puts the result in their rival group's chat and
+		/// in that of the group whose challenge it answers, and tells both (darturn.end).</summary>
 		static void Settle(Server server, LiveGame game, Account winner, string reason, bool quit)
 		{
 			GameState state = server.State;
 			game.Ended = true;
 			Account loser = game.Other(winner);
+			Group rivalGroup = GroupRoutes.RivalGroup(state, winner, loser);
+			if (rivalGroup.Member(winner.Oid).Wins == 0)
+				BattleRoutes.Count(winner, "rivalCount", 1);
 			JsonObject reward = BattleRoutes.Settle(server.Catalog, winner, game.Tier, true, reason == "knockout", quit, Value(game, winner, "knockouts"), game.Bets[winner.Oid]);
 			JsonObject loserReward = BattleRoutes.Settle(server.Catalog, loser, game.Tier, false, reason == "knockout", quit, Value(game, loser, "knockouts"), game.Bets[loser.Oid]);
-			if (!winner.Rivals.Contains(loser.Oid))
-				winner.Rivals.Add(loser.Oid);
-			if (!loser.Rivals.Contains(winner.Oid))
-				loser.Rivals.Add(winner.Oid);
-			string rivalGroup = string.Join("|", game.Players.Select(p => p.Oid).OrderBy(o => o, StringComparer.Ordinal));
-			foreach (string groupId in new[] { rivalGroup, game.GroupId }.Distinct())
+			foreach (string groupId in new[] { rivalGroup.Oid, game.GroupId }.Distinct())
 			{
 				Group group;
 				if (groupId == null || !state.Groups.TryGetValue(groupId, out group))
