@@ -330,6 +330,38 @@ namespace Darbles.Tests
 		}
 
 		[Fact]
+		public void Stealing_AKnockoutLossOnAStealingPlanetLosesTheLeadShooter() { Run(nameof(StealFlow)); }
+
+		static void StealFlow(Server server, string data)
+		{
+			Game game = ToPlanets(server, data, bob =>
+			{
+				bob.PlanetStars["tier-1"] = 2;
+				bob.LeadInstanceId = bob.AddShooter("shoot-tank").Id;
+				bob.Cyvavel = 5000;
+			});
+			game.Click("Lobby/BattleSelectArea/tier-2/PlayButton");
+			game.Click("PopupManager/ShooterCapturePopup(Clone)/ConfirmButton");
+			game.Click("PopupManager/AllInWarningPopup(Clone)/ConfirmButton");
+			for (int shot = 0; shot < 10 && Application.loadedLevelName != "EndGame"; shot++)
+			{
+				Assert.True(game.RunUntil(() => Application.loadedLevelName == "EndGame" || MyTurn, 3000), string.Join("\n", game.Log));
+				if (MyTurn)
+				{
+					Host.Player.Command("drag 360 600 104 600 10");
+					game.RunUntil(() => !MyTurn, 5);
+				}
+			}
+			Assert.True(game.Reach("EndGame"));
+			Assert.Contains(game.Log, l => l.Contains("reason = knockoutLose"));
+			Assert.True(game.RunUntil(() => game.Text("EndGame/LostStatusLabel") == "Shooter lost!"), string.Join("\n", Host.Player.Screen()));
+			Assert.DoesNotContain(Account(server, "Bob").Shooters, s => s.ShooterId == "shoot-tank");
+			game.Click("EndGame/LoseContainer/SelectButton");
+			Assert.True(game.Reach("Lobby"));
+			Assert.Empty(game.Exceptions);
+		}
+
+		[Fact]
 		public void TheTutorial_StartingPodInGacha_ThenTheTipsAndOpticoBattleToEndGame() { Run(nameof(TutorialFlow)); }
 
 		static void TutorialFlow(Server server, string data)

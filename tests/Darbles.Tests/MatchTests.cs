@@ -193,14 +193,14 @@ namespace Darbles.Tests
 		// ---- 3. the end ----
 
 		/// <summary>Shoots at full strength up the field on each of the player's turns until the match ends on the EndGame screen.</summary>
-		static void PlayToTheEnd(Game game)
+		static void PlayToTheEnd(Game game, string drag = "drag 360 600 360 344 10")
 		{
 			for (int shot = 0; shot < 30 && Application.loadedLevelName != "EndGame"; shot++)
 			{
 				Assert.True(game.RunUntil(() => Application.loadedLevelName == "EndGame" || MyTurn, 4000), State + string.Join("\n", game.Exceptions));
 				if (MyTurn)
 				{
-					Host.Player.Command("drag 360 600 360 344 10");
+					Host.Player.Command(drag);
 					Assert.True(game.RunUntil(() => !MyTurn, 5));
 				}
 			}
@@ -251,6 +251,52 @@ namespace Darbles.Tests
 			Game game = ToMatch(server, data, "Bob", false);
 			PlayToTheEnd(game);
 			AssertEndGame(server, game, "Bob");
+		}
+
+		[Fact]
+		public void End_OnAStealingPlanetTheKnockoutWinnerTakesTheLosersLeadShooter()
+		{
+			RunPaired(nameof(StealAnn), nameof(StealBob));
+			Account ann = Account(m_Server, "Ann"), bob = Account(m_Server, "Bob");
+			Assert.Equal("knockout", (string)Match(m_Server).Result["winner"]["reason"]);
+			Assert.Equal(new[] { 0, 2 }, new[] { ann, bob }.Select(p => p.Shooters.Count(s => s.ShooterId == "shoot-tank")));
+		}
+
+		/// <summary>A player with a 2-star lead (a Tank) and Rookie Rock's stars who goes to Iron Moon, where a knockout takes the shooter.</summary>
+		static Game ToIronMoon(Server server, string data, string name, bool first)
+		{
+			Account account;
+			lock (server.State)
+			{
+				account = server.State.CreateAccount(name, null, null, server.Catalog);
+				account.TutorialStep = TutorialStep.COMPLETED;
+				account.QueuedStarRewards.Clear();
+				account.PlanetStars["tier-1"] = 2;
+				account.LeadInstanceId = account.AddShooter("shoot-tank").Id;
+				account.Cyvavel = 5000;
+			}
+			Game game = Game.LogIn(server, Path.Combine(data, name), account);
+			if (!first)
+				Assert.True(game.RunUntil(() => { lock (server.State) return server.State.Waiting.Count == 1; }));
+			game.Click("Lobby/BattleSelectArea/tier-2/PlayButton");
+			game.Click("PopupManager/ShooterCapturePopup(Clone)/ConfirmButton");
+			game.Click("PopupManager/AllInWarningPopup(Clone)/ConfirmButton");
+			Assert.True(game.Reach("PlayField"));
+			return game;
+		}
+
+		static void StealAnn(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToIronMoon(server, data, "Ann", true);
+			PlayToTheEnd(game, "drag 360 600 104 600 10");
+			Assert.True(game.RunUntil(() => game.Text("EndGame/LostStatusLabel") == "Shooter lost!"));
+		}
+
+		static void StealBob(Server server, string data, ConcurrentDictionary<string, string> shared)
+		{
+			Game game = ToIronMoon(server, data, "Bob", false);
+			PlayToTheEnd(game, "drag 360 600 360 560 10");
+			Assert.True(game.RunUntil(() => Host.Player.Find("EndGame/ShooterWonLabel") != null));
 		}
 
 		[Fact]

@@ -180,8 +180,8 @@ namespace GameServer
 			bool knockoutWin = !surrendered && (playerKnockouts >= 3 || botKnockouts >= 3);
 			bool won = !surrendered && (knockoutWin ? botKnockouts >= 3 : Catalog.Number(player, "score", 0) > Catalog.Number(bot, "score", 0));
 
-			JsonObject prizes = Settle(call.Catalog, account, game.Tier, won, knockoutWin, surrendered, playerKnockouts, game.Bet);
 			JsonObject botData = Bot(call.Catalog, game.BotId);
+			JsonObject prizes = Settle(call.Catalog, account, game.Tier, won, knockoutWin, surrendered, playerKnockouts, game.Bet, botData == null ? null : Call.Str(botData, "shooter"));
 			if (botData != null && Catalog.Number(botData, "cooldown", 0) > 0)
 				account.BotTimes[game.BotId] = GameState.Now + (long)Catalog.Number(botData, "cooldown", 0) * 1000;
 
@@ -198,8 +198,9 @@ namespace GameServer
 
 		/// <summary>A battle's result for one of its players: the winner's reward (double its bet on an all-in planet, and the
 		/// lives bonus when none of its lives was lost) or the loser's (no prize, half the exp, none to one who surrendered), the
-		/// level's cubes, the counters, and on a stealing planet the repair time of a loser's shooter. Answers {reward, loserReward}.</summary>
-		internal static JsonObject Settle(Catalog catalog, Account account, string tierId, bool won, bool knockoutWin, bool surrendered, double knockouts, uint bet)
+		/// level's cubes, the counters, and on a stealing planet the shooters a knockout takes (the rival's lead, unless premium, is
+		/// the winner's; the loser's lead is lost) or the repair time of a loser's shooter. Answers {reward, loserReward}.</summary>
+		internal static JsonObject Settle(Catalog catalog, Account account, string tierId, bool won, bool knockoutWin, bool surrendered, double knockouts, uint bet, string rivalShooter)
 		{
 			JsonObject tier = Tier(catalog, tierId);
 			JsonObject reward = (tier["reward"] as JsonObject ?? new JsonObject()).DeepClone().AsObject();
@@ -209,6 +210,7 @@ namespace GameServer
 			foreach (KeyValuePair<string, JsonNode> prize in reward)
 				loserReward[prize.Key] = prize.Key == "exp" && !surrendered ? Math.Floor(Catalog.Number(reward, "exp", 0) / 2) : 0;
 			JsonObject mine = won ? reward : loserReward;
+			bool stealing = tier["stealing"] is JsonValue steal && steal.GetValue<bool>();
 			uint level = account.Level;
 			account.Cyvavel += (uint)Catalog.Number(mine, "cyvavel", 0) + (won && knockouts == 0 ? (uint)Catalog.Number(SkillShotPrizes(catalog), "lives_bonus", 0) : 0);
 			account.Cubes += (uint)Catalog.Number(mine, "premium", 0);
@@ -224,6 +226,8 @@ namespace GameServer
 				Count(account, "battleWinStreak", 1);
 				if (knockoutWin)
 					Count(account, "knockoutWins", 1);
+				if (stealing && knockoutWin && Stealable(catalog.Shooter(rivalShooter ?? string.Empty)))
+					account.AddShooter(rivalShooter);
 				CheckStar(account, tier, tierId);
 			}
 			else
@@ -231,10 +235,21 @@ namespace GameServer
 				account.Stats["battleWinStreak"] = 0;
 				ShooterInstance lead = account.Lead;
 				JsonObject shooter = lead == null ? null : catalog.Shooter(lead.ShooterId);
-				if (tier["stealing"] is JsonValue steal && steal.GetValue<bool>() && shooter != null && !(shooter["premium"] is JsonValue p && p.GetValue<bool>()))
+				if (stealing && Stealable(shooter) && knockoutWin)
+				{
+					account.Shooters.Remove(lead);
+					account.LeadInstanceId = null;
+				}
+				else if (stealing && Stealable(shooter))
 					lead.ReadyAt = GameState.Now + RepairMinutes(catalog, (int)Catalog.Number(shooter, "stars", 0)) * 60000L;
 			}
 			return new JsonObject { ["reward"] = reward, ["loserReward"] = loserReward };
+		}
+
+		/// <summary>A shooter that a stealing planet takes: any but a premium one.</summary>
+		static bool Stealable(JsonObject shooter)
+		{
+			return shooter != null && !(shooter["premium"] is JsonValue p && p.GetValue<bool>());
 		}
 
 		internal static void Count(Account account, string stat, long by)

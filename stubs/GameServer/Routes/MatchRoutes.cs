@@ -292,8 +292,10 @@ namespace GameServer
 			Group rivalGroup = GroupRoutes.RivalGroup(state, winner, loser);
 			if (rivalGroup.Member(winner.Oid).Wins == 0)
 				BattleRoutes.Count(winner, "rivalCount", 1);
-			JsonObject reward = BattleRoutes.Settle(server.Catalog, winner, game.Tier, true, reason == "knockout", quit, Value(game, winner, "knockouts"), game.Bets[winner.Oid]);
-			JsonObject loserReward = BattleRoutes.Settle(server.Catalog, loser, game.Tier, false, reason == "knockout", quit, Value(game, loser, "knockouts"), game.Bets[loser.Oid]);
+			// the winner's game shows a win by knockouts also when the rival who quit had lost two lives (MultiEndGameState)
+			bool knockoutWin = reason == "knockout" || quit && Value(game, loser, "knockouts") >= 2;
+			JsonObject reward = BattleRoutes.Settle(server.Catalog, winner, game.Tier, true, knockoutWin, quit, Value(game, winner, "knockouts"), game.Bets[winner.Oid], loser.Lead == null ? null : loser.Lead.ShooterId);
+			JsonObject loserReward = BattleRoutes.Settle(server.Catalog, loser, game.Tier, false, reason == "knockout", quit, Value(game, loser, "knockouts"), game.Bets[loser.Oid], null);
 			foreach (string groupId in new[] { rivalGroup.Oid, game.GroupId }.Distinct())
 			{
 				Group group;
