@@ -364,7 +364,13 @@ namespace UnityEngine
 			}
 			Type type = v.GetType();
 			if (type.IsValueType)
+			{
+				// a struct's own copy (the box v), its references to objects pointing into the copy
+				foreach (FieldInfo f in type.GetFields(Fields))
+					if (typeof(Object).IsAssignableFrom(f.FieldType))
+						f.SetValue(v, CopyValue(f.GetValue(v), map));
 				return v;
+			}
 			if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
 			{
 				var list = (IList)Activator.CreateInstance(type);

@@ -465,6 +465,7 @@ namespace Darbles.Tests
 			game.Click("Lobby/DebugMenu/LogButton");
 			User.GetPlayerInfo();
 			Assert.True(game.RunUntil(() => game.Text("LogManager/TextList").Contains("cmd = user.get,")));
+			Assert.True(uint.Parse(game.Text("LogManager/LogToggle/Count")) > 0);
 
 			game.Type("LogManager/FilterInput", "cmd = user.get,");
 			Assert.All(game.Text("LogManager/TextList").Split('\n'), line => Assert.Contains("cmd = user.get,", line));
