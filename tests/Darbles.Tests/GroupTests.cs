@@ -87,7 +87,7 @@ namespace Darbles.Tests
 
 			game.Click("GroupManager/NewFriendButton");
 			Assert.True(game.RunUntil(() => game.Shows("PopupManager/FriendQuestPopup(Clone)")));
-			Assert.Equal(bob.Name + " invites you to play Darbles.", User.Me.ShareMessage);
+			Assert.Equal(bob.Name + " invites you to play Darbles: cyvavel://ui/" + bob.Oid, User.Me.ShareMessage);
 
 			Assert.True(lobbyExceptions == game.Exceptions.Count(), string.Join("\n====\n", game.Exceptions));
 
@@ -98,23 +98,19 @@ namespace Darbles.Tests
 		// ---- 2. group chat ----
 
 		[Fact]
-		public void GroupChat_HistoryAndMessagesPassBetweenMembers_EmptyIsNotSent_DroppedSocketDisconnects() { RunTwo(nameof(ChatAnn), nameof(ChatBob)); }
+		public void GroupChat_TheInviteLinkJoins_HistoryAndMessagesPassBetweenMembers_EmptyIsNotSent_DroppedSocketDisconnects() { RunTwo(nameof(ChatAnn), nameof(ChatBob)); }
 
 		static void ChatAnn(Server server, string data)
 		{
 			Game game = ToGroups(server, data, "Ann");
 			game.Click("GroupManager/NewGroupButton");
 			Assert.True(game.Reach("GroupChat"));
-			Assert.True(game.RunUntil(() => Account(server, "Bob") != null && GroupOf(server, "Ann") != null));
-
-			// Bob is a member as the server keeps it, and a game of theirs was played in the group.
+			// Bob joins by the group's invite link, and a game of theirs was played in the group.
+			Assert.True(game.RunUntil(() => GroupOf(server, "Bob") != null));
 			Account ann = Account(server, "Ann"), bob = Account(server, "Bob");
 			lock (server.State)
 			{
-				Group group = GroupOf(server, "Ann");
-				group.Members.Add(new GroupMember { UserId = bob.Oid });
-				bob.Groups.Add(group.Oid);
-				GroupRoutes.Post(server.State, group, new JsonObject
+				GroupRoutes.Post(server.State, GroupOf(server, "Ann"), new JsonObject
 				{
 					["msgType"] = "gamePlayed",
 					["data"] = new JsonObject { ["results"] = new JsonArray(new JsonObject { ["playerId"] = ann.Oid, ["score"] = 3 }, new JsonObject { ["playerId"] = bob.Oid, ["score"] = 1, ["knockouts"] = 3 }) }
@@ -128,18 +124,18 @@ namespace Darbles.Tests
 
 			game.Click("GroupChat/InviteButton");
 			Assert.True(game.RunUntil(() => game.Shows("PopupManager/FriendQuestPopup(Clone)")));
-			Assert.Equal("Ann invites you to the group Ann's Group on Darbles.", GroupChat.Instance.Group.ShareMessage);
+			Assert.Equal("Ann invites you to the group Ann's Group on Darbles: cyvavel://gi/" + GroupOf(server, "Ann").Oid, GroupChat.Instance.Group.ShareMessage);
 		}
 
 		static void ChatBob(Server server, string data)
 		{
 			Game game = ToGroups(server, data, "Bob");
-			Assert.True(game.RunUntil(() => GroupOf(server, "Bob") != null));
-			ReloadGroups(game);
-			Assert.True(game.RunUntil(() => All<GroupEntry>().Length == 1));
-			game.Click(PathOf(All<GroupEntry>().Single()) + "/PlayButton");
+			Assert.True(game.RunUntil(() => GroupOf(server, "Ann") != null));
+			Host.Player.Command("link cyvavel://gi/" + GroupOf(server, "Ann").Oid);
+			Assert.True(game.RunUntil(() => Host.Player.Find("PopupManager/ConfirmPopup(Clone)") != null), string.Join("\n", game.Log));
+			game.Click("PopupManager/ConfirmPopup(Clone)/Button1");
 			Assert.True(game.Reach("GroupChat"));
-			Assert.True(game.RunUntil(() => Bubbles().SequenceEqual(new[] { "S:Ann created the group.", "G:Ann defeated Bob!" })), string.Join("\n", game.Log));
+			Assert.True(game.RunUntil(() => Bubbles().SequenceEqual(new[] { "S:Ann created the group.", "S:Bob joined the group.", "G:Ann defeated Bob!" })), string.Join("|", Bubbles()));
 			Assert.Equal(new[] { "Ann", "Bob" }, All<GroupMemberEntry>().Select(m => m.NameLabel.text).OrderBy(n => n));
 
 			game.Type("GroupChat/ChatInput", "Hello Ann");
@@ -165,7 +161,7 @@ namespace Darbles.Tests
 			Assert.True(toast);
 			Assert.Equal(3, game.Log.Count(l => l.Contains("Group Chat: Socket Error \"NoToken\". Reconnecting...")));
 			game.Click("PopupManager/ErrorPopup(Clone)");
-			Assert.True(game.Reach("GroupManager"));
+			Assert.True(game.Reach("Lobby"));
 		}
 
 		// ---- 3. rival chat ----

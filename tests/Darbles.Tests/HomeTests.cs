@@ -522,14 +522,15 @@ namespace Darbles.Tests
 			game.Click("Lobby/QuestsPanel/Quest1");
 			Assert.True(PopupUp(game, "FriendQuestPopup(Clone)"));
 			Assert.Equal("Copy link", game.Text(POPUP + "/Page4Widget/Page4ShareGrid/0/NameLabel"));
+			Assert.Equal("+250", game.Text(POPUP + "/Page4RewardAmount"));
 			game.Click(POPUP + "/Page4Widget/Page4ShareGrid/0/Button");
-			Assert.True(game.RunUntil(() => GUIUtility.systemCopyBuffer == "Bob invites you to play Darbles."));
+			Assert.True(game.RunUntil(() => GUIUtility.systemCopyBuffer == "Bob invites you to play Darbles: cyvavel://ui/" + Me(server).Oid));
 			Assert.True(game.RunUntil(() => Host.Player.Find(POPUP) == null && Host.Player.Find("PopupManager/ToastPopup(Clone)") == null));
 
 			game.Click("Lobby/QuestsPanel/Quest1");
 			Assert.True(PopupUp(game, "FriendQuestPopup(Clone)"));
 			game.Click(POPUP + "/Page4Widget/Page4ShareGrid/1/Button");
-			Assert.True(game.RunUntil(() => game.Log.Exists(l => l.Contains("Opening URL \"sms:&body=Bob%20invites%20you%20to%20play%20Darbles.\""))));
+			Assert.True(game.RunUntil(() => game.Log.Exists(l => l.Contains("Opening URL \"sms:&body=Bob%20invites%20you%20to%20play%20Darbles%3A%20cyvavel%3A%2F%2Fui%2F" + Me(server).Oid + "\""))));
 			Assert.True(game.RunUntil(() => Host.Player.Find(POPUP) == null));
 
 			game.Click("Lobby/QuestsPanel/Quest1");

@@ -295,7 +295,7 @@ namespace Darbles.Tests
 		static void StealBob(Server server, string data, ConcurrentDictionary<string, string> shared)
 		{
 			Game game = ToIronMoon(server, data, "Bob", false);
-			PlayToTheEnd(game, "drag 360 600 360 560 10");
+			PlayToTheEnd(game, "drag 360 600 360 472 10");
 			Assert.True(game.RunUntil(() => Host.Player.Find("EndGame/ShooterWonLabel") != null));
 		}
 

@@ -14,7 +14,7 @@ namespace GameServer
 			server.Add("user.inviteLink", call => Reply.Ok(new JsonObject { ["landingLink"] = InviteLink(call), ["challengeLink"] = InviteLink(call) }));
 			server.Add("user.inviteMessage", call => Reply.Ok(new JsonObject
 			{
-				["message"] = call.Account.Name + " invites you to play Darbles.",
+				["message"] = call.Account.Name + " invites you to play Darbles: " + InviteLink(call),
 				["link"] = InviteLink(call)
 			}));
 			server.Add("user.setName", SetName);

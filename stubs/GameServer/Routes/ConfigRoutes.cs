@@ -36,6 +36,14 @@ namespace GameServer
 				settings["ratingPromptLevels"].AsArray().Add(level);
 			settings["recoveryPopupLevel"] = call.State.RecoveryPopupLevel;
 			settings["androidStore"] = call.State.AndroidStore;
+			// what the invite popups promise: the cyvavel that a friend who registers by the player's link brings (its invite quest)
+			JsonObject invite = call.Catalog.List("quests.json", "quests").Find(q => (Call.Str(q, "itemId") ?? string.Empty).StartsWith("quest-invite")
+				&& q["starReward"] is JsonObject reward && Call.Str(reward, "rewardType") == "Cyvavel");
+			if (invite != null)
+			{
+				settings["enableRecruitFriendBonus"] = 1;
+				settings["recruitFriendBonus"] = Catalog.Number(invite["starReward"].AsObject(), "quantity", 0);
+			}
 			if (call.State.StartPopup != null)
 				settings["startPopup"] = call.State.StartPopup.DeepClone();
 			return Reply.Ok(new JsonObject { ["settings"] = settings });

@@ -68,9 +68,10 @@ namespace GameServer
 			}));
 			server.Add("group.getMessage", call => WithGroup(call, group => Reply.Ok(new JsonObject
 			{
-				["message"] = call.Account.Name + " invites you to the group " + group.Name + " on Darbles.",
-				["link"] = "http://127.0.0.1:" + call.Server.Port + "/group/" + group.Oid
+				["message"] = call.Account.Name + " invites you to the group " + group.Name + " on Darbles: cyvavel://gi/" + group.Oid,
+				["link"] = "cyvavel://gi/" + group.Oid
 			})));
+			server.Add("group.addMe", AddMe);
 			server.Add("users.get", UsersGet);
 			server.Add("user.rivals", call => Reply.Ok(new JsonObject { ["users"] = Users(call.State, call.Account.Rivals) }));
 
@@ -191,6 +192,22 @@ namespace GameServer
 					ToListeners(call.State, group, new JsonObject { ["event"] = "group.memberUpdate", ["groupId"] = group.Oid, ["members"] = added }, null);
 				return Reply.Ok(new JsonObject { ["group"] = GroupJson(call.Server, group) });
 			});
+		}
+
+		// {groupId} -> {group}: the user joins the group its invite link names (cyvavel://gi/<groupId>); the open chats hear of it.
+		static Reply AddMe(Call call)
+		{
+			Group group;
+			string id = call.Str("groupId") ?? string.Empty;
+			if (!call.State.Groups.TryGetValue(id, out group) || group.Rival)
+				return Reply.Error(404, "groupNotFound", "No such group: " + id);
+			if (group.Member(call.Account.Oid) == null)
+			{
+				Join(group, call.Account);
+				Post(call.State, group, System(call.Account.Name + " joined the group."), null);
+				ToListeners(call.State, group, new JsonObject { ["event"] = "group.memberUpdate", ["groupId"] = group.Oid, ["members"] = new JsonArray(MemberJson(call.Server, group.Member(call.Account.Oid))) }, null);
+			}
+			return Reply.Ok(new JsonObject { ["group"] = GroupJson(call.Server, group) });
 		}
 
 		// {groupId} -> {}: the user leaves; a group left empty is gone.

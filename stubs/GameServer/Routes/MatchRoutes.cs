@@ -229,11 +229,13 @@ namespace GameServer
 		// ---- the match ----
 
 		// {gameId}: once both players are ready the first one's turn starts (darturn.turnStart) and the other waits (darturn.start);
-		// the first one ready hears that its rival is not yet (darturn.waiting).
+		// the first one ready hears that its rival is not yet (darturn.waiting); one ready for a match already ended hears its end.
 		static JsonObject Ready(LiveConnection connection, JsonObject message)
 		{
 			return WithGame(connection, message, game =>
 			{
+				if (game.Ended)
+					return new JsonObject { ["event"] = "darturn.end", ["gameId"] = game.Id, ["data"] = game.Result.DeepClone() };
 				game.Ready.Add(connection.Account.Oid);
 				if (game.Ready.Count < game.Players.Count)
 					return new JsonObject { ["event"] = "darturn.waiting", ["gameId"] = game.Id };
