@@ -534,7 +534,7 @@ namespace Darbles.Tests
 				ann = server.State.CreateAccount("Ann", null, null, server.Catalog);
 			Game game = ToPlanets(server, data, "Bob");
 			Host.Player.Command("link cyvavel://ui/" + ann.Oid);
-			Assert.True(game.RunUntil(() => game.Text("PopupManager/ConfirmPopup(Clone)/TitleLabel") == "You are now rivals! Go to your chat?", 500), string.Join("\n", Host.Player.Screen()));
+			Assert.True(game.RunUntil(() => game.Text("PopupManager/ConfirmPopup(Clone)/TitleLabel") == "You joined the group! Go to its chat?", 500), string.Join("\n", Host.Player.Screen()));
 			Account bob = Account(server, "Bob");
 			lock (server.State)
 				Assert.Contains(ann.Oid, bob.Rivals);
@@ -561,7 +561,7 @@ namespace Darbles.Tests
 			Assert.True(game.RunUntil(() => { lock (server.State) return bob.Rivals.Contains(ann.Oid); }, 500));
 			game.Click("PopupManager/DialogPopup(Clone)/Button1");
 			game.RunUntil(() => false, 50);
-			Assert.DoesNotContain(Host.Player.Screen(), line => line.Contains("You are now rivals"));
+			Assert.DoesNotContain(Host.Player.Screen(), line => line.Contains("You joined the group"));
 		}
 	}
 }
