@@ -29,14 +29,14 @@ namespace Darbles.Tests
 		static bool MyTurn { get { return GameManager.Instance?.GetLocalPlayer()?.GetComponent<ShooterInputLocal>()?.InputActive == true; } }
 
 		/// <summary>Shoots at full strength up the field (a drag down from the middle) each turn until the battle ends on the EndGame screen.</summary>
-		static void PlayToTheEnd(Game game)
+		static void PlayToTheEnd(Game game, string drag = "drag 360 600 360 344 10")
 		{
 			for (int shot = 0; shot < 12 && Application.loadedLevelName != "EndGame"; shot++)
 			{
 				Assert.True(game.RunUntil(() => Application.loadedLevelName == "EndGame" || MyTurn, 2500), string.Join("\n", game.Log));
 				if (MyTurn)
 				{
-					Host.Player.Command("drag 360 600 360 344 10");
+					Host.Player.Command(drag);
 					Assert.True(game.RunUntil(() => !MyTurn, 5));
 				}
 			}
@@ -343,16 +343,7 @@ namespace Darbles.Tests
 			game.Click("Lobby/BattleSelectArea/tier-2/PlayButton");
 			game.Click("PopupManager/ShooterCapturePopup(Clone)/ConfirmButton");
 			game.Click("PopupManager/AllInWarningPopup(Clone)/ConfirmButton");
-			for (int shot = 0; shot < 10 && Application.loadedLevelName != "EndGame"; shot++)
-			{
-				Assert.True(game.RunUntil(() => Application.loadedLevelName == "EndGame" || MyTurn, 3000), string.Join("\n", game.Log));
-				if (MyTurn)
-				{
-					Host.Player.Command("drag 360 600 104 600 10");
-					game.RunUntil(() => !MyTurn, 5);
-				}
-			}
-			Assert.True(game.Reach("EndGame"));
+			PlayToTheEnd(game, "drag 360 600 104 600 10");
 			Assert.Contains(game.Log, l => l.Contains("reason = knockoutLose"));
 			Assert.True(game.RunUntil(() => game.Text("EndGame/LostStatusLabel") == "Shooter lost!"), string.Join("\n", Host.Player.Screen()));
 			Assert.DoesNotContain(Account(server, "Bob").Shooters, s => s.ShooterId == "shoot-tank");
