@@ -297,6 +297,9 @@ namespace Darbles.Tests
 			Game game = ToIronMoon(server, data, "Bob", false);
 			PlayToTheEnd(game, "drag 360 600 360 472 10");
 			Assert.True(game.RunUntil(() => Host.Player.Find("EndGame/ShooterWonLabel") != null));
+			uint paid = Account(server, "Bob").Cyvavel;
+			Assert.InRange(paid, 2 * 5000u, 2 * 5000u + 100);
+			Assert.True(game.RunUntil(() => game.Text("EndGame/PrizeContainer/TotalLine/Reward") == paid.ToString()), game.Text("EndGame/PrizeContainer/TotalLine/Reward"));
 		}
 
 		[Fact]

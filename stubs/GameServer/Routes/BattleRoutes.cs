@@ -205,7 +205,7 @@ namespace GameServer
 			JsonObject tier = Tier(catalog, tierId);
 			JsonObject reward = (tier["reward"] as JsonObject ?? new JsonObject()).DeepClone().AsObject();
 			if (bet > 0)
-				reward["cyvavel"] = 2 * bet;
+				reward["cyvavel"] = 2.0 * bet;
 			JsonObject loserReward = new JsonObject();
 			foreach (KeyValuePair<string, JsonNode> prize in reward)
 				loserReward[prize.Key] = prize.Key == "exp" && !surrendered ? Math.Floor(Catalog.Number(reward, "exp", 0) / 2) : 0;
