@@ -2,7 +2,7 @@
 // goes to DeepLinker at launch), runs the player loop,
 // prints the log, and takes the user's input from standard input, one command a line: frames N, click <path>,
 // rclick <path>, type <path> <text>, key <KeyCode>, drag <x1> <y1> <x2> <y2> [frames], drag <path> <x> <y>, pick <path>, link <url>,
-// screen, quit.
+// screen (what is shown: faded-out labels are left out), quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -99,15 +99,18 @@ namespace Host
 			return null;
 		}
 
+		static bool FadedOut(Transform t) { return t != null && (t.GetComponents<UIRect>().Any(r => r.alpha <= 0f) || FadedOut(t.parent)); }
+
 		static string PathOf(Transform t) { return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name; }
 
-		/// <summary>What the screen shows: the path and text of every active UILabel and UIInput, and the open file browser.</summary>
+		/// <summary>What the screen shows: the path and text of every active UILabel and UIInput that no alpha of its own or of a
+		/// widget or panel above it fades out (NGUI's final alpha), and the open file browser.</summary>
 		public static IEnumerable<string> Screen()
 		{
 			StandaloneEditor.FileBrowserComponent browser = OpenBrowser();
 			if (browser != null)
 				yield return "FileBrowser \"" + browser.Browser.heading + "\" [" + browser.Browser.CurrentDirectory.FullName + "]";
-			foreach (GameObject go in PlayerLoop.LiveObjects().Where(o => o.activeInHierarchy))
+			foreach (GameObject go in PlayerLoop.LiveObjects().Where(o => o.activeInHierarchy && !FadedOut(o.transform)))
 			{
 				UIInput input = go.GetComponent<UIInput>();
 				if (input != null)
