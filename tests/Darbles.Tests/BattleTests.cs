@@ -381,6 +381,7 @@ namespace Darbles.Tests
 					float held = Time.time;
 					game.RunUntil(() => false, 20);
 					Assert.Equal(held, Time.time);
+					Assert.Contains(Host.Player.Screen(), l => l.StartsWith("TutorialUITip(Clone)/Panel/Body: "));
 					tips++;
 					game.Click("TutorialUITip(Clone)/Panel/OKButton");
 				}
