@@ -26,6 +26,17 @@ namespace Darbles.Tests
 			return game;
 		}
 
+		/// <summary>Bob with Rookie Rock's stars, a 2-star lead (a Tank) and the cyvavel to bet, ready for Iron Moon.</summary>
+		static Game ReadyForIronMoon(Server server, string data, uint cyvavel)
+		{
+			return ToPlanets(server, data, bob =>
+			{
+				bob.PlanetStars["tier-1"] = 2;
+				bob.LeadInstanceId = bob.AddShooter("shoot-tank").Id;
+				bob.Cyvavel = cyvavel;
+			});
+		}
+
 		static bool MyTurn { get { return GameManager.Instance?.GetLocalPlayer()?.GetComponent<ShooterInputLocal>()?.InputActive == true; } }
 
 		/// <summary>Shoots at full strength up the field (a drag down from the middle) each turn until the battle ends on the EndGame screen.</summary>
@@ -115,12 +126,7 @@ namespace Darbles.Tests
 
 		static void WarningsFlow(Server server, string data)
 		{
-			Game game = ToPlanets(server, data, bob =>
-			{
-				bob.PlanetStars["tier-1"] = 2;
-				bob.LeadInstanceId = bob.AddShooter("shoot-tank").Id;
-				bob.Cyvavel = 2000;
-			});
+			Game game = ReadyForIronMoon(server, data, 2000);
 			game.Click("Lobby/BattleSelectArea/tier-2/PlayButton");
 			game.Click("PopupManager/ShooterCapturePopup(Clone)/ConfirmButton");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/AllInWarningPopup(Clone)/CostLabel") == "2000"));
@@ -301,12 +307,7 @@ namespace Darbles.Tests
 
 		static void LossesFlow(Server server, string data)
 		{
-			Game game = ToPlanets(server, data, bob =>
-			{
-				bob.PlanetStars["tier-1"] = 2;
-				bob.LeadInstanceId = bob.AddShooter("shoot-tank").Id;
-				bob.Cyvavel = 5000;
-			});
+			Game game = ReadyForIronMoon(server, data, 5000);
 			QuitBattle(game, "tier-1");
 			game.Click("EndGame/LoseContainer/PlayAgainButton");
 			Assert.True(game.Reach("Lobby"));
@@ -334,12 +335,7 @@ namespace Darbles.Tests
 
 		static void StealFlow(Server server, string data)
 		{
-			Game game = ToPlanets(server, data, bob =>
-			{
-				bob.PlanetStars["tier-1"] = 2;
-				bob.LeadInstanceId = bob.AddShooter("shoot-tank").Id;
-				bob.Cyvavel = 5000;
-			});
+			Game game = ReadyForIronMoon(server, data, 5000);
 			game.Click("Lobby/BattleSelectArea/tier-2/PlayButton");
 			game.Click("PopupManager/ShooterCapturePopup(Clone)/ConfirmButton");
 			game.Click("PopupManager/AllInWarningPopup(Clone)/ConfirmButton");
