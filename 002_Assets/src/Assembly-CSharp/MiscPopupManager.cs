@@ -53,7 +53,10 @@ public class MiscPopupManager : Singleton<MiscPopupManager>
 
 	public void DestroyPopup()
 	{
-		UnityEngine.Object.Destroy(shooterPop.gameObject);
+		if (shooterPop != null)
+		{
+			UnityEngine.Object.Destroy(shooterPop.gameObject);
+		}
 		shooterPop = null;
 		if (mWasink != null)
 		{
