@@ -78,7 +78,8 @@ public sealed class MultiEndGameState : IFSMState<GameManager>
 		}
 
 		int remote = (GameManager.Instance.LocalPlayer + 1) % GameManager.Instance.KnockOuts.Length;
-		bool stealing = TierData.GetLevelFromID(DataStore.Get<string>("tier")).Stealing;
+		TierData stealTier = TierData.GetLevelFromID(DataStore.Get<string>("tier", string.Empty));
+		bool stealing = stealTier != null && stealTier.Stealing;
 
 		string analyticsreason = "darble";
 
