@@ -68,6 +68,7 @@ public class GachaData : PurchasableItemData
 
     public override void Initialize(JSONObject json, Callback initFinished = null)
     {
+        Description = json.Get("description", string.Empty);
         DisplayOrder = json.Get<int>("displayOrder", int.MaxValue);
         DisplayStars = json.Get("displayStars", 1);
         BannerUrl = json.Get("bannerUrl", string.Empty);
@@ -125,7 +126,7 @@ public class GachaData : PurchasableItemData
             JSONObject json = new JSONObject(System.IO.File.ReadAllText(dataCacheFile), false);
             ReadListJSON(json);
             Debug.Log(dataCacheFile + " loaded.");
-            AssetCacheManager.SetState(typeof(TierData), State.Loaded);
+            AssetCacheManager.SetState(typeof(GachaData), State.Loaded);
         }
         else
         {
