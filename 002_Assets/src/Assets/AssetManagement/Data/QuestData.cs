@@ -40,7 +40,7 @@ public class QuestData : ItemData
 
     public override void Initialize(JSONObject json, Callback initFinished = null)
     {
-        ItemId = json.Get("itemID", string.Empty);
+        ItemId = json.Get("itemId", string.Empty);
         TitleKey = json.Get("title", string.Empty);
         DescriptionKey = json.Get("description", string.Empty);
 
@@ -68,7 +68,7 @@ public class QuestData : ItemData
             JSONObject json = new JSONObject(File.ReadAllText(dataCacheFile), false);
             ReadListJSON(json);
             Debug.Log(dataCacheFile + " loaded.");
-            AssetCacheManager.SetState(typeof(TierData), State.Loaded);
+            AssetCacheManager.SetState(typeof(QuestData), State.Loaded);
         }
         else
         {
