@@ -68,7 +68,7 @@ public class RepairData : ItemData
             JSONObject json = new JSONObject(File.ReadAllText(dataCacheFile), false);
             ReadListJSON(json);
             Debug.Log(dataCacheFile + " loaded.");
-            AssetCacheManager.SetState(typeof(TierData), State.Loaded);
+            AssetCacheManager.SetState(typeof(RepairData), State.Loaded);
         }
         else
         {
