@@ -70,8 +70,8 @@ public class GroupData
 		public int CompareTo(object other)
 		{
 			GroupUser otherUser = (GroupUser)other;
-			float left = (float)Wins / (float)Losses;
-			float right = (float)otherUser.Wins / (float)otherUser.Losses;
+			float left = (float)Wins / Mathf.Max((float)Losses, 1f);
+			float right = (float)otherUser.Wins / Mathf.Max((float)otherUser.Losses, 1f);
 
 			if (left < right)
 			{
