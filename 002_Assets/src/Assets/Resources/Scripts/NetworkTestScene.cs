@@ -42,7 +42,7 @@ public class NetworkTestScene : CBaseComponent
 
   public void OnStartTest()
   {
-    if(m_Tester == null)
+    if(m_Tester == null || !m_Tester.Testing)
     {
       m_Tester = SocketSpeedTester.CreateSocketSpeedTest(m_Packets);
     }
