@@ -45,7 +45,7 @@ public class CollectionData : ItemData
             JSONObject collectionsJson = new JSONObject(File.ReadAllText(dataPath), false);
             ReadListJSON(collectionsJson);
             Debug.Log(dataPath + " loaded.");
-            AssetCacheManager.SetState(typeof(TierData), State.Loaded);
+            AssetCacheManager.SetState(typeof(CollectionData), State.Loaded);
         }
         else
         {
@@ -165,7 +165,7 @@ public class CollectionData : ItemData
         json.AddField("shooters", shooterJS);
 
         JSONObject rewardJS = new JSONObject(JSONObject.Type.ARRAY);
-        foreach(string rewardID in Shooters)
+        foreach(string rewardID in Reward)
         {
             rewardJS.Add(rewardID);
         }
