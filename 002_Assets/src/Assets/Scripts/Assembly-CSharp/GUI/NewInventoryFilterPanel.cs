@@ -223,7 +223,7 @@ public class NewInventoryFilterPanel : CBaseComponent
 					long timeLastUsed = DateTimeExtensions.TimeStamp();
 					long timeCurrent = User.Me.RecentlyUsedShooters.ContainsKey(entry.Data.ItemId) ? User.Me.RecentlyUsedShooters[entry.Data.ItemId] : 1448928000000L;
 
-					sortName = Mathf.RoundToInt((timeLastUsed - timeCurrent) / 60000f).ToString().PadLeft(5, '0') + " " + entry.GetDefaultSortName();
+					sortName = Mathf.RoundToInt((timeLastUsed - timeCurrent) / 60000f).ToString().PadLeft(10, '0') + " " + entry.GetDefaultSortName();
 				}
 
 				entry.Visible = true;
