@@ -358,7 +358,11 @@ public class CGlobals : Singleton<CGlobals> {
             foreach (string pairs in keyValuePairs)
             {
                 // Seperate each pair.
-                string[] kv = pairs.Split(new char[] { ':' });
+                string[] kv = pairs.Split(new char[] { ':' }, 2);
+                if (kv.Length < 2)
+                {
+                    continue;
+                }
                 bool startedQuote = false;
                 bool endedQuote = false;
 
@@ -669,7 +673,7 @@ public class CGlobals : Singleton<CGlobals> {
         {
             if (result == null)
             {
-                Debug.LogWarning("Couldn't Load Config.cfg! Error = " + result.error);
+                Debug.LogWarning("Couldn't Load Config.cfg! Error = " + www.error);
                 return;
             }
 
