@@ -93,10 +93,10 @@ public class CRandomizer
 					int nRollResult = 0;
 					for( int j = 0; j < (nResult == 0 ? 1 : nResult); ++j )
 					{
-						nRollResult	+= ms_Random.Next( 1, nDieSize );
+						nRollResult	+= ms_Random.Next( 1, nDieSize + 1 );
 					}
 				
-					nResult		+= nRollResult;
+					nResult		= nRollResult;
 				}
 			}
 		}
