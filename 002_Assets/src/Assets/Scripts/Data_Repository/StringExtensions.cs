@@ -19,6 +19,7 @@ public static class StringExtensions
   {
     string newVal = val.TrimStart(' ', '#').ToUpper();
     Color32 colorTemp = defaultValue;
+    colorTemp.a = 255;
     try
     {
       if (newVal.Length >= 2)
