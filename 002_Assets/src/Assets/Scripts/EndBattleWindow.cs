@@ -293,6 +293,7 @@ public class EndBattleWindow : MonoBehaviour
 					winTween.PlayForward();
 					StartCoroutine(WaitThenPlayVictoryVFX());
 				}
+				if (tier != null)
 				AssetCacheManager.DownloadAndCacheImage(tier.TitleImgURL, delegate(Texture2D tex)
 				{
 					if (tex != null)
@@ -403,6 +404,7 @@ public class EndBattleWindow : MonoBehaviour
 			TweenAlpha loseTween = LoseContainer.GetComponent<TweenAlpha>();
 			loseTween.duration = 0.3f;
 			loseTween.PlayForward();
+			if (tier != null)
 			AssetCacheManager.DownloadAndCacheImage(tier.TitleImgURL, delegate(Texture2D tex)
 			{
 				if (tex != null)
