@@ -434,7 +434,7 @@ public static class ShooterLoader
         foreach (SkinnedMeshRenderer rend in rends)
         {
             bool isModified = false;
-            Material[] materials = rend.sharedMaterials;
+            Material[] materials = rend.materials;
             for (int i = 0; i < materials.Length; i++)
             {
                 if (materials[i].shader.name.Contains("Frame"))
