@@ -218,7 +218,7 @@ public class GarnoRio : TutorialStepComponent
 		{
             if (localValue)
             {
-                LevelTransitionManager.Instance.ShowLoadingPopup(Localization.Get("checkingGPS"), 0.5f);
+                StartCoroutine(LevelTransitionManager.Instance.ShowLoadingPopup(Localization.Get("checkingGPS"), 0.5f));
                 LocationService.Instance.TryGetLocation((success) => 
                 {
 					LevelTransitionManager.Instance.CloseLoad(false);

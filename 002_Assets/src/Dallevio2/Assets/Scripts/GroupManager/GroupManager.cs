@@ -488,7 +488,7 @@ public class GroupManager : TutorialStepComponent
         {
             if (value)
             {
-                Singleton<LevelTransitionManager>.Instance.ShowLoadingPopup(Localization.Get("checkingGPS"), 0.5f, null);
+                StartCoroutine(Singleton<LevelTransitionManager>.Instance.ShowLoadingPopup(Localization.Get("checkingGPS"), 0.5f, null));
 
                 Singleton<LocationService>.Instance.TryGetLocation((bool success) =>
                 {
