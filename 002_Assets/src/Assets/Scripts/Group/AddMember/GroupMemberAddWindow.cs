@@ -107,6 +107,7 @@ public class GroupMemberAddWindow : CBaseComponent
           } );
           if( entryToRemove != null )
           {
+            m_Entries.Remove( entryToRemove );
             Destroy( entryToRemove._gameobject );
           }
         } );
