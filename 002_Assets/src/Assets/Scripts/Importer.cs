@@ -91,7 +91,7 @@ public static partial class Importer
                     StandaloneEditor.UIMenu.Instance.ImporterSetMulti1(data.MultiPlayer1._gameobject);
             }
             else if (data.MultiPlayer1 != null)
-                Object.Destroy(data.MultiPlayer1);
+                Object.Destroy(data.MultiPlayer1.gameObject);
 
             if (uiJSON.HasField("multiPlayer2"))
             {
@@ -108,7 +108,7 @@ public static partial class Importer
                     StandaloneEditor.UIMenu.Instance.ImporterSetMulti2(data.MultiPlayer2._gameobject);
             }
             else if (data.MultiPlayer2 != null)
-                Object.Destroy(data.MultiPlayer2);
+                Object.Destroy(data.MultiPlayer2.gameObject);
         }
 
         JSONObject spawnJSON = json.Get("spawn", JSONObject.nullJO);
