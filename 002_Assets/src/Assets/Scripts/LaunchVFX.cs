@@ -25,7 +25,6 @@ public class LaunchVFX : CBaseComponent
         ShooterInput.ShooterLaunchedEvent -= ShooterLaunched;
 
         LaunchEffect = null;
-        LaunchEffectPrefab = null;
     }
 
     private void ShooterLaunched(ShooterInput sender, Vector3 launchVector)
