@@ -310,6 +310,7 @@ public static class AssetCacheManager {
 					if (response == null || !response.IsSuccess)
 					{
 						Debug.LogError("Failed to download:" + request.Uri);
+						FinishLoadAssetLists();
 					}
 					else if (response.IsSuccess)
 					{
@@ -322,6 +323,7 @@ public static class AssetCacheManager {
 									try
 									{
 										ExtractInside(dataZipFolder, BaseDataCachePath);
+										PlayerPrefs.SetInt(SAVED_VERSION_KEY + "_" + NetworkManager.BuildMode, ConfigData.ActiveVersion);
 									}
 									catch (IOException ioExp)
 									{
@@ -337,7 +339,6 @@ public static class AssetCacheManager {
 								}
 							}
 
-							PlayerPrefs.SetInt(SAVED_VERSION_KEY + "_" + NetworkManager.BuildMode, ConfigData.ActiveVersion);
 							LoadLocalizationCSV();
 							
 							WarmCache(delegate
@@ -350,10 +351,12 @@ public static class AssetCacheManager {
 							string errorDetails = ioExptn.GetType().ToString();
 							PopupManager.SpawnError("diskFull", null, 2f, errorDetails);
 							Debug.LogError("Error: " + ioExptn.Message);
+							FinishLoadAssetLists();
 						}
 						catch (Exception exp2)
 						{
 							Debug.LogError("Error: " + exp2.Message);
+							FinishLoadAssetLists();
 						}
 					}
 				})
@@ -581,11 +584,11 @@ public static class AssetCacheManager {
 				string name = targetUrl.Substring(targetUrl.LastIndexOf('/') + 1);
 				if (string.IsNullOrEmpty(name))
 				{
-					name = User.Me.Uid;
+					name = (User.Me != null) ? User.Me.Uid : "index";
 				}
 				
 				string root = targetUrl.Remove(targetUrl.IndexOf('/', 8));
-				string section = targetUrl.Remove(targetUrl.Length - name.Length).Remove(0, root.Length + 1);
+				string section = targetUrl.Remove(targetUrl.LastIndexOf('/') + 1).Remove(0, root.Length + 1);
 				string directory = mBaseEtcPath + '/' + section;
 				string filePath = mBaseEtcPath + '/' + section + '/' + name;
 				
@@ -1063,6 +1066,23 @@ public static class AssetCacheManager {
 		downloadNext();
 	}
 
+
+	private static void FinishLoadAssetLists()
+	{
+		List<KeyValuePair<Callback, Callback<float>>> pending = new List<KeyValuePair<Callback, Callback<float>>>(mLoadAssetListsCallbacks);
+		mLoadAssetListsCallbacks.Clear();
+		foreach (KeyValuePair<Callback, Callback<float>> callbacks in pending)
+		{
+			if (callbacks.Key != null)
+			{
+				callbacks.Key();
+			}
+			if (callbacks.Value != null)
+			{
+				callbacks.Value(1f);
+			}
+		}
+	}
 
 	private static bool IsInsideFolder(string path, string folder)
 	{
