@@ -258,7 +258,10 @@ public class GroupChatRival : CBaseComponent
 			{
 				chatMessage._gameobject.SetActive(true);
 				chatMessage.Initialize(chat);
-				m_ChatEntries.Add(chatMessage.Message.Time.TimeStamp(), chatMessage);
+				var key = chatMessage.Message.Time.TimeStamp();
+				while (m_ChatEntries.ContainsKey(key))
+					++key;
+				m_ChatEntries.Add(key, chatMessage);
 			}
 		}
 		
