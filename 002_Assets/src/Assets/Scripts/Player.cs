@@ -742,7 +742,7 @@ public class Player : CBaseComponent
 		DoneTurn = false;
 		LoseLife = false;
 
-		if(GameManager.Instance.GetActivePlayer() == this && !CanUseSpecial() && !m_SpecialUsed)
+		if(GameManager.Instance.GetActivePlayer() == this && CanUseSpecial() && !m_SpecialUsed)
 		{
 			ShooterInputLocal local = GetCachedComponent<ShooterInputLocal>();
 			
