@@ -79,6 +79,7 @@ namespace UnityEngine
 		}
 
 		public void StopCoroutine(IEnumerator routine) { PlayerLoop.StopCoroutines(this, c => c.m_Stack.Count > 0 && c.m_Stack.ToArray()[c.m_Stack.Count - 1] == routine); }
+		public void StopCoroutine(Coroutine routine) { PlayerLoop.StopCoroutines(this, c => c == routine); }
 		public void StopCoroutine(string methodName) { PlayerLoop.StopCoroutines(this, c => c.m_Stack.Count > 0 && PlayerLoop.IteratorOf(c.m_Stack.ToArray()[c.m_Stack.Count - 1], methodName)); }
 		public void StopAllCoroutines() { PlayerLoop.StopCoroutines(this, c => true); }
 

@@ -87,6 +87,7 @@ public class GameManager : MonoBehaviour {
     private int m_SocketReconnectCount;
     private ToastPopup m_ReconnectPopup;
     private long m_ReconnectTimeout;
+    private Coroutine m_RivalReconnectRoutine;
 
     // ---------------------------------------------------------------------------
     // Init
@@ -636,7 +637,7 @@ public class GameManager : MonoBehaviour {
 
     public bool CheckOver(){
         return KnockOuts[0] >= 3 
-        || KnockOuts[1] >= 3
+        || ( KnockOuts.Length > 1 && KnockOuts[1] >= 3 )
         || (CyvavelCleared() && (Scores.Length == 1 || !IsTied() ) ); 
     }
 
@@ -1122,13 +1123,21 @@ public class GameManager : MonoBehaviour {
                 null, -1 );
         }
 
-        StartCoroutine( HandleRivalReconnectTimer() );
+        if( m_RivalReconnectRoutine != null ){
+            StopCoroutine( m_RivalReconnectRoutine );
+        }
+        m_RivalReconnectRoutine = StartCoroutine( HandleRivalReconnectTimer() );
     }
 
     private void HandleRivalReconnectedEvent( string gameId ){
         if( Game.id != gameId ){
             Debug.LogWarning( "Received opponent reconnect for gameId " + gameId + ", but that's not this game..." );
             return;
+        }
+
+        if( m_RivalReconnectRoutine != null ){
+            StopCoroutine( m_RivalReconnectRoutine );
+            m_RivalReconnectRoutine = null;
         }
 
         if( m_LevelLoaded ){
