@@ -79,6 +79,9 @@ namespace StandaloneEditor
         // Singleton instance.
         public static SettingsMenu Instance { get; private set; }
 
+        // Whether four touches were already held on the previous frame.
+        private bool fourTouchHeld = false;
+
         #region Instance values
 
         // Absolute Move, Rotate and Scale values.
@@ -175,7 +178,10 @@ namespace StandaloneEditor
         private void CheckInteractionChange()
         {
             // Cycle through the interactions if there are 4 touches placed in.
-            if (Input.touchSupported && Input.touchCount == 4)
+            bool fourTouches = Input.touchSupported && Input.touchCount == 4;
+            bool fourTouchesBegan = fourTouches && !fourTouchHeld;
+            fourTouchHeld = fourTouches;
+            if (fourTouchesBegan)
             {
                 if (EditorTools.IsPlayfieldEditor)
                 {
