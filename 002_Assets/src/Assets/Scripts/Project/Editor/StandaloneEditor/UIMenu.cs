@@ -68,6 +68,11 @@ namespace StandaloneEditor
                 MultiEntry2.Draggable.CloneCreated = Multi2Created;
                 EventDelegate.Set(MultiEntry2.SelectInstance.onPress, Multi2Tapped);
             }
+            else
+            {
+                SoloEntry.Draggable.CloneCreated = SoloCreated;
+                EventDelegate.Set(SoloEntry.SelectInstance.onPress, SoloTapped);
+            }
         }
 
         #endregion
@@ -227,6 +232,11 @@ namespace StandaloneEditor
 
                 MultiEntry2.Draggable.interactable = MultiObject2 == null;
                 MultiEntry2.PlacedCheck.enabled = MultiObject2 != null;
+            }
+            else
+            {
+                SoloEntry.Draggable.interactable = SoloObject == null;
+                SoloEntry.PlacedCheck.enabled = SoloObject != null;
             }
         }
     }
