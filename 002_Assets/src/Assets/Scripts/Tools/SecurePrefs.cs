@@ -56,7 +56,7 @@ public abstract class SecurePrefs
 
         foreach (string pair in pairs)
         {
-            string[] values = pair.Split (new char[]{'|'}, StringSplitOptions.RemoveEmptyEntries);
+            string[] values = pair.Split (new char[]{'|'}, 2);
             if (values == null || values.Length == 0)
                 continue;
 
