@@ -237,11 +237,16 @@ namespace Darbles.Tests
 			game.Type("Profile/UserNameInput", "Ann");
 			Assert.True(game.RunUntil(() => game.Text("PopupManager/ErrorPopup(Clone)/BodyLabel") == "That name is taken."));
 			Assert.Equal("Bobby", game.Text("Profile/UserName"));
+			Assert.True(Host.Player.Find("Profile/UserNameButton").GetComponent<UIButton>().isEnabled);
 
 			game.Click("Profile/HomeButton");
 			Assert.True(game.Reach("Lobby"));
+			lock (server.State)
+				server.State.FindByName("Bobby").Stats["battleWins"] = 0;
 			game.Click("Lobby/ProfileButton");
 			Assert.True(game.Reach("Profile"));
+			Assert.True(game.RunUntil(() => game.Text("Profile/WinLossLabel") == "0 / 10"));
+			Assert.Equal("0%", game.Text("Profile/WinPercentLabel"));
 			game.Click("Profile/BuyButton");
 			Assert.Equal("Shooters", DataStore.Get<string>("targetShop"));
 			Assert.True(game.RunUntil(() => Application.loadedLevelName == "Buy"));

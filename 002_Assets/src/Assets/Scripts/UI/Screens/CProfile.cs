@@ -72,7 +72,7 @@ public sealed class CProfile : MonoBehaviour
 
 			var battlesLost = stats.BattleCount - stats.BattleWins;
 			var winRatio = (float)stats.BattleWins / Mathf.Max(stats.BattleCount, 1);
-			if (winRatio == 0f) {
+			if (stats.BattleCount == 0) {
 				winRatio = 1f;
 			}
 
@@ -230,7 +230,7 @@ public sealed class CProfile : MonoBehaviour
 				UserName.text = prevName;
 				UserNameInput.value = prevName;
 				EditIcon.color = Color.white;
-				UserNameInputCollider.enabled = true;
+				UserNameCollider.enabled = UserNameInputCollider.enabled = true;
 				UserNameInput.enabled = false;
 				
 				var errorTitle = ex.Code;
