@@ -26,10 +26,10 @@ namespace StandaloneEditor
             Bounds bounds = col.bounds;
             foreach (Renderer rend in gameObject.GetComponentsInChildren<Renderer>()) {
                 bounds.Encapsulate(rend.bounds);
-                bounds.center = Vector3.zero;
             }
-            col.size = bounds.size;
-            col.center = bounds.center;
+            Vector3 size = transform.InverseTransformVector(bounds.size);
+            col.size = new Vector3(Mathf.Abs(size.x), Mathf.Abs(size.y), Mathf.Abs(size.z));
+            col.center = transform.InverseTransformPoint(bounds.center);
         }
     }
 }
