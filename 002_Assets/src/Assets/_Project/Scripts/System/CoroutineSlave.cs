@@ -43,9 +43,13 @@ public class CoroutineSlave : MonoBehaviour
 
 	public static void Stop(IEnumerator coRoutine)
 	{
-		Instance.StopCoroutine(coRoutine); 
+		if (!_Instance)
+			return;
 
-		--Instance.ActiveCoroutines;
+		_Instance.StopCoroutine(coRoutine); 
+
+		if (_Instance.ActiveCoroutines > 0)
+			--_Instance.ActiveCoroutines;
 	}
 
 	public static void Wait(WWW www,  Callback<WWW> response)
@@ -76,7 +80,8 @@ public class CoroutineSlave : MonoBehaviour
 
 		yield return Instance.StartCoroutine(coRoutine);
 
-		--Instance.ActiveCoroutines;
+		if (Instance.ActiveCoroutines > 0)
+			--Instance.ActiveCoroutines;
 
 		if (finished != null)
 			finished();
@@ -117,6 +122,7 @@ public class CoroutineSlave : MonoBehaviour
 		if (_Instance != null)
 		{
 			Destroy(_Instance.gameObject);
+			_Instance = null;
 		}
 	}
 }
