@@ -84,7 +84,7 @@ public class DeepLinker : Singleton<DeepLinker>
 					break;
 				case GROUP_CHALLENGE:
 					Debug.Log("Processing GROUP_CHALLENGE");
-					StartCoroutine(HandleGroupChallenge(parts[1], parts[2], parts.Length > 3 && parts[3] == "r"));
+					StartCoroutine(HandleGroupChallenge(parts[1], parts.Length > 2 ? parts[2] : null, parts.Length > 3 && parts[3] == "r"));
 					break;
 				default:
 					Debug.LogWarning("Unhandled messageType of " + parts[0]);
