@@ -129,7 +129,7 @@ public static class CollectionExtensions
 	{
 		foreach (var i in original)
 		{
-			if (i.Equals(test))
+			if (Equals(i, test))
 				return true;
 		}
 		return false;
