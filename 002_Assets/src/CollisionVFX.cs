@@ -113,11 +113,6 @@ public class CollisionVFX : CBaseComponent
 	}
 
 
-	void OnDestroy() {
-		ImpactEffectPrefab = null;
-	}
-
-
     private void OnCollisionEnter(Collision other)
     {
         if (other.gameObject.CompareTag("Darble") == true || other.gameObject.CompareTag("Shooter") == true)
