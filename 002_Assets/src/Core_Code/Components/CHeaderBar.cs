@@ -171,7 +171,10 @@ public class CHeaderBar : CBaseComponent
 
         if (LevelTransitionManager.Instance.SceneHistory.Count > 0)
         {
-            switch (Application.loadedLevelName)
+            string sceneName = Application.loadedLevelName;
+            if (string.Equals(sceneName, "PlayField", System.StringComparison.OrdinalIgnoreCase))
+                sceneName = "PlayField";
+            switch (sceneName)
             {
                 case "Buy":
                     string buyScene = LevelTransitionManager.Instance.SceneHistory.Pop(); // Pop "Buy"
