@@ -421,6 +421,10 @@ public class GroupManager : TutorialStepComponent
             {
                 if (exception != null || response == null)
                 {
+                    if (callback != null)
+                    {
+                        callback(users);
+                    }
                     return;
                 }
                 var arrUsers = response.GetField("users").list;
