@@ -140,7 +140,7 @@ public class TierRewardItem : CBaseComponent
 	{
 		for (int i = 0; i < NumStars; i++)
 		{
-			StarContainer.GetChild(i).GetChild(0).gameObject.SetActive(true);
+			StarContainer.GetChild(i).GetChild(0).gameObject.SetActive(i < stars);
 		}
 	}
 }
