@@ -457,17 +457,27 @@ public static class NetworkManager
 
 				if (response.DataAsText.Contains("<h1>"))
 				{
-					string bodyHTML = response.DataAsText;
-					bodyHTML = bodyHTML.Remove(0, bodyHTML.IndexOf("<body>"));
-					bodyHTML = bodyHTML.Remove(bodyHTML.IndexOf("</body>"));
+					string errorCode;
+					string errorMessage;
+					try
+					{
+						string bodyHTML = response.DataAsText;
+						bodyHTML = bodyHTML.Remove(0, bodyHTML.IndexOf("<body>"));
+						bodyHTML = bodyHTML.Remove(bodyHTML.IndexOf("</body>"));
 
-					string errorCode = bodyHTML.Remove(0, bodyHTML.IndexOf("<h1>") + 4);
-					errorCode = errorCode.Remove(errorCode.IndexOf("</h1>"));
-					errorCode = errorCode.Trim();
+						errorCode = bodyHTML.Remove(0, bodyHTML.IndexOf("<h1>") + 4);
+						errorCode = errorCode.Remove(errorCode.IndexOf("</h1>"));
+						errorCode = errorCode.Trim();
 
-					string errorMessage = bodyHTML.Remove(0, bodyHTML.IndexOf("<p id=\"detail\">") + 15);
-					errorMessage = errorMessage.Remove(errorMessage.IndexOf("</p>"));
-					errorMessage = errorMessage.Trim();
+						errorMessage = bodyHTML.Remove(0, bodyHTML.IndexOf("<p id=\"detail\">") + 15);
+						errorMessage = errorMessage.Remove(errorMessage.IndexOf("</p>"));
+						errorMessage = errorMessage.Trim();
+					}
+					catch (ArgumentOutOfRangeException)
+					{
+						errorCode = response.StatusCode.ToString();
+						errorMessage = response.Message;
+					}
 
 					Debug.LogError("Unhandled error from server:\n" + response.DataAsText);
 
