@@ -181,7 +181,12 @@ public class GroupChat : CBaseComponent
 				{
 					bubble._gameobject.SetActive(true);
 					bubble.Initialize(chat);
-					this.m_ChatEntries.Add(bubble.Message.Time.TimeStamp(), bubble);
+					long key = bubble.Message.Time.TimeStamp();
+					while (this.m_ChatEntries.ContainsKey(key))
+					{
+						key++;
+					}
+					this.m_ChatEntries.Add(key, bubble);
 				}
 			}
 		}
@@ -364,6 +369,7 @@ public class GroupChat : CBaseComponent
 		{
 			member = NGUITools.AddChild<GroupMemberEntry>(this.MemberGrid.gameObject, this.MemberEntryPrefab._gameobject);
 			member.Initialize(new GroupData.GroupUser(userJson, user));
+			this.m_MemberEntries.Add(member);
 			this.MemberGrid.repositionNow = true;
 		});
 	}
@@ -399,6 +405,7 @@ public class GroupChat : CBaseComponent
 				{
 					member = NGUITools.AddChild<GroupMemberEntry>(this.MemberGrid.gameObject, this.MemberEntryPrefab._gameobject);
 					member.Initialize(new GroupData.GroupUser(userJson, user));
+					this.m_MemberEntries.Add(member);
 					this.MemberGrid.repositionNow = true;
 				});
 			}
