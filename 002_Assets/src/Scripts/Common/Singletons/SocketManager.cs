@@ -23,7 +23,6 @@ public sealed class SocketManager : CBaseComponent
 	private string m_Salt = string.Empty;
 	private TcpClient m_Socket;
 	private Thread m_ReadThread;
-	private bool m_ResponseQueueLocked = false;
 	private Callback<bool> mConnectCallback;
 
 	private int m_MessageCount = 0;
@@ -121,9 +120,17 @@ public sealed class SocketManager : CBaseComponent
 	void Update()
 	{
 		// jump to unity thread if there are any
-		while (m_ExecuteInUnityThread.Count > 0)
+		while (true)
 		{
-			Action action = m_ExecuteInUnityThread.Dequeue();
+			Action action;
+			lock (m_ExecuteInUnityThread)
+			{
+				if (m_ExecuteInUnityThread.Count == 0)
+				{
+					break;
+				}
+				action = m_ExecuteInUnityThread.Dequeue();
+			}
 			if (null != action)
 			{
 				action();
@@ -131,14 +138,12 @@ public sealed class SocketManager : CBaseComponent
 		}
 
 		// process pending responses
-		if (!m_ResponseQueueLocked)
+		lock (m_PendingResponses)
 		{
-			m_ResponseQueueLocked = true;
 			while (m_PendingResponses.Count != 0)
 			{
 				HandleResponse(m_PendingResponses.Dequeue());
 			}
-			m_ResponseQueueLocked = false;
 		}
 
 		// process pending writes
@@ -321,6 +326,14 @@ public sealed class SocketManager : CBaseComponent
 		return string.Format("[ID:{0}] - {1}", m_ID, msg);
 	}
 
+	private void RunInUnityThread(Action action)
+	{
+		lock (m_ExecuteInUnityThread)
+		{
+			m_ExecuteInUnityThread.Enqueue(action);
+		}
+	}
+
 	////////////////////////////////
 	//		Internal Helpers	  //
 	////////////////////////////////
@@ -371,7 +384,9 @@ public sealed class SocketManager : CBaseComponent
 			if (null != json)
 			{
 				m_AuthToken = json.GetField("liveAuthToken").str;
-				m_LiveHost = json.GetField("liveHost").str.TrimStart(new char[] { 'h', 't', 't', 'p', 's', ':', '/' });
+				string liveHost = json.GetField("liveHost").str;
+				int schemeEnd = liveHost.IndexOf("://");
+				m_LiveHost = (schemeEnd >= 0 ? liveHost.Substring(schemeEnd + 3) : liveHost).TrimStart('/');
 			}
 			else
 			{
@@ -441,10 +456,10 @@ public sealed class SocketManager : CBaseComponent
 		SocketReady = false;
 		m_CurrentWrites = 0;
 		m_PendingWrites.Clear();
-		m_ExecuteInUnityThread.Clear();
+		lock (m_ExecuteInUnityThread) { m_ExecuteInUnityThread.Clear(); }
 		m_MessageCount = 0;
 		m_PendingRequests.Clear();
-		m_PendingResponses.Clear();
+		lock (m_PendingResponses) { m_PendingResponses.Clear(); }
 		m_RequestCounter = 0;
 
 		if (!keepInstance)
@@ -1219,6 +1234,7 @@ public sealed class SocketManager : CBaseComponent
 						// reconnect
 						ClearLiveHost();
 						CloseSocket(true, true);
+						m_IsDying = false;
 						SetupSocket();
 					break;
 					case "restartScene":
@@ -1350,11 +1366,23 @@ public sealed class SocketManager : CBaseComponent
 	///<summary>
 	void Thread_SocketConnected(IAsyncResult result)
 	{
+		bool connected = false;
 		if (null != m_Socket.Client)
 		{
-			// finish connection
-			m_Socket.EndConnect(result);
+			try
+			{
+				// finish connection
+				m_Socket.EndConnect(result);
+				connected = true;
+			}
+			catch (Exception)
+			{
+				connected = false;
+			}
+		}
 
+		if (connected)
+		{
 			SocketReady = true;
 
 			if (null == m_ReadThread || !m_ReadThread.IsAlive)
@@ -1365,7 +1393,7 @@ public sealed class SocketManager : CBaseComponent
 			}
 			
 			// do some main thread stuff
-			m_ExecuteInUnityThread.Enqueue(delegate
+			RunInUnityThread(delegate
 			{
 				// stop connect timeout
 				StopAllCoroutines();
@@ -1384,7 +1412,7 @@ public sealed class SocketManager : CBaseComponent
 			m_LiveHost = null;
 			m_AuthToken = null;
 
-			m_ExecuteInUnityThread.Enqueue(delegate
+			RunInUnityThread(delegate
 			{
 				if (null != mConnectCallback)
 		        {
@@ -1420,7 +1448,7 @@ public sealed class SocketManager : CBaseComponent
 
 	void Thread_ReadLoop()
 	{
-		m_ExecuteInUnityThread.Enqueue(delegate
+		RunInUnityThread(delegate
 		{
 			Debug.Log(PrependID("-- Network Read Thread started."));
 		});
@@ -1444,14 +1472,15 @@ public sealed class SocketManager : CBaseComponent
 					}
 
 					// process read output and generate json objects
-					if (block.LineQueue.Count != 0 && !m_ResponseQueueLocked)
+					if (block.LineQueue.Count != 0)
 					{
-                        m_ResponseQueueLocked = true;
+						lock (m_PendingResponses)
+						{
                         while (block.LineQueue.Count != 0)
                         {
                             m_PendingResponses.Enqueue(new JSONObject(block.LineQueue.Dequeue(), false));
                         }
-                        m_ResponseQueueLocked = false;
+						}
 					}
 
 					//let Unity idle
@@ -1459,7 +1488,7 @@ public sealed class SocketManager : CBaseComponent
 				}
 				catch (Exception ex)
 				{
-					m_ExecuteInUnityThread.Enqueue(delegate
+					RunInUnityThread(delegate
 					{
 						Debug.LogWarning(PrependID("Exception caught in Read Thread: " + ex));
 					});
@@ -1467,7 +1496,7 @@ public sealed class SocketManager : CBaseComponent
 				}
 			}
 
-			m_ExecuteInUnityThread.Enqueue(delegate
+			RunInUnityThread(delegate
 			{
 				Debug.Log(PrependID("-- Network Read waiting."));
 			});
@@ -1475,7 +1504,7 @@ public sealed class SocketManager : CBaseComponent
 
 		} while (SocketReady);
 
-		m_ExecuteInUnityThread.Enqueue(delegate
+		RunInUnityThread(delegate
 		{
 			Debug.Log(PrependID("-- Network Read Thread stopped."));
 		});
