@@ -6,6 +6,7 @@ public sealed class StartGameState : IFSMState<GameManager>
 {
 	private bool m_Ready = false;
 	private bool m_Bot = false;
+	private bool m_Matchmaking = false;
 
 	public StartGameState()
 	{
@@ -118,6 +119,7 @@ public sealed class StartGameState : IFSMState<GameManager>
 			{
 				if (b)
 				{
+					m_Matchmaking = true;
 					DarturnNet.MatchAdd(DataStore.Get<string>("tier"), DataStore.Get<bool>("forceBot"));
 				}
 				else
@@ -390,6 +392,7 @@ public sealed class StartGameState : IFSMState<GameManager>
 
 	private void HandleMatchMadeResponseEvent(string gameID, string playfield, string type, JSONObject botPlayer, int reward, string newHost)
 	{
+		m_Matchmaking = false;
 		//Remove Init Events
 		SocketManager.MatchMadeResponseEvent -= HandleMatchMadeResponseEvent;
 		SocketManager.MatchMadeFailedResponseEvent -= HandleMatchMadeFailedResponseEvent;
@@ -486,6 +489,14 @@ public sealed class StartGameState : IFSMState<GameManager>
 			//set types
 			Callback<bool> cCbFn = delegate(bool b)
 			{
+				if (!b)
+				{
+					PopupManager.SpawnError("matchupError", () =>
+					{
+						Singleton<LevelTransitionManager>.Instance.PopScene(GroupManager.PlayfieldBackScene, true, true, true, true, null);
+					}, 3.0f, "socket setup failed");
+					return;
+				}
 				//change states to load game
 				GameManager.Instance.LoadLevel(playfield, delegate()
 				{
@@ -670,7 +681,7 @@ public sealed class StartGameState : IFSMState<GameManager>
 
 	private void HandlePausedEvent(bool paused, long msPaused)
 	{
-		if(DataStore.Get<string>("tier", null) == "home")
+		if(!m_Matchmaking || DataStore.Get<string>("tier", null) == "home")
 		{
 			return;
 		}
