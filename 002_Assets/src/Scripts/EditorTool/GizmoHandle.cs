@@ -148,7 +148,7 @@ namespace StandaloneEditor
             localPos.x = localPos.x.Round(SettingsMenu.PositionSnapValue);
             mTarget.localPosition = localPos;
             if (Mathf.Abs(originalPos.x - mTarget.position.x) < Mathf.Abs(mTotalDelta))
-              mTotalDelta -= originalPos.x - mTarget.position.x;
+              mTotalDelta += originalPos.x - mTarget.position.x;
             else
               mTotalDelta = 0f;
           }
@@ -172,7 +172,7 @@ namespace StandaloneEditor
             localPos.y = localPos.y.Round(SettingsMenu.PositionSnapValue);
             mTarget.localPosition = localPos;
             if (Mathf.Abs(originalPos.y - mTarget.position.y) < Mathf.Abs(mTotalDelta))
-              mTotalDelta -= originalPos.y - mTarget.position.y;
+              mTotalDelta += originalPos.y - mTarget.position.y;
             else
               mTotalDelta = 0f;
           }
@@ -196,7 +196,7 @@ namespace StandaloneEditor
             localPos.z = localPos.z.Round(SettingsMenu.PositionSnapValue);
             mTarget.localPosition = localPos;
             if (Mathf.Abs(originalPos.z - mTarget.position.z) < Mathf.Abs(mTotalDelta))
-              mTotalDelta -= originalPos.z - mTarget.position.z;
+              mTotalDelta += originalPos.z - mTarget.position.z;
             else
               mTotalDelta = 0f;
           }
@@ -224,7 +224,7 @@ namespace StandaloneEditor
             localRot.x = localRot.x.Round(SettingsMenu.RotationSnapValue);
             mTarget.localRotation = Quaternion.Euler(localRot);
             if (Mathf.Abs(originalRot.x - mTarget.rotation.eulerAngles.x) < Mathf.Abs(mTotalDelta))
-              mTotalDelta -= originalRot.x - mTarget.rotation.eulerAngles.x;
+              mTotalDelta += originalRot.x - mTarget.rotation.eulerAngles.x;
             else
               mTotalDelta = 0f;
           }
@@ -242,7 +242,7 @@ namespace StandaloneEditor
             localRot.y = localRot.y.Round(SettingsMenu.RotationSnapValue);
             mTarget.localRotation = Quaternion.Euler(localRot);
             if (Mathf.Abs(originalRot.y - mTarget.rotation.eulerAngles.y) < Mathf.Abs(mTotalDelta))
-              mTotalDelta -= originalRot.y - mTarget.rotation.eulerAngles.y;
+              mTotalDelta += originalRot.y - mTarget.rotation.eulerAngles.y;
             else
               mTotalDelta = 0f;
           }
@@ -260,7 +260,7 @@ namespace StandaloneEditor
             localRot.z = localRot.z.Round(SettingsMenu.RotationSnapValue);
             mTarget.localRotation = Quaternion.Euler(localRot);
             if (Mathf.Abs(originalRot.z - mTarget.rotation.eulerAngles.z) < Mathf.Abs(mTotalDelta))
-              mTotalDelta -= originalRot.z - mTarget.rotation.eulerAngles.z;
+              mTotalDelta += originalRot.z - mTarget.rotation.eulerAngles.z;
             else
               mTotalDelta = 0f;
           }
@@ -288,7 +288,7 @@ namespace StandaloneEditor
             localScale.x = localScale.x.Round(SettingsMenu.ScaleSnapValue);
             mTarget.localScale = localScale;
             if (Mathf.Abs(originalScale.x - mTarget.localScale.x) < Mathf.Abs(mTotalDelta))
-              mTotalDelta -= originalScale.x - mTarget.localScale.x;
+              mTotalDelta += originalScale.x - mTarget.localScale.x;
             else
               mTotalDelta = 0f;
           }
@@ -306,7 +306,7 @@ namespace StandaloneEditor
             localScale.y = localScale.y.Round(SettingsMenu.ScaleSnapValue);
             mTarget.localScale = localScale;
             if (Mathf.Abs(originalScale.y - mTarget.localScale.y) < Mathf.Abs(mTotalDelta))
-              mTotalDelta -= originalScale.y - mTarget.localScale.y;
+              mTotalDelta += originalScale.y - mTarget.localScale.y;
             else
               mTotalDelta = 0f;
           }
@@ -324,7 +324,7 @@ namespace StandaloneEditor
             localScale.z = localScale.z.Round(SettingsMenu.ScaleSnapValue);
             mTarget.localScale = localScale;
             if (Mathf.Abs(originalScale.z - mTarget.localScale.z) < Mathf.Abs(mTotalDelta))
-              mTotalDelta -= originalScale.z - mTarget.localScale.z;
+              mTotalDelta += originalScale.z - mTarget.localScale.z;
             else
               mTotalDelta = 0f;
           }
