@@ -156,9 +156,14 @@ public class Explosion360 : Special
 
     private void HandleMotionStopped(Player sender)
     {
+        if (sender.gameObject != this.gameObject)
+        {
+            return;
+        }
+
         Player.MotionStoppedEvent -= HandleMotionStopped;
 
-        if (sender.gameObject == this.gameObject && m_Used && !m_KnockedOut)
+        if (m_Used && !m_KnockedOut)
         {
             Trigger(true);
         }
