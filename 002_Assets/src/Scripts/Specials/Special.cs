@@ -97,7 +97,7 @@ public abstract class Special : CBaseComponent
             case 8:     special = player.AddComponent<Devour>();                                    break;
         }
 
-        special.DisplayName = SpecialList[index].Name;
+        special.DisplayName = SpecialList[(index >= 0 && index < SpecialList.Count) ? index : (int)SpecialType.Basic].Name;
 
         return special;
     }
