@@ -196,7 +196,7 @@ namespace StandaloneEditor
 		public bool InvalidOverlaps(out string error)
 		{
 			// If this is a UI object, return no.
-			if (EditorWindow.GetType() == typeof(UIMenu))
+			if (EditorWindow != null && EditorWindow.GetType() == typeof(UIMenu))
 			{
 				error = null;
 				return false;
@@ -300,12 +300,11 @@ namespace StandaloneEditor
 				Bounds b = new Bounds { center = transform.position };
 				foreach (Renderer r in gameObject.GetComponentsInChildren<Renderer>())
 				{
-					b.center = transform.position;
 					b.Encapsulate(r.bounds);
 				}
 
 				col.size = b.size;
-				col.center = b.center;
+				col.center = transform.InverseTransformPoint(b.center);
 				col.isTrigger = true;
 			}
 			// Is this a pachinko editor?
@@ -318,12 +317,11 @@ namespace StandaloneEditor
 				Bounds b = new Bounds { center = transform.position };
 				foreach (Renderer r in gameObject.GetComponentsInChildren<Renderer>())
 				{
-					b.center = transform.position;
 					b.Encapsulate(r.bounds);
 				}
 
 				col.size = b.size;
-				col.offset = b.center;
+				col.offset = transform.InverseTransformPoint(b.center);
 				col.isTrigger = true;
 			}
 		}
