@@ -476,7 +476,10 @@ namespace Darbles.Tests
 			game.Type("ColorPicker(Clone)/BlueSlider", "0");
 			game.Click("ColorPicker(Clone)/SubmitButton");
 			game.Click("ShooterEditor/IconTexture");
+			Host.Player.Command("pick " + Path.Combine(source, "optico_open.png"));
+			game.Click("ShooterEditor/IconTexture");
 			Host.Player.Command("pick " + Path.Combine(source, "optico_closed.png"));
+			Assert.Equal(Png(32), File.ReadAllBytes(Path.Combine(source, "optico_open.png")));
 			game.Click("ShooterEditor/PortraitTexture");
 			Host.Player.Command("pick " + Path.Combine(source, "optico_open.png"));
 

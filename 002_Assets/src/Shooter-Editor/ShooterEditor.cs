@@ -367,7 +367,7 @@ namespace StandaloneEditor
 					{
 						Debug.Log("Copying icon sprite from " + path + " to " + m_IconTex.Path);
 						File.Copy(path, m_IconTex.Path, true);
-						m_IconTex = new TextureRef(path);
+						m_IconTex = new TextureRef(m_IconTex.Path);
 						IconTexture.mainTexture = m_IconTex.Tex;
 					}
 				}, ".png");
@@ -390,7 +390,7 @@ namespace StandaloneEditor
 					{
 						Debug.Log("Copying portrait sprite from " + path + " to " + m_PortraitTex.Path);
 						File.Copy(path, m_PortraitTex.Path, true);
-						m_PortraitTex = new TextureRef(path);
+						m_PortraitTex = new TextureRef(m_PortraitTex.Path);
 						PortraitTexture.mainTexture = m_PortraitTex.Tex;
 					}
 				}, ".png");
