@@ -191,13 +191,14 @@ namespace UnityEngine
 
 		public Shader shader { get; set; }
 		public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-		public Texture mainTexture { get { return m_Properties.TryGetValue("_MainTex", out object t) ? t as Texture : null; } set { SetTexture("_MainTex", value); } }
+		public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
 		public bool HasProperty(string propertyName) { return true; }
 		public void SetColor(string propertyName, Color color) { m_Properties[propertyName] = color; }
 		public Color GetColor(string propertyName) { return m_Properties.TryGetValue(propertyName, out object c) && c is Color color ? color : Color.white; }
 		public void SetFloat(string propertyName, float value) { m_Properties[propertyName] = value; }
 		public void SetTexture(string propertyName, Texture texture) { m_Properties[propertyName] = texture; }
+		public Texture GetTexture(string propertyName) { return m_Properties.TryGetValue(propertyName, out object t) ? t as Texture : null; }
 		public bool SetPass(int pass) { return true; }
 
 		internal override Object CloneAsset()

@@ -502,6 +502,13 @@ namespace Darbles.Tests
 			Assert.Equal((2048, 1024), (ImageSize(Path.Combine(shooters, "shoot-test.zip"), "opened_texture.jpg"), ImageSize(Path.Combine(shooters, "shoot-test.zip"), "closed_emission.jpg")));
 			Assert.Equal((512, 256), (ImageSize(Path.Combine(shooters, "shoot-test_lo.zip"), "opened_texture.jpg"), ImageSize(Path.Combine(shooters, "shoot-test_lo.zip"), "closed_emission.jpg")));
 			Assert.True(File.Exists(Path.Combine(Application.temporaryCachePath, "AssetStaging/shoot-test/closed-mat.json")));
+
+			// A texture picked into a material window and deleted there stays in the folder it was picked from.
+			game.Click("ShooterEditor/OpenedMatWindow/HeightTexPreview");
+			Host.Player.Command("pick " + Path.Combine(source, "optico_height.jpg"));
+			Host.Player.Command("rclick ShooterEditor/OpenedMatWindow/HeightTexPreview");
+			game.Click("ContextMenuPopup(Clone)/OptionGrid/00 DELETE");
+			Assert.True(File.Exists(Path.Combine(source, "optico_height.jpg")));
 			Assert.Empty(game.Exceptions);
 		}
 

@@ -186,7 +186,7 @@ namespace StandaloneEditor
 					if (!string.IsNullOrEmpty(path) && File.Exists(path))
 					{
 						File.Copy(path, MaterialData.Main.Path, true);
-						m_MaterialData.Main = new TextureRef(path);
+						m_MaterialData.Main = new TextureRef(m_MaterialData.Main.Path);
 						m_MaterialData.ApplyToMaterial(MatHigh, MatMedium, MatLow);
 						MainTexPreview.mainTexture = m_MaterialData.Main.Tex;
 					}
@@ -225,7 +225,7 @@ namespace StandaloneEditor
 					if (!string.IsNullOrEmpty(path) && File.Exists(path))
 					{
 						File.Copy(path, m_MaterialData.Height.Path, true);
-						m_MaterialData.Height = new TextureRef(path);
+						m_MaterialData.Height = new TextureRef(m_MaterialData.Height.Path);
 						m_MaterialData.ApplyToMaterial(MatHigh, MatMedium, MatLow);
 						HeightTexPreview.mainTexture = m_MaterialData.Height.Tex;
 					}
@@ -264,7 +264,7 @@ namespace StandaloneEditor
 					if (!string.IsNullOrEmpty(path) && File.Exists(path))
 					{
 						File.Copy(path, m_MaterialData.Emission.Path, true);
-						m_MaterialData.Emission = new TextureRef(path);
+						m_MaterialData.Emission = new TextureRef(m_MaterialData.Emission.Path);
 						m_MaterialData.ApplyToMaterial(MatHigh, MatMedium, MatLow);
 						EmissionTexPreview.mainTexture = m_MaterialData.Emission.Tex;
 					}
@@ -459,10 +459,15 @@ namespace StandaloneEditor
 
                     if (mats[i].HasProperty("_MainTex"))
                     {
+                        Texture prevMain = mats[i].GetTexture("_MainTex");
+                        if (prevMain != null && prevMain.name == "HalfMain")
+                            UnityEngine.Object.Destroy(prevMain);
+
                         if (Main.Asset != null && mats[i].shader.name.Contains("Low"))
                         {
                             Texture2D halfMain = (Texture2D)Texture2D.Instantiate(Main.Tex);
                             TextureScale.Downsize(ref halfMain, halfMain.width / 2, halfMain.height / 2);
+                            halfMain.name = "HalfMain";
 
                             mats[i].SetTexture("_MainTex", halfMain);
                         }
@@ -477,10 +482,15 @@ namespace StandaloneEditor
 
                     if (mats[i].HasProperty("_Illum"))
                     {
+                        Texture prevEmit = mats[i].GetTexture("_Illum");
+                        if (prevEmit != null && prevEmit.name == "HalfEmission")
+                            UnityEngine.Object.Destroy(prevEmit);
+
                         if (Emission.Asset != null && mats[i].shader.name.Contains("Low"))
                         {
                             Texture2D halfEmit = (Texture2D)Texture2D.Instantiate(Emission.Tex);
                             TextureScale.Downsize(ref halfEmit, halfEmit.width / 2, halfEmit.height / 2);
+                            halfEmit.name = "HalfEmission";
 
                             // Apply emission color tint to pixels
                             Color32 tint = EmissionColor;
