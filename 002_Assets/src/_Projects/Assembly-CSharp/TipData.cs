@@ -26,7 +26,7 @@ public class TipData{
 			var json = new JSONObject(File.ReadAllText(dataPath));
 			ReadListJSON(json);
 			Debug.Log(dataPath + " loaded.");
-			AssetCacheManager.SetState(typeof (TierData), State.Loaded);
+			AssetCacheManager.SetState(typeof (TipData), State.Loaded);
 		}
 		else {
 			Debug.LogError(dataPath + " is missing!");
