@@ -21,6 +21,7 @@ public partial class ShooterInputBot : ShooterInput
 	}
 	
 	private bool m_Aiming = false;
+	private Coroutine m_AimRoutine = null;
 	public BotAimLogic AimLogic = BotAimLogic.Standard;
 	public BotSpecialLogic SpecialLogic = BotSpecialLogic.Optimal;
 	public bool ForceMaxShot = false;
@@ -47,7 +48,7 @@ public partial class ShooterInputBot : ShooterInput
 		if( InputActive && !m_Aiming )
 		{
 			m_Aiming = true;
-			StartCoroutine( AimAndShoot() );
+			m_AimRoutine = StartCoroutine( AimAndShoot() );
 		}
 	}
 	public void Fire( Vector3 force )
@@ -61,6 +62,12 @@ public partial class ShooterInputBot : ShooterInput
 	public void Skip()
 	{
 		m_PreviousAngle = float.MaxValue;
+		if ( m_AimRoutine != null )
+		{
+			StopCoroutine( m_AimRoutine );
+			m_AimRoutine = null;
+		}
+		m_Aiming = false;
 		if ( InputActive )
 		{
 			InputActive = false;
