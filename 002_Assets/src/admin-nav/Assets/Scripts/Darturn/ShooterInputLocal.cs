@@ -78,7 +78,7 @@ public class ShooterInputLocal : ShooterInput
 					SuperEnabled = false;
 				}
 			}
-			if ( Input.GetMouseButtonDown( 0 ) && !UICamera.isOverUI )
+			else if ( Input.GetMouseButtonDown( 0 ) && !UICamera.isOverUI )
 			{
 				GetComponent<Player>().TapUse();
 				SuperEnabled = false;
