@@ -694,16 +694,24 @@ public sealed class CSplash : MonoBehaviour
                             {
                                 Singleton<LevelTransitionManager>.Instance.CloseLoad();
                                 PopupManager.SpawnToast("invalidEmailAddress", null, null, 1.25f);
+                                m_InDefault = false;
                                 SetInteractionsEnabled(true);
                             }
                         } 
                         else 
                         {
                             Singleton<LevelTransitionManager>.Instance.CloseLoad();
+                            m_InDefault = false;
                             SetInteractionsEnabled(true); 
                         }
                     });
                 }
+            }
+            else
+            {
+                Singleton<LevelTransitionManager>.Instance.CloseLoad();
+                m_InDefault = false;
+                SetInteractionsEnabled(true);
             }
         }); 
     }
