@@ -644,7 +644,7 @@ public sealed class BattleSelectItem : CBaseComponent
             else
             {
                 CostType costType = retrievedTier.Cost.ContainsKey(CostType.cyvavel) ? CostType.cyvavel : CostType.premium;
-                userHaveCost = retrievedTier.Cost[costType];
+                userHaveCost = retrievedTier.Cost.ContainsKey(costType) ? retrievedTier.Cost[costType] : 0;
             }
 
 			if (retrievedTier.CanAfford)
@@ -756,7 +756,7 @@ public sealed class BattleSelectItem : CBaseComponent
             else
             {
                 CostType costType = Tier.Cost.ContainsKey(CostType.cyvavel) ? CostType.cyvavel : CostType.premium;
-                userHaveCost = Tier.Cost[costType];
+                userHaveCost = Tier.Cost.ContainsKey(costType) ? Tier.Cost[costType] : 0;
             }
 
 			if (Tier.CanAfford)
