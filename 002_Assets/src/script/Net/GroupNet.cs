@@ -78,6 +78,10 @@ public class GroupNet
             else
             {
                 Debug.LogError("Error fetching groups: " + ex);
+                if (onComplete != null)
+                {
+                    onComplete(groups);
+                }
             }
 
         }, null, new List<int>() { 400, 401, 402, 500 });
