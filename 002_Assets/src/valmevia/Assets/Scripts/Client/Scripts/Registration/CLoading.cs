@@ -325,9 +325,14 @@ public sealed class CLoading : CBaseComponent
 						else
 						{
 							LevelTransitionManager.Instance.CloseLoad(true);
+							LoginFailedHandler(ex);
 						}
 					});
 				}
+			}
+			else
+			{
+				LoginFailedHandler(error);
 			}
 		});
 	}
