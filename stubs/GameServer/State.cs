@@ -14,7 +14,7 @@ namespace GameServer
 		public readonly Dictionary<string, LiveTicket> LiveTickets = new Dictionary<string, LiveTicket>();
 		/// <summary>Mails the server sent (reg.emailPassword): address and text.</summary>
 		public readonly List<KeyValuePair<string, string>> Outbox = new List<KeyValuePair<string, string>>();
-		/// <summary>Settings config.list hands out (issue 11): the start popup (null: none), the level that shows the recovery popup,
+		/// <summary>Settings config.list hands out: the start popup (null: none), the level that shows the recovery popup,
 		/// the levels that ask for a rating, and the store page the rating opens.</summary>
 		public System.Text.Json.Nodes.JsonObject StartPopup;
 		public int RecoveryPopupLevel = 3;
@@ -24,7 +24,7 @@ namespace GameServer
 		/// <summary>The salt handed out in every reg.* answer; the client signs authenticated bodies with it (header lgs).</summary>
 		public readonly string Lgc = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant() + "1";
 
-		// Battles against bots (issue 14): the games made by multibot.create or a bot's match.made, by their id.
+		// Battles against bots: the games made by multibot.create or a bot's match.made, by their id.
 		public readonly Dictionary<string, BotGame> BotGames = new Dictionary<string, BotGame>();
 
 		// ---- groups, chat and nearby players (GroupRoutes) ----
@@ -167,7 +167,7 @@ namespace GameServer
 		// Inventory: the collections whose reward was redeemed (store.redeemCollectionReward).
 		public readonly List<string> CollectionsCompleted = new List<string>();
 
-		// Battles against bots (issue 14): when each bot can be played again (ms), the skill shots made.
+		// Battles against bots: when each bot can be played again (ms), the skill shots made.
 		public readonly Dictionary<string, long> BotTimes = new Dictionary<string, long>();
 		public readonly List<string> SkillShots = new List<string>();
 
@@ -175,7 +175,7 @@ namespace GameServer
 		/// <summary>The users this one has challenged or played: user.rivals.</summary>
 		public readonly List<string> Rivals = new List<string>();
 
-		// Home and account (issue 11): rewards waiting for store.redeemRewards (StarReward objects), quests, linked sign-ins, the rating and the language.
+		// Home and account: rewards waiting for store.redeemRewards (StarReward objects), quests, linked sign-ins, the rating and the language.
 		public readonly List<System.Text.Json.Nodes.JsonObject> QueuedStarRewards = new List<System.Text.Json.Nodes.JsonObject>();
 		/// <summary>Progress by quest id; a quest is complete when its progress reaches the quest's maxProgress.</summary>
 		public readonly Dictionary<string, int> QuestProgress = new Dictionary<string, int>();

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Darbles.Tests
 {
-	/// <summary>Home and account (issue 11): the Lobby's rewards and popups, settings, profile, log out, Facebook and Google Play, rating,
+	/// <summary>Home and account: the Lobby's rewards and popups, settings, profile, log out, Facebook and Google Play, rating,
 	/// recovery email, quests, level-up and collection notices.</summary>
 	public class HomeTests : ServerTest
 	{

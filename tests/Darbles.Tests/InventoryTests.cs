@@ -11,7 +11,7 @@ namespace Darbles.Tests
 	public class InventoryTests : ServerTest
 	{
 		/// <summary>Bob on the Lobby, owning these shooters besides his first, as the server and User.Me hold them; the log
-		/// starts there (the Lobby's first-start tutorial is issue 14's).</summary>
+		/// starts there (the Lobby's first-start tutorial is BattleTests').</summary>
 		static Game Owning(Server server, string data, params string[] shooters)
 		{
 			Game game = Game.ToLobby(server, data, "Bob");
