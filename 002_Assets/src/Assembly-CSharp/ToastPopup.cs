@@ -23,40 +23,40 @@ public class ToastPopup : PopupBase
 		mCanDismiss = autoDismiss > 0f;
 		Initialize(true, onFinish);
 		SetCancelButton(Mathf.Approximately(autoDismiss, 0f));
-		UIWidget component = GetComponent<UIWidget>();
-		if ((bool)component)
+		UIWidget widget = GetComponent<UIWidget>();
+		if (widget)
 		{
-			component.SetAnchor(NGUITools.GetRoot(_gameobject), -20, 0, 20, 0);
+			widget.SetAnchor(NGUITools.GetRoot(_gameobject), -20, 0, 20, 0);
 		}
 	}
 
 	public void SetTitle(string text)
 	{
-		if ((bool)TitleLabel && Localization.language == "English")
+		if (TitleLabel && Localization.language == "English")
 		{
-			if ((bool)SecondaryTitleLabel)
+			if (SecondaryTitleLabel)
 			{
 				SecondaryTitleLabel.gameObject.SetActive(false);
 			}
-			TitleLabel.gameObject.gameObject.SetActive(true);
-			UILocalize component = TitleLabel.GetComponent<UILocalize>();
-			if ((bool)component)
+			TitleLabel.gameObject.SetActive(true);
+			UILocalize localize = TitleLabel.GetComponent<UILocalize>();
+			if (localize)
 			{
-				component.key = text;
+				localize.key = text;
 			}
 			TitleLabel.text = Localization.Get(text);
 		}
-		else if ((bool)SecondaryTitleLabel)
+		else if (SecondaryTitleLabel)
 		{
-			if ((bool)TitleLabel)
+			if (TitleLabel)
 			{
 				TitleLabel.gameObject.SetActive(false);
 			}
 			SecondaryTitleLabel.gameObject.SetActive(true);
-			UILocalize component2 = SecondaryTitleLabel.GetComponent<UILocalize>();
-			if ((bool)component2)
+			UILocalize localize = SecondaryTitleLabel.GetComponent<UILocalize>();
+			if (localize)
 			{
-				component2.key = text;
+				localize.key = text;
 			}
 			SecondaryTitleLabel.text = Localization.Get(text);
 		}
@@ -68,12 +68,12 @@ public class ToastPopup : PopupBase
 
 	public void SetBody(string text)
 	{
-		if ((bool)BodyLabel)
+		if (BodyLabel)
 		{
-			UILocalize component = BodyLabel.GetComponent<UILocalize>();
-			if ((bool)component)
+			UILocalize localize = BodyLabel.GetComponent<UILocalize>();
+			if (localize)
 			{
-				component.key = text;
+				localize.key = text;
 			}
 			BodyLabel.text = Localization.Get(text);
 			BodyLabel.cachedTransform.localScale = new Vector3(1f, string.IsNullOrEmpty(text) ? 0f : 1f, 1f);
@@ -82,7 +82,7 @@ public class ToastPopup : PopupBase
 
 	public void SetCancelButton(bool canCancel)
 	{
-		if ((bool)CancelButton)
+		if (CancelButton)
 		{
 			CancelButton.gameObject.SetActive(canCancel);
 		}
@@ -90,7 +90,7 @@ public class ToastPopup : PopupBase
 
 	public void SetBackgroundAlpha(bool enabled)
 	{
-		if ((bool)BackgroundAlpha)
+		if (BackgroundAlpha)
 		{
 			BackgroundAlpha.cachedGameObject.SetActive(enabled);
 		}

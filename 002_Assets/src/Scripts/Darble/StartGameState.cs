@@ -20,7 +20,7 @@ public sealed class StartGameState : IFSMState<GameManager>
 			new GameObject("SocketManager", typeof(SocketManager));
 
 		// HACK - This happens when hopping back into playField too fast from a play or GotoPlanet
-		if (this == null || !(bool)SocketManager.Instance || !(bool)CPlayField.Instance)
+		if (this == null || !SocketManager.Instance || !CPlayField.Instance)
 		{
 			return;
 		}
@@ -126,7 +126,7 @@ public sealed class StartGameState : IFSMState<GameManager>
 				{
 					DataStore.Add("direct_bot", true);
 					GameManager.Instance.Mode = GameManager.GameMode.BOT;
-					if ((bool)SocketManager.Instance)
+					if (SocketManager.Instance)
 					{
 						SocketManager.Instance.CloseSocket();
 					}
@@ -300,7 +300,7 @@ public sealed class StartGameState : IFSMState<GameManager>
 
 		if(m_Bot)
         {
-			if((bool)SocketManager.Instance)
+			if(SocketManager.Instance)
 			{
 				SocketManager.Instance.CloseSocket();
 			}
