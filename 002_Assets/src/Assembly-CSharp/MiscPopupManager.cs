@@ -12,14 +12,14 @@ public class MiscPopupManager : Singleton<MiscPopupManager>
 	{
 		if (shooterPop == null && mWasink == null)
 		{
-			GameObject gameObject = Resources.Load("Prefabs/GUI/Popup/ShooterSelectPopup") as GameObject;
-			GameObject gameObject2 = NGUITools.AddChild(Singleton<MiscPopupManager>.Instance.gameObject, gameObject);
-			NGUITools.UpdateWidgetCollider(gameObject2);
-			shooterPop = gameObject2.GetComponent<ShooterSelectPopup>();
+			GameObject popupPrefab = Resources.Load("Prefabs/GUI/Popup/ShooterSelectPopup") as GameObject;
+			GameObject popup = NGUITools.AddChild(Singleton<MiscPopupManager>.Instance.gameObject, popupPrefab);
+			NGUITools.UpdateWidgetCollider(popup);
+			shooterPop = popup.GetComponent<ShooterSelectPopup>();
 			shooterPop.Initialize(null);
 			shooterPop.transform.position = new Vector3(shooterPop.transform.position.x, shooterPop.transform.position.y + 0.2f, shooterPop.transform.position.z);
-			GameObject gameObject3 = Resources.Load("Prefabs/GUI/Popup/WasinkCamera") as GameObject;
-			mWasink = UnityEngine.Object.Instantiate(gameObject3);
+			GameObject wasinkPrefab = Resources.Load("Prefabs/GUI/Popup/WasinkCamera") as GameObject;
+			mWasink = UnityEngine.Object.Instantiate(wasinkPrefab);
 			shooterPop.gameObject.SetActive(false);
 			Invoke("WasinkFinishedStart", 0.4f);
 		}

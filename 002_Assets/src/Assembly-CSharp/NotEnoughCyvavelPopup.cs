@@ -8,8 +8,8 @@ public class NotEnoughCyvavelPopup : DialogPopup
 	public void Initialize(string title, string body, KeyValuePair<string, Callback> button1, Callback onFinish = null, bool canClose = false, int buttonwidthincrease = 0)
 	{
 		Initialize(title, body, button1, onFinish, canClose, buttonwidthincrease, 52);
-		uint num = (ConfigData.EnableRecruitFriendBonus ? ConfigData.RecruitFriendBonus : ConfigData.AddFriendBonus);
-		InviteBonusLabel.text = Localization.Get("inviteBonusText").Replace("[AMOUNT]", num.ToString()).ToUpperInvariant();
+		uint bonus = ConfigData.EnableRecruitFriendBonus ? ConfigData.RecruitFriendBonus : ConfigData.AddFriendBonus;
+		InviteBonusLabel.text = Localization.Get("inviteBonusText").Replace("[AMOUNT]", bonus.ToString()).ToUpperInvariant();
 	}
 
 	public void OnInviteBannerPressed()
