@@ -63,6 +63,6 @@ public class MiscPopupManager : Singleton<MiscPopupManager>
 			UnityEngine.Object.Destroy(mWasink.gameObject);
 			mWasink = null;
 		}
-		UnityEngine.Object.Destroy(base.gameObject);
+		UnityEngine.Object.Destroy(gameObject);
 	}
 }

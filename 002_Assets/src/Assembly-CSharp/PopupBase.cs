@@ -121,7 +121,7 @@ public abstract class PopupBase : CBaseComponent
 		{
 			OnDestroyDelegate();
 		}
-		UnityEngine.Object.Destroy(base.gameObject);
+		UnityEngine.Object.Destroy(gameObject);
 	}
 
 	public void EnableInk()

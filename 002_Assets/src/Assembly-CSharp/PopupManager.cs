@@ -309,7 +309,7 @@ public class PopupManager : Singleton<PopupManager>
 				}
 				else
 				{
-					Debug.LogWarning("Popups are suppressed and " + ((object)popup).GetType().Name + " won't show until popups are unsuppressed");
+					Debug.LogWarning("Popups are suppressed and " + popup.GetType().Name + " won't show until popups are unsuppressed");
 				}
 			}
 			else
