@@ -773,18 +773,7 @@ public static class AssetCacheManager {
 				DownloadProgress = 1f;
 				DownloadStatus = Localization.Get("fatalError");
 				yield return new WaitForSeconds(1f);
-				mLoadAssetListsCallbacks.ForEach(delegate(KeyValuePair<Callback, Callback<float>> callbacks)
-				{
-					if (callbacks.Key != null)
-					{
-						callbacks.Key();
-					}
-					if (callbacks.Value != null)
-					{
-						callbacks.Value(1f);
-					}
-				});
-				mLoadAssetListsCallbacks.Clear();
+				FinishLoadAssetLists();
 				yield break;
 			}
 		}
@@ -905,18 +894,7 @@ public static class AssetCacheManager {
 			yield return new WaitForSeconds(7.5f);
 		}
 
-		mLoadAssetListsCallbacks.ForEach(delegate(KeyValuePair<Callback, Callback<float>> callbacks)
-		{
-			if (callbacks.Key != null)
-			{
-				callbacks.Key();
-			}
-			if (callbacks.Value != null)
-			{
-				callbacks.Value(1f);
-			}
-		});
-		mLoadAssetListsCallbacks.Clear();
+		FinishLoadAssetLists();
 	}
 	
 	private static bool m_QueueLocked = false;
@@ -1069,9 +1047,7 @@ public static class AssetCacheManager {
 
 	private static void FinishLoadAssetLists()
 	{
-		List<KeyValuePair<Callback, Callback<float>>> pending = new List<KeyValuePair<Callback, Callback<float>>>(mLoadAssetListsCallbacks);
-		mLoadAssetListsCallbacks.Clear();
-		foreach (KeyValuePair<Callback, Callback<float>> callbacks in pending)
+		mLoadAssetListsCallbacks.ForEach(delegate(KeyValuePair<Callback, Callback<float>> callbacks)
 		{
 			if (callbacks.Key != null)
 			{
@@ -1081,7 +1057,8 @@ public static class AssetCacheManager {
 			{
 				callbacks.Value(1f);
 			}
-		}
+		});
+		mLoadAssetListsCallbacks.Clear();
 	}
 
 	private static bool IsInsideFolder(string path, string folder)
