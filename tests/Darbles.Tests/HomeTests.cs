@@ -307,6 +307,7 @@ namespace Darbles.Tests
 				Assert.Equal(fay.Oid, User.Me.Uid);
 				Assert.Equal("https://graph.facebook.com/fb-100/picture?type=large", fay.Pict);
 			}
+			Assert.NotNull(FacebookManager.Profile.Portrait);
 		}
 
 		static void FacebookLinkFlow(Server server, string data)

@@ -34,7 +34,7 @@ namespace Facebook.Unity
 
 	public interface IGraphResult : IResult
 	{
-		IList<object> ResultList { get; }
+		Texture2D Texture { get; }
 	}
 
 	public interface IShareResult : IResult { }
@@ -46,7 +46,7 @@ namespace Facebook.Unity
 		public string Error { get; private set; }
 		public string RawResult { get; private set; }
 		public AccessToken AccessToken { get; private set; }
-		public IList<object> ResultList { get { return null; } }
+		public Texture2D Texture { get; set; }
 
 		public Result(string error, string rawResult = "", AccessToken token = null)
 		{
@@ -70,7 +70,7 @@ namespace Facebook.Unity
 			s_User = new[] { id, name, email };
 		}
 
-		// A Graph path answered from the signed-in user: /me, /me/permissions, /me/friends, /me/apprequests, /<id>/picture
+		// A Graph path answered from the signed-in user: /me, /me/permissions, /me/friends, /me/apprequests, /<id>/picture (its image, blank, is the result's Texture)
 		static string Graph(string query)
 		{
 			string path = query.Split('?')[0];
@@ -116,7 +116,7 @@ namespace Facebook.Unity
 
 		public static void API(string query, HttpMethod method, FacebookDelegate<IGraphResult> callback, IDictionary<string, string> formData = null)
 		{
-			Answer(callback, IsLoggedIn ? new Result(null, Graph(query)) : new Result("No user is logged in"));
+			Answer(callback, IsLoggedIn ? new Result(null, Graph(query)) { Texture = query.Split('?')[0].EndsWith("/picture") ? new Texture2D(1, 1) : null } : new Result("No user is logged in"));
 		}
 
 		public static void AppRequest(string message, IEnumerable<string> to, IEnumerable<object> filters, IEnumerable<string> excludeIds, int? maxRecipients, string data, string title, FacebookDelegate<IAppRequestResult> callback)
