@@ -194,13 +194,13 @@ namespace StandaloneEditor
 				if(obsJson.Get("satisfiesReq", false))
 				{
 					reqDarble += (uint)Cyvavel[obstacle.Key].Count;
-					
-					if(reqDarble >= MINIMUM_CYVAVEL)
-					{
-						error = null;
-						return false;
-					}
 				}
+			}
+			
+			if(reqDarble >= MINIMUM_CYVAVEL)
+			{
+				error = null;
+				return false;
 			}
 			
 			// At this point then we haven't reached the required amount.
