@@ -156,6 +156,9 @@ namespace UnityEngine
 
 	public sealed class Mesh : Object
 	{
+		// its local box: with no mesh data, empty at the origin
+		public Bounds bounds { get { return new Bounds(Vector3.zero, Vector3.zero); } }
+
 		public void RecalculateBounds() { }
 	}
 

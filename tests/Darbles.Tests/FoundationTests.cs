@@ -102,5 +102,29 @@ namespace Darbles.Tests
 
 			Assert.True(darble.velocity.x < -4f);
 		}
+
+		[Fact]
+		public void CToolsDivisorsAndPolygons_AZeroDivisorAndTheZAxisPlane()
+		{
+			Assert.Equal(6, CTools.GetGCD(0, 6));
+			Assert.Equal(0, CTools.GetLCM(0, 0));
+			Assert.Equal(12, CTools.GetLCM(4, 6));
+
+			Func<float, float, List<Vector2>> square = (x, y) => new List<Vector2> { new Vector2(x, y), new Vector2(x + 1, y), new Vector2(x + 1, y + 1), new Vector2(x, y + 1) };
+			Assert.False(CTools.DoesPolyIntersect(square(10, 0), square(12, 0)));
+			Assert.True(CTools.DoesPolyIntersect(square(10, 0), square(10.5f, 0.5f)));
+
+			foreach (Type shape in new[] { typeof(SphereCollider), typeof(CapsuleCollider) })
+			{
+				List<Vector3> circle = CTools.GetPolyVertices((Collider)new GameObject("Round", shape).GetComponent(shape), Vector3.forward, 4u);
+				Assert.All(circle, v => Assert.Equal(0f, v.z, 3));
+				Assert.Contains(circle, v => v.y > 0.4f);
+			}
+
+			var mesh = new GameObject("Mesh", typeof(MeshCollider));
+			mesh.transform.position = new Vector3(5, 0, 0);
+			mesh.GetComponent<MeshCollider>().sharedMesh = new Mesh();
+			Assert.All(CTools.GetPolyVertices(mesh.GetComponent<MeshCollider>(), Vector3.up), v => Assert.Equal(new Vector3(5, 0, 0), v));
+		}
 	}
 }
