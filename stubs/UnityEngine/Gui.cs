@@ -13,6 +13,7 @@ namespace UnityEngine
 
 	public static class GUILayout
 	{
+		public static void BeginArea(Rect screenRect) { }
 		public static void BeginArea(Rect screenRect, GUIStyle style) { }
 		public static void EndArea() { }
 	}

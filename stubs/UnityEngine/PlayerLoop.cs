@@ -1,5 +1,5 @@
 // Stand-in for the Unity player's loop: runs a frame at a time when the host or a test asks, sending the messages
-// (Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy), stepping coroutines, Invoke,
+// (Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy), stepping coroutines, Invoke,
 // Destroy and level loads. Time advances by a fixed step per frame, never from the clock.
 using System;
 using System.Collections;
@@ -163,6 +163,8 @@ namespace UnityEngine
 			Animator.SendEvents();
 			foreach (MonoBehaviour b in Active())
 				Call(b, "LateUpdate");
+			foreach (MonoBehaviour b in Active())
+				Call(b, "OnGUI");
 
 			RunDestroys();
 			LoadPendingLevel();

@@ -27,16 +27,24 @@ namespace StandaloneEditor
             return fb;
         }
 
-        private void Update()
+        private void OnGUI()
         {
-            if (!Active || !Browser.draw())
+            if (!Active)
+            {
+                return;
+            }
+
+            GUILayout.BeginArea(m_WindowRect);
+            bool done = Browser.draw();
+            GUILayout.EndArea();
+            if (!done)
             {
                 return;
             }
 
             Active = false;
             string result = Browser.Output != null ? Browser.Output.Info.FullName : null;
-            Debug.Log("FileBrowserComponent.Update() --> \"" + Browser.heading + "\" picked " + (result ?? "nothing"));
+            Debug.Log("FileBrowserComponent.OnGUI() --> \"" + Browser.heading + "\" picked " + (result ?? "nothing"));
 
             Callback<string> onPicked = m_OnPicked;
             m_OnPicked = null;
