@@ -239,7 +239,9 @@ namespace Host
 			PlayerLoop.Run(args.Length > 0 ? int.Parse(args[0]) : 500);
 			string line;
 			while (!PlayerLoop.QuitRequested && (line = Console.ReadLine()) != null)
-				Command(line);
+				try { Command(line); }
+				catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException || e is IndexOutOfRangeException)
+				{ Console.WriteLine("Not a command: " + line + " (" + e.Message + ")"); } // a mistyped command: the user types it again
 			Application.Quit();
 			return 0;
 		}
